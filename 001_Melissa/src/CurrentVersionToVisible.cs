@@ -1,0 +1,192 @@
+using System;
+using System.Windows.Data;
+using System.Windows;
+using ModbusLib;
+
+
+namespace Melissa
+{
+    /// <summary>
+    /// Shows an element only when the bound bool is true and the current firmware version is at
+    /// least the "major.minor" given as the converter parameter.
+    /// </summary>
+    public class DebugConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (value is bool)
+            {
+                bool param1 = (bool)value;
+                var param2 = parameter as string;
+
+                if (param2 != null)
+                {
+
+                    // Reads firmware from the global device model, not from the binding, so the
+                    // result is not refreshed when only the firmware string changes.
+                    var fVersion = Global.deviceVM.InfoModel.FirmwareString;
+                    if (fVersion == null)
+                        return Visibility.Collapsed;
+
+                    int fMajor, fMinor;
+                    // Both strings need at least one '.', otherwise indexing [1] throws;
+                    // non-numeric parts parse to 0, so "x.5" counts as major 0.
+                    int.TryParse(fVersion.Split(new char[] { '.' })[0], out fMajor);
+                    int.TryParse(fVersion.Split(new char[] { '.' })[1], out fMinor);
+
+                    int pMajor, pMinor;
+                    int.TryParse(param2.Split(new char[] { '.' })[0], out pMajor);
+                    int.TryParse(param2.Split(new char[] { '.' })[1], out pMinor);
+
+                    // Non-short-circuit '&' evaluates every operand, but the outcome is the same
+                    // as with '&&' here because all operands are plain bools.
+                    if (fMajor > pMajor & param1 == true)
+                    {
+                        return Visibility.Visible;
+                    }
+                    // Equal majors compare minors inclusively: firmware 2.3 with parameter "2.3"
+                    // is visible, 2.2 is not.
+                    if (fMajor == pMajor & fMinor >= pMinor & param1 == true)
+                    {
+                        return Visibility.Visible;
+                    }
+
+
+
+                    return Visibility.Collapsed;
+                }
+
+            }
+
+            return Visibility.Collapsed;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return value;
+
+        }
+    }
+    /// <summary>
+    /// Same version rule as above, but the firmware string is the bound value itself, so the
+    /// visibility follows changes to it.
+    /// </summary>
+    public class CurrentVersionToVisible : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (value is string)
+            {
+                var param1 = value as string;
+                var param2 = parameter as string;
+
+                if (param2 != null)
+                {
+
+                    int fMajor, fMinor;
+                    int.TryParse(param1.Split(new char[] { '.' })[0], out fMajor);
+                    int.TryParse(param1.Split(new char[] { '.' })[1], out fMinor);
+
+                    int pMajor, pMinor;
+                    int.TryParse(param2.Split(new char[] { '.' })[0], out pMajor);
+                    int.TryParse(param2.Split(new char[] { '.' })[1], out pMinor);
+
+                    if (fMajor > pMajor)
+                    {
+                        return Visibility.Visible;
+                    }
+                    if (fMajor == pMajor && fMinor >= pMinor)
+                    {
+                        return Visibility.Visible;
+                    }
+
+
+
+                    return Visibility.Collapsed;
+                }
+
+            }
+
+            return Visibility.Collapsed;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return value;
+
+        }
+    }
+
+
+    /// <summary>
+    /// Formats a temperature with the unit chosen in the common sensor settings; the number is not
+    /// converted, only labelled.
+    /// </summary>
+    public class NumberToCelsium : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (value is int)
+            {
+                Int32 paramInt = (int)value;
+                if (!Global.deviceVM.SensorsCommonSettings.IsCelsiumScale)
+                {
+                    // The Fahrenheit format has two spaces before the unit, the Celsius one a
+                    // single space.
+                    return string.Format("{0:0}  °F", paramInt);
+                }
+                return string.Format("{0:0} °C", paramInt);
+            }
+            else if (value is float)
+            {
+                Single paramFloat = (float)value;
+                if (Global.MelissaConnection == MelissaType.Melissa)
+                {
+                    // For this connection type fractions are cut toward negative infinity, so -0.5
+                    // shows as -1, not 0.
+                    paramFloat = (float)Math.Floor(paramFloat);
+                }
+                if (!Global.deviceVM.SensorsCommonSettings.IsCelsiumScale)
+                {
+                    return string.Format("{0:0}  °F", paramFloat);
+                }
+                return string.Format("{0:0} °C", paramFloat);
+            }
+            else if (value is double)
+            {
+                double paramDouble = (double)value;
+                if (Global.MelissaConnection == MelissaType.Melissa)
+                {
+                    paramDouble = (double)Math.Floor(paramDouble);
+                }
+                if (!Global.deviceVM.SensorsCommonSettings.IsCelsiumScale)
+                {
+                    return string.Format("{0:0}  °F", paramDouble);
+                }
+                return string.Format("{0:0} °C", paramDouble);
+            }
+            else if (value is String)
+            {
+                string paramString = (string)value;
+
+                if (!Global.deviceVM.SensorsCommonSettings.IsCelsiumScale)
+                {
+                    return paramString + " °F";
+                }
+                return paramString + " °C";
+            }
+            // Any other type, including null, yields "0 °C" regardless of the selected scale.
+            return "0 °C";
+
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            int paramInt;
+            // Text that does not parse, including the unit suffix added by Convert, turns into 0.
+            int.TryParse(value.ToString(), out paramInt);
+            return paramInt;
+
+        }
+    }
+}
