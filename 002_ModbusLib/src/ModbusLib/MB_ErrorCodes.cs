@@ -82,12 +82,31 @@ namespace ModbusLib
         /// </summary>
         WRONG_TRANSACTION_NUMBER = 18,
         /// <summary>
+        /// В ответе меньше данных, чем ожидалось
+        /// </summary>
+        NOT_ENOUGH_DATA = 19,
+        /// <summary>
         /// Расширенная ошибка
         /// </summary>
         EXTENDED_ERROR = 100,
+        /// <summary>
+        /// Исключение Modbus 2: недопустимый адрес данных
+        /// </summary>
+        DL_ILLEGAL_DATA_ADDRESS = EXTENDED_ERROR + 2,
         /// <summary>
         /// 200 - 230 - пользовательские ошибки библиотеки
         /// </summary>
         EXTENDED_USER_ERROR = 200,
     };
+
+    public static class MB_ErrorCodesExtensions
+    {
+        /// <summary>
+        /// Текст кода ошибки для журнала и сообщений: имя и число
+        /// </summary>
+        public static string ToString(System.Enum code)
+        {
+            return $"{code} ({System.Convert.ToInt32(code)})";
+        }
+    }
 }

@@ -291,5 +291,25 @@ namespace ModbusLib
         MB_READING_DEVICE_DIAGNOSTIC_INFORMATION=0xFD,
         //чтение информации об устройстве
         MB_READING_DEVICE_INFORMATION=0xFE,
+
+        // Подфункции Melissa 1.0 (значения из ModbusMelissa_65SubFunc)
+        //чтение размера конфигурации
+        USER_DL_CFG_GET_SIZE = 106,
+        //чтение порции конфигурации
+        USER_DL_CFG_READ = 107,
+        //чтение информации о журнале событий
+        USER_GET_EVENT_LOG_INFO = 0x17,
+        //чтение записей журнала событий
+        USER_GET_EVENT_LOG_ENTRIES = 0x19,
+        //чтение датчиков, запрашивающих привязку
+        USER_RSP_ASSOC_READ = 109,
+        //запись порции конфигурации
+        USER_UL_CFG_WRITE = 100,
+        //сохранение записанной конфигурации
+        USER_UL_CFG_STORE = 101,
+        //сброс конфигурации датчиков
+        USER_RST_SENS_CONF = 102,
+        //чтение состояния системной сигнализации
+        USER_SYS_SGN_STATUS = 104,
     }
 }

@@ -219,7 +219,7 @@ namespace ModbusLib.Transport
                             if (rspBuffer[0] == address)
                             {
                                 RspPdu = new byte[rspBuffer.Length - 3];
-                                Buffer.BlockCopy(rspBuffer, 1, RspPdu, 0, RspPdu.Length);
+                                System.Buffer.BlockCopy(rspBuffer, 1, RspPdu, 0, RspPdu.Length);
                             }
                             else
                             {
