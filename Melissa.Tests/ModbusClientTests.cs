@@ -1,0 +1,106 @@
+using MelissaDevice;
+using ModbusLib;
+using ModbusLib.Utility;
+using System;
+using System.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Melissa.Tests
+{
+    /// <summary>
+    /// Клиент программы против заглушки устройства через настоящий TcpTransport
+    /// </summary>
+    public class ModbusClientTests : IDisposable
+    {
+        private readonly DeviceServer server = new DeviceServer(new MelissaDevice.MelissaDevice(154), "127.0.0.1", 0);
+        private readonly ModbusClient client;
+
+        public ModbusClientTests()
+        {
+            client = new ModbusClient("127.0.0.1", server.Port);
+            client.Connect();
+        }
+
+        public void Dispose()
+        {
+            client.Disconnect();
+            server.Dispose();
+        }
+
+        [Fact]
+        public void RegistersWrittenAreReadBack()
+        {
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ReadHoldingRegisters(0x100, 1, out byte[] id));
+            Assert.Equal(154, ModbusConvert.ToUInt16(id, 0));
+
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.WriteSingleRegisters(297, 0x1234));
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.WriteMultipleRegisters(264, new ushort[] { 2026, 12, 13 }));
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ReadHoldingRegisters(264, 3, out byte[] clock));
+            Assert.Equal(new byte[] { 0x07, 0xEA, 0, 12, 0, 13 }, clock);
+            client.ReadHoldingRegisters(297, 1, out byte[] access);
+            Assert.Equal(new byte[] { 0x12, 0x34 }, access);
+        }
+
+        [Fact]
+        public void ShortUserFunctionReturnsPayload()
+        {
+            server.Device.Config = new byte[2636];
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ExecuteUserFunction(MB_SubFunctions.USER_DL_CFG_GET_SIZE, new byte[0], out byte[] size));
+            Assert.Equal(2636, ModbusConvert.ToInt32(size, 0));
+        }
+
+        [Fact]
+        public void LongReplyIsReadThroughServerBuffer()
+        {
+            var journal = Enumerable.Range(0, 40).Select(i => Enumerable.Repeat((byte)i, 276).ToArray()).ToList();
+            server.Device.Journals[1] = journal;
+            byte[] request = new byte[9];
+            request[0] = 1;
+            ModbusConvert.PutBytes(request, 5, 35u);
+
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ExecuteUserFunction(MB_SubFunctions.MB_READING_LOG_ENTRIES, request, out byte[] reply));
+
+            Assert.Equal(8 + 35 * 276, reply.Length);
+            Assert.Equal(35u, ModbusConvert.ToUInt32(reply, 4));
+            // последняя запись журнала первой
+            Assert.Equal(39, reply[8]);
+            Assert.Equal(5, reply[reply.Length - 1]);
+        }
+
+        [Fact]
+        public void ExceptionReplyMapsToErrorCode()
+        {
+            server.Device.Journals[1] = new System.Collections.Generic.List<byte[]>();
+            byte[] request = new byte[9];
+            request[0] = 1;
+            Assert.Equal(MB_ErrorCodes.DL_ILLEGAL_DATA_ADDRESS, client.ExecuteUserFunction(MB_SubFunctions.MB_READING_LOG_ENTRIES, request, out byte[] data));
+            Assert.Null(data);
+
+            Assert.Equal(MB_ErrorCodes.MODBUS_EXCEPTION, client.ExecuteUserFunction(MB_SubFunctions.MB_OPENING_CATALOG, new byte[0], out _));
+            Assert.Equal(MB_ErrorCodes.DL_ILLEGAL_DATA_ADDRESS, client.ReadHoldingRegisters(0xFFF0, 100, out byte[] registers));
+            Assert.Null(registers);
+        }
+
+        [Fact]
+        public void CrcIsModbusCrcLowByteFirst()
+        {
+            byte[] frame = System.Text.Encoding.ASCII.GetBytes("123456789").Concat(new byte[] { 0x37, 0x4B }).ToArray();
+            Assert.Equal(0x4B37, Crc.Crc16(frame, 9));
+            Assert.True(Crc.CrcCheck(frame, frame.Length));
+            frame[0] ^= 1;
+            Assert.False(Crc.CrcCheck(frame, frame.Length));
+        }
+
+        [Fact]
+        public void AbsentDeviceGivesErrorAndNoBuffer()
+        {
+            var absent = new ModbusClient("127.0.0.3", server.Port);
+            Assert.False(absent.Connect());
+            Assert.NotEqual(MB_ErrorCodes.NO_ERROR, absent.ReadHoldingRegisters(0x100, 1, out byte[] registers));
+            Assert.Null(registers);
+            absent.Disconnect();
+        }
+    }
+}
