@@ -13,7 +13,6 @@ namespace Melissa
     using System.Resources;
     using System.Reflection.Emit;
     using System.Diagnostics;
-    using System.Runtime.Remoting.Messaging;
     using System.Security.Policy;
 
     using System.Xml.Linq;

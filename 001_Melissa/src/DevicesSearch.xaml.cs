@@ -324,9 +324,9 @@ namespace Melissa
                 Global.MelissaData = dataBt;
                 // A Bluetooth entry with Mac 0 is treated as plain BT. Any other Mac value is
                 // treated as BT_Melissa.
-                Global.MelissaData.TypeConnection = (dataBt.Mac == 0) ? TypeConnection.BT : TypeConnection.BT_Melissa;
+                Global.MelissaData.TypeConnection = (dataBt.Mac == 0) ? TypeConnection.BT : TypeConnection.BLE;
 
-                if (dataBt.ID == (uint)ModbusConverter.ID_MELISSA.ID_MELISSA)
+                if (dataBt.ID == (uint)Global.deviceSearchVM.DeviceIdMelissa)
                 {
                     if (Global.MelissaData.PermissionIndex == 0)
                     {
@@ -363,12 +363,12 @@ namespace Melissa
                 Global.MelissaData.TypeConnection = TypeConnection.RS485;
 
                 // A serial entry found at the Bluetooth Modbus address is reclassified as BT.
-                if (Global.MelissaData.ModbusAddr == (uint)ModbusConverter.Settings.BT_ADDR)    // BT
+                if (Global.MelissaData.ModbusAddr == (uint)ViewModel.DeviceSearch_VM.BleModbusAddress)    // BT
                     Global.MelissaData.TypeConnection = TypeConnection.BT;
 
 
 
-                if (Global.MelissaData.ID == (uint)ModbusConverter.ID_MELISSA.ID_MELISSA)
+                if (Global.MelissaData.ID == (uint)Global.deviceSearchVM.DeviceIdMelissa)
                 {
                     if (Global.MelissaData.PermissionIndex == 0)
                     {
@@ -379,7 +379,7 @@ namespace Melissa
                     Global.mainWindow_VM.PasswordIsInputed += GoToDevice;
                     Global.mainWindow_VM.OpenPassInputDialog();
                 }
-                else if (Global.MelissaData.ID == (uint)ModbusConverter.ID_MELISSA.ID_MELISSA_2_0)
+                else if (Global.MelissaData.ID == (uint)Global.deviceSearchVM.DeviceIdMelissa2_0)
                 {
 
                     if (Global.MelissaData.PermissionIndex == 0)
@@ -706,7 +706,7 @@ namespace Melissa
                     }
                 }
 
-                else if(currConfigurationFile.dialogResultCode == DialogResultCode.ImportFile)
+                else if(currConfigurationFile.dialogResultCode == DialogResultCode.ChooseFromPC)
                 {
                     Global.deviceVM.ReturnSettingToDefault();
 
@@ -839,7 +839,7 @@ namespace Melissa
                     }
                 }
 
-                else if(currConfigurationFile.dialogResultCode == DialogResultCode.ImportFile)
+                else if(currConfigurationFile.dialogResultCode == DialogResultCode.ChooseFromPC)
                 {
                     if (ConfigContainerVer1.uploadCopy.header.version != 0 || ConfigContainerVer1.original.header.version != 0 || ConfigContainerVer1.workCopy.header.version != 0)
                     {                       // если есть загруженный конфиг совместимый с 1.12

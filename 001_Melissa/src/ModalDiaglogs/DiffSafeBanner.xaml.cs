@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using static Melissa.Model.ConfigMelissa2_0.Diff;
 using System.Windows.Controls;
-using Melissa.Devices.DeviceMelissa2_0;
 using Melissa.Model.ConfigMelissa2_0;
 using Microsoft.Win32;
 using NLog;
-using Melissa.Devices.DeviceMelissa2_0.DevicesVM;
 using System.Diagnostics;
 
 namespace Melissa.ModalDiaglogs

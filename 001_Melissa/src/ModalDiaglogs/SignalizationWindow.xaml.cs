@@ -214,7 +214,7 @@ namespace Melissa.ModalDiaglogs
                 {
                     MB_ErrorCodes err = Global.deviceVM_2.modbusMelissa.GetAnalogOutSignalsArray(out ushort[] data);
                     // On an error or null data, items keep their previous values.
-                    if (err != MB_ErrorCodes.MB_OK || data == null)
+                    if (err != MB_ErrorCodes.NO_ERROR || data == null)
                          return;
 
                     var regs = ToRegisterMap(data);

@@ -16,107 +16,6 @@ namespace Melissa.Model
         OVERHEATED
     }
     /// <summary>
-    /// 
-    /// Структура содержащая массив настроек групп датчиков
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct ListOfTempSensorGroups
-    {
-        public const int STRUCT_SIZE = 130;
-        /// <summary>
-        /// Общее количество сенсоров
-        /// </summary>
-        public int allSensorCount;
-        /// <summary>
-        /// Общее количество групп
-        /// </summary>
-        public int allGroupCount;
-        /// <summary>
-        /// Массив смещений, где храняться группы сенсоров
-        /// </summary>
-        public int[] offsetSensorGroup;
-
-        /// <summary>
-        /// Массив групп сенсоров
-        /// </summary>
-        public int[] listOfTempSensorGroups;
-
-        public static int GetOffsetOf(string fieldname)
-        {
-            return Marshal.OffsetOf(typeof(ListOfTempSensorGroups), fieldname).ToInt32();
-        }
-    }
-
-    /// <summary>
-    /// Структура содержащая массив настроек групп датчиков
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct TempSensorGroupSettingsList
-    {
-        /// <summary>
-        /// Two bytes longer than the first-version block (1384), to hold maxT_G and timeToSign_G.
-        /// </summary>
-        public const int STRUCT_SIZE = 1386;
-        public byte[] B401;
-        public byte[] B402;
-        /// <summary>
-        /// Массив настроек групп датчиков
-        /// </summary>
-        public TempSensorGroupSettings[] tempSensorGroupSettingsList;
-        public byte[] ioFunctionsStep1; //state1
-        public byte[] ioFunctionsStep2; // state2
-        public uint[] ioFunctions; //state
-        public byte B401_1;
-        public byte maxT_G;
-        public byte timeToSign_G;
-        /// <summary>
-        /// Returns the marshalled byte offset of a field by name; it throws for an unknown name.
-        /// </summary>
-        public static int GetOffsetOf(string fieldname)
-        {
-            return Marshal.OffsetOf(typeof(TempSensorGroupSettingsList), fieldname).ToInt32();
-        }
-
-    }
-
-    /// <summary>
-    /// Класс, описывающий параметры системы
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct SystemConfig
-    {
-        public byte[] reserve;  ///< OFFSET(531), SIZE(12)
-        public byte[] objectName; ///< название объекта eASUZ  OFFSET(22), SIZE (60)
-        public byte[] organizationName; ///< название организации    OFFSET(82), SIZE(60)
-        public byte[] deviceName; ///< название устройства            OFFSET(142), SIZE(60)
-        public byte[] cabinetName; ///< название шкафа                OFFSET(202), SIZE(60)
-        public byte[] commentName; ///< примечание                    OFFSET(262), SIZE(120)    
-        public byte[] attDeviceName;
-        public byte voltage; ///< напряжения питания, OFFSET(382), SIZE(1), возможные значения 1, 2 
-        public byte CountCycles; ///< количество циклов алгоритма устранения наводок 
-        public int coordShortAddr; ///< короткий адрес координатора
-        public ushort panID; ///< адрес сети
-        public int numChannel; ///< номер радиоканала
-        public byte tLinkTimeout; ///< временной интервал измерения напряжения питания
-        public byte tLinkTimeoutSign; ///< время сигнализации работы от батареи
-        public byte CapArrayDelta; ///< смещение массива ёмкостей 
-        public byte transmitPowerSensor; ///< мощность передатчика
-        public byte B301; ///< installed temp sensors ones wire bus 
-        public uint[] B40m; ///< installed modules expand
-        public byte trackingDelayTime; ///< время задержки регистрации появления (отсутствия) прокси-сервера
-        public byte[] reserve2; ///< зарезервировано 2
-        public ushort modbusMinPermLivetime; ///< минимальное разрешенное время между запросами для совместной работы с протоколом MODBUS   
-        public ushort time_r1; ///< опрос в норме
-        public ushort time_r2; ///< опрос в тревоге
-        public uint mbusPwd; ///< пароль доступа к MBus коммуникациям
-       public ushort mbusCalibPwd;                     ///< пароль доступа к данным модификации для прибора в калибровочной версии
-        public uint version; ///< версия структуры данных
-        public byte[] reserve3; ///< зарезервировано 3
-        public TempConfigSettings tempConfigSettings; ///< температурные параметры системы
-
-    }
-
-    /// <summary>
     /// Температурные настройки системы
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
@@ -131,63 +30,18 @@ namespace Melissa.Model
     }
 
     /// <summary>
-    /// Температурные настройки граппы датчиков
+    /// Общая структура данных конфигурации второй версии
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct TempSensorGroupSettings
+    public struct ConfigRaw
     {
-        public byte[] groupName; ///< название группы датчиков.
-        public byte dTmax; ///< дельта Тмакс.
-        public byte tdTmax; ///< время превышения дельта Тмакс.
-        public byte B401;
-        public byte groupType;
-        public byte[] reserve; /// для дополнительного названия группы
+        public DeviceHeader header;                                         // OFFSET(0), SIZE(164)
+        public SystemConfig systemConfig;                                   // OFFSET(164), SIZE(436)
+        public TempSensorSettingsList sensorsSettingsList;                  // OFFSET(600), SIZE(533)
+        public ListOfTempSensorGroups listOfTempSensorGroups;               // OFFSET(1133), SIZE(130)
+        public TempSensorGroupSettingsList tempSensorsGroupSettingsList;    // OFFSET(1263), SIZE(1386)
+        public ushort crc;                                                  // OFFSET(2649), младший байт первым
     }
-
-    /// <summary>
-    /// Структура настроек датчика
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct TempSensorSettings
-    {
-        public byte[] serialNumber; ///< серийный номер датчика.
-        public byte[] Tmax_st; ///< Tmax для каждого из двух состояний.
-        public byte[] tTmax_st; ///< t(Tmax) для каждого из двух состояний.
-        public byte[] extAddr; ///< addr расширенный. 8 байт
-        public byte[] reserve2;
-    }
-
-    /// <summary>
-    /// Структура sensorsSettingsList
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct TempSensorSettingsList
-    {
-        public byte B001; // настройки вида сигнализации Стабильный или лавинообразный
-
-        public uint[] ioFunctionsStep1; //state1
-        public uint[] ioFunctionsStep2; //state2
-        public uint[] ioFunctions; //state
-
-		public byte tMax_st1;  // Максимальная температура 1
-		public byte timeToSign_st1;  // Время сигнализации ляновирусного нагрева 1
-		public byte tMax_st2;  // Максимальная температура 2  
-		public byte timeToSign_st2;  // Время сигнализации ляновирусного нагрева 2
-
-        /// <summary>
-        /// Массив настроек датчика
-        /// </summary>
-        public TempSensorSettings[] tempSensorSettingsList;
-
-		/// <summary>
-		/// Returns the marshalled byte offset of a field by name; it throws for an unknown name.
-		/// </summary>
-		public static int GetOffsetOf(string fieldname)
-		{
-			return Marshal.OffsetOf(typeof(TempSensorSettingsList), fieldname).ToInt32();
-		}
-
-	}
 
     /// <summary>
     /// Tracks the desktop's progress downloading the device event log for the current configuration

@@ -6,105 +6,6 @@ using Melissa.Resources;
 namespace Melissa.Model
 {
     /// <summary>
-    /// 
-    /// Структура содержащая массив настроек групп датчиков
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct ListOfTempSensorGroupsVer1
-    {
-        /// <summary>
-        /// Byte size of this block in the device image; GenerateDefaultConfig writes the same 130
-        /// into header.sizeOfListOfTempSensorGroups.
-        /// </summary>
-        public const int STRUCT_SIZE = 130;
-        /// <summary>
-        /// Общее количество сенсоров
-        /// </summary>
-        public int allSensorCount;
-        /// <summary>
-        /// Общее количество групп
-        /// </summary>
-        public int allGroupCount;
-        /// <summary>
-        /// Массив смещений, где храняться группы сенсоров
-        /// </summary>
-        public int[] offsetSensorGroup;
-
-        /// <summary>
-        /// Массив групп сенсоров
-        /// </summary>
-        public int[] listOfTempSensorGroups;
-
-        /// <summary>
-        /// Returns the marshalled byte offset of a field by name; it throws if the name does not
-        /// match a field of this struct.
-        /// </summary>
-        public static int GetOffsetOf(string fieldname)
-        {
-            return Marshal.OffsetOf(typeof(ListOfTempSensorGroupsVer1), fieldname).ToInt32();
-        }
-    }
-
-    /// <summary>
-    /// Структура содержащая массив настроек групп датчиков
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct TempSensorGroupSettingsListVer1
-    {
-        /// <summary>
-        /// Byte size of this block in a first-version image; GenerateDefaultConfig writes the same
-        /// 1384 into the header.
-        /// </summary>
-        public const int STRUCT_SIZE = 1384;
-        public byte[] B401;
-        public byte[] B402;
-        /// <summary>
-        /// Массив настроек групп датчиков
-        /// </summary>
-        public TempSensorGroupSettingsVer1[] tempSensorGroupSettingsList;
-        public byte[] ioFunctionsStep1; //state1
-        public byte[] ioFunctionsStep2; // state2
-        public uint[] ioFunctions; //state
-        public static int GetOffsetOf(string fieldname)
-        {
-            return Marshal.OffsetOf(typeof(TempSensorGroupSettingsListVer1), fieldname).ToInt32();
-        }
-    }
-
-    /// <summary>
-    /// Класс, описывающий параметры системы
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct SystemConfigVer1
-    {
-        public byte[] reserve;  ///< OFFSET(504), SIZE(14)
-        public byte[] objectName; ///< название объекта eASUZ  OFFSET(22), SIZE (60)
-        public byte[] organizationName; ///< название организации    OFFSET(82), SIZE(60)
-        public byte[] deviceName; ///< название устройства            OFFSET(142), SIZE(60)
-        public byte[] cabinetName; ///< название шкафа                OFFSET(202), SIZE(60)
-        public byte[] commentName; ///< примечание                    OFFSET(262), SIZE(120)    
-        public byte[] attDeviceName;
-        public byte voltage; ///< напряжения питания, OFFSET(382), SIZE(1), возможные значения 1, 2 
-        public int coordShortAddr; ///< короткий адрес координатора
-        public ushort panID; ///< адрес сети
-        public int numChannel; ///< номер радиоканала
-        public byte tLinkTimeout; ///< временной интервал измерения напряжения питания
-        public byte tLinkTimeoutSign; ///< время сигнализации работы от батареи
-        public byte transmitPowerSensor; ///< мощность передатчика
-        public byte B301;
-        public byte trackingDelayTime; ///< время задержки регистрации появления (отсутствия) прокси-сервера
-        public byte[] reserve2; ///< зарезервировано 2
-        public ushort modbusMinPermLivetime; ///< минимальное разрешенное время между запросами для совместной работы с протоколом MODBUS   
-        public ushort time_r1; ///< опрос в норме
-        public ushort time_r2; ///< опрос в тревоге
-        public uint mbusPwd; ///< пароль доступа к MBus коммуникациям
-        public ushort mbusCalibPwd;                     ///< пароль доступа к данным модификации для прибора в калибровочной версии
-        public uint version; ///< версия структуры данных
-        public byte[] reserve3; ///< зарезервировано 3
-        public TempConfigSettingsVer1 tempConfigSettings; ///< температурные параметры системы
-    }
-
-    /// <summary>
     /// Температурные настройки системы
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
@@ -119,32 +20,6 @@ namespace Melissa.Model
     }
 
     /// <summary>
-    /// Температурные настройки граппы датчиков
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct TempSensorGroupSettingsVer1
-    {
-        public byte[] groupName; ///< название группы датчиков.
-        public byte dTmax; ///< дельта Тмакс.
-        public byte tdTmax; ///< время превышения дельта Тмакс.
-        public byte groupType;
-        public byte[] reserve; ///< зарезервировано для дополнительного названия группы
-    }
-
-    /// <summary>
-    /// Структура настроек датчика
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct TempSensorSettingsVer1
-    {
-        public byte[] serialNumber; ///< серийный номер датчика.
-        public byte[] Tmax_st; ///< Tmax для каждого из трех состояний.
-        public byte[] tTmax_st; ///< t(Tmax) для каждого из трех состояний.
-        public byte[] extAddr; ///< addr расширенный.
-        public byte[] reserve2;
-    }
-
-    /// <summary>
     /// Общая структура данных конфигурации
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
@@ -152,11 +27,11 @@ namespace Melissa.Model
     {
         public DeviceHeader header;
 
-        public ListOfTempSensorGroupsVer1 listOfTempSensorGroups;
         public SystemConfigVer1 systemConfig;
         public TempSensorSettingsListVer1 sensorsSettingsList;
+        public ListOfTempSensorGroupsVer1 listOfTempSensorGroups;
         public TempSensorGroupSettingsListVer1 tempSensorsGroupSettingsList;
-        public int crciButton;
+        public ushort crciButton;
     }
 
     /// <summary>

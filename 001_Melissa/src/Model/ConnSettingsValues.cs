@@ -7,7 +7,7 @@ namespace Melissa.Model
     /// </summary>
     class ConnSettingsValues
     {
-        int[] baudRates = {
+        internal static readonly int[] baudRates = {
             2400, 4800, 9600, 14400, 19200, 38400, 57600, 115200
         };
 

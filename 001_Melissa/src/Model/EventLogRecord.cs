@@ -1,5 +1,3 @@
-using Melissa.Converters;
-using Melissa.Services;
 using Melissa.ViewModel;
 using System;
 using System.Collections.Generic;

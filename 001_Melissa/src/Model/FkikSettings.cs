@@ -1,4 +1,3 @@
-using Melissa.Converters;
 using System.Windows;
 using static Melissa.Global;
 

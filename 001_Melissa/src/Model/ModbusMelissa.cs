@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Melissa.Resources;
 using Melissa.ViewModel;
-using Melissa.ViewModel.ConnectionSettings;
 using static Melissa.Global;
 
 namespace Melissa.Model
@@ -367,7 +366,7 @@ namespace Melissa.Model
 
                             ConfigContainer.desktopLogInfo.Reset(
                                 eventsCount: ConfigContainer.logInfo.eventsCount,
-                                prevLastIndex: (uint)ConfigContainer.logInfo.lastRecordIndex);
+                                lastRecordIndex: (uint)ConfigContainer.logInfo.lastRecordIndex);
                         }
 
                         buffForRequest = new byte[1 + 4 + 4] { downloadLogTag, 0, 0, 0, 0, 0, 0, 0, 0 };
@@ -1205,12 +1204,12 @@ namespace Melissa.Model
 
                 #region modbuslib form byte
 
-                var mbSwap = ModbusConvert.ToUInt16(registers, 0, SwapFormat.FORMAT_2_1);
+                var mbSwap = ModbusConvert.ToUInt16(registers, 0, SwapFormat.BigEndian);
                 for(int i = 0; i < 16; i ++)
                 {
                     sensorsStates[i] = (mbSwap & (1 << i)) != 0; 
                 }
-                var mbSwap2 = ModbusConvert.ToUInt16(registers, 2, SwapFormat.FORMAT_2_1);
+                var mbSwap2 = ModbusConvert.ToUInt16(registers, 2, SwapFormat.BigEndian);
                 for(int i = 0; i < 16; i ++)
                 {
                     sensorsStates[i + 16] = (mbSwap2 & (1 << i)) != 0;
@@ -1229,17 +1228,17 @@ namespace Melissa.Model
                         bufferReceived: out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
                 bool[] sensorsStates = new bool[32];
-                var mbSwap = ModbusConvert.ToUInt16(registers, 0, SwapFormat.FORMAT_2_1);
+                var mbSwap = ModbusConvert.ToUInt16(registers, 0, SwapFormat.BigEndian);
                 for (int i = 0; i < 14; i++)
                 {
                     sensorsStates[i] = (mbSwap & (1 << (i + 2))) != 0;
                 }
-                var mbSwap2 = ModbusConvert.ToUInt16(registers, 2, SwapFormat.FORMAT_2_1);
+                var mbSwap2 = ModbusConvert.ToUInt16(registers, 2, SwapFormat.BigEndian);
                 for (int i = 0; i < 16; i++)
                 {
                     sensorsStates[i + 14] = (mbSwap2 & (1 << i)) != 0;
                 }
-                var mbSwap3 = ModbusConvert.ToUInt16(registers, 4, SwapFormat.FORMAT_2_1);
+                var mbSwap3 = ModbusConvert.ToUInt16(registers, 4, SwapFormat.BigEndian);
                 for(int i = 0; i < 2; i ++)
                 {
                    sensorsStates[i + 30] = (mbSwap3 & (1 << i)) != 0;
@@ -2141,7 +2140,7 @@ namespace Melissa.Model
                     bufferReceived: out buff) == MB_ErrorCodes.NO_ERROR)
                     {
                         for (int i = 0; i < countOfRegisters; i++)
-                            additionalData[i] = ModbusConvert.ToUInt16(buff, (int)(i * 2), SwapFormat.FORMAT_2_1);
+                            additionalData[i] = ModbusConvert.ToUInt16(buff, (int)(i * 2), SwapFormat.BigEndian);
                     }
                     else isSuccess = false;
                 }

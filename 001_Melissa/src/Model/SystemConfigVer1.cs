@@ -68,7 +68,7 @@ namespace Melissa.Model
         public byte[] reserve;                                          // резерв
 
         /* ADDED FOR VER = 3 */
-        public TempconfigsettingsfieldVer1 tempConfigSettings;          // 1- default settings temporary sensors
+        public TempConfigSettingsVer1 tempConfigSettings;               // 1- default settings temporary sensors
         /// <summary>
         /// The B301 output switch reads and writes this flag.
         /// </summary>

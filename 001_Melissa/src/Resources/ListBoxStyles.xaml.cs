@@ -13,7 +13,7 @@ namespace Melissa.Resources
             // navigates, since the flag is set on the instance directly.
             Global.EnsureDeviceViewCreated();
             Global.EnsureDeviceView2Created();
-            Global.deviceView2.IsAfterSearch = true;
+            Global.deviceView2_0.IsAfterSearch = true;
             Global.deviceSearchView.GoToDeviceBtnClick(sender);
         }
     }

@@ -12,7 +12,6 @@ using System.Threading;
 using System.Windows.Input;
 using System.Runtime.CompilerServices;
 
-using EventLog = Melissa.Model.Event;
 using Microsoft.Win32;
 using System.Windows.Documents;
 using Melissa.Model;
@@ -576,7 +575,7 @@ namespace Melissa.View
                         else
                         {
                             var writeRes = Melissa.ModalDiaglogs.YesNoModalDialog.ShowYesNoModalDialog();
-                            if (writeRes == Melissa.ModalDiaglogs.WindowDialogResult.NONE)
+                            if (writeRes == Melissa.ModalDiaglogs.WindowDialogResult.Close)
                             {
                                 // Closing the dialog without an answer keeps FKIK open and leaves
                                 // the settings untouched.

@@ -1,5 +1,4 @@
 using Melissa.Controls;
-using Melissa.Files.Impl;
 using Melissa.Helpers;
 using Melissa.Model;
 using Melissa.ModalDiaglogs;
@@ -379,7 +378,7 @@ namespace Melissa.View
             // Every completion handler checks CompletedTask first because one shared static event
             // fires for all Modbus tasks. A handler must react only to its own task.
             if (ModbusMelissa2_0.CompletedTask != ModbusTask.DOWNLOAD_CONFIG) return;
-            if (ModbusMelissa2_0.CompletedTaskCode == MelissaCode.SUCCESS)
+            if (ModbusMelissa2_0.CompletedTaskCode == TaskCompleteCode.SUCCESS)
             {
                 //Закрыть модальное окно
                 Global.mainWindow_VM.CloseModalDialog();
@@ -439,7 +438,7 @@ namespace Melissa.View
         {
             if (ModbusMelissa2_0.CompletedTask != ModbusTask.DOWNLOAD_LOG) return;
             Global.mainWindow_VM.CloseModalDialog();
-            if (ModbusMelissa2_0.CompletedTaskCode == MelissaCode.SUCCESS)
+            if (ModbusMelissa2_0.CompletedTaskCode == TaskCompleteCode.SUCCESS)
             {
                 Global.eventsVM_2.isEventsDownloaded = true;
             }
@@ -449,7 +448,7 @@ namespace Melissa.View
         {
             if (ModbusMelissa2_0.CompletedTask != ModbusTask.DOWNLOAD_ARCHIVE_MEASURE) return;
             Global.mainWindow_VM.CloseModalDialog();
-            if (ModbusMelissa2_0.CompletedTaskCode == MelissaCode.SUCCESS)
+            if (ModbusMelissa2_0.CompletedTaskCode == TaskCompleteCode.SUCCESS)
             {
                 Global.eventsVM_2.isArchiveMeasureDownloaded = true;
                 Global.deviceVM_2.StartSensorsPolling();
@@ -459,7 +458,7 @@ namespace Melissa.View
         public void CompleteUploadConfig()
         {
             if (ModbusMelissa2_0.CompletedTask != ModbusTask.UPLOAD_CONFIG) return;
-            if (ModbusMelissa2_0.CompletedTaskCode == MelissaCode.SUCCESS)
+            if (ModbusMelissa2_0.CompletedTaskCode == TaskCompleteCode.SUCCESS)
             {
                 Global.deviceVM_2.SaveConfigToFile();
                 // The view layout file is written only when at least one group exists.
@@ -624,7 +623,7 @@ namespace Melissa.View
                         // the config and adopts the new values as the snapshot. Declining restores
                         // the snapshot into the live settings. Every path that closes the panel
                         // reboots the device without FKIK.
-                        if (result == WindowDialogResult.Cancel)
+                        if (result == WindowDialogResult.Close)
                         {
                             return;
                         }

@@ -47,13 +47,13 @@ namespace Melissa.ViewModel
         bool searchInProgress;
         bool isAutoSearch;
 
-        int DeviceIdMelissa = 154;/* УМ Melissa*/
-        int DeviceIdMelissa2_0 = 155;/* УМ Melissa 2.0*/
+        public int DeviceIdMelissa = 154;/* УМ Melissa*/
+        public int DeviceIdMelissa2_0 = 155;/* УМ Melissa 2.0*/
 
         /// <summary>
         /// Служебный Modbus-адрес УМ для Bluetooth-канала.
         /// </summary>
-        const int BleModbusAddress = 248;
+        public const int BleModbusAddress = 248;
 
         public DeviceSearch_VM()
         {
@@ -164,7 +164,7 @@ namespace Melissa.ViewModel
         public void SearchMelissaRS(ModbusClient modbus, string portName, int modbusAddr)
         {
             modbus.SetDeviceAddress((byte)modbusAddr);
-            if (modbus.ReadHoldingRegisters(0x100, 1, out byte[] obuff) != MB_ErrorCodes.ERR_NO_ERROR)
+            if (modbus.ReadHoldingRegisters(0x100, 1, out byte[] obuff) != MB_ErrorCodes.NO_ERROR)
                 return;
 
             var id = ModbusConvert.ToUInt16(obuff, 0);
@@ -199,7 +199,7 @@ namespace Melissa.ViewModel
                 modbus = new ModbusClient(ip, 502);//стандартный порт для modbus tcp
                 if (modbus.Connect())
                 {
-                    if (modbus.ReadHoldingRegisters(0x100, 1, out byte[] obuff) != MB_ErrorCodes.ERR_NO_ERROR)
+                    if (modbus.ReadHoldingRegisters(0x100, 1, out byte[] obuff) != MB_ErrorCodes.NO_ERROR)
                         return;
 
                     var id = ModbusConvert.ToUInt16(obuff, 0);
@@ -780,7 +780,7 @@ namespace Melissa.ViewModel
                 }
                 byte[] obuff;
                 // Null and short buffers are rejected too, because ToUInt16 needs 2 bytes.
-                if (modbus.ReadHoldingRegisters(0x100, 1, out obuff) != MB_ErrorCodes.ERR_NO_ERROR || obuff == null || obuff.Length < 2)
+                if (modbus.ReadHoldingRegisters(0x100, 1, out obuff) != MB_ErrorCodes.NO_ERROR || obuff == null || obuff.Length < 2)
                 {
                     Global.Logger.Info(string.Format("BLE: {0:X12} не ответил по Modbus", found.Mac));
                     return;

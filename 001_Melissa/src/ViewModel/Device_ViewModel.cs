@@ -2953,7 +2953,7 @@ namespace Melissa.ViewModel
 
             try
             {
-                if (testMode == TestMode.Test1)
+                if (testMode == TestMode.Base)
                 {
                     TextTimer = "Применение конфигурации";
                     var resultApply = ImportConfig();
@@ -3055,7 +3055,7 @@ namespace Melissa.ViewModel
                 IsCanLogOut = false;
                 TextTimer = "";
                 modbusMelissa.StartSensorsPolling();
-                if (testMode == TestMode.Test1)
+                if (testMode == TestMode.Base)
                 {
                     FkikSettings.ReportingInterval = 20;
                     FkikSettings.ReportingInterval2 = 20;
@@ -3172,7 +3172,7 @@ namespace Melissa.ViewModel
 
                 string mainPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 string folderName;
-                if (testMode == TestMode.Test1)
+                if (testMode == TestMode.Base)
                     folderName = Path.Combine(mainPath, "Melissa", "Test", "Bases");
                 else
                     folderName = Path.Combine(mainPath, "Melissa", "Test", "Sensors");
@@ -3181,7 +3181,7 @@ namespace Melissa.ViewModel
                     Directory.CreateDirectory(folderName);
 
                 string fileName = "";
-                if (testMode == TestMode.Test1)
+                if (testMode == TestMode.Base)
                 {
                     fileName = $"{InfoModel.SerialNumber} - {DateTime.Now.ToString("HH.mm.ss dd.MM.yy")}.xlsx";
                 }

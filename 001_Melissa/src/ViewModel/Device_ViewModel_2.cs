@@ -26,7 +26,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using static Melissa.Model.ConfigMelissa2_0;
+using Melissa.Model.ConfigMelissa2_0;
 
 namespace Melissa.ViewModel
 {
@@ -2966,7 +2966,7 @@ namespace Melissa.ViewModel
         {
             Global.eventsVM_2.IsNeedStopForTime = true;
             Thread.Sleep(500);
-            if (DeviceConfig.FromByteArray(configBuff, 0, configBuff.Length) == MB_ErrorCodes.NO_ERROR)
+            if (DeviceConfig.FromByteArray(configBuff, 0, configBuff.Length) == CfgResultCode.SUCCESS)
             {
                 TempDeviceConfig.FromByteArray(configBuff, 0, configBuff.Length);
                 ListOfGroups.Clear();
@@ -3813,7 +3813,7 @@ namespace Melissa.ViewModel
             string pathFile = "";
             try
             {
-                if (testMode == TestMode.Fast)
+                if (testMode == TestMode.Base)
                 {
                     TextTimer = "Применение конфигурации";
 
@@ -3938,7 +3938,7 @@ namespace Melissa.ViewModel
                 TextTimer = "";
                 modbusMelissa.StartSensorsPolling();
 
-                if (testMode == TestMode.Fast)
+                if (testMode == TestMode.Base)
                 {
                     FkikSettings.ReportingInterval = 20;
                     FkikSettings.ReportingInterval2 = 20;
@@ -4057,7 +4057,7 @@ namespace Melissa.ViewModel
 
                 string fileName = "";
 
-                if (testMode == TestMode.Fast)
+                if (testMode == TestMode.Base)
                 {
                     fileName = $"{InfoModel.SerialNumber} - {DateTime.Now.ToString("HH.mm.ss dd.MM.yy")}.xlsx";
                 }

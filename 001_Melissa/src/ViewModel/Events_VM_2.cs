@@ -839,7 +839,7 @@ namespace Melissa.ViewModel
                 crc.crc16(data, index - (int)sizeOfEvent, (uint)sizeOfEvent - sizeof(UInt16));
 
                 // Entry i of the temperature array belongs to event i, at offset i*4.
-                event1.maxSensorTemp = (uint)(tempArray[i * 4 + 0]);
+                event1.maxSensorTemp = (byte)(tempArray[i * 4 + 0]);
                 event1.deltaTemparatureInGroup = tempArray[i * 4 + 1];
                 event1.activeTime = tempArray.ToUInt16(i * 4 + 2);
                 // Sets evType and the message strings. For signal 450 only the type is set,
@@ -966,7 +966,7 @@ namespace Melissa.ViewModel
                 Melissa.Helpers.Crc crc = new Melissa.Helpers.Crc();
                 crc.crc16(data, index - (int)sizeOfEvent, (uint)sizeOfEvent - sizeof(UInt16));
 
-                event1.maxSensorTemp = (uint)(tempArray[i * 4 + 0]);
+                event1.maxSensorTemp = (byte)(tempArray[i * 4 + 0]);
                 event1.deltaTemparatureInGroup = tempArray[i * 4 + 1];
                 event1.activeTime = tempArray.ToUInt16(i * 4 + 2);
                 AddEventStringRes2_AndEventType(event1);

@@ -1,5 +1,4 @@
 using ModbusLib;
-using ModbusLib.TEST;
 using System.Collections.ObjectModel;
 using System.Runtime;
 using System.Windows.Media;

@@ -1,5 +1,4 @@
 using ModbusLib.Utility;
-using Nicenis.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

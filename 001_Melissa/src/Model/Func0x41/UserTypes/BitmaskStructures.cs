@@ -1,7 +1,6 @@
 using Melissa.Helpers;
 using ModbusLib.Utility;
 using NLog;
-using NLog.Fluent;
 using System;
 using System.Text;
 

@@ -35,6 +35,12 @@ namespace Melissa.Model.Func0x41.UserTypes
         /// Bluetooth
         /// </summary>
         [Description("Bluetooth")]
-        Bluetooth = 4
+        Bluetooth = 4,
+
+        /// <summary>
+        /// Неизвестный источник
+        /// </summary>
+        [Description("Неизвестный источник")]
+        UnknownSource = 5
     }
 }

@@ -44,8 +44,8 @@ namespace Melissa.Model.Func0x41.UserTypes
 			byte[] end = { 0x00 };
 			// Request is the mode byte, the UTF-8 path, then a terminating zero byte.
 			byte[] info = Enumerable.Concat(Enumerable.Concat(bMode, bytesPath), end).ToArray();
-			MB_ErrorCodes err = modbus.ExecuteUserFunction(MB_SubFunctions.UF_31_0x1F, info, out byte[] data);
-			if (err == MB_ErrorCodes.NO_MODBUS_ERROR)
+			MB_ErrorCodes err = modbus.ExecuteUserFunction(MB_SubFunctions.MB_OPENING_FILE, info, out byte[] data);
+			if (err == MB_ErrorCodes.NO_ERROR)
 			{
 				fileInfo = new FileInfo_t(data);
 			}

@@ -25,8 +25,8 @@ namespace Melissa.Model.Func0x41.UserTypes
 			ModbusConvert.PutBytes(info, 1, fileFragmentData.ByteOffset);
 			System.Array.Copy(fileFragmentData.Fragment, 0, info, 5, fileFragmentData.FragmentLength);
 
-			MB_ErrorCodes err = modbus.ExecuteUserFunction(MB_SubFunctions.UF_32_0x20, info, out byte[] data);
-			if (err == MB_ErrorCodes.NO_MODBUS_ERROR)
+			MB_ErrorCodes err = modbus.ExecuteUserFunction(MB_SubFunctions.MB_WRITING_FILE, info, out byte[] data);
+			if (err == MB_ErrorCodes.NO_ERROR)
 			{
 				// On success the device's echo of id, offset and length replaces the sent values.
 				fileFragmentData.FileId = data[0];

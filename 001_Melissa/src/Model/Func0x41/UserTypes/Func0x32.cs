@@ -49,14 +49,14 @@ namespace Melissa.Model.Func0x41.UserTypes
 		internal static MB_ErrorCodes ReadInfoBackUpConfigs(ModbusClient modbus, ushort numberBackUp, ushort countBackUp, out ObservableCollection<BackUpConfig> backUpConfigs)
 		{
 			backUpConfigs = null;
-			var subFunc = MB_SubFunctions.UF_51_0x33;
+			var subFunc = MB_SubFunctions.MB_READING_INFORMATION_ABOUT_CONFIGURATION_BACKUPS;
 			// Four bytes: start backup number at 0 and count at 2, each two bytes.
 			byte[] data = new byte[1 + 1 + 2];
 			ModbusConvert.PutBytes(data, 0, numberBackUp);
 			ModbusConvert.PutBytes(data, 2, countBackUp);
 			var err = modbus.ExecuteUserFunction(subFunc, data, out byte[] answer);
 			// An empty reply leaves backUpConfigs null even without an error.
-			if (err == MB_ErrorCodes.NO_MODBUS_ERROR && answer.Length != 0)
+			if (err == MB_ErrorCodes.NO_ERROR && answer.Length != 0)
 			{
 				backUpConfigs = new ObservableCollection<BackUpConfig>();
 				int offset = 0;
@@ -76,10 +76,10 @@ namespace Melissa.Model.Func0x41.UserTypes
 		internal static MB_ErrorCodes ReadCountBackUpConfigs(ModbusClient modbus, out ushort countBackUps)
 		{
 			countBackUps = 0;
-			var subFunc = MB_SubFunctions.UF_50_0x32;
+			var subFunc = MB_SubFunctions.MB_READING_NUMBER_OF_CONFIGURATION_BACKUPS;
 			byte[] data = new byte[] { };
 			var err = modbus.ExecuteUserFunction(subFunc, data, out byte[] answer);
-			if (err == MB_ErrorCodes.NO_MODBUS_ERROR)
+			if (err == MB_ErrorCodes.NO_ERROR)
 			{
 				countBackUps = ModbusConvert.ToUInt16(answer, 0, (SwapFormat)4);
 			}

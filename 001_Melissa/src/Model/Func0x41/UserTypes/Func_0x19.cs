@@ -18,7 +18,7 @@ namespace Melissa.Model.Func0x41.UserTypes
 			ModbusConvert.PutBytes(info, 0, (byte)code);
 			ModbusConvert.PutBytes(info, 1, recordNumber);
 			ModbusConvert.PutBytes(info, 5, countNumbers);
-			return modbus.ExecuteUserFunction(MB_SubFunctions.UF_25_0x19, info, out data);
+			return modbus.ExecuteUserFunction(MB_SubFunctions.MB_READING_LOG_ENTRIES, info, out data);
 		}
 		/// <summary>
 		/// Reads up to countNumbers records and stops at the record equal to lastRecordNum, so only
@@ -29,7 +29,7 @@ namespace Melissa.Model.Func0x41.UserTypes
 			Logger.Trace("Чтение журнала началось");
 			EventMessageList = new ObservableCollection<EventMessageElement>();
 			MB_ErrorCodes err = ReadJournal(modbus, code, recordNumber, countNumbers, out byte[] data);
-			if (err != MB_ErrorCodes.NO_MODBUS_ERROR)
+			if (err != MB_ErrorCodes.NO_ERROR)
 			{
 				Logger.Trace("Чтение журнала: Ошибка " + err.ToString() + " повтор запроса");
 				// One failed attempt is followed by up to three retries; after the third retry
@@ -37,9 +37,9 @@ namespace Melissa.Model.Func0x41.UserTypes
 				for (int i = 0; i<3;i++)
 				{
 					err = ReadJournal(modbus, code, recordNumber, countNumbers, out data);
-					if (err == MB_ErrorCodes.NO_MODBUS_ERROR)
+					if (err == MB_ErrorCodes.NO_ERROR)
 						break;
-					if (err != MB_ErrorCodes.NO_MODBUS_ERROR && i == 2)
+					if (err != MB_ErrorCodes.NO_ERROR && i == 2)
 					{
 						Logger.Trace("Чтение журнала завершено c ошибкой - " + err.ToString());
 						return err;
@@ -82,15 +82,15 @@ namespace Melissa.Model.Func0x41.UserTypes
 			Logger.Trace("Чтение журнала началось");
 			EventMessageList = new ObservableCollection<EventTeleControlElement>();
 			MB_ErrorCodes err = ReadJournal(modbus, code, recordNumber, countNumbers, out byte[] data);
-			if (err != MB_ErrorCodes.NO_MODBUS_ERROR)
+			if (err != MB_ErrorCodes.NO_ERROR)
 			{
 				Logger.Trace("Чтение журнала: Ошибка " + err.ToString() + " повтор запроса");
 				for (int i = 0; i < 3; i++)
 				{
 					err = ReadJournal(modbus, code, recordNumber, countNumbers, out data);
-					if (err == MB_ErrorCodes.NO_MODBUS_ERROR)
+					if (err == MB_ErrorCodes.NO_ERROR)
 						break;
-					if (err != MB_ErrorCodes.NO_MODBUS_ERROR && i == 2)
+					if (err != MB_ErrorCodes.NO_ERROR && i == 2)
 					{
 						Logger.Trace("Чтение журнала завершено c ошибкой - " + err.ToString());
 						return err;
@@ -131,15 +131,15 @@ namespace Melissa.Model.Func0x41.UserTypes
 			Logger.Trace("Чтение журнала началось");
 			EventMessageList = new ObservableCollection<EventSyncJournalElement>();
 			MB_ErrorCodes err = ReadJournal(modbus, code, recordNumber, countNumbers, out byte[] data);
-			if (err != MB_ErrorCodes.NO_MODBUS_ERROR)
+			if (err != MB_ErrorCodes.NO_ERROR)
 			{
 				Logger.Trace("Чтение журнала: Ошибка " + err.ToString() + " повтор запроса");
 				for (int i = 0; i < 3; i++)
 				{
 					err = ReadJournal(modbus, code, recordNumber, countNumbers, out data);
-					if (err == MB_ErrorCodes.NO_MODBUS_ERROR)
+					if (err == MB_ErrorCodes.NO_ERROR)
 						break;
-					if (err != MB_ErrorCodes.NO_MODBUS_ERROR && i == 2)
+					if (err != MB_ErrorCodes.NO_ERROR && i == 2)
 					{
 						Logger.Trace("Чтение журнала завершено c ошибкой - " + err.ToString());
 						return err;

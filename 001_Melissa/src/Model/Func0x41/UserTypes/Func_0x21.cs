@@ -12,8 +12,8 @@ namespace Melissa.Model.Func0x41.UserTypes
 			// 5.
 			byte[] info = { fileFragmentData.FileId, 0, 0, 0, 0, fileFragmentData.FragmentLength };//здесь 0, это месторасположение для смещения по файлу, которое в начале равно 0
 			ModbusConvert.PutBytes(info, 1, fileFragmentData.ByteOffset);
-			MB_ErrorCodes err = modbus.ExecuteUserFunction(MB_SubFunctions.UF_33_0x21, info, out byte[] data);
-			if (err == MB_ErrorCodes.NO_MODBUS_ERROR)
+			MB_ErrorCodes err = modbus.ExecuteUserFunction(MB_SubFunctions.MB_READING_FILE, info, out byte[] data);
+			if (err == MB_ErrorCodes.NO_ERROR)
 			{
 				fileFragmentData.FileId = data[0];
 				fileFragmentData.ByteOffset = ModbusConvert.ToInt32(data, 1);

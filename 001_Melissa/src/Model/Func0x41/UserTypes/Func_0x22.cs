@@ -12,7 +12,7 @@ namespace Melissa.Model.Func0x41.UserTypes
 		internal static MB_ErrorCodes CloseFile(ModbusClient modbus, FileInfo_t fileInfo)
 		{
 			byte[] info = { fileInfo.id };
-			return modbus.ExecuteUserFunction(MB_SubFunctions.UF_34_0x22, info, out byte[] data);
+			return modbus.ExecuteUserFunction(MB_SubFunctions.MB_CLOSING_FILE, info, out byte[] data);
 		}
 	}
 }

@@ -14,7 +14,7 @@ namespace Melissa.Model.Func0x41.UserTypes
 			byte[] end = { 0x00 };
 			// The path is sent as UTF-8 with a terminating zero byte.
 			byte[] info = Enumerable.Concat(bytesPath, end).ToArray();
-			return modbus.ExecuteUserFunction(MB_SubFunctions.UF_35_0x23, info, out byte[] data);
+			return modbus.ExecuteUserFunction(MB_SubFunctions.MB_DELETING_FILE, info, out byte[] data);
 		}
 	}
 }

@@ -9,8 +9,8 @@ namespace Melissa.Model.Func0x41.UserTypes
 		internal static MB_ErrorCodes ApplyFileConfigMelissa(ModbusClient modbus, out byte codeError)
 		{
 			codeError = 0;
-			var err = modbus.ExecuteUserFunction(MB_SubFunctions.UF_105_0x69, new byte[] { }, out byte[] data);
-			if (err == MB_ErrorCodes.NO_MODBUS_ERROR)
+			var err = modbus.ExecuteUserFunction(MB_SubFunctions.MB_APPLYING_MELISSCONFIGURATION_FILE, new byte[] { }, out byte[] data);
+			if (err == MB_ErrorCodes.NO_ERROR)
 				return err;
 			// Only error 0xD3 carries a device error code in the first reply byte; otherwise
 			// codeError stays 0.

@@ -24,7 +24,7 @@ namespace Melissa.Model.Func0x41.UserTypes
 			Array.Copy(name_gr, 0, request, offset, name_gr.Length);
 			offset += name_gr.Length;
 			Array.Copy(pass, 0, request, offset, pass.Length);
-			return modbus.ExecuteUserFunction(MB_SubFunctions.UF_52_0x34, request, out data);
+			return modbus.ExecuteUserFunction(MB_SubFunctions.MBUF65_SC_CREATE_USER_ACCOUNT, request, out data);
 		}
 	}
 }

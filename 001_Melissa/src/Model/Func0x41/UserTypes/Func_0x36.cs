@@ -16,7 +16,7 @@ namespace Melissa.Model.Func0x41.UserTypes
 			byte[] request = new byte[userNameBytes.Length + passBytes.Length];
 			Array.Copy(userNameBytes, request, userNameBytes.Length);
 			Array.Copy(passBytes, 0, request, userNameBytes.Length, passBytes.Length);
-			return modbus.ExecuteUserFunction(MB_SubFunctions.UF_54_0x36, request, out data);
+			return modbus.ExecuteUserFunction(MB_SubFunctions.MBUF65_SC_SET_PASSWORD_FOR_CONTROL_PANEL, request, out data);
 		}
 	}
 }

@@ -101,7 +101,7 @@ namespace Melissa.Model.Func0x41.UserTypes
             // A fresh config is always returned, and it keeps default values when the call fails.
             config = new RsConfig();
             MB_ErrorCodes errorCode = modbus.ExecuteUserFunction((MB_SubFunctions)0xFA, new byte[] { n }, out byte[] data);
-            if (errorCode == MB_ErrorCodes.NO_MODBUS_ERROR)
+            if (errorCode == MB_ErrorCodes.NO_ERROR)
                 config.Init(data);
             return errorCode;
         }

@@ -107,11 +107,11 @@ namespace Melissa.Model.Func0x41.UserTypes
             // The caller must supply at least offset + 17 bytes; the multi-byte fields are read in
             // ABCD order.
             Enabled = bytes[offset];
-            Timeout = ModbusConvert.ToUInt32(bytes, offset + 1, SwapFormat.ABCD);
-            IPAddress1 = ModbusConvert.ToUInt32(bytes, offset + 5, SwapFormat.ABCD);
-            Port1 = ModbusConvert.ToUInt16(bytes, offset + 9, SwapFormat.ABCD);
-            IPAddress2 = ModbusConvert.ToUInt32(bytes, offset + 11, SwapFormat.ABCD);
-            Port2 = ModbusConvert.ToUInt16(bytes, offset + 15, SwapFormat.ABCD);
+            Timeout = ModbusConvert.ToUInt32(bytes, offset + 1, SwapFormat.BigEndian);
+            IPAddress1 = ModbusConvert.ToUInt32(bytes, offset + 5, SwapFormat.BigEndian);
+            Port1 = ModbusConvert.ToUInt16(bytes, offset + 9, SwapFormat.BigEndian);
+            IPAddress2 = ModbusConvert.ToUInt32(bytes, offset + 11, SwapFormat.BigEndian);
+            Port2 = ModbusConvert.ToUInt16(bytes, offset + 15, SwapFormat.BigEndian);
         }
 
         public byte[] ToByteArray()

@@ -49,12 +49,12 @@ namespace Melissa.Model.Func0x41.UserTypes
             MB_ErrorCodes errorCode = GetDevInfo(modbus, (byte)device, out byte[] data);
             // The reply must be exactly 17 bytes: one leading byte, which is skipped, then four
             // big-endian 32-bit values.
-            if (errorCode == MB_ErrorCodes.NO_MODBUS_ERROR && data.Length == 17)
+            if (errorCode == MB_ErrorCodes.NO_ERROR && data.Length == 17)
             {
-                version.Major = ModbusConvert.ToUInt32(data, 1, SwapFormat.ABCD);
-                version.Minor = ModbusConvert.ToUInt32(data, 5, SwapFormat.ABCD);
-                version.Patch = ModbusConvert.ToUInt32(data, 9, SwapFormat.ABCD);
-                version.Hash = ModbusConvert.ToUInt32(data, 13, SwapFormat.ABCD).ToString("X");
+                version.Major = ModbusConvert.ToUInt32(data, 1, SwapFormat.BigEndian);
+                version.Minor = ModbusConvert.ToUInt32(data, 5, SwapFormat.BigEndian);
+                version.Patch = ModbusConvert.ToUInt32(data, 9, SwapFormat.BigEndian);
+                version.Hash = ModbusConvert.ToUInt32(data, 13, SwapFormat.BigEndian).ToString("X");
             }
             else errorCode = MB_ErrorCodes.NOT_ENOUGH_DATA;
             return errorCode;

@@ -1,12 +1,12 @@
 using System;
 using System.Windows.Input;
 
-namespace Melissa.ViewModel
+namespace Melissa.Command
 {
     /// <summary>
     /// ICommand that delegates both decisions to the supplied callbacks.
     /// </summary>
-    public class DeleteSensorCommand : ICommand
+    public class LambdaCommand : ICommand
     {
         private Action<object> execute;
         private Func<object, bool> canExecute;
@@ -19,7 +19,7 @@ namespace Melissa.ViewModel
             remove { CommandManager.RequerySuggested -= value; }
         }
 
-        public DeleteSensorCommand(Action<object> execute, Func<object, bool> canExecute = null)
+        public LambdaCommand(Action<object> execute, Func<object, bool> canExecute = null)
         {
             this.execute = execute;
             this.canExecute = canExecute;
