@@ -14,7 +14,7 @@ namespace Melissa.Tests
     /// </summary>
     public class ModbusClientTests : IDisposable
     {
-        private readonly DeviceServer server = new DeviceServer(new MelissaDevice.MelissaDevice(154), "127.0.0.1", 0);
+        private readonly DeviceServer server = new DeviceServer(new MelissaDevice.MelissaDevice(155), "127.0.0.1", 0);
         private readonly ModbusClient client;
 
         public ModbusClientTests()
@@ -33,7 +33,7 @@ namespace Melissa.Tests
         public void RegistersWrittenAreReadBack()
         {
             Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ReadHoldingRegisters(0x100, 1, out byte[] id));
-            Assert.Equal(154, ModbusConvert.ToUInt16(id, 0));
+            Assert.Equal(155, ModbusConvert.ToUInt16(id, 0));
 
             Assert.Equal(MB_ErrorCodes.NO_ERROR, client.WriteSingleRegisters(297, 0x1234));
             Assert.Equal(MB_ErrorCodes.NO_ERROR, client.WriteMultipleRegisters(264, new ushort[] { 2026, 12, 13 }));
@@ -54,7 +54,8 @@ namespace Melissa.Tests
         [Fact]
         public void LongReplyIsReadThroughServerBuffer()
         {
-            var journal = Enumerable.Range(0, 40).Select(i => Enumerable.Repeat((byte)i, 276).ToArray()).ToList();
+            var journal = new Journal(276);
+            journal.Records.AddRange(Enumerable.Range(0, 40).Select(i => Enumerable.Repeat((byte)i, 276).ToArray()));
             server.Device.Journals[1] = journal;
             byte[] request = new byte[9];
             request[0] = 1;
@@ -72,7 +73,7 @@ namespace Melissa.Tests
         [Fact]
         public void ExceptionReplyMapsToErrorCode()
         {
-            server.Device.Journals[1] = new System.Collections.Generic.List<byte[]>();
+            server.Device.Journals[1] = new Journal(276);
             byte[] request = new byte[9];
             request[0] = 1;
             Assert.Equal(MB_ErrorCodes.DL_ILLEGAL_DATA_ADDRESS, client.ExecuteUserFunction(MB_SubFunctions.MB_READING_LOG_ENTRIES, request, out byte[] data));
