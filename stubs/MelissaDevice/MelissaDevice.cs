@@ -67,13 +67,25 @@ namespace MelissaDevice
                 [MB_SubFunctions.USER_SYS_SGN_STATUS] = data => Answer(new byte[] { 5 }.Concat(new byte[9])
                     .Concat(FirmwareVersion.SelectMany(Int32Bytes)).ToArray()),
             };
-            RegisterDeviceFunctions();
+            RegisterCommon();
+            if (id == 155)
+                RegisterMelissa2();
+            else
+                RegisterMelissa1();
         }
 
         /// <summary>
-        /// Функции и регистры, которые добавляют другие части заглушки
+        /// Регистры команд, пароля и часов, общие для обоих поколений
         /// </summary>
-        partial void RegisterDeviceFunctions();
+        partial void RegisterCommon();
+        /// <summary>
+        /// Функции Melissa 1.0
+        /// </summary>
+        partial void RegisterMelissa1();
+        /// <summary>
+        /// Функции Melissa 2.0
+        /// </summary>
+        partial void RegisterMelissa2();
 
         /// <summary>
         /// Устройство с конфигурацией из файла
