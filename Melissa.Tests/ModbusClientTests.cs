@@ -76,6 +76,7 @@ namespace Melissa.Tests
             server.Device.Journals[1] = new Journal(276);
             byte[] request = new byte[9];
             request[0] = 1;
+            ModbusConvert.PutBytes(request, 5, 1u);
             Assert.Equal(MB_ErrorCodes.DL_ILLEGAL_DATA_ADDRESS, client.ExecuteUserFunction(MB_SubFunctions.MB_READING_LOG_ENTRIES, request, out byte[] data));
             Assert.Null(data);
 

@@ -208,7 +208,7 @@ namespace Melissa
                 string newFileLocation = KnownFolders.GetPath(KnownFolder.Downloads) + "\\MelissaSetup.exe";
                 try
                 {
-                    Process.Start(newFileLocation);
+                    Process.Start(new ProcessStartInfo(newFileLocation) { UseShellExecute = true });
                 }
                 catch
                 {
@@ -718,7 +718,7 @@ namespace Melissa
 
         private void GoToWeb_MT(object sender, RoutedEventArgs e)
         {
-            Process.Start(new ProcessStartInfo("http://vendor.example/"));
+            Process.Start(new ProcessStartInfo("http://vendor.example/") { UseShellExecute = true });
             e.Handled = true;
         }
 

@@ -49,7 +49,7 @@ namespace Melissa
             }
             // Opens the file with the shell's default handler. If neither copy exists, this
             // throws.
-            System.Diagnostics.Process.Start(uriToPDFInUserDir);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uriToPDFInUserDir) { UseShellExecute = true });
         }
 
         private void Window_Closed(object sender, EventArgs e)

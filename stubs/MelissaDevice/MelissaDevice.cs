@@ -44,6 +44,11 @@ namespace MelissaDevice
         /// </summary>
         public uint[] FirmwareVersion { get; set; } = { 1, 19, 2026 };
 
+        /// <summary>
+        /// Датчики, запрашивающие привязку: MAC и число запросов
+        /// </summary>
+        public List<(ulong Mac, ushort Requests)> AssociationRequests { get; } = new List<(ulong, ushort)>();
+
         private readonly Dictionary<MB_SubFunctions, Func<byte[], (byte, byte[])>> userFunctions;
 
         /// <summary>
@@ -67,6 +72,15 @@ namespace MelissaDevice
                 [MB_SubFunctions.USER_SYS_SGN_STATUS] = data => Answer(new byte[] { 5 }.Concat(new byte[9])
                     .Concat(FirmwareVersion.SelectMany(Int32Bytes)).ToArray()),
             };
+            userFunctions[MB_SubFunctions.USER_RSP_ASSOC_READ] = data => Answer(LittleEndian(w =>
+            {
+                w.Write((ushort)AssociationRequests.Count);
+                foreach (var (mac, requests) in AssociationRequests)
+                {
+                    w.Write(mac);
+                    w.Write(requests);
+                }
+            }));
             RegisterCommon();
             if (id == 155)
                 RegisterMelissa2();
@@ -187,7 +201,8 @@ namespace MelissaDevice
         {
             uint start = ModbusConvert.ToUInt32(data, 1), count = ModbusConvert.ToUInt32(data, 5);
             Journal journal = GetJournal(data[0]);
-            if (start >= journal.Records.Count)
+            // запрос нуля записей дочитывает журнал: ответ без записей
+            if (start >= journal.Records.Count && count != 0)
                 throw new ModbusException(2);
             byte[][] records = Enumerable.Reverse(journal.Records).Skip((int)start).Take((int)count).ToArray();
             return Answer(Int32Bytes((int)start).Concat(Int32Bytes(records.Length)).Concat(records.SelectMany(r => r)).ToArray());

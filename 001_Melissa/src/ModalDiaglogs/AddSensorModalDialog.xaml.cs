@@ -24,7 +24,7 @@ namespace Melissa.ModalDiaglogs
         private void Confirm_BttnClick(object sender, RoutedEventArgs e)
         {
             Sensor sensor = DataContext as Sensor;
-            foreach (var group in Global.deviceVM.ListOfGroups.GroupList)
+            foreach (var group in Controls.SensorControl.ListOfGroups.GroupList)
             {
                 foreach (var stemp in group.SensorsList)
                 {

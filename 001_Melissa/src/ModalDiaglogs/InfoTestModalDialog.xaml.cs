@@ -23,7 +23,7 @@ namespace Melissa.ModalDiaglogs
             DataContext = this;
         }
 
-        public int SerialNumBase => Global.deviceVM.InfoModel.SerialNumber;
+        public int SerialNumBase => Controls.SensorControl.Is2_0 ? Global.deviceVM_2.InfoModel.SerialNumber : Global.deviceVM.InfoModel.SerialNumber;
 
         public string TextResult => result ? "всё в порядке" : "есть проблемы";
         public Brush TextResultColor => result ? Brushes.LightGreen : Brushes.Red;

@@ -1567,7 +1567,7 @@ namespace Melissa.Model
 
             for (int i = 0; i < 9; i++)
             {
-                tempArr[i] = BitConverter.ToUInt16(deviceTime, i * 2);
+                tempArr[i] = ByteConvert.ReadUInt16FromBuff(deviceTime, i * 2);
             }
 
             tempArr[1] = (ushort)dt.Second;

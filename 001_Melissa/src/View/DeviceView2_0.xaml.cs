@@ -313,7 +313,7 @@ namespace Melissa.View
             var scrollViewer = sender as ScrollViewer;
             // Same rule as the event log scroll handler, but with its own in-progress flag, so
             // both lists can load independently.
-            if (scrollViewer != null && scrollViewer.ScrollableHeight - scrollViewer.VerticalOffset < 15 && scrollViewer.ScrollableHeight != 0 && !Global.deviceVM_2.FullLogDownloaded && !Global.IsEmulation && !_isLoadingMoreTeleControlLogs)
+            if (scrollViewer != null && scrollViewer.ScrollableHeight - scrollViewer.VerticalOffset < 15 && scrollViewer.ScrollableHeight != 0 && !Global.deviceVM_2.FullTeleControlLogDownloaded && !Global.IsEmulation && !_isLoadingMoreTeleControlLogs)
             {
                 _isLoadingMoreTeleControlLogs = true;
                 Global.deviceVM_2.GetAnotherTeleControlLogsAsync(recordsForDownload).ContinueWith(_ =>
@@ -391,6 +391,10 @@ namespace Melissa.View
                 }
                 ViewGroups(Global.deviceVM_2.ListOfGroups);
                 Global.deviceVM_2.LoadViewConfig_FromFile();
+                // Журналы сообщений и телеуправления, параметры связи и версии ПО прибора
+                Global.deviceVM_2.LoadLog();
+                Global.deviceVM_2.GetParamsInterfacesAndProtocols();
+                Global.deviceVM_2.GetFirmWareVersionsFromDevice();
 
                 if (IsAfterSearch)
                 {
@@ -868,6 +872,8 @@ namespace Melissa.View
 
             StopDeviceView();
             Global.deviceVM_2.SystemJournalMessageList.Clear();
+            Global.deviceVM_2.TeleControlJournalMessageList.Clear();
+            Global.deviceVM_2.FullLogDownloaded = Global.deviceVM_2.FullTeleControlLogDownloaded = false;
             isPollInited = false;
 
 

@@ -647,7 +647,7 @@ namespace Melissa.ViewModel
 
        /// <summary>
        /// A new search starts only when none is running, because stopDeviceSearch stays false until
-       /// the running search finishes or is stopped. BeginInvoke runs the search on a thread pool
+       /// the running search finishes or is stopped. Task.Run runs the search on a thread pool
        /// thread, so the caller does not block.
        /// </summary>
        public  void StartDeviceSearch(bool isAutoSearch)
@@ -658,7 +658,7 @@ namespace Melissa.ViewModel
                     isDevicesFound = false;
                     stopDeviceSearch = false;
                     this.isAutoSearch = isAutoSearch;
-                    SearchDeviceAction?.BeginInvoke(null, null);
+                    Task.Run(SearchDeviceAction);
                 }
             }
         }

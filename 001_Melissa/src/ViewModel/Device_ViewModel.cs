@@ -2140,7 +2140,7 @@ namespace Melissa.ViewModel
             IntPtr bufPtr2 = Marshal.AllocHGlobal(size);
             IntPtr bufPtr3 = Marshal.AllocHGlobal(size);
             Marshal.Copy(configBuff, 0, bufPtr1, size);
-            ConfigContainer.original = (ConfigRaw)Marshal.PtrToStructure(bufPtr1, typeof(ConfigRaw));
+            ConfigContainerVer1.original = (ConfigRawVer1)Marshal.PtrToStructure(bufPtr1, typeof(ConfigRawVer1));
 
             Marshal.Copy(configBuff, 0, bufPtr2, size);
             ConfigContainerVer1.workCopy = (ConfigRawVer1)Marshal.PtrToStructure(bufPtr2, typeof(ConfigRawVer1));
@@ -2175,7 +2175,7 @@ namespace Melissa.ViewModel
             IntPtr bufPtr2 = Marshal.AllocHGlobal(size);
             IntPtr bufPtr3 = Marshal.AllocHGlobal(size);
             Marshal.Copy(configBuff, 0, bufPtr1, size);
-            ConfigContainer.original = (ConfigRaw)Marshal.PtrToStructure(bufPtr1, typeof(ConfigRaw));
+            ConfigContainerVer1.original = (ConfigRawVer1)Marshal.PtrToStructure(bufPtr1, typeof(ConfigRawVer1));
 
             Marshal.Copy(configBuff, 0, bufPtr2, size);
             ConfigContainerVer1.workCopy = (ConfigRawVer1)Marshal.PtrToStructure(bufPtr2, typeof(ConfigRawVer1));
@@ -2368,11 +2368,11 @@ namespace Melissa.ViewModel
                     {
                         if (isDownloadUserGuideSucces)
                         {
-                            Process.Start(fileNameToDownload);
+                            Process.Start(new ProcessStartInfo(fileNameToDownload) { UseShellExecute = true });
                         }
                         else
                         {
-                            Process.Start(Directory.GetCurrentDirectory() + "\\RE-Melissa.pdf");
+                            Process.Start(new ProcessStartInfo(Directory.GetCurrentDirectory() + "\\RE-Melissa.pdf") { UseShellExecute = true });
                         }
                     }
                     catch (Exception ex)
@@ -2385,7 +2385,7 @@ namespace Melissa.ViewModel
             }
             if (!isDownloadUserGuideSucces)
             {
-                Process.Start(Directory.GetCurrentDirectory() + "\\RE-Melissa.pdf");
+                Process.Start(new ProcessStartInfo(Directory.GetCurrentDirectory() + "\\RE-Melissa.pdf") { UseShellExecute = true });
             }
 
             Global.deviceView.UserGuideBtn.IsEnabled = true;
@@ -2808,7 +2808,7 @@ namespace Melissa.ViewModel
                         writer.WriteLine();
                     }
                 }
-                Process.Start(path);
+                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -2897,7 +2897,7 @@ namespace Melissa.ViewModel
         /// </summary>
         public void ReturnSettingToDefault()
         {
-            NotifyPropertyChanged("IsDebug");
+            NotifyPropertyChanged("Debug");
             NotifyPropertyChanged("IsEmulation");
             NotifyPropertyChanged("IsShouldFKIKShow");
             SensorsCommonSettings.InitDefaultValues();
@@ -2948,6 +2948,7 @@ namespace Melissa.ViewModel
             int countSecForTry = 60;
             List<DataSensorsForTest> dataSensorsForTests = new List<DataSensorsForTest>();
             IsTestStarted = true;
+            IsCanLogOut = false;
             var result = false;
             var pathFile = "";
 
@@ -3052,7 +3053,7 @@ namespace Melissa.ViewModel
             }
             finally
             {
-                IsCanLogOut = false;
+                IsCanLogOut = true;
                 TextTimer = "";
                 modbusMelissa.StartSensorsPolling();
                 if (testMode == TestMode.Base)

@@ -867,7 +867,7 @@ namespace Melissa.ViewModel
         {
             Global.MelissaData.baudRate = rsConfig.GetIntBaudrate();
             Global.MelissaData.ModbusAddr = rsConfig.Addr;
-            Global.MelissaData.parity = ((byte)rsConfig.Parity);
+            Global.MelissaData.parity = (int)rsConfig.GetSystemParity();
             Global.MelissaData.stopBit = ((byte)rsConfig.StopBits);
 
             rs485Model.ModbusAddress = rsConfig.Addr;
@@ -881,7 +881,7 @@ namespace Melissa.ViewModel
             Global.MelissaData.ModbusAddr = rs485Model.ModbusAddress;
             Global.MelissaData.baudRate = Global.baudRates[rs485Model.BaudRateCode];
             Global.MelissaData.stopBit = rs485Model.StopBitCode;
-            Global.MelissaData.parity = rs485Model.ParityCode;
+            Global.MelissaData.parity = (int)new RsConfig { Parity = (Parity)(rs485Model.ParityCode + 1) }.GetSystemParity();
         }
         #region Save/Load Configuration+View
         /// <summary>
@@ -2436,7 +2436,7 @@ namespace Melissa.ViewModel
                 Global.mainWindow_VM.ClearPermission();
                 Global.mainWindow_VM.ShowModalLikeMessage(MessageIds.INCORRECT_PASSWORD);
 
-                Global.deviceVM.SetEditMode(false);
+                SetEditMode(false);
 
                 Global.mainWindow_VM.ClearPermission();
             }
@@ -2896,18 +2896,9 @@ namespace Melissa.ViewModel
                 FileStream fileStream = File.Create(path);
 
 
-                // The struct is marshalled through unmanaged memory to get its raw byte layout.
-                int structSize = Marshal.SizeOf(typeof(ConfigRaw));
+                byte[] config = DeviceConfig.ToByteArray(1);
 
-
-                byte[] config = new byte[structSize];
-
-                var ptr = Marshal.AllocHGlobal(structSize);
-                Marshal.StructureToPtr(ConfigContainer.workCopy, ptr, false);
-                Marshal.Copy(ptr, config, 0, structSize);
-                Marshal.FreeHGlobal(ptr);
-
-                fileStream.Write(config, 0, structSize);
+                fileStream.Write(config, 0, config.Length);
                 fileStream.Close();
             }
             catch
@@ -3183,9 +3174,9 @@ namespace Melissa.ViewModel
                     try
                     {
                         if (isDownloadUserGuideSucces)
-                            System.Diagnostics.Process.Start(fileNameToDownload);
+                            System.Diagnostics.Process.Start(new ProcessStartInfo(fileNameToDownload) { UseShellExecute = true });
                         else
-                            System.Diagnostics.Process.Start(Directory.GetCurrentDirectory() + "\\RE-Melissa2.pdf");
+                            System.Diagnostics.Process.Start(new ProcessStartInfo(Directory.GetCurrentDirectory() + "\\RE-Melissa2.pdf") { UseShellExecute = true });
                     }catch(Exception e)
                     {
                     }
@@ -3199,7 +3190,7 @@ namespace Melissa.ViewModel
             // so the local copy may open as well as the downloaded one.
             if (!isDownloadUserGuideSucces)
             {
-                System.Diagnostics.Process.Start(Directory.GetCurrentDirectory() + "\\RE-Melissa2.pdf");
+                System.Diagnostics.Process.Start(new ProcessStartInfo(Directory.GetCurrentDirectory() + "\\RE-Melissa2.pdf") { UseShellExecute = true });
             }
 
             Global.deviceView2_0.UserGuideBtn.IsEnabled = true;
@@ -3661,7 +3652,7 @@ namespace Melissa.ViewModel
                     }
                 }
 
-                System.Diagnostics.Process.Start(exportDir);
+                System.Diagnostics.Process.Start(new ProcessStartInfo(exportDir) { UseShellExecute = true });
             }
             catch (Exception e)
             {
@@ -3756,7 +3747,7 @@ namespace Melissa.ViewModel
 
         public void ReturnSettingToDefault()
         {
-            NotifyPropertyChanged("IsDebug");
+            NotifyPropertyChanged("Debug");
             NotifyPropertyChanged("IsEmulation");
             NotifyPropertyChanged("IsShouldFKIKShow");
             SensorsCommonSettings.InitDefaultValues();
@@ -3934,7 +3925,7 @@ namespace Melissa.ViewModel
             {
 
 
-                IsCanLogOut = false;
+                IsCanLogOut = true;
                 TextTimer = "";
                 modbusMelissa.StartSensorsPolling();
 
@@ -4126,10 +4117,11 @@ namespace Melissa.ViewModel
             DeviceConfig.FromByteArray(configBuff, 0, configBuff.Length);
             TempDeviceConfig.FromByteArray(configBuff, 0, configBuff.Length);
 
+            ListOfGroups.Clear();
             InitModelFromConfig(DeviceConfig);
             Global.deviceView2_0.GroupsGrid.Children.Clear();
 
-            Global.deviceView2_0.ViewGroups(Global.deviceVM.ListOfGroups);
+            Global.deviceView2_0.ViewGroups(ListOfGroups);
             return true;
         }
         

@@ -813,6 +813,8 @@ namespace Melissa.ViewModel
                         }
                     }
                 }
+                else
+                    buffOffset += (int)sizeOfEvent - 8;
             }
         }
 

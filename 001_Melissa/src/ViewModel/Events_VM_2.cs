@@ -925,7 +925,8 @@ namespace Melissa.ViewModel
             int insertCounterWarnings = insertIndex;
             int insertCounterEmergency = insertIndex;
 
-            for (int i = 0; i < countOfEvents; i++)
+            // После записи (и после пропущенной) - начало следующей
+            for (int i = 0; i < countOfEvents; i++, index = eventsBuffHeaderSize + i * eventRecordSize)
             {
                 if (!HasEventRecord(data, index, tempArray, i))
                 {
@@ -1005,8 +1006,8 @@ namespace Melissa.ViewModel
         }
 
         /// <summary>
-        /// Pairs nodes by position: mainMessage[0] comes from messagesLogString.xml and [1] from
-        /// messagesLogString_ru.xml, so both files need the same node order and count.
+        /// Pairs nodes by position: doc holds messagesLogString_ru.xml and doc_ru the English file, so
+        /// mainMessage[0] is Russian and [1] English (as in Events_VM); both files need the same node order and count.
         /// </summary>
         public void FormMessagesLog_Strings()
         {
