@@ -71,6 +71,24 @@ namespace Melissa.Tests
         }
 
         [Fact]
+        public void LongRequestIsSentAsLongCommand()
+        {
+            byte[] config = new byte[600];
+            config[0] = 2;
+            ushort crc = Crc.Crc16(config, config.Length - 2);
+            config[598] = (byte)crc;
+            config[599] = (byte)(crc >> 8);
+            byte[] request = new byte[8 + config.Length];
+            ModbusConvert.PutBytes(request, 0, config.Length);
+            config.CopyTo(request, 8);
+
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ExecuteUserFunction(MB_SubFunctions.USER_UL_CFG_WRITE, request, out byte[] reply));
+            Assert.Equal(new byte[5], reply);
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ExecuteUserFunction(MB_SubFunctions.USER_UL_CFG_STORE, new byte[6], out _));
+            Assert.Equal(config, server.Device.Config);
+        }
+
+        [Fact]
         public void ExceptionReplyMapsToErrorCode()
         {
             server.Device.Journals[1] = new Journal(276);

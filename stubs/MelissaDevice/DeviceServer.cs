@@ -154,7 +154,6 @@ namespace MelissaDevice
                     byte[] request = session.LongRequest.ToArray();
                     session.LongRequest.Clear();
                     (status, payload) = Device.UserFunction((MB_SubFunctions)data[0], request);
-                    sub = (MB_SubFunctions)data[0];
                     break;
                 case MB_SubFunctions.MB_OBTAINING_INFORMATION_ABOUT_SERVER_BUFFER:
                     if (session.Buffer == null)
