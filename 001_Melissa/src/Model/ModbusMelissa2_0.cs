@@ -551,7 +551,7 @@ namespace Melissa.Model
         // Температуры событий из журнала температур (8320..) по номеру первой записи
         private byte[] ReadEventsTemperatures(byte[] events, uint count)
         {
-            ulong index = ConfigContainer.logInfo.lastRecordIndex - ByteConvert.ReadUInt64FromBuff_Reverse(events, 8);
+            ulong index = ConfigContainer.logInfo.lastRecordIndex - ModbusConvert.ToUInt64(events, 8);
             modbus.ReadHoldingRegisters((ushort)(8320 + index * 2), (ushort)(count * 2), out byte[] temperatures);
             return temperatures;
         }
@@ -819,8 +819,8 @@ namespace Melissa.Model
         //Команды прибору (регистр 1): 10 - сброс сигнализации, 12/13 - перезагрузка с ФКиК и без
         private void ResetSignalization()
         {
-            if (CheckPassword((ushort)Global.mainWindow_VM.CurrentInputedPassword.GetPassword()))
-                ShowMessage(modbus.WriteSingleRegisters(1, 10) == MB_ErrorCodes.NO_ERROR ? "m_ResetSignOk" : "m_ResetSignErr");
+            // страница 2.0 сбрасывает сигнализацию без ввода пароля
+            ShowMessage(modbus.WriteSingleRegisters(1, 10) == MB_ErrorCodes.NO_ERROR ? "m_ResetSignOk" : "m_ResetSignErr");
         }
 
         public bool RebootWithFkik() => modbus.WriteSingleRegisters(1, 12) == MB_ErrorCodes.NO_ERROR && CheckIsFKIKEnabled();

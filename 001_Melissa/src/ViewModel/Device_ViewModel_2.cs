@@ -3800,6 +3800,7 @@ namespace Melissa.ViewModel
             int countSecForTry = 60;
             List<DataSensorsForTest> dataSensorsForTests = new List<DataSensorsForTest>();
             IsTestStarted = true;
+            IsCanLogOut = false;
             bool result = false;
             string pathFile = "";
             try
