@@ -979,15 +979,14 @@ namespace Melissa.ViewModel
                 {
                     if (event1.signalID == 450)
                     {
-                        // Failure records use the emergency counter for their insert position.
-                        // Signal 450 records do not advance it.
-                        AddMelissaFailure450_Events_InsertIndex(event1, insertCounterEmergency);
+                        // Signal 450 records do not advance the insert position.
+                        AddMelissaFailure450_Events_InsertIndex(event1, insertCounterAllLogJournal);
                     }
                     else
                     {
-                        AllLogsJournal.Insert(insertCounterEmergency, event1);
-                        AllLogsFiltered.Insert(insertCounterEmergency, event1);
-                        insertCounterEmergency++;
+                        AllLogsJournal.Insert(insertCounterAllLogJournal, event1);
+                        AllLogsFiltered.Insert(insertCounterAllLogJournal, event1);
+                        insertCounterAllLogJournal++;
                     }
                 }
                 if (event1.evType == EventType.WARNING)
@@ -998,9 +997,9 @@ namespace Melissa.ViewModel
                 }
                 if (event1.evType == EventType.EMERGENCY)
                 {
-                    AllLogsJournal.Insert(insertCounterAllLogJournal, event1);
-                    AllLogsFiltered.Insert(insertCounterAllLogJournal, event1);
-                    insertCounterAllLogJournal++;
+                    AllLogsJournal.Insert(insertCounterEmergency, event1);
+                    AllLogsFiltered.Insert(insertCounterEmergency, event1);
+                    insertCounterEmergency++;
                 }
             }
         }
