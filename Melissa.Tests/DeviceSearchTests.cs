@@ -12,14 +12,14 @@ using Xunit;
 namespace Melissa.Tests
 {
     /// <summary>
-    /// Поиск по Ethernet (DeviceSearch_VM.ShowDeviceInfoEth): на адресе порт 502, регистр 0x100,
-    /// затем GetMelissaData поколения - против заглушки через настоящий TcpTransport
+    /// Поиск по Ethernet (DeviceSearch_VM.ShowDeviceInfoEth): на адресе порт 502 (здесь - свободный порт
+    /// заглушки), регистр 0x100, затем GetMelissaData поколения - против заглушки через настоящий TcpTransport
     /// </summary>
     public class DeviceSearchTests
     {
-        private static ModbusClient Identify(string ip, ushort expectedId)
+        private static ModbusClient Identify(string ip, int port, ushort expectedId)
         {
-            var client = new ModbusClient(ip, 502);
+            var client = new ModbusClient(ip, port);
             Assert.True(client.Connect());
             Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ReadHoldingRegisters(0x100, 1, out byte[] id));
             Assert.Equal(expectedId, ModbusConvert.ToUInt16(id, 0));
@@ -44,9 +44,9 @@ namespace Melissa.Tests
             var device = new MelissaDevice.MelissaDevice(154) { Config = config, FirmwareVersion = new uint[] { 1, 18, 2025 } };
             device.Registers[257] = 4321;
             device.Registers[332] = 2;                  // авария
-            using (new DeviceServer(device, "127.0.4.1", 502))
+            using (var server = new DeviceServer(device, "127.0.4.1", 0))
             {
-                ModbusClient client = Identify("127.0.4.1", 154);
+                ModbusClient client = Identify("127.0.4.1", server.Port, 154);
                 try
                 {
                     // разбор как в DeviceSearch_VM.CheckMelissaBaseData
@@ -76,9 +76,9 @@ namespace Melissa.Tests
             device.Registers[257] = 5005;
             device.Registers[258] = (3 << 12) | 11;     // год 3, месяц 11
             device.Registers[348] = 4;                  // неисправность
-            using (new DeviceServer(device, "127.0.4.2", 502))
+            using (var server = new DeviceServer(device, "127.0.4.2", 0))
             {
-                ModbusClient client = Identify("127.0.4.2", 155);
+                ModbusClient client = Identify("127.0.4.2", server.Port, 155);
                 try
                 {
                     MelissaBaseData data = new ModbusMelissa2_0(client).GetMelissaData(out ushort[] status);

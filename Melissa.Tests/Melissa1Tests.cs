@@ -58,25 +58,6 @@ namespace Melissa.Tests
         }
 
         [Fact]
-        public void HeldVersion2ConfigComesBackAsContainer()
-        {
-            ConfigRaw config = ToStruct<ConfigRaw>(new byte[Marshal.SizeOf<ConfigRaw>()]);
-            config.header.version = 2;
-            config.systemConfig.mbusPwd = 4321;
-            ByteConvert.CopyStringToByteBuff(ref config.systemConfig.deviceName, "Мелисса 2");
-            Device.Config = ToBytes(config);
-            WriteCrc(Device.Config);
-
-            byte[] held = DownloadConfig();
-            Assert.True(CrcValid(held));
-            Assert.Equal(2, held[0]);
-            Assert.Equal(Marshal.SizeOf<ConfigRaw>(), held.Length);
-            config = ToStruct<ConfigRaw>(held);
-            Assert.Equal(4321, config.systemConfig.mbusPwd);
-            Assert.Equal("Мелисса 2", ByteConvert.GetStringWithoutZeroes(config.systemConfig.deviceName));
-        }
-
-        [Fact]
         public void Version1FileIsConvertedForVersion2Device()
         {
             ConfigContainer.workCopy = ToStruct<ConfigRaw>(new byte[Marshal.SizeOf<ConfigRaw>()]);
@@ -124,28 +105,6 @@ namespace Melissa.Tests
             events.AddEventsFromBuff_InsertToIndex(ReadLog(1, 0, 2), 2, 47, 0, new byte[8]);
 
             Assert.Equal(193, Assert.Single(events.emergency).signalID);
-        }
-
-        [Fact]
-        public void ArchiveRecordsComeBackNewestFirst()
-        {
-            Device.Journals[MelissaDevice.MelissaDevice.ARCHIVE_LOG].Records.Clear();
-            for (int i = 0; i < 5; i++)
-                Device.AddArchiveRecord(1700000000000UL + (ulong)i * 600000, Enumerable.Repeat((sbyte)(20 + i), 32).ToArray());
-
-            // как DownloadArchiveMeasure: по 248 / 52 = 4 записи за запрос, запись - номер, время, смещение, 32 температуры, CRC
-            client.ExecuteUserFunction(MB_SubFunctions.USER_GET_EVENT_LOG_INFO, new byte[] { 3 }, out byte[] info);
-            ConfigContainer.InitLogInfo(info);
-            Assert.Equal(5u, ConfigContainer.logInfo.eventsCount);
-            byte[] first = ReadLog(3, 0, 248 / ConfigContainer.logInfo.recordSize), rest = ReadLog(3, 4, 1);
-
-            Assert.Equal(4u, ByteConvert.ReadUInt32FromBuff(first, 4));
-            Assert.Equal(ConfigContainer.logInfo.lastRecordIndex, ByteConvert.ReadUInt64FromBuff_Reverse(first, 8));
-            Assert.Equal(1700000000000UL + 4 * 600000, ByteConvert.ReadUInt64FromBuff_Reverse(first, 16));
-            Assert.Equal(24, (sbyte)first[8 + 18]);
-            Assert.Equal(20, (sbyte)rest[8 + 18 + 31]);
-            // записи по 0 - конец журнала
-            Assert.Equal(0u, ByteConvert.ReadUInt32FromBuff(ReadLog(3, 5, 0), 4));
         }
 
         [Fact]

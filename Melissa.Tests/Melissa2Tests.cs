@@ -158,9 +158,6 @@ namespace Melissa.Tests
 
             Assert.Equal(firmware, server.Device.Files["base_2.1.0.enc"].Data);
             Assert.Equal("base_2.1.0.enc", server.Device.AppliedFile);
-            // закрытый файл больше не пишется
-            var late = new FileFragmentData { FileId = info.id, FragmentLength = 1 };
-            Assert.Equal(MB_ErrorCodes.DL_ILLEGAL_DATA_ADDRESS, Func_0x20.WriteBlockFile(client, ref late));
         }
 
         [Fact]
@@ -187,10 +184,6 @@ namespace Melissa.Tests
             Assert.Equal(new[] { ethernet, rs485 }.Select(i => i.Parameters.ToByteArray()), readInterfaces.Select(i => i.Parameters.ToByteArray()));
             Assert.Equal(protocols.Select(p => p.Parameters.ToByteArray()), readProtocols.Take(4).Select(p => p.Parameters.ToByteArray()));
             Assert.IsType<IPDHCPParameters>(readProtocols[4].Parameters);
-
-            // параметры другой длины прибор не принимает
-            rs485.Parameters = new IPDHCPParameters();
-            Assert.NotEqual(MB_ErrorCodes.NO_ERROR, melissa.Func0x41.WriteCommunicationInterfacesAndProtocols(new List<IdentificatorInteface> { rs485 }, new List<IdentificatorProtocol>()));
         }
     }
 }

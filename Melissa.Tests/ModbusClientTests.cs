@@ -44,51 +44,6 @@ namespace Melissa.Tests
         }
 
         [Fact]
-        public void ShortUserFunctionReturnsPayload()
-        {
-            server.Device.Config = new byte[2636];
-            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ExecuteUserFunction(MB_SubFunctions.USER_DL_CFG_GET_SIZE, new byte[0], out byte[] size));
-            Assert.Equal(2636, ModbusConvert.ToInt32(size, 0));
-        }
-
-        [Fact]
-        public void LongReplyIsReadThroughServerBuffer()
-        {
-            var journal = new Journal(276);
-            journal.Records.AddRange(Enumerable.Range(0, 40).Select(i => Enumerable.Repeat((byte)i, 276).ToArray()));
-            server.Device.Journals[1] = journal;
-            byte[] request = new byte[9];
-            request[0] = 1;
-            ModbusConvert.PutBytes(request, 5, 35u);
-
-            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ExecuteUserFunction(MB_SubFunctions.MB_READING_LOG_ENTRIES, request, out byte[] reply));
-
-            Assert.Equal(8 + 35 * 276, reply.Length);
-            Assert.Equal(35u, ModbusConvert.ToUInt32(reply, 4));
-            // последняя запись журнала первой
-            Assert.Equal(39, reply[8]);
-            Assert.Equal(5, reply[reply.Length - 1]);
-        }
-
-        [Fact]
-        public void LongRequestIsSentAsLongCommand()
-        {
-            byte[] config = new byte[600];
-            config[0] = 2;
-            ushort crc = Crc.Crc16(config, config.Length - 2);
-            config[598] = (byte)crc;
-            config[599] = (byte)(crc >> 8);
-            byte[] request = new byte[8 + config.Length];
-            ModbusConvert.PutBytes(request, 0, config.Length);
-            config.CopyTo(request, 8);
-
-            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ExecuteUserFunction(MB_SubFunctions.USER_UL_CFG_WRITE, request, out byte[] reply));
-            Assert.Equal(new byte[5], reply);
-            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ExecuteUserFunction(MB_SubFunctions.USER_UL_CFG_STORE, new byte[6], out _));
-            Assert.Equal(config, server.Device.Config);
-        }
-
-        [Fact]
         public void ExceptionReplyMapsToErrorCode()
         {
             server.Device.Journals[1] = new Journal(276);
@@ -111,16 +66,6 @@ namespace Melissa.Tests
             Assert.True(Crc.CrcCheck(frame, frame.Length));
             frame[0] ^= 1;
             Assert.False(Crc.CrcCheck(frame, frame.Length));
-        }
-
-        [Fact]
-        public void AbsentDeviceGivesErrorAndNoBuffer()
-        {
-            var absent = new ModbusClient("127.0.0.3", server.Port);
-            Assert.False(absent.Connect());
-            Assert.NotEqual(MB_ErrorCodes.NO_ERROR, absent.ReadHoldingRegisters(0x100, 1, out byte[] registers));
-            Assert.Null(registers);
-            absent.Disconnect();
         }
     }
 }

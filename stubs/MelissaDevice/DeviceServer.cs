@@ -1,11 +1,10 @@
 // Заглушка устройства Melissa (прибор не воспроизводится): сервер Modbus TCP.
 // Принимает кадры MBAP, отвечает из состояния MelissaDevice, каждый ответ одной записью,
 // эхо номера транзакции и адреса (unit id). Длинные ответы функции 65 кладет в буфер сервера
-// (0xF0/0xF1/0xF2), длинные запросы собирает из команд 0xEF.
+// (0xF0/0xF1/0xF2).
 using ModbusLib;
 using ModbusLib.Utility;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -47,13 +46,12 @@ namespace MelissaDevice
         }
 
         /// <summary>
-        /// Состояние одного соединения: буфер длинного ответа и собираемый длинный запрос
+        /// Состояние одного соединения: буфер длинного ответа
         /// </summary>
         private class Session
         {
             public byte[] Buffer;
             public byte BufferStatus;
-            public List<byte> LongRequest = new List<byte>();
         }
 
         private void Serve(TcpClient client)
@@ -146,15 +144,6 @@ namespace MelissaDevice
             byte[] payload;
             switch (sub)
             {
-                case MB_SubFunctions.MB_TRANSMITTING_LONG_COMMAND:
-                    // [подфункция][1 - последняя часть][данные]
-                    session.LongRequest.AddRange(data.Skip(2));
-                    if (data[1] == 0)
-                        return UserReply(sub, 0, new byte[0]);
-                    byte[] request = session.LongRequest.ToArray();
-                    session.LongRequest.Clear();
-                    (status, payload) = Device.UserFunction((MB_SubFunctions)data[0], request);
-                    break;
                 case MB_SubFunctions.MB_OBTAINING_INFORMATION_ABOUT_SERVER_BUFFER:
                     if (session.Buffer == null)
                         throw new ModbusException(2);

@@ -26,7 +26,7 @@ namespace MelissaDevice
         public Dictionary<(byte, byte, int), byte[]> CommParameters { get; } = new Dictionary<(byte, byte, int), byte[]>();
 
         /// <summary>
-        /// Файлы устройства по имени (0x1F..0x23)
+        /// Файлы устройства по имени (0x1F, 0x20, 0x22)
         /// </summary>
         public Dictionary<string, DeviceFile> Files { get; } = new Dictionary<string, DeviceFile>();
 
@@ -92,22 +92,12 @@ namespace MelissaDevice
             };
             userFunctions[MB_SubFunctions.MB_OPENING_FILE] = OpenFile;
             userFunctions[MB_SubFunctions.MB_WRITING_FILE] = WriteFile;
-            userFunctions[MB_SubFunctions.MB_READING_FILE] = data =>
-            {
-                byte[] file = Files[OpenedFile(data[0])].Data;
-                int offset = ModbusConvert.ToInt32(data, 1);
-                if (offset > file.Length)
-                    throw new ModbusException(2);
-                return Answer(data.Take(5).Concat(file.Skip(offset).Take(data[5])).ToArray());
-            };
             userFunctions[MB_SubFunctions.MB_CLOSING_FILE] = data =>
             {
                 OpenedFile(data[0]);
                 openFiles.Remove(data[0]);
                 return Answer(new byte[0]);
             };
-            userFunctions[MB_SubFunctions.MB_DELETING_FILE] = data =>
-                Files.Remove(FileName(data, 0)) ? Answer(new byte[0]) : throw new ModbusException(2);
             userFunctions[MB_SubFunctions.MB_APPLYING_MELISSCONFIGURATION_FILE] = data =>
             {
                 AppliedFile = lastWrittenFile ?? throw new ModbusException(2);

@@ -361,9 +361,9 @@ namespace Melissa.ViewModel
                             IpAddress_2 = byte.Parse(parts[2]);
                             IpAddress_3 = byte.Parse(parts[3]);
                             // The four byte properties raise no change notification themselves, so
-                            // this single notification is what refreshes bindings to the combined
-                            // address.
-                            NotifyPropertyChanged("IpAddress");
+                            // these notifications refresh the four boxes bound to the bytes.
+                            foreach (string name in new[] { "IpAddress_0", "IpAddress_1", "IpAddress_2", "IpAddress_3" })
+                                NotifyPropertyChanged(name);
                         }
                     }
                 }

@@ -292,7 +292,8 @@ namespace ModbusLib
         //чтение информации об устройстве
         MB_READING_DEVICE_INFORMATION=0xFE,
 
-        // Подфункции Melissa 1.0 (значения из ModbusMelissa_65SubFunc)
+        // Подфункции Melissa 1.0 (106, 107, 0x17, 0x19, 109 - значения из ModbusMelissa_65SubFunc;
+        // 100, 101, 102, 104 - коды этой библиотеки)
         //чтение размера конфигурации
         USER_DL_CFG_GET_SIZE = 106,
         //чтение порции конфигурации

@@ -14,11 +14,6 @@ namespace ModbusLib
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-        /// <summary>
-        /// Данных в одном кадре функции 65: байт длины ограничен размером кадра RTU
-        /// </summary>
-        private const int MAX_REQUEST_DATA = 249;
-        private const int MAX_LONG_COMMAND_DATA = MAX_REQUEST_DATA - 2;
         private const int MAX_BUFFER_READ = 240;
 
         private readonly Func<ITransport> getTransport;
@@ -142,37 +137,15 @@ namespace ModbusLib
         }
 
         /// <summary>
-        /// Пользовательская функция 65. Длинный запрос уходит командой 0xEF, длинный ответ
-        /// читается из буфера сервера (0xF0 - информация, 0xF1 - чтение, 0xF2 - завершение).
+        /// Пользовательская функция 65. Длинный ответ читается из буфера сервера
+        /// (0xF0 - информация, 0xF1 - чтение, 0xF2 - завершение).
         /// Статус ответа, отличный от 0, возвращается кодом ошибки вместе с данными.
         /// </summary>
         public MB_ErrorCodes ExecuteUserFunction(MB_SubFunctions subFuncCode, byte[] arrayForTX, out byte[] arrayRX)
         {
             lock (exchangeLock)
             {
-                MB_ErrorCodes result;
-                byte status;
-                if (arrayForTX.Length <= MAX_REQUEST_DATA)
-                {
-                    result = UserFunctionFrame(subFuncCode, arrayForTX, out status, out arrayRX);
-                }
-                else
-                {
-                    // [подфункция][1 - последняя часть][данные]
-                    result = MB_ErrorCodes.NO_ERROR;
-                    status = 0;
-                    arrayRX = null;
-                    for (int offset = 0; offset < arrayForTX.Length && result == MB_ErrorCodes.NO_ERROR; offset += MAX_LONG_COMMAND_DATA)
-                    {
-                        int count = Math.Min(MAX_LONG_COMMAND_DATA, arrayForTX.Length - offset);
-                        bool last = offset + count == arrayForTX.Length;
-                        byte[] part = new byte[] { (byte)subFuncCode, (byte)(last ? 1 : 0) }
-                            .Concat(arrayForTX.Skip(offset).Take(count)).ToArray();
-                        result = UserFunctionFrame(MB_SubFunctions.MB_TRANSMITTING_LONG_COMMAND, part, out status, out arrayRX);
-                        if (result == MB_ErrorCodes.NO_ERROR && !last && status != 0)
-                            break;
-                    }
-                }
+                MB_ErrorCodes result = UserFunctionFrame(subFuncCode, arrayForTX, out byte status, out arrayRX);
                 if (result != MB_ErrorCodes.NO_ERROR)
                 {
                     arrayRX = null;
