@@ -39,6 +39,7 @@ namespace Melissa.Tests
         [Fact]
         public void HeldConfigComesBackAsVersion1ContainerAndWrittenConfigIsReadBack()
         {
+            Device.Config = MelissaDevice.MelissaDevice.DefaultConfig1(1);
             byte[] held = DownloadConfig();
             Assert.True(CrcValid(held));
             Assert.Equal(1, held[0]);
@@ -61,7 +62,7 @@ namespace Melissa.Tests
         public void Version1FileIsConvertedForVersion2Device()
         {
             ConfigContainer.workCopy = ToStruct<ConfigRaw>(new byte[Marshal.SizeOf<ConfigRaw>()]);
-            ConfigContainerVer1.workCopy = ToStruct<ConfigRawVer1>(Device.Config);
+            ConfigContainerVer1.workCopy = ToStruct<ConfigRawVer1>(MelissaDevice.MelissaDevice.DefaultConfig1(1));
 
             ConfigContainer.ConvertConfig();
 

@@ -25,6 +25,8 @@ namespace MelissaDevice
         public DeviceServer(MelissaDevice device, string ip = "127.0.0.1", int port = 502)
         {
             Device = device;
+            // IP-адрес прибора 2.0 (Ethernet 0, протокол IP) - адрес сервера, старший байт первым, как его читает IPParameters
+            device.CommParameters[(1, 0, 2)] = IPAddress.Parse(ip).GetAddressBytes().Concat(new byte[13]).ToArray();
             listener = new TcpListener(IPAddress.Parse(ip), port);
             listener.Start();
             acceptThread = new Thread(AcceptLoop) { IsBackground = true };

@@ -1,4 +1,4 @@
-// Заглушка устройства Melissa: ответы только Melissa 1.0 - привязка датчиков, журнал событий, архив, счётчики датчиков, конфигурация версии 1.
+// Заглушка устройства Melissa: ответы только Melissa 1.0 - привязка датчиков, журнал событий, архив, счётчики датчиков, конфигурация версии 1 и 2.
 using ModbusLib;
 using ModbusLib.Utility;
 using System;
@@ -20,7 +20,7 @@ namespace MelissaDevice
         {
             Journals[EVENT_LOG] = new Journal(47);
             Journals[ARCHIVE_LOG] = new Journal(52);
-            Config = DefaultConfig1();
+            Config = DefaultConfig1(2);
 
             // счётчики попыток и отправленных сообщений, уровень сигнала (дБм) датчиков
             for (int n = 0; n < 32; n++)
@@ -87,16 +87,20 @@ namespace MelissaDevice
         }
 
         /// <summary>
-        /// Конфигурация версии 1 (2636 байт, CRC в конце): название, пароль 1234, группа из двух датчиков
+        /// Конфигурация версии 1 (2636 байт, ConfigRawVer1) или 2 (2651 байт, ConfigRaw), CRC в конце:
+        /// название, пароль 1234, группа из двух датчиков. Версия 2 отличается смещениями разделов
+        /// (системные настройки с B40m, маски функций датчиков и групп) и общими порогами
         /// </summary>
-        private static byte[] DefaultConfig1()
+        public static byte[] DefaultConfig1(uint version)
         {
-            byte[] config = new byte[2636];
+            bool ver2 = version == 2;
+            int sensors = ver2 ? 616 : 608, groups = ver2 ? 1133 : 1120, groupSettings = ver2 ? 1271 : 1258, size = ver2 ? 2651 : 2636;
+            byte[] config = new byte[size];
             var w = new BinaryWriter(new MemoryStream(config));
-            w.Write(1u);
+            w.Write(version);
             // смещения и размеры блоков: системные настройки, датчики, группы, настройки групп
             w.Seek(12, SeekOrigin.Begin);
-            foreach (uint value in new uint[] { 164, 428, 592, 528, 1120, 130, 1250, 1384 })
+            foreach (uint value in ver2 ? new uint[] { 164, 436, 600, 533, 1133, 130, 1263, 1386 } : new uint[] { 164, 428, 592, 528, 1120, 130, 1250, 1384 })
                 w.Write(value);
             w.Seek(171, SeekOrigin.Begin);
             w.Write(Encoding.UTF8.GetBytes("БС Мелисса"));
@@ -106,25 +110,32 @@ namespace MelissaDevice
             // датчики 0 и 1: пороги 40 и 60 °C, задержки 10 мин, серийный номер, MAC
             for (int n = 0; n < 2; n++)
             {
-                w.Seek(608 + 16 * n, SeekOrigin.Begin);
+                w.Seek(sensors + 16 * n, SeekOrigin.Begin);
                 w.Write(new byte[] { 40, 60, 10, 10 });
                 w.Write((uint)(n + 1));
                 w.Write(0x00124B0000100001UL + (ulong)n);
             }
             // группа 0: [число датчиков, индексы], следующая группа со смещения 3
-            config[1120] = 2;
-            config[1121] = 1;
-            w.Seek(1124, SeekOrigin.Begin);
+            config[groups] = 2;
+            config[groups + 1] = 1;
+            w.Seek(groups + 4, SeekOrigin.Begin);
             w.Write((ushort)3);
-            w.Seek(1186, SeekOrigin.Begin);
+            w.Seek(groups + 66, SeekOrigin.Begin);
             w.Write(new byte[] { 2, 0, 1 });
             // настройки группы 0: имя, дельта Тмакс 10 °C, время 5 мин
-            w.Seek(1258, SeekOrigin.Begin);
+            w.Seek(groupSettings, SeekOrigin.Begin);
             w.Write(Encoding.UTF8.GetBytes("Группа 1"));
-            config[1298] = 10;
-            config[1299] = 5;
-            w.Seek(2634, SeekOrigin.Begin);
-            w.Write(Crc.Crc16(config, 2634));
+            config[groupSettings + 40] = 10;
+            config[groupSettings + 41] = 5;
+            if (ver2)
+            {
+                // общие пороги датчиков (tMax_st1, tMax_st2, задержки) и группы (maxT_G, timeToSign_G)
+                new byte[] { 40, 60, 10, 10 }.CopyTo(config, 1129);
+                config[2647] = 10;
+                config[2648] = 5;
+            }
+            w.Seek(size - 2, SeekOrigin.Begin);
+            w.Write(Crc.Crc16(config, size - 2));
             return config;
         }
     }

@@ -41,10 +41,38 @@ namespace MelissaDevice
                     Registers[297] = 0;
                 }
             };
-            // часы 264..272: -, с, мин, ч, -, день, месяц, год, смещение в минутах
-            DateTime now = DateTime.UtcNow;
-            ushort[] clock = { (ushort)now.Second, (ushort)now.Minute, (ushort)now.Hour, 0, (ushort)now.Day, (ushort)now.Month, (ushort)now.Year };
+        }
+
+        // часы 264..272: -, с, мин, ч, -, день, месяц, год, смещение в минутах; идут от времени машины
+        // со сдвигом, который задаёт запись часов (синхронизация времени)
+        private TimeSpan clockOffset;
+
+        private static bool IsClock(int start, int count)
+        {
+            return start <= 271 && start + count > 265;
+        }
+
+        private void RefreshClock(int start, int count)
+        {
+            if (!IsClock(start, count))
+                return;
+            DateTime now = DateTime.UtcNow + clockOffset;
+            ushort[] clock = { (ushort)now.Second, (ushort)now.Minute, (ushort)now.Hour, Registers[268], (ushort)now.Day, (ushort)now.Month, (ushort)now.Year };
             Array.Copy(clock, 0, Registers, 265, clock.Length);
+        }
+
+        private void ClockWritten(int start, int count)
+        {
+            if (!IsClock(start, count))
+                return;
+            try
+            {
+                clockOffset = new DateTime(Registers[271], Registers[270], Registers[269], Registers[267], Registers[266], Registers[265]) - DateTime.UtcNow;
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                throw new ModbusException(3);
+            }
         }
     }
 }

@@ -40,9 +40,15 @@ namespace MelissaDevice
         public Dictionary<byte, Journal> Journals { get; } = new Dictionary<byte, Journal>();
 
         /// <summary>
-        /// Версия ПО: major, minor, год сборки
+        /// Версия ПО: major, minor, год сборки; пока не задана - по версии конфигурации, как её ждёт
+        /// программа: 1.13 для версии 1, 1.19 для версии 2
         /// </summary>
-        public uint[] FirmwareVersion { get; set; } = { 1, 19, 2026 };
+        public uint[] FirmwareVersion
+        {
+            get => firmwareVersion ?? new uint[] { 1, Config.Length > 0 && Config[0] == 1 ? 13u : 19u, 2026 };
+            set => firmwareVersion = value;
+        }
+        private uint[] firmwareVersion;
 
         /// <summary>
         /// Датчики, запрашивающие привязку: MAC и число запросов
@@ -113,6 +119,7 @@ namespace MelissaDevice
         {
             if (count == 0 || count > 125 || start + count > Registers.Length)
                 throw new ModbusException(2);
+            RefreshClock(start, count);
             return Registers.Skip(start).Take(count).ToArray();
         }
 
@@ -120,6 +127,7 @@ namespace MelissaDevice
         {
             if (start + values.Length > Registers.Length)
                 throw new ModbusException(2);
+            RefreshClock(start, values.Length);
             for (int i = 0; i < values.Length; i++)
             {
                 ushort address = (ushort)(start + i);
@@ -128,6 +136,7 @@ namespace MelissaDevice
                 else
                     Registers[address] = values[i];
             }
+            ClockWritten(start, values.Length);
         }
 
         /// <summary>
