@@ -7,6 +7,7 @@ using ModbusLib.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -114,6 +115,46 @@ namespace Melissa.Tests
             Assert.Equal(42ul, info.IdLastRecord);
             melissa.GetUpdatedMessageLog(TypeJournal.JournalMessage, 0, (uint)(info.IdLastRecord - 40), 40, out page);
             Assert.Equal(new ulong[] { 42, 41 }, page.Select(r => r.RecordNumber));
+        }
+
+        /// <summary>
+        /// Закрытые шаги загрузки журналов ModbusMelissa2_0 (DownloadLog, DownloadArchiveMeasure без окна прогресса)
+        /// </summary>
+        private T Call<T>(string method, params object[] args)
+        {
+            return (T)typeof(ModbusMelissa2_0).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(melissa, args);
+        }
+
+        [Fact]
+        public void EventJournalIsReadWithTemperaturesOfItsRecords()
+        {
+            // как DownloadLog до разбора: записи разбирает Events_VM_2.AddEventsFromBuff, чьи строки сообщений
+            // берут язык из App (WPF), поэтому здесь - описание журнала, записи от последней и температуры событий
+            server.Device.AddEvent2(1700000000000000, 0, 7, 3, 0, 3, 65, 0, 0, 0, 0, 0, 40, 60);
+            server.Device.Registers[8320] = 0x410C;                         // Т макс. 65 °C, дельта 12 °C
+            Assert.True(Call<bool>("ReadLogInfo", (byte)1));
+            Assert.Equal((51u, 4u), (ConfigContainer.logInfo.recordSize, ConfigContainer.logInfo.eventsCount));
+            object[] args = { (byte)1, 0u, 2u, null };
+            Assert.True(Call<bool>("ReadLogEntries", args));
+            byte[] events = (byte[])args[3];
+
+            // температуры по номеру первой записи: самое новое событие - первые регистры
+            Assert.Equal(new byte[] { 0x41, 0x0C, 0, 0, 0, 0, 0, 0 }, Call<byte[]>("ReadEventsTemperatures", events, 2u));
+        }
+
+        [Fact]
+        public void ArchiveRecordIsParsedWithItsTemperatures()
+        {
+            sbyte[] temperatures = Enumerable.Range(0, 64).Select(i => (sbyte)(i - 30)).ToArray();
+            server.Device.AddArchiveRecord(1700000000000, temperatures);
+            Assert.True(Call<bool>("ReadLogInfo", (byte)3));
+            Assert.Equal((84u, 25u), (ConfigContainer.logInfo.recordSize, ConfigContainer.logInfo.eventsCount));
+            object[] args = { (byte)3, 0u, 1u, null };
+            Assert.True(Call<bool>("ReadLogEntries", args));
+
+            var record = Call<ArchiveMeasureSensors>("ParseArchiveMeasure", args[3], 8);
+            Assert.Equal((25ul, 1700000000000ul, 0ul), (record.recordNumber, record.timeStemp, record.timeOffset));
+            Assert.Equal(temperatures, record.temperatureArray);
         }
 
         [Fact]

@@ -31,9 +31,17 @@ namespace MelissaDevice
             // датчики конфигурации по умолчанию: температура в сотых долях градуса и архив за сутки
             Registers[512] = 2350;
             Registers[513] = 2410;
+            AddArchiveDay(32);
+        }
+
+        /// <summary>
+        /// Архив измерений за сутки, запись в час: датчики 0 и 1 - 23 и 24 °C, остальных нет (-128)
+        /// </summary>
+        private void AddArchiveDay(int sensorsCount)
+        {
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             for (int hour = 24; hour > 0; hour--)
-                AddArchiveRecord((ulong)(now - hour * 3600000L), new sbyte[] { 23, 24 }.Concat(Enumerable.Repeat((sbyte)-128, 30)).ToArray());
+                AddArchiveRecord((ulong)(now - hour * 3600000L), new sbyte[] { 23, 24 }.Concat(Enumerable.Repeat((sbyte)-128, sensorsCount - 2)).ToArray());
         }
 
         /// <summary>
@@ -54,7 +62,8 @@ namespace MelissaDevice
         }
 
         /// <summary>
-        /// Запись архива измерений: номер, время (мс от 1970), смещение времени (с), 32 температуры (°C, -128 - нет), CRC
+        /// Запись архива измерений: номер, время (мс от 1970), смещение времени (с), температуры (°C, -128 - нет;
+        /// 32 у Melissa 1.0, 64 у 2.0), CRC
         /// </summary>
         public void AddArchiveRecord(ulong timestamp, sbyte[] temperatures)
         {

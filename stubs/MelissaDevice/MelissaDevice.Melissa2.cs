@@ -2,6 +2,7 @@
 using ModbusLib;
 using ModbusLib.Utility;
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -60,6 +61,12 @@ namespace MelissaDevice
             // события (51 байт), системный журнал (276), архив измерений (84), телеуправление (44)
             foreach (var (code, size) in new (byte, uint)[] { (1, 51), (2, 276), (3, 84), (6, 44) })
                 Journals.TryAdd(code, new Journal(size));
+            // архив за сутки и события: 1 ст. и 2 ст. датчика 0 группы 0 (Тмакс 40 и 60 °C), сброс сигнализации
+            AddArchiveDay(64);
+            ulong now = (ulong)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 1000;
+            AddEvent2(now - 3600000000, 1, 0, 3, 0, 0, 41, 0, 0, 0, 0, 0, 40, 60);
+            AddEvent2(now - 1800000000, 1, 1, 3, 0, 0, 62, 0, 0, 0, 0, 0, 40, 60);
+            AddEvent2(now - 600000000, 1, 451, 0);
 
             userFunctions[MB_SubFunctions.MB_READ_RS_485_INTERFACE_CONFIGURATION] = data =>
                 data[0] == Rs485Settings[0] ? Answer(Rs485Settings) : throw new ModbusException(2);
@@ -108,6 +115,27 @@ namespace MelissaDevice
                 Registers[SIGNALS_REGISTER + MELISSA_FAILURE_SIGNAL / 16] &= unchecked((ushort)~(1 << MELISSA_FAILURE_SIGNAL % 16));
                 return Answer(new byte[0]);
             };
+        }
+
+        /// <summary>
+        /// Запись журнала событий Melissa 2.0 (51 байт, старший байт первым, как её разбирает Events_VM_2):
+        /// номер, время (мкс от 1970), смещение времени (с), тип сигнала, сигнал, маска параметров,
+        /// 13 параметров, CRC
+        /// </summary>
+        public void AddEvent2(ulong timestamp, byte signType, ushort signalId, ushort paramMask, params ushort[] parameters)
+        {
+            Journal journal = Journals[EVENT_LOG];
+            byte[] record = new byte[51];
+            BinaryPrimitives.WriteUInt64BigEndian(record, ++journal.LastRecordIndex);
+            BinaryPrimitives.WriteUInt64BigEndian(record.AsSpan(8), timestamp);
+            record[18] = signType;
+            ModbusConvert.PutBytes(record, 19, signalId);
+            ModbusConvert.PutBytes(record, 21, paramMask);
+            for (int i = 0; i < parameters.Length; i++)
+                ModbusConvert.PutBytes(record, 23 + i * 2, parameters[i]);
+            ModbusConvert.PutBytes(record, 49, Crc.Crc16(record, 49));
+            journal.Records.Add(record);
+            journal.LastRecordTimeStamp = timestamp;
         }
 
         /// <summary>
