@@ -290,5 +290,24 @@ namespace Melissa.Tests
             handle.Free();
             return bytes;
         }
+
+        [Fact]
+        public void ResetSignalizationRecordIsFailureWithItsText()
+        {
+            Device.AddEvent(1700000000000, 1, 451, 0);
+            Events_VM events = NewEventsVM();
+            events.failure = new ObservableCollection<EventLogRecord>();
+            events.failure_FilteredList = new ObservableCollection<EventLogRecord>();
+            // строки сообщений - как при запуске (MainWindow); шкала и группы разбора - из Global.deviceVM
+            events.FormEventsLog_Strings();
+            Global.deviceVM = (Device_ViewModel)RuntimeHelpers.GetUninitializedObject(typeof(Device_ViewModel));
+            Global.deviceVM.ListOfGroups = new ListOfSensorsGroups(32);
+
+            events.AddEventsFromBuff(ReadLog(1, 0, 1), 1, 47, new byte[4]);
+
+            // не авария с текстом по умолчанию, а своя запись (неисправности) со своим текстом
+            Assert.Empty(events.emergency);
+            Assert.Equal(new[] { "Съем сигнализации", "Reset signalization" }, Assert.Single(events.failure).MainMsgStrList1);
+        }
     }
 }
