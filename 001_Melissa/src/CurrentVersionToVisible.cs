@@ -119,6 +119,34 @@ namespace Melissa
 
 
     /// <summary>
+    /// IP-адрес из uint (первый октет в старшем байте) в текст "192.168.1.5" и обратно;
+    /// неверный текст не меняет значение.
+    /// </summary>
+    public class UintToIpStr : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            uint ip = (uint)value;
+            return string.Join(".", ip >> 24, (ip >> 16) & 0xFF, (ip >> 8) & 0xFF, ip & 0xFF);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            var octets = ((string)value).Split('.');
+            uint ip = 0;
+            if (octets.Length != 4)
+                return Binding.DoNothing;
+            foreach (var octet in octets)
+            {
+                if (!byte.TryParse(octet, out byte b))
+                    return Binding.DoNothing;
+                ip = ip << 8 | b;
+            }
+            return ip;
+        }
+    }
+
+    /// <summary>
     /// Formats a temperature with the unit chosen in the common sensor settings; the number is not
     /// converted, only labelled.
     /// </summary>

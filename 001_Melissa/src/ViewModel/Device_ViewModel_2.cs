@@ -1508,10 +1508,10 @@ namespace Melissa.ViewModel
 
             if (modbusMelissa.Func0x41.WriteCommunicationInterfacesAndProtocols(new List<IdentificatorInteface>(), new List<IdentificatorProtocol>() { ipProt }) == MB_ErrorCodes.NO_ERROR)
             {
-                // The IP is stored as a uint. BitConverter gives its bytes in machine order
-                // (little-endian on Windows), and they are joined as dotted text.
-                var ipBatesArr = BitConverter.GetBytes(SettingsProtocols.EthernetSettings.IpAddress);
-                string ipstr = string.Join<byte>(".", ipBatesArr);
+                // The IP is stored as a uint with the first octet in its most significant byte,
+                // so the octets are taken from the high byte down and joined as dotted text.
+                var ip = SettingsProtocols.EthernetSettings.IpAddress;
+                string ipstr = string.Join(".", ip >> 24, (ip >> 16) & 0xFF, (ip >> 8) & 0xFF, ip & 0xFF);
                 modbusMelissa.StopUpdate();
 
                 modbusMelissa.WaitRestartDevice(
