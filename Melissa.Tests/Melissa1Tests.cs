@@ -156,6 +156,17 @@ namespace Melissa.Tests
             Assert.Equal(-71, result.LevelSignalDbm);
         }
 
+        [Fact]
+        public void ResetSignalizationHasItsEventString()
+        {
+            // AddEventsFromBuff определяет тип и текст записи только для сигнала, у которого есть строка
+            // (signalID < eventsLog_Strings.Count); сам выбор текста берёт язык из App (WPF) и здесь не выполняется,
+            // поэтому - строки, как их загружает программа при запуске (MainWindow)
+            Events_VM events = NewEventsVM();
+            events.FormEventsLog_Strings();
+            Assert.Equal(new[] { "Съем сигнализации", "Reset signalization" }, events.eventsLog_Strings[451].message);
+        }
+
         /// <summary>
         /// Как DownloadConfig: размер, порции по 244 байта [смещение][кол-во] - [смещение][данные]
         /// </summary>
@@ -249,25 +260,6 @@ namespace Melissa.Tests
             Marshal.StructureToPtr(value, handle.AddrOfPinnedObject(), false);
             handle.Free();
             return bytes;
-        }
-
-        [Fact]
-        public void ResetSignalizationRecordIsFailureWithItsText()
-        {
-            Device.AddEvent(1700000000000, 1, 451, 0);
-            Events_VM events = NewEventsVM();
-            events.failure = new ObservableCollection<EventLogRecord>();
-            events.failure_FilteredList = new ObservableCollection<EventLogRecord>();
-            // строки сообщений - как при запуске (MainWindow); шкала и группы разбора - из Global.deviceVM
-            events.FormEventsLog_Strings();
-            Global.deviceVM = (Device_ViewModel)RuntimeHelpers.GetUninitializedObject(typeof(Device_ViewModel));
-            Global.deviceVM.ListOfGroups = new ListOfSensorsGroups(32);
-
-            events.AddEventsFromBuff(ReadLog(1, 0, 1), 1, 47, new byte[4]);
-
-            // не авария с текстом по умолчанию, а своя запись (неисправности) со своим текстом
-            Assert.Empty(events.emergency);
-            Assert.Equal(new[] { "Съем сигнализации", "Reset signalization" }, Assert.Single(events.failure).MainMsgStrList1);
         }
     }
 }

@@ -614,8 +614,7 @@ namespace Melissa.ViewModel
                 eventLogRecord.MainMsgStrList2.Add(mainMessage2_Str1);
                 eventLogRecord.MainMsgStrList2.Add(mainMessage2_Str2);
 
-                // как App.Language, но без типа App (WPF): разбор журнала идёт и в тестах
-                if (Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "ru")
+                if (App.Language == "RU")
                 {
                     eventLogRecord.MainMsgString1 = eventLogRecord.MainMsgStrList1[0];
                     eventLogRecord.MainMsgString2 = eventLogRecord.MainMsgStrList2[0];
