@@ -68,7 +68,7 @@ namespace Melissa
             string[] ports = SerialPort.GetPortNames();
 
             // Заполнение всех доступных com портов
-            if (ComPortCombo.Items == null || ComPortCombo.Items.Count == 0)
+            if (ComPortCombo.Items == null)
                 return;
 
             // The selected port name is captured before the list is cleared, so it can be selected
@@ -718,10 +718,10 @@ namespace Melissa
                     // byte first as BitConverter lays it out on this platform, so the CRC runs
                     // over fileLen - 2 bytes and is compared byte by byte against the tail. For a
                     // 100-byte file, bytes 0..97 are hashed and bytes 98 and 99 are checked.
-                    byte[] crcBytes = BitConverter.GetBytes(crc16.crc16(bytes, fileLen - 2));
+                    byte[] crcBytes = BitConverter.GetBytes(crc16.crc16(bytes, fileLen >= 2 ? fileLen - 2 : 0));
                     // On a mismatch, nothing past this point runs. Containers, MelissaData and the
                     // view are left as they were, and only the error dialog is shown.
-                    if (bytes[fileLen - 2] != crcBytes[0] || bytes[fileLen - 1] != crcBytes[1])
+                    if (fileLen < 2 || bytes[fileLen - 2] != crcBytes[0] || bytes[fileLen - 1] != crcBytes[1])
                     {
                         // Invoke goes through the dispatcher, so the dialog is shown on the UI
                         // thread whichever thread reached this point. The null-conditional skips

@@ -3245,15 +3245,15 @@ namespace Melissa.ViewModel
         /// <summary>
         /// The last two bytes of the file must be the CRC16 of everything before them, low byte
         /// first as BitConverter gives it. Only files whose first byte is 2 (version 2) are
-        /// accepted. A file shorter than 2 bytes throws.
+        /// accepted. A file shorter than 2 bytes is refused.
         /// </summary>
         public bool ApplyConfig(string path)
         {
             byte[] configBuff = File.ReadAllBytes(path);
             uint length = (uint)configBuff.Length;
             Crc crcFunc = new Crc();
-            byte[] crcBuffer = BitConverter.GetBytes(crcFunc.crc16(configBuff, length - 2));
-            if (configBuff[length - 2] != crcBuffer[0] || configBuff[length - 1] != crcBuffer[1])
+            byte[] crcBuffer = BitConverter.GetBytes(crcFunc.crc16(configBuff, length >= 2 ? length - 2 : 0));
+            if (length < 2 || configBuff[length - 2] != crcBuffer[0] || configBuff[length - 1] != crcBuffer[1])
             {
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
