@@ -286,7 +286,7 @@ namespace Melissa
                     DO2Val = true;
                 }
 
-                SetDO3Diod(DO3_val == 0);
+                SetDO3Diod(DO3_val != 0);
             }
         }
 
