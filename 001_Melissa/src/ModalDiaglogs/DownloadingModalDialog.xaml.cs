@@ -57,6 +57,8 @@ namespace Melissa.ModalDiaglogs
             InitializeComponent();
             TextMessage.Text = message;
             ProgressDownload.Value = 0;
+            // Closing before the work ends counts as a cancel; the window closes once the function returns.
+            this.Closing += (sender, e) => { if (DialogResult == null) { e.Cancel = true; Cancel(); } };
         }
         private DownloadingModalDialog(string header, string message, Func<Action<uint, uint>, Func<bool>, int> func):this(header,
             message)
