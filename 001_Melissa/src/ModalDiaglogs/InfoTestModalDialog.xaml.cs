@@ -40,6 +40,8 @@ namespace Melissa.ModalDiaglogs
             dialog.Owner = Application.Current.MainWindow;
             dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             dialog.result = result;
+            dialog.DataContext = null;
+            dialog.DataContext = dialog;
             dialog.pathFile = pathFile;
             if (testMode == TestMode.Sensors)
             {
