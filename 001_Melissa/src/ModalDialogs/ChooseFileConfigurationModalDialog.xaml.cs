@@ -19,13 +19,13 @@ namespace Melissa.ModalDialogs
         }
 
         /// <summary>
-        /// Blocks until one of the click handlers sets DialogResult; the returned object is
-        /// whatever that handler stored.
+        /// Blocks until the window closes; the returned object is whatever a click handler
+        /// stored, or a cancelled configuration if none was stored.
         /// </summary>
         public FileConfiguration ShowDialogModal()
         {
             ShowDialog();
-            return fileConfiguration;
+            return fileConfiguration ?? new FileConfiguration(DialogResultCode.Cancel);
         }
 
         /// <summary>
