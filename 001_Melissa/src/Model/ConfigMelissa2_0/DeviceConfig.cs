@@ -52,9 +52,11 @@ namespace Melissa.Model.ConfigMelissa2_0
                 if (result != CfgResultCode.SUCCESS)
                     return result;
 
-                // Header.ToByteArray also stamps LastModified with the current time, which
-                // overwrites the timestamp just read.
+                // Header.ToByteArray also stamps LastModified with the current time, so the
+                // timestamp just read is restored afterwards.
+                var lastModified = Header.LastModified;
                 currentOffset += Header.ToByteArray(Header.Version).Length;
+                Header.LastModified = lastModified;
 
                 // DeviceSettings
                 result = DeviceSettings.FromByteArray(data, currentOffset, data.Length - currentOffset);
