@@ -51,12 +51,15 @@ namespace Melissa.Tests
         [Fact]
         public void ConfigFileRoundTrips()
         {
-            byte[] file = Config("Щит 7").ToByteArray(1);
+            var config = Config("Щит 7");
+            config.Header.ProjectName = new string('П', 30);       // 60 байт UTF-8 в поле из 50
+            byte[] file = config.ToByteArray(1);
             var read = new DeviceConfig();
 
             Assert.Equal(CfgResultCode.SUCCESS, read.FromByteArray(file, 0, file.Length));
             Assert.Equal(("Щит 7", "BT 7", "Ввод 1", 7001u), (read.DeviceSettings.DeviceName, read.DeviceSettings.BluetoothName,
                 read.GroupSensorsSettings.GroupParametersArray[0].GroupName, read.SensorsSettings.SensorParametersArray[1].SerialNumber));
+            Assert.Equal(new string('П', 25), read.Header.ProjectName);
             // разделы после заголовка (в нём время записи) - байт в байт
             Assert.Equal(file.Skip(164).SkipLast(2), read.ToByteArray(1).Skip(164).SkipLast(2));
             Assert.NotEqual(CfgResultCode.SUCCESS, new DeviceConfig().FromByteArray(file.Take(1000).ToArray(), 0, 1000));

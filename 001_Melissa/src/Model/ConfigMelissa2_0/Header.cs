@@ -147,13 +147,14 @@ namespace Melissa.Model.ConfigMelissa2_0
         }
 
         /// <summary>
-        /// Zero-pads the string to length bytes; an encoding longer than length makes CopyTo throw,
+        /// Zero-pads the string to length bytes; an encoding longer than length is cut to length,
         /// and a multibyte UTF-8 character can be cut.
         /// </summary>
         private byte[] GetFixedLengthBytes(string value, int length)
         {
             var bytes = new byte[length];
-            Encoding.UTF8.GetBytes(value).CopyTo(bytes, 0);
+            var encoded = Encoding.UTF8.GetBytes(value);
+            Array.Copy(encoded, bytes, Math.Min(encoded.Length, length));
             return bytes;
         }
     }
