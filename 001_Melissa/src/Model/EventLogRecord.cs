@@ -144,10 +144,9 @@ namespace Melissa.Model
             this.shouldBlink = false;
         }
         /// <summary>
-        /// Copies identity, time, signal and state, but gives paramList a fresh zeroed array of 10
+        /// Copies identity, time, signal and state, but gives paramList a fresh zeroed array of 11
         /// elements and empty message lists, so message texts and parameters are not carried over.
-        /// UpdateMessage and ChangeMessage read paramList[10], which throws on this 10-element
-        /// array.
+        /// UpdateMessage and ChangeMessage read paramList[10], which this 11-element array holds.
         /// </summary>
         public EventLogRecord(EventLogRecord eventLog)
         {
@@ -158,7 +157,7 @@ namespace Melissa.Model
             this.SignType = eventLog.SignType;
             this.signalID = eventLog.signalID;
             this.ParamMask = eventLog.ParamMask;
-            this.paramList = new uint[10];
+            this.paramList = new uint[11];
             this.evType = eventLog.evType;
             this.langList = new List<string>();
             this.sensorsNumStrList = new List<string>(2);
@@ -313,6 +312,7 @@ namespace Melissa.Model
             paramList[10] = Global.deviceVM.IsCelsiumScale ? (uint)((paramList[10] - 32) / 1.8f) : (uint)(paramList[10] * 9 / 5 + 32);
             // The byte cast truncates: a Fahrenheit result above 255 (from an input above 123)
             // wraps.
+            int shownMaxTemp = Global.deviceVM.IsCelsiumScale ? (int)((maxSensorTemp - 32) / 1.8f) : maxSensorTemp * 9 / 5 + 32;
             maxSensorTemp = Global.deviceVM.IsCelsiumScale ? (byte)((maxSensorTemp - 32) / 1.8f) : (byte)(maxSensorTemp * 9 / 5 + 32);
 
             //если тепл сигнализация g = 1, d = 42, t = 65, T = 65°C, t = 20 мин.
@@ -356,8 +356,8 @@ namespace Melissa.Model
                 str2 = groupNameEN + ": Sensor " + (paramList[1] + 1).ToString() + sensorStrEng;
 
 
-                str3 = "T=" + maxSensorTemp.ToString() + "°"+ temperSymbol + ",t=" + activeTime.ToString() + " мин";
-                str4 = "T=" + maxSensorTemp.ToString() + "°" + temperSymbol + ",t=" + activeTime.ToString() + " min";
+                str3 = "T=" + shownMaxTemp.ToString() + "°"+ temperSymbol + ",t=" + activeTime.ToString() + " мин";
+                str4 = "T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ",t=" + activeTime.ToString() + " min";
             }
 
             //ВНИМАНИЕ/АВАРИЯ ГРУППА: ДАТЧИК - Диф. тепловая защита - dTmax=..°F. dT=.....°F,t=.... мин
@@ -365,10 +365,10 @@ namespace Melissa.Model
             {
                 this.evType = EventType.WARNING;
                 str1 = groupNameRU + ": Датчик " + (paramList[1] + 1).ToString() + " - Диф. тепловая защита - dTmax=" + paramList[10].ToString() + " °" + temperSymbol;
-                str3 = " dT=" + paramList[3].ToString() + " °" + temperSymbol + ", T=" + maxSensorTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " мин";
+                str3 = " dT=" + paramList[3].ToString() + " °" + temperSymbol + ", T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " мин";
 
                 str2 = groupNameEN + ": Sensor " + (paramList[1] + 1).ToString() + " - Relative overheat - dTmax=" + paramList[10].ToString() + " °" + temperSymbol;
-                str4 = " dT=" + paramList[3].ToString() + " °" + temperSymbol + ", T=" + maxSensorTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " min";
+                str4 = " dT=" + paramList[3].ToString() + " °" + temperSymbol + ", T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " min";
             }
 
             //ВНИМАНИЕ ГРУППА: ДАТЧИК - потеря связи t=... мин
@@ -449,6 +449,7 @@ namespace Melissa.Model
             string temperSymbol = Global.deviceVM.IsCelsiumScale ? "C" : "F";
             // Example for Fahrenheit: 65 becomes 65*9/5+32 = 149. A source above 123 overflows the
             // byte.
+            int shownMaxTemp = Global.deviceVM.IsCelsiumScale ? maxSensorTemp : maxSensorTemp * 9 / 5 + 32;
             maxSensorTemp = Global.deviceVM.IsCelsiumScale ? maxSensorTemp : (byte)(maxSensorTemp * 9 / 5 + 32);
 
             //если тепл сигнализация g = 1, d = 42, t = 65, T = 65°C, t = 20 мин.
@@ -490,8 +491,8 @@ namespace Melissa.Model
                 str2 = groupNameEN + ": Sensor " + (paramList[1] + 1).ToString() + sensorStrEng;
 
 
-                str3 = "T=" + maxSensorTemp.ToString() + "°" + temperSymbol + ",t=" + activeTime.ToString() + " мин";
-                str4 = "T=" + maxSensorTemp.ToString() + "°" + temperSymbol + ",t=" + activeTime.ToString() + " min";
+                str3 = "T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ",t=" + activeTime.ToString() + " мин";
+                str4 = "T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ",t=" + activeTime.ToString() + " min";
             }
 
             //ВНИМАНИЕ/АВАРИЯ ГРУППА: ДАТЧИК - Диф. тепловая защита - dTmax=..°F. dT=.....°F,t=.... мин
@@ -499,10 +500,10 @@ namespace Melissa.Model
             {
                 this.evType = EventType.WARNING;
                 str1 = groupNameRU + ": Датчик " + (paramList[1] + 1).ToString() + " - Диф. тепловая защита - dTmax=" + paramList[10].ToString() + " °" + temperSymbol;
-                str3 = " dT=" + paramList[3].ToString() + " °" + temperSymbol + ", T=" + maxSensorTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " мин";
+                str3 = " dT=" + paramList[3].ToString() + " °" + temperSymbol + ", T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " мин";
 
                 str2 = groupNameEN + ": Sensor " + (paramList[1] + 1).ToString() + " - Relative overheat - dTmax=" + paramList[10].ToString() + " °" + temperSymbol;
-                str4 = " dT=" + paramList[3].ToString() + " °" + temperSymbol + ", T=" + maxSensorTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " min";
+                str4 = " dT=" + paramList[3].ToString() + " °" + temperSymbol + ", T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " min";
             }
 
             //ВНИМАНИЕ ГРУППА: ДАТЧИК - потеря связи t=... мин
