@@ -1840,6 +1840,19 @@ namespace Melissa.Model
                         task = ModbusTask.SENSORS_REQUEST;
                         break;
 
+                    case ModbusTask.READ_DEVICE_TIME:
+                        taskNoneCount = 0;
+                        if (this.modbus.ReadHoldingRegisters(264, 9, out byte[] timeResp) == MB_ErrorCodes.NO_ERROR
+                            && timeResp != null && timeResp.Length == 18)
+                        {
+                            hasConnection = true;
+                            Array.Copy(timeResp, deviceTime, 18);
+                        }
+                        CompletedTask = ModbusTask.READ_DEVICE_TIME;
+                        task = ModbusTask.SENSORS_REQUEST;
+                        CompleteTaskEvent?.Invoke();
+                        break;
+
                     case ModbusTask.NONE:
                         taskNoneCount++;
                         if (taskNoneCount >= 3)
@@ -1949,6 +1962,17 @@ namespace Melissa.Model
                    bufferReceived: out byte[] registers) == MB_ErrorCodes.NO_ERROR)
             {
                 Global.deviceVM.AccessLevel = registers[1];
+            }
+
+            if (Global.deviceVM.AccessLevel == 0)
+            {
+                Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    Global.mainWindow_VM.CloseModalDialog();
+                    Global.mainWindow_VM.ShowModalDialog("m_IncorrectPassword");
+                }));
+
+                return false;
             }
 
             hasConnection = true;

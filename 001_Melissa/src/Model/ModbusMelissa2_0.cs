@@ -801,6 +801,11 @@ namespace Melissa.Model
 
             if (ReadWords(297, 1, out ushort[] access) == MB_ErrorCodes.NO_ERROR)
                 Global.deviceVM_2.AccessLevel = (byte)access[0];
+            if (Global.deviceVM_2.AccessLevel == 0)
+            {
+                ShowMessage("m_IncorrectPassword");
+                return false;
+            }
             return true;
         }
 
