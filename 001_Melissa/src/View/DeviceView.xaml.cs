@@ -972,7 +972,7 @@ namespace Melissa.View
                         }
                         else
                         {
-                            NotBindedSensorsView.Children.Insert(index, sensorControl);
+                            NotBindedSensorsView.Children.Insert(Math.Min(index, NotBindedSensorsView.Children.Count), sensorControl);
                         }
 
                     }
@@ -1674,6 +1674,7 @@ namespace Melissa.View
                 SensorsGroupControl.dragStartedGroupControl.Margin = new Thickness((int)p.X, (int)p.Y, 0, 0);
 
                 droppedSensGroupControl = SensorsGroupControl.dragStartedGroupControl;
+                moveGroupsCalls = 0;
                 MoveGroups(SensorsGroupControl.dragStartedGroupControl);
             }
 
@@ -1994,6 +1995,7 @@ namespace Melissa.View
                 Global.eventsVM.StopThreadPoll();
                 Global.deviceVM.GetArchiveMeasure();
                 Global.eventsVM.StartThreadPoll();
+                return;
             }
             Global.deviceVM.ExportPlotToCsv();
         }

@@ -2049,13 +2049,14 @@ namespace Melissa.View
         private void ExportPlotToCsv(object sender, RoutedEventArgs e)
         {
             // Without a downloaded archive, a download is requested first, with the poll paused
-            // only around the request. The export is then attempted anyway.
+            // only around the request, and the export waits for the next press.
             if (Global.eventsVM_2.isArchiveMeasureDownloaded == false)
             {
                 Global.mainWindow_VM.ShowModalDialog("m_NeedArchiveMeasure");
                 Global.eventsVM_2.StopThreadPoll();
                 Global.deviceVM_2.GetArchiveMeasure();
                 Global.eventsVM_2.StartThreadPoll();
+                return;
             }
             Global.deviceVM_2.ExportPlotToCsv();
         }
