@@ -625,6 +625,11 @@ namespace Melissa.View
 
             else
             {
+                if (pressedBtnIndex == 5)
+                {
+                    ClickPanelBtn(FkikBtn, null);
+                    if (pressedBtnIndex == 5) return;
+                }
                 pressedBtnIndex = clickedBtnIndex;
                 TestConfigBlock.Visibility = Visibility.Collapsed;
 

@@ -661,6 +661,11 @@ namespace Melissa.View
             }
             else
             {
+                if (pressedBtnIndex == 5)
+                {
+                    ClickPanelBtn(FkikBtn, null);
+                    if (pressedBtnIndex == 5) return;
+                }
                 pressedBtnIndex = i;
                 TestConfigBlock.Visibility = Visibility.Collapsed;
                 //настройки фкик. Получаем FkikSettings кнопки, сэйвим. 
@@ -1008,7 +1013,7 @@ namespace Melissa.View
                             }
                             else
                             {
-                                NotBindedSensorsView.Children.Insert(insertPosition, sensorControl);
+                                NotBindedSensorsView.Children.Insert(Math.Min(insertPosition, NotBindedSensorsView.Children.Count), sensorControl);
                             }
                         }
                     }
@@ -2100,27 +2105,37 @@ namespace Melissa.View
         private void ImportConfigButton_Click(object sender, RoutedEventArgs e)
         {
             Global.eventsVM_2.IsNeedStopForTime = true;
-            OpenFileDialog openFileDialog = new OpenFileDialog();
-            openFileDialog.Filter = "CFG (*.cfg)|*.cfg|All files (*.*)|*.*";
-
-            if (openFileDialog.ShowDialog() == true)
+            try
             {
-                byte[] importConfigFromFile = File.ReadAllBytes(openFileDialog.FileName);
-                // The whole file is parsed into the device config. In emulation, the temp config
-                // is filled from the same bytes too.
-                Global.deviceVM_2.DeviceConfig.FromByteArray(importConfigFromFile, 0, importConfigFromFile.Length);
-                if (Global.IsEmulation)
+                OpenFileDialog openFileDialog = new OpenFileDialog();
+                openFileDialog.Filter = "CFG (*.cfg)|*.cfg|All files (*.*)|*.*";
+
+                if (openFileDialog.ShowDialog() == true)
                 {
-                    Global.deviceVM_2.TempDeviceConfig.FromByteArray(importConfigFromFile, 0, importConfigFromFile.Length);
+                    byte[] importConfigFromFile = File.ReadAllBytes(openFileDialog.FileName);
+                    // The whole file is parsed into the device config. In emulation, the temp config
+                    // is filled from the same bytes too.
+                    Global.deviceVM_2.DeviceConfig.FromByteArray(importConfigFromFile, 0, importConfigFromFile.Length);
+                    if (Global.IsEmulation)
+                    {
+                        Global.deviceVM_2.TempDeviceConfig.FromByteArray(importConfigFromFile, 0, importConfigFromFile.Length);
+                    }
+                    // The groups are cleared before being rebuilt from the imported config, and the
+                    // old controls are removed, so nothing from the previous layout remains.
+                    Global.deviceVM_2.ListOfGroups.Clear();
+                    Global.deviceVM_2.InitModelFromConfig(Global.deviceVM_2.DeviceConfig);
+                    GroupsGrid.Children.Clear();
+                    ViewGroups(Global.deviceVM_2.ListOfGroups);
                 }
-                // The groups are cleared before being rebuilt from the imported config, and the
-                // old controls are removed, so nothing from the previous layout remains.
-                Global.deviceVM_2.ListOfGroups.Clear();
-                Global.deviceVM_2.InitModelFromConfig(Global.deviceVM_2.DeviceConfig);
-                GroupsGrid.Children.Clear();
-                ViewGroups(Global.deviceVM_2.ListOfGroups);
             }
-            Global.eventsVM_2.IsNeedStopForTime = false;
+            catch (Exception ex)
+            {
+                Global.Logger.Error(ex.Message);
+            }
+            finally
+            {
+                Global.eventsVM_2.IsNeedStopForTime = false;
+            }
         }
 
         private void ScalingTempEdit_BttnClick(object sender, RoutedEventArgs e)
