@@ -128,28 +128,28 @@ namespace Melissa.View
         
         private int GetRowIndex(int y)
         {
-            // The divisor uses only half the margin, so the drop zone of a cell is narrower than
-            // its pitch. For example, y = 480 gives 480 / (220 + 15) = row 2.
-            return (y - MARGIN_TOP_FIRST) / (CELL_HEIGHT + MARGIN_TOP/2);
+            // The divisor matches the placement pitch. For example, y = 480 gives
+            // 480 / (220 + 30) = row 1.
+            return (y - MARGIN_TOP_FIRST) / (CELL_HEIGHT + MARGIN_TOP);
         }
         private int GetColumnIndex(int x)
         {
-            // Same half-margin rule as for rows. For example, x = 450 gives 450 / (186 + 15) =
+            // Same rule as for rows. For example, x = 450 gives 450 / (186 + 30) =
             // column 2.
-            return (x - MARGIN_LEFT_FIRST) / (CELL_WIDTH + MARGIN_LEFT/2);
+            return (x - MARGIN_LEFT_FIRST) / (CELL_WIDTH + MARGIN_LEFT);
         }
 
         // смещение относительно начала координат
         private int GetDeltaX(int x)
         {
             // Distance into the computed column. SetPostitionOfGroup compares it with MARGIN_LEFT
-            // to choose insertion before or after the target. For example, x = 450 gives 450 % 201
-            // = 48.
-            return (x - MARGIN_LEFT_FIRST) % (CELL_WIDTH + MARGIN_LEFT/2);
+            // to choose insertion before or after the target. For example, x = 450 gives 450 % 216
+            // = 18.
+            return (x - MARGIN_LEFT_FIRST) % (CELL_WIDTH + MARGIN_LEFT);
         }
         private int GetDeltaY(int y)
         {
-            return (y - MARGIN_TOP_FIRST) % (CELL_HEIGHT + MARGIN_TOP/2);
+            return (y - MARGIN_TOP_FIRST) % (CELL_HEIGHT + MARGIN_TOP);
         }
 
         /// <summary>
@@ -257,6 +257,8 @@ namespace Melissa.View
                         SetPositionByIndex(currentRowIndex, currentColIndex, sensControl);
                     sensControl = nextCell;
                    
+                    if (sensControl == null)
+                        break;
                     if (currentColIndex == cellsList[currentRowIndex].Count - 1 && sensControl != null)
                     {
                         AddColumn();
@@ -283,6 +285,8 @@ namespace Melissa.View
                         SetPositionByIndex(currentRowIndex, currentColIndex, sensControl);
                     sensControl = nextCell;
 
+                    if (sensControl == null)
+                        break;
                     if (currentRowIndex == cellsList.Count - 1 && sensControl != null)
                     {
                         AddRow();
@@ -353,6 +357,8 @@ namespace Melissa.View
                                 {
                                     // Neighbours are shifted before the control's old cell is
                                     // cleared. The shift chain may pass through that old cell.
+                                    if (colIndex + 1 == columnsCount)
+                                        AddColumn();
                                     MoveColumns(rowIndex, colIndex+1, 1, 1);
 
                                     x = GetXPos(colIndex + 1);
@@ -363,6 +369,7 @@ namespace Melissa.View
                                     sensGroupControl.rowIndex = rowIndex;
 
                                     cellsList[rowIndex][colIndex+1].sensGroupControl = sensGroupControl;
+                                    cellsList[rowIndex][colIndex+1].isEmpty = false;
 
                                     sensGroupControl.Margin = new Thickness(x, y, 0, 0);
 
@@ -391,6 +398,8 @@ namespace Melissa.View
                             // Same before/after rule as for columns, measured against MARGIN_TOP.
                             if (deltaY > MARGIN_TOP)
                             {
+                                if (rowIndex + 1 == rowsCount)
+                                    AddRow();
                                 MoveRows(rowIndex+1, colIndex, 1 , 1);
 
                                 x = GetXPos(colIndex);
@@ -401,6 +410,7 @@ namespace Melissa.View
                                 sensGroupControl.rowIndex = rowIndex + 1;
 
                                 cellsList[rowIndex + 1][colIndex].sensGroupControl = sensGroupControl;
+                                cellsList[rowIndex + 1][colIndex].isEmpty = false;
 
                                 sensGroupControl.Margin = new Thickness(x, y, 0, 0);
                             }
@@ -430,9 +440,11 @@ namespace Melissa.View
                     x = GetXPos(colIndex);
                     y = GetYPos(rowIndex);
 
-                    cellsList[sensGroupControl.rowIndex][sensGroupControl.columnIndex].isEmpty = true;
+                    ClearCell(sensGroupControl.rowIndex, sensGroupControl.columnIndex);
                     sensGroupControl.columnIndex = colIndex;
                     sensGroupControl.rowIndex = rowIndex;
+                    cellsList[rowIndex][colIndex].isEmpty = false;
+                    cellsList[rowIndex][colIndex].sensGroupControl = sensGroupControl;
 
                     sensGroupControl.Margin = new Thickness(x,y,0,0);
                 }
@@ -453,9 +465,11 @@ namespace Melissa.View
                 x = GetXPos(colIndex);
                 y = GetYPos(rowIndex);
 
-                cellsList[sensGroupControl.rowIndex][sensGroupControl.columnIndex].isEmpty = true;
+                ClearCell(sensGroupControl.rowIndex, sensGroupControl.columnIndex);
                 sensGroupControl.columnIndex = colIndex;
                 sensGroupControl.rowIndex = rowIndex;
+                cellsList[rowIndex][colIndex].isEmpty = false;
+                cellsList[rowIndex][colIndex].sensGroupControl = sensGroupControl;
 
                 sensGroupControl.Margin = new Thickness(x, y, 0, 0);
             }
