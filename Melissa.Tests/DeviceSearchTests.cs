@@ -87,6 +87,7 @@ namespace Melissa.Tests
                     Assert.Equal((20, 4), (data.SensorsCount, data.GroupCount));
                     Assert.Equal("2.3.4", data.FirmwareVersionStr);
                     Assert.Equal("03.11", data.DateTimeStartExplStr);
+                    Assert.Equal("05.11", data.DateTimeWarantyStr);     // гарантия 24 месяца
                     Assert.Equal(4, status[16]);
                 }
                 finally

@@ -868,13 +868,14 @@ namespace Melissa.Model
                 //месяц в битах 0..11, год в битах 12..15
                 int month = ByteConvert.GetValFromBits(info[2], 0, 12);
                 int year = ByteConvert.GetValFromBits(info[2], 12, 4);
+                int warantyMonths = month + Global.WARANTY_DATE - 1;
                 melissaData = new MelissaBaseData
                 {
                     SerialNumber = info[1],
                     NameStr = config.DeviceSettings.DeviceName,
                     FirmwareVersionStr = $"{version.Major}.{version.Minor}.{version.Patch}",
                     DateTimeStartExplStr = string.Format("{0:d2}.{1}", year, month),
-                    DateTimeWarantyStr = string.Format("{0:d2}.{1}", year, month + Global.WARANTY_DATE),
+                    DateTimeWarantyStr = string.Format("{0:d2}.{1}", year + warantyMonths / 12, warantyMonths % 12 + 1),
                     SensorsCount = config.GroupSensors.TotalSensors,
                     GroupCount = config.GroupSensors.GroupCount
                 };

@@ -248,9 +248,10 @@ namespace Melissa.ViewModel
                 int year = ByteConvert.GetValFromBits(dateTimeVal, 12, 4);
 
                 melissaBaseData.DateTimeStartExplStr = string.Format("{0:d2}.{1}", year, month);
-                // The warranty string adds WARANTY_DATE straight to the month number with no carry
-                // into the year. With month 5 and WARANTY_DATE 24 the result is "03.29".
-                melissaBaseData.DateTimeWarantyStr = string.Format("{0:d2}.{1}", year, month + Global.WARANTY_DATE);
+                // The warranty string adds WARANTY_DATE to the month number and carries whole
+                // years into the year. With month 5 and WARANTY_DATE 24 the result is "05.5".
+                var warantyMonths = month + Global.WARANTY_DATE - 1;
+                melissaBaseData.DateTimeWarantyStr = string.Format("{0:d2}.{1}", year + warantyMonths / 12, warantyMonths % 12 + 1);
                 var /*name*/  StartOffsetName = 2;
                 // This reads the word just before the data block, so offsetData must be at least 2
                 // or the index goes negative.
@@ -355,7 +356,8 @@ namespace Melissa.ViewModel
                 int year = ByteConvert.GetValFromBits(dateTimeVal, 12, 4);
 
                 melissaBaseData.DateTimeStartExplStr = string.Format("{0:d2}.{1}", year, month);
-                melissaBaseData.DateTimeWarantyStr = string.Format("{0:d2}.{1}", year, month + Global.WARANTY_DATE);
+                var warantyMonths = month + Global.WARANTY_DATE - 1;
+                melissaBaseData.DateTimeWarantyStr = string.Format("{0:d2}.{1}", year + warantyMonths / 12, warantyMonths % 12 + 1);
                 var /*name*/  StartOffsetName = 2;
                 var headerWord = ByteConvert.ReadUInt16FromBuff(buff, offsetData - 2);
                 melissaBaseData.SensorsCount = buff[offsetData];
