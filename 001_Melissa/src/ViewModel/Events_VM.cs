@@ -1827,11 +1827,6 @@ namespace Melissa.ViewModel
                             shouldBlinkBlue = true;
                             break;
                         }
-                        else
-                        {
-                            isWarning = false;
-                            shouldBlinkBlue = false;
-                        }
                     }
                 }
 

@@ -1944,11 +1944,6 @@ namespace Melissa.ViewModel
                             shouldBlink_Warning_group = true;
                             break;
                         }
-                        else
-                        {
-                            isWarning_group = false;
-                            shouldBlink_Warning_group = false;
-                        }
                     }
                 }
                 // Word 8 starts at signal 128, so this is the group's relative overheat signal.
