@@ -141,8 +141,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         _journalList.Add(record.RecorderNumber, record);
                         newRecondContAdd++;
                     }
-                    // Records are stepped at 221 bytes each, independent of COUNT_BYTE.
-                    newRecondOffset += 221;
+                    // Records are stepped at COUNT_BYTE bytes each.
+                    newRecondOffset += (int)RecordJournaSignalizatoin.COUNT_BYTE;
                 }
                 catch (Exception ex)
                 {
