@@ -891,15 +891,15 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
 		public override void ReadFastSettingsFromDevice(ref ITransport serialPort, uint addrMb)
 		{
-			uint[] array = new uint[147];
+			uint[] array = fastsettings;
 			// The read goes through the given port and bus address, with a 1000 ms timeout and 3
 			// attempts.
-			byte[] array2 = modbusTransport.SendRequestToPort(ref serialPort, addrMb, MB_Functions.MB_READ_HOLDING_REGISTERS, 783, 2, null, 1000, 3);
+			byte[] array2 = modbusTransport.SendRequestToPort(ref serialPort, addrMb, MB_Functions.MB_READ_HOLDING_REGISTERS, 790, 1, null, 1000, 3);
 			if (array2 == null)
 			{
 				throw new Exception("recive group 0x0311 error");
 			}
-			array[16] = (uint)Modbus.Utility.Convert.GetDWord(array2, 0);
+			array[22] = (uint)Modbus.Utility.Convert.GetDWord(array2, 0);
 		}
 
 		public override bool SetUst(int idUstt, int val)
@@ -1457,6 +1457,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 			bool[] array = new bool[COUNT_BOS];
 			int address = 308;
 			byte[] array2 = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)address, (int)Math.Ceiling((double)COUNT_BOS / 16.0));
+			if (array2 == null)
+			{
+				return null;
+			}
 			for (int i = 0; i < COUNT_BOS; i++)
 			{
 				int num = i / 8;
@@ -1470,6 +1474,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 			bool[] array = new bool[COUNT_DIODS];
 			int address = 309;
 			byte[] array2 = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)address, (int)Math.Ceiling((double)COUNT_DIODS / 16.0));
+			if (array2 == null)
+			{
+				return null;
+			}
 			for (int i = 0; i < COUNT_DIODS; i++)
 			{
 				int num = i / 8;
@@ -1483,6 +1491,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 			bool[] array = new bool[COUNT_BIS];
 			int address = 311;
 			byte[] array2 = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)address, (int)Math.Ceiling((double)COUNT_BIS / 16.0));
+			if (array2 == null)
+			{
+				return null;
+			}
 			for (int i = 0; i < COUNT_BIS; i++)
 			{
 				int num = i / 8;
@@ -1510,6 +1522,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 			// min, max.
 			int address = 4352 + numAos * 96;
 			byte[] array = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)address, 96);
+			if (array == null)
+			{
+				return null;
+			}
 			adcChanelsData.constVal = Modbus.Utility.Convert.GetFloat(array, 0);
 			Garmonica garmonica = new Garmonica();
 			garmonica.curVal = Modbus.Utility.Convert.GetFloat(array, 4);
@@ -1853,9 +1869,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 					array2[1]
 				};
 				byte[] array4 = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fC, array3.Length, array3, 10000);
-				if (array4 == null || array4.Length == 0)
+				if (array4 == null || array4.Length < 18)
 				{
-					// One empty or missing reply discards everything fetched so far and returns
+					// One empty, short or missing reply discards everything fetched so far and returns
 					// null.
 					return null;
 				}
