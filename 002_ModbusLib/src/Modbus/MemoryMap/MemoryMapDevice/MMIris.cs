@@ -865,7 +865,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var data = Convert.GetDWord(val);
             ushort addr = IvaUst.GetAddrSetting(idUst);
             int reg = 1;
-            if (idUst == IvaIdUst.IVA_ID_SET_U1n || idUst == IvaIdUst.IVA_ID_SET_U1n)
+            if (idUst == IvaIdUst.IVA_ID_SET_U1n || addr == 0x380 || addr == 0x382 || addr == 0x384 || addr == 0x386 || addr == 0x3D0 || addr == 0x3D2 || addr == 0x3D4)
                 reg = 2;
             byte[] buff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, addr, reg, data);
             // A reply starting FF FF 80 is treated as a device refusal and reported as false. A
@@ -1143,7 +1143,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override void SetPoFlags(bool[] maskEdit, bool[] maskVal)
         {
             int addr = 0x384;
-            var val = GetMaskFlagPO();
+            var val = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 2);
             if (val == null) return;
             // This is a read-modify-write. Only bits 0 to 5 selected by maskEdit change, and every
             // other bit keeps the value just read. maskEdit and maskVal need at least 6 items.
@@ -1172,7 +1172,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override void SetOscPoFlags(bool[] maskEdit, bool[] maskVal)
         {
             int addr = 0x380;
-            var val = GetMaskFlagOscPO();
+            var val = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 2);
             if (val == null) return;
             int res = Convert.GetDWord(val, 0);
             for (int i = 0; i < 6; i++)
@@ -1390,9 +1390,11 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // Each channel's data block takes 96 registers, starting at 0x1100.
             int addr = (StartAddrAosData + numAos * (LengthOneData));
             byte[] buffD = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, LengthOneData);
-            // No null check is made here, so a failed read makes Convert.GetFloat fail. The reply
+            // A failed read returns null. The reply
             // layout is constant, then the first harmonic's value and angle, then ADC minimum and
             // maximum.
+            if (buffD == null)
+                return null;
             adcChanel.constVal = Convert.GetFloat(buffD, 0);
             Garmonica garm = new Garmonica();
             garm.curVal = Convert.GetFloat(buffD, 4);
@@ -1782,7 +1784,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             while (count > pos)
             {
                 ushort index = (ushort)(idxBaseOscil + pos);
-                ushort len = (ushort)((count - pos) / 10 < 0 ? count % 10 : 10);
+                ushort len = (ushort)((count - pos) / 10 == 0 ? (count - pos) % 10 : 10);
                 byte[] indB = Convert.GetByte(index);
                 byte[] lenB = Convert.GetByte(len);
                 byte[] arrData = new byte[4];
@@ -1792,8 +1794,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 arrData[3] = lenB[1];
                 //
                 byte[] res = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, code, (ushort)arrData.Length, arrData);
-                // A failed or empty reply drops the records already gathered and returns null.
-                if (res == null || res.Length == 0)
+                // A failed reply or one shorter than a record drops the records already gathered and returns null.
+                if (res == null || res.Length < 19)
                     return null;
                 for (int i = 0; i < res.Length / 19; i++)
                 {
@@ -1874,6 +1876,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override bool SetFileConfiguration(System.IO.FileStream fileFk)
         {
             var res = OpenFile(0, "/PRJ/project.bin");
+            if (res == null) return false;
             // The file is sent in 235-byte blocks. Each block is tried up to 3 times, and a block
             // that fails all three aborts with false without closing the file.
             int blockWriteSize = 235;
@@ -2013,6 +2016,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 // below are setting ids: 16 is the 32-bit value at 0x30F, and 17, 19, 20 and 22
                 // come from the 0x311 block.
                 var res_0x311 = GetFastSettings(ref transport, addrMb);
+                if (res_0x311 == null)
+                    return null;
                 devData.U1n = res_0x311[16];
                 devData.U2n = res_0x311[17];
                 devData.I1n = res_0x311[19];
