@@ -366,6 +366,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // channel 2 starts at 0x1100 + 0xC0 = 0x11C0.
             int startAddr = StartAddrAosData + (numAos * LengthOneData);
             byte[] data = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, LengthOneData);
+            if (data == null) return tmpAos;
             // The constant sits at byte 0, the first harmonic's value at byte 4 and its angle at
             // byte 8; only harmonic 0 is filled.
             tmpAos.constVal = Convert.GetFloat(data, 0);
@@ -444,10 +445,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             AdcChanelsSettings tmpAos = new AdcChanelsSettings();
             int startAddr = StartAddrAosSettings + (numAos * LengthOneSetting);
             byte[] data = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, LengthOneSetting);
-            // Unlike the other float reads here, these use BitConverter directly with no byte
-            // swapping, so the bytes are taken in machine order.
-            tmpAos.OffsetAdc = BitConverter.ToSingle(data, 0);
-            tmpAos.Ku1 = BitConverter.ToSingle(data, 4);
+            // Floats are decoded in register byte order, like the other float reads here.
+            tmpAos.OffsetAdc = Convert.GetFloat(data, 0);
+            tmpAos.Ku1 = Convert.GetFloat(data, 4);
             return tmpAos;
         }
 
@@ -731,8 +731,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         /// <returns></returns>
         public override bool SetFileConfiguration(FileStream fileFk)
         {
-            // buf[0] of the open reply is used as the file id; a null reply throws on buf[0].
+            // buf[0] of the open reply is used as the file id; a null reply returns false.
             byte[] buf = OpenFile(0, "/PRJ/project.bin");
+            if (buf == null) return false;
             // Blocks of 235 bytes; 5 bytes of header make each request 240 bytes.
             byte[] data = new byte[235];
             int offsetFile = 0;
@@ -767,6 +768,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             Stream fileStreamFk = new MemoryStream(fileFk);
             byte[] buf = OpenFile(0, "/PRJ/project.bin");
+            if (buf == null) return false;
             byte[] data = new byte[235];
             int offsetFile = 0;
             while (offsetFile < fileFk.Length)
