@@ -382,8 +382,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         }
 
         /// <summary>
-        /// Read-modify-write of one bit in a single register. A missing read reply is not caught
-        /// here, so the write is then built from a null buffer.
+        /// Read-modify-write of one bit in a single register. A missing read reply returns false
+        /// and nothing is written.
         /// </summary>
         public override bool SetUst(int idUstt, bool val, int numBit)
         {
@@ -396,6 +396,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             {
                 return false;
             }
+            if (ret == null) return false;
             value = (ushort)Convert.GetWord(ret, 0);
             ushort valueNew = 0;
             if(val)
@@ -674,6 +675,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             {
                 return false;
             }
+            if (ret == null) return false;
             value16 = (ushort)Convert.GetWord(ret, 0);
             ushort valueNew = 0;
             ushort numBit = (ushort)(idxSensors%16);
@@ -831,7 +833,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             for (int i = 0; i < countSensors; i++)
             {
-                resSerialSens[i] = (ushort)Convert.GetDWord(ret, i * 4);
+                resSerialSens[i] = (uint)Convert.GetDWord(ret, i * 4);
             }
             return resSerialSens;
         }
@@ -1267,7 +1269,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int i = 0; i < 16; i++)
             {
                 int idxByte = i / 8;
-                resArr[i] = (ret[idxByte] & (1 << (i))) > 0 ? true : false;
+                resArr[i] = (ret[idxByte] & (1 << (i % 8))) > 0 ? true : false;
             }
             return resArr;
         }
@@ -1513,7 +1515,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var maskPo = GetMaskFlagPO();
             if (maskPo == null) return;
             //считываем регистр
-            int resCurrentVal = Modbus.Utility.Convert.GetDWord(maskPo, 0);
+            int resCurrentVal = (int)Modbus.Utility.Convert.GetWord(maskPo, 0);
             for (int i = 0; i < 6; i++)
             {
                 if (maskEdit[i])
@@ -1524,7 +1526,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         resCurrentVal |= (1 << i);
                 }
             }
-            ushort[] dataWrite = Modbus.Utility.Convert.GetWords((uint)resCurrentVal);
+            ushort[] dataWrite = new ushort[] { (ushort)resCurrentVal };
             modbusTransport.SendRequest(IrisTransport.MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, (ushort)addrDo, dataWrite.Length, dataWrite);
         }
 
@@ -1552,10 +1554,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override void SetOscPoFlags(bool[] maskEdit,bool[] maskVal)
         {
             int addrDo = 0x0380;
-            var maskPo = GetMaskFlagPO();
+            var maskPo = GetMaskFlagOscPO();
             if (maskPo == null) return;
             //считываем регистр
-            int resCurrentVal = Modbus.Utility.Convert.GetDWord(maskPo, 0);
+            int resCurrentVal = (int)Modbus.Utility.Convert.GetWord(maskPo, 0);
             for (int i = 0; i < 6; i++)
             {
                 if (maskEdit[i])
@@ -1566,7 +1568,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         resCurrentVal |= (1 << i);
                 }
             }
-            ushort[] dataWrite = Modbus.Utility.Convert.GetWords((uint)resCurrentVal);
+            ushort[] dataWrite = new ushort[] { (ushort)resCurrentVal };
             modbusTransport.SendRequest(IrisTransport.MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, (ushort)addrDo, dataWrite.Length, dataWrite);
         }
 
@@ -1748,8 +1750,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         #region Калибровка
         /// <summary>
         /// The reply is read as integers or as floats depending on the device's current ADC-value
-        /// mode, which costs one more request per call. The reply is not checked for null before
-        /// decoding.
+        /// mode, which costs one more request per call. A missing reply returns null.
         /// </summary>
         public override ChannelsData GetBasaChanelData(int idxChannels)
         {
@@ -1757,6 +1758,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int addrStart = BASA_DATA_CALIBR + idxChannels * LengthOneData;
             ushort cnt = (ushort)LengthOneData;
             var ret = modbusTransport.SendRequest(IrisTransport.MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addrStart, cnt, null);
+            if (ret == null) return null;
             if (IsAdcValFCiC())
             {
                 res.constVal = Modbus.Utility.Convert.GetDWord(ret, 0);
@@ -1832,8 +1834,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         }
 
         /// <summary>
-        /// The address depends only on idxChannels; idxSensor is ignored. The reply is decoded with
-        /// no null check, so a timeout is passed straight on to the converter.
+        /// The address depends only on idxChannels; idxSensor is ignored. A missing reply returns
+        /// null.
         /// </summary>
         public override ChannelsData GetChanelData(int idxSensor, int idxChannels)
         {
@@ -1841,6 +1843,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int addrStart = SENSOR_DATA_CALIBR + idxChannels * LengthOneData;
             ushort cnt = (ushort)LengthOneData;
             var ret = modbusTransport.SendRequest(IrisTransport.MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addrStart, cnt, null);
+            if (ret == null) return null;
             res.constVal = Modbus.Utility.Convert.GetFloat(ret, 0);
             res.AdcMinVal = Modbus.Utility.Convert.GetFloat(ret, 4);
             res.AdcMaxVal = Modbus.Utility.Convert.GetFloat(ret, 8);
@@ -2391,9 +2394,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 req[2] = countOscillB[0];
                 req[3] = countOscillB[1];
                 byte[] resData = modbusTransport.SendRequest_fun65(IrisTransport.MB_Functions.MB_USER_FUNCTION_65, addrReq, req.Length, req,10000);
-                if (resData == null || resData.Length == 0) return null;
-                // If a reply holds no whole 19-byte entry, idxReadOscil stops advancing and the
-                // loop asks the same question again.
+                if (resData == null || resData.Length < sizeOneItemList) return null;
+                // A reply that holds no whole 19-byte entry is treated as no reply.
                 for (int i = 0; i < resData.Length / sizeOneItemList; i++)
                 {
                     idxReadOscil++;
@@ -2694,8 +2696,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             if (journalInformations == null)
                 return null;
             // The count is unsigned, so if the list already holds more records than the device
-            // reports, this wraps around to a very large number.
-            uint countReadRecord = journalInformations.RecordCount - (uint)res.JournalList.Count();
+            // reports, nothing is read.
+            uint countReadRecord = journalInformations.RecordCount > (uint)res.JournalList.Count() ? journalInformations.RecordCount - (uint)res.JournalList.Count() : 0;
             uint idxCurRead = (uint)res.JournalList.Count();
             try
             {
