@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Ports;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using IrisTransport;
@@ -166,13 +167,13 @@ namespace Modbus
 				MbCount = count * 2 + 5;
 				if (mB_Functions == MB_Functions.MB_WRITE_MULTIPLE_REGISTERS)
 				{
-					// Write replies echo a fixed frame: 8 bytes for a multi-register write, 7 for
-					// a single one.
+					// Write replies echo a fixed frame of 8 bytes, for a multi-register write and
+					// for a single one.
 					MbCount = 8;
 				}
 				if (mB_Functions == MB_Functions.MB_WRITE_SINGLE_REGISTER)
 				{
-					MbCount = 7;
+					MbCount = 8;
 				}
 				MbFuncReq = mB_Functions;
 				AddrMMReq = addrMM;
@@ -396,7 +397,7 @@ namespace Modbus
 												byte[] array7 = Utility.Convert.GetByte(j);
 												Buffer.BlockCopy(array7, 0, array5, 0, array7.Length);
 												array5[4] = (byte)((num5 - j >= 210) ? 210 : (num5 - j));
-												byte[] array6 = SendRequestToPort_fun65WithOutMutex(ref SerialPortActive_, AddrMb, MB_Functions.MB_USER_FUNCTION_65, 241, 5, array5);
+												byte[] array6 = SendRequestToPort_fun65WithOutMutex(ref serial, addrMb, MB_Functions.MB_USER_FUNCTION_65, 241, 5, array5);
 												if (array6 == null || array6.Length <= 4)
 												{
 													return null;
@@ -408,7 +409,7 @@ namespace Modbus
 											}
 											// A final request with no payload ends the paged
 											// transfer.
-											SendRequestToPort_fun65WithOutMutex(ref SerialPortActive_, AddrMb, MB_Functions.MB_USER_FUNCTION_65, 241, 0, null);
+											SendRequestToPort_fun65WithOutMutex(ref serial, addrMb, MB_Functions.MB_USER_FUNCTION_65, 241, 0, null);
 											return list.ToArray();
 										}
 									}
@@ -445,11 +446,16 @@ namespace Modbus
 		public byte[] SendRequestToPort_fun65(ref ITransport serial, uint addrMb, MB_Functions mB_Functions, ushort addrMM, int count, byte[] val = null, int timeWaitResponse_ms = 10000, int CountTry = 3)
 		{
 			byte[] result = null;
-			// The lock isn't released if the inner call throws, which would block later calls
-			// until ResetSerial.
+			// The lock is released even if the inner call throws.
 			MutexIOMb_.WaitOne();
-			result = SendRequestToPort_fun65WithOutMutex(ref serial, addrMb, mB_Functions, addrMM, count, val, timeWaitResponse_ms, CountTry);
-			MutexIOMb_.Set();
+			try
+			{
+				result = SendRequestToPort_fun65WithOutMutex(ref serial, addrMb, mB_Functions, addrMM, count, val, timeWaitResponse_ms, CountTry);
+			}
+			finally
+			{
+				MutexIOMb_.Set();
+			}
 			return result;
 		}
 
@@ -459,9 +465,8 @@ namespace Modbus
 			{
 				return null;
 			}
-			// Casts to SerialTransport before the null-only checks, so any other transport type
-			// throws here.
-			int baudRate = ((SerialTransport)(object)serial).serialPort.BaudRate;
+			// Only a serial transport is cast to SerialTransport to read its baud rate.
+			int baudRate = (serial.Type == TransportType.kUsbSerial) ? ((SerialTransport)(object)serial).serialPort.BaudRate : 0;
 			if (serial.Type == TransportType.kUsbSerial && !(serial.getPortType() == "BTHENUM"))
 			{
 				timeWaitResponse_ms = GetTimeOut_ReadWriteCoils(baudRate);
@@ -487,7 +492,7 @@ namespace Modbus
 				{
 					num = 0;
 				}
-				byte[] array3 = GenerateRequest(addrMb, mB_Functions, (ushort)(addrMM + num2), num3, val);
+				byte[] array3 = GenerateRequest(addrMb, mB_Functions, (ushort)(addrMM + num2), num3, val?.Skip(num2).ToArray());
 				bool flag = false;
 				bool flag2 = false;
 				Logger.Debug(string.Format("Модбас адрес {0} функция {1} регистр адрес{2} кол-во {3} ", addrMb, Enum.GetName(typeof(MB_Functions), mB_Functions), $"0x{addrMM:X}", num3));
