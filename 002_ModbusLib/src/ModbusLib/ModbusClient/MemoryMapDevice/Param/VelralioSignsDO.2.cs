@@ -1338,7 +1338,7 @@ namespace ModbusLib.ModbusClient.MemoryMapDevice.Param
             }
 
             pr = 0;
-            SignList[(int)KiwiBosId[(bfsw_BinaryOutputSignalID)pr]] = new VelralioSignDO(CalcAddr(pr), (ushort)(pr % 16), grNum, (ushort)0, grNam, "", "Глубокий разряд аккумулятора", pr, 0);
+            SignList[(int)KiwiBosId[(bfsw_BinaryOutputSignalID)pr]] = SignList[(int)KiwiBosId[(bfsw_BinaryOutputSignalID)pr]] ?? new VelralioSignDO(CalcAddr(pr), (ushort)(pr % 16), grNum, (ushort)0, grNam, "", "Глубокий разряд аккумулятора", pr, 0);
             for (int i = 0; i < 20; i++)
             {
                 // pr 64 to 83 give bits 0 to 15 for batteries 1 to 16 (64 = 4 * 16) and bits 0 to
@@ -1347,7 +1347,7 @@ namespace ModbusLib.ModbusClient.MemoryMapDevice.Param
                 SignList[(int)KiwiBosId[(bfsw_BinaryOutputSignalID)pr]] = new VelralioSignDO(CalcAddr(pr), (ushort)(pr % 16), grNum, (ushort)2, grNam, "Глубокий разряд аккумулятора", (i + 1).ToString(), pr, 0);
             }
             pr = 1;
-            SignList[(int)KiwiBosId[(bfsw_BinaryOutputSignalID)pr]] = new VelralioSignDO(CalcAddr(pr), (ushort)(pr % 16), grNum, (ushort)0, grNam, "", "Высокое напряжение аккумулятора", pr, 0);
+            SignList[(int)KiwiBosId[(bfsw_BinaryOutputSignalID)pr]] = SignList[(int)KiwiBosId[(bfsw_BinaryOutputSignalID)pr]] ?? new VelralioSignDO(CalcAddr(pr), (ushort)(pr % 16), grNum, (ushort)0, grNam, "", "Высокое напряжение аккумулятора", pr, 0);
             for (int i = 0; i < 20; i++)
             {
                 // pr 96 to 115 (96 = 6 * 16). For example, i = 16 gives pr 112, bit 0, label "17",
