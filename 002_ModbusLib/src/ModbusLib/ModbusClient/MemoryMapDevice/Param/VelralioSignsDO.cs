@@ -193,7 +193,7 @@ namespace ModbusLib.ModbusClient.MemoryMapDevice.Param
             new VelralioSignDO(19,	3, 2, 1, "Максимальный уровень напряжения AБ > U Ст. 1"),
             new VelralioSignDO(20,	4, 2, 1, "Минимальный уровень напряжения AБ в ТС < U Ст. 2"),
             new VelralioSignDO(21,	5, 2, 1, "Минимальный уровень напряжения AБ в ТС < U Ст. 1"),
-            new VelralioSignDO(22,	6, 2, 1, "Максимальный уровень напряжения AБ в ТС > U Ст. 1"),
+            new VelralioSignDO(22,	6, 2, 1, "Максимальный уровень напряжения AБ в ТС > U Ст. 2"),
             new VelralioSignDO(23,	7, 2, 1, "Максимальный уровень напряжения AБ в ТС > U Ст. 1"),
             new VelralioSignDO(24,	8, 2, 1, "Массовый разряд AБ"),
 
@@ -314,11 +314,11 @@ namespace ModbusLib.ModbusClient.MemoryMapDevice.Param
         //рассчитывает адрес регистра в зависимости от индекса
         public static ushort CalcAddr(int sign)
         {
-            // addr counts whole blocks of 20 indices. Within a block, plus is 0 for offsets 0 to
+            // addr is two registers for each whole block of 20 indices. Within a block, plus is 0 for offsets 0 to
             // 15 and 1 for offsets 16 to 19. For example, sign 5 gives 0 + 0 = 0, and sign 17
             // gives 0 + 1 = 1.
             var i = sign;
-            var addr = i / (16 + 4);
+            var addr = 2 * (i / (16 + 4));
             int plus;//в каждом втором регистре используем только первые 4 бита
             if (i % 20 < 16)
                 plus = 0;
