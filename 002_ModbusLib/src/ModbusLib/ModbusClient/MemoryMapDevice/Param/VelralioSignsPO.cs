@@ -271,9 +271,9 @@ namespace ModbusLib.ModbusClient.MemoryMapDevice.Param
             int num = sign;
             // Signals are packed 20 per step: the first 16 use the 16 bits of one register and the
             // next 4 spill into the following register, and each step of 20 advances the address
-            // by only one. Signal 17: 17 / 20 = 0, 17 % 20 = 17 >= 16, so address 0 + 1 = 1.
-            // Signal 21: 21 / 20 = 1, 21 % 20 = 1 < 16, so address 1.
-            int baseAddr = num / (16 + 4);
+            // by two. Signal 17: 17 / 20 = 0, 17 % 20 = 17 >= 16, so address 0 + 1 = 1.
+            // Signal 21: 21 / 20 = 1, 21 % 20 = 1 < 16, so address 2.
+            int baseAddr = num / (16 + 4) * 2;
             int x = num % (16 + 4) < 16
                 ? 0
                 : 1; ;
