@@ -49,15 +49,23 @@ namespace ModbusLib.Transport
                     // Takes the lock so no transaction runs while the port is closed and
                     // reconfigured. ClosePort and OpenPort lock again inside, so the mutex is
                     // acquired recursively here.
-                    Lock();
-                    ClosePort();
+                    if (Lock())
+                    {
+                        try
+                        {
+                            ClosePort();
 
-                    Port.BaudRate = baudRate;
-                    Port.Parity = parity;
-                    Port.StopBits = stopBits;
+                            Port.BaudRate = baudRate;
+                            Port.Parity = parity;
+                            Port.StopBits = stopBits;
 
-                    OpenPort();
-                    Unlock();
+                            OpenPort();
+                        }
+                        finally
+                        {
+                            Unlock();
+                        }
+                    }
                 }
             }
         }
