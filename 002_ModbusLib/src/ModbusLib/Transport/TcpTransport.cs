@@ -309,7 +309,7 @@ namespace ModbusLib.Transport
 
         /// <summary>
         /// Reads the 6-byte header, then as many bytes as the length field says. A size below 3
-        /// yields a null buffer with NO_ERROR.
+        /// yields a null buffer with RX_ERR.
         /// </summary>
         private MB_ErrorCodes Read(out byte[] buffer, int readTimeout)
         {
@@ -346,7 +346,20 @@ namespace ModbusLib.Transport
                 {
                     buffer = new byte[msg_size];
 
-                    Stream.Read(buffer, 0, buffer.Length);
+                    int received = 0;
+                    while (received < buffer.Length)
+                    {
+                        int n = Stream.Read(buffer, received, buffer.Length - received);
+                        if (n <= 0)
+                            break;
+                        received += n;
+                    }
+                    if (received < buffer.Length)
+                        result = MB_ErrorCodes.RX_TIMEOUT;
+                }
+                else
+                {
+                    result = MB_ErrorCodes.RX_ERR;
                 }
             }
             else
