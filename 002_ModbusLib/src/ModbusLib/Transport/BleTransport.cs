@@ -729,10 +729,10 @@ namespace ModbusLib.Transport
 
             // Write responses for functions 5, 6, 15 and 16 echo a fixed 8-byte frame: address,
             // function, two 2-byte fields and CRC.
-            if (function == 5 || function == 6 || function == 15 || function == 16)
+            if (function == (int)MB_Functions.MB_WRITE_SINGLE_COIL || function == (int)MB_Functions.MB_WRITE_SINGLE_REGISTER || function == 15 || function == (int)MB_Functions.MB_WRITE_MULTIPLE_REGISTERS)
                 return len >= 8 ? 8 : 0;
 
-            if (function == 0x41)
+            if (function == (int)MB_Functions.MB_USER_FUNCTION_65)
             {
                 if (len < 5)
                     return 0;
@@ -746,8 +746,8 @@ namespace ModbusLib.Transport
                 return 0;
             // Read responses carry a byte count at offset 2; a count of 4 gives 3 + 4 + 2 = 9
             // bytes.
-            var requestLength = 3 + (buf[2] & 0xFF) + 2;
-            return len >= requestLength ? requestLength : 0;
+            var responseLength = 3 + (buf[2] & 0xFF) + 2;
+            return len >= responseLength ? responseLength : 0;
         }
 
         private void Characteristic_ValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)

@@ -322,7 +322,7 @@ namespace ModbusLib.Transport
             bool firstStep = true;
             bool completed = false;
             int ResponseSize = 0;
-            byte[] temp = new byte[5];
+            byte[] header = new byte[5];
 
             Stopwatch timer = new Stopwatch();
             timer.Start();
@@ -342,9 +342,9 @@ namespace ModbusLib.Transport
                     else
                     {
                         firstStep = false;
-                        Port.Read(temp, 0, 5);
+                        Port.Read(header, 0, 5);
                         // по принятым 5 байтам определим размер ответа, если определить не получилось - разбираем как ошибку
-                        if (!TryGetResponseLength(temp, ref ResponseSize))
+                        if (!TryGetResponseLength(header, ref ResponseSize))
                         {
                             // An unknown function code means the expected length is unknown, so
                             // the frame is rejected without waiting further.
@@ -402,7 +402,7 @@ namespace ModbusLib.Transport
                 ResponseSize = ResponseSize <= bytesToRead + 5 ? ResponseSize : bytesToRead + 5;
 
                 buffer = new byte[ResponseSize];
-                temp.CopyTo(buffer, 0);
+                header.CopyTo(buffer, 0);
                 Port.Read(buffer, 5, ResponseSize - 5);
             }
 
@@ -413,34 +413,34 @@ namespace ModbusLib.Transport
         /// Total RTU frame length, CRC included, worked out from the first 5 bytes. Returns false
         /// for function codes not listed here.
         /// </summary>
-        private bool TryGetResponseLength(byte[] array, ref int ResponseSize)
+        private bool TryGetResponseLength(byte[] header, ref int ResponseSize)
         {
             ResponseSize = 0;
 
-            if (array == null || array.Length < 5)
+            if (header == null || header.Length < 5)
             {
                 return false;
             }
 
-            MB_Functions Fun = (MB_Functions)array[1];
+            MB_Functions function = (MB_Functions)header[1];
 
             // The 0x80 bit marks an exception reply: address, function|0x80, exception code, 2 CRC
             // bytes = 5.
-            if ((array[1] & 0x80) != 0)
+            if ((header[1] & 0x80) != 0)
             {
                 ResponseSize = 5;
             }
             else
             {
-                switch (Fun)
+                switch (function)
                 {
                     case MB_Functions.MB_READ_COILS:
                     case MB_Functions.MB_READ_DISCRETE_INPUTS:
                     case MB_Functions.MB_READ_HOLDING_REGISTERS:
                     case MB_Functions.MB_READ_INPUT_REGISTERS:
-                        // array[2] is the data byte count. A count of 4 gives 1 + 1 + 1 + 4 + 2
+                        // header[2] is the data byte count. A count of 4 gives 1 + 1 + 1 + 4 + 2
                         // CRC = 9.
-                        ResponseSize = 5 + array[2]; //address + type + sizeQty* + remains
+                        ResponseSize = 5 + header[2]; //address + type + sizeQty* + remains
                         break;
                     case MB_Functions.MB_WRITE_SINGLE_COIL:
                     case MB_Functions.MB_WRITE_SINGLE_REGISTER:
@@ -452,7 +452,7 @@ namespace ModbusLib.Transport
                     case MB_Functions.MB_USER_FUNCTION_65:
                         // For function 65 the length byte is at offset 4. A value of 10 gives a
                         // 17-byte frame.
-                        ResponseSize = 7 + array[4]; //address + type + sizeQty* + remains
+                        ResponseSize = 7 + header[4]; //address + type + sizeQty* + remains
                         break;
                 }
             }

@@ -1,7 +1,6 @@
 using ModbusLib.Utility;
 using NLog;
 using System;
-using System.Diagnostics;
 using System.Net.Sockets;
 using System.Linq;
 using System.Threading;
@@ -178,7 +177,7 @@ namespace ModbusLib.Transport
             if (Lock())
             {
                 // The MBAP length counts the unit id plus the PDU. A 5-byte PDU gives 6.
-                int MB_PDU_len = 1 /*address*/ + ReqPdu.Length;
+                int mbapLength = 1 /*address*/ + ReqPdu.Length;
 
                 byte[] request = new byte[] { (byte)(MbTcpTransactionId >> 8), (byte)(MbTcpTransactionId), // transact id
                                                   0, 0,                                                    // proto id
@@ -188,8 +187,8 @@ namespace ModbusLib.Transport
                 MbTcpTransactionId++;
 
                 // Length is written big-endian: 6 gives bytes 0x00, 0x06.
-                request[4] = (byte)(MB_PDU_len >> 8);
-                request[5] = (byte)(MB_PDU_len);
+                request[4] = (byte)(mbapLength >> 8);
+                request[5] = (byte)(mbapLength);
                 // The device address goes in the unit id byte.
                 request[6] = address;
 
@@ -317,29 +316,18 @@ namespace ModbusLib.Transport
 
             MB_ErrorCodes result = MB_ErrorCodes.NO_ERROR;
 
-            byte[] temp = new byte[6];
-
-            Stopwatch timer = new Stopwatch();
-            timer.Start();
+            byte[] header = new byte[6];
 
             // The caller's timeout governs the blocking header read; a short read is reported as
             // RX_TIMEOUT.
             Stream.ReadTimeout = readTimeout;
-            int bytesRead = Stream.Read(temp, 0, temp.Length);
+            int bytesRead = Stream.Read(header, 0, header.Length);
 
-            timer.Stop();
-
-            if (bytesRead == temp.Length)
+            if (bytesRead == header.Length)
             {
-                byte transaction_id_msb = temp[0];
-                byte transaction_id_lsb = temp[1];
-
-                byte proto_id_msb = temp[2];
-                byte proto_id_lsb = temp[3];
-
                 // Length field big-endian: bytes 0x00, 0x06 give 6, that is unit id plus a 5-byte
                 // PDU.
-                int msg_size = (temp[4] << 8) | temp[5];
+                int msg_size = (header[4] << 8) | header[5];
 
                 // размер 3 - адрес + функция + результат
                 if (msg_size >= 3)
