@@ -21,7 +21,7 @@ namespace Melissa.Tests
         {
             var client = new ModbusClient(ip, port);
             Assert.True(client.Connect());
-            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ReadHoldingRegisters(0x100, 1, out byte[] id));
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ReadHoldingRegisters(MelissaDevice.MelissaDevice.ID_REGISTER, 1, out byte[] id));
             Assert.Equal(expectedId, ModbusConvert.ToUInt16(id, 0));
             return client;
         }

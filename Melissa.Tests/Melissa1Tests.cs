@@ -84,11 +84,11 @@ namespace Melissa.Tests
             Device.Journals[MelissaDevice.MelissaDevice.EVENT_LOG].Records[1][30] ^= 1;
 
             // как DownloadLog: описание журнала, затем записи от последней
-            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ExecuteUserFunction(MB_SubFunctions.USER_GET_EVENT_LOG_INFO, new byte[] { 1 }, out byte[] info));
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ExecuteUserFunction(MB_SubFunctions.USER_GET_EVENT_LOG_INFO, new[] { MelissaDevice.MelissaDevice.EVENT_LOG }, out byte[] info));
             ConfigContainer.InitLogInfo(info);
             Assert.Equal(47u, ConfigContainer.logInfo.recordSize);
             Events_VM events = NewEventsVM();
-            events.AddEventsFromBuff(ReadLog(1, 0, 3), 3, ConfigContainer.logInfo.recordSize, new byte[12]);
+            events.AddEventsFromBuff(ReadLog(MelissaDevice.MelissaDevice.EVENT_LOG, 0, 3), 3, ConfigContainer.logInfo.recordSize, new byte[12]);
 
             Assert.Equal(new ushort[] { 192, 192 }, events.emergency.Select(e => e.signalID));
             Assert.Equal(new uint[] { 9, 5 }, events.emergency.Select(e => e.paramList[1]));
@@ -103,7 +103,7 @@ namespace Melissa.Tests
             Events_VM events = NewEventsVM();
 
             // как DownloadNewEvents_2: новые записи, вставляемые в начало списков
-            events.AddEventsFromBuff_InsertToIndex(ReadLog(1, 0, 2), 2, 47, 0, new byte[8]);
+            events.AddEventsFromBuff_InsertToIndex(ReadLog(MelissaDevice.MelissaDevice.EVENT_LOG, 0, 2), 2, 47, 0, new byte[8]);
 
             Assert.Equal(193, Assert.Single(events.emergency).signalID);
         }

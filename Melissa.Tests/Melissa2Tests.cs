@@ -93,13 +93,13 @@ namespace Melissa.Tests
         [Fact]
         public void JournalPagesEndAndNewRecords()
         {
-            server.Device.Journals[2].Records.AddRange(Enumerable.Range(1, 40).Select(i => SystemRecord((ulong)i, $"Сообщение {i}")));
+            server.Device.Journals[(byte)TypeJournal.JournalMessage].Records.AddRange(Enumerable.Range(1, 40).Select(i => SystemRecord((ulong)i, $"Сообщение {i}")));
             byte[] teleControl = new byte[44];
             ModbusConvert.PutBytes(teleControl, 4, 9u);
             teleControl[18] = (byte)MsgTypeID.SetpointChange;
             ModbusConvert.PutBytes(teleControl, 22, 3u);                    // номер уставки
             ModbusConvert.PutBytes(teleControl, 38, 75u);                   // новое значение (младшие байты)
-            server.Device.Journals[6].Records.Add(teleControl);
+            server.Device.Journals[(byte)TypeJournal.TeleControl].Records.Add(teleControl);
 
             // первая страница (LoadLog), следующая (прокрутка), за последней записью - конец журнала
             Assert.Equal(MB_ErrorCodes.NO_ERROR, melissa.DownloadLogsInRange(TypeJournal.JournalMessage, 0, 35, ulong.MaxValue, out var page));
@@ -113,7 +113,7 @@ namespace Melissa.Tests
             Assert.Equal((9ul, MsgTypeID.SetpointChange, 3u, 75L), (element.RecordNumber, element.MsgTypeId, element.ParamsTeleControl.SettingID, element.ParamsTeleControl.NewValue));
 
             // новые записи при опросе (Model_MessageLogsChanged): номер последней, затем записи новее известной
-            server.Device.Journals[2].Records.AddRange(new[] { SystemRecord(41, "Сообщение 41"), SystemRecord(42, "Сообщение 42") });
+            server.Device.Journals[(byte)TypeJournal.JournalMessage].Records.AddRange(new[] { SystemRecord(41, "Сообщение 41"), SystemRecord(42, "Сообщение 42") });
             Assert.Equal(MB_ErrorCodes.NO_ERROR, melissa.GetEventLogInfo(TypeJournal.JournalMessage, out InfoJournal info));
             Assert.Equal(42ul, info.IdLastRecord);
             melissa.GetUpdatedMessageLog(TypeJournal.JournalMessage, 0, (uint)(info.IdLastRecord - 40), 40, out page);
@@ -135,9 +135,9 @@ namespace Melissa.Tests
             // берут язык из App (WPF), поэтому здесь - описание журнала, записи от последней и температуры событий
             server.Device.AddEvent2(1700000000000000, 0, 7, 3, 0, 3, 65, 0, 0, 0, 0, 0, 40, 60);
             server.Device.Registers[8320] = 0x410C;                         // Т макс. 65 °C, дельта 12 °C
-            Assert.True(Call<bool>("ReadLogInfo", (byte)1));
+            Assert.True(Call<bool>("ReadLogInfo", MelissaDevice.MelissaDevice.EVENT_LOG));
             Assert.Equal((51u, 4u), (ConfigContainer.logInfo.recordSize, ConfigContainer.logInfo.eventsCount));
-            object[] args = { (byte)1, 0u, 2u, null };
+            object[] args = { MelissaDevice.MelissaDevice.EVENT_LOG, 0u, 2u, null };
             Assert.True(Call<bool>("ReadLogEntries", args));
             byte[] events = (byte[])args[3];
 
@@ -150,9 +150,9 @@ namespace Melissa.Tests
         {
             sbyte[] temperatures = Enumerable.Range(0, 64).Select(i => (sbyte)(i - 30)).ToArray();
             server.Device.AddArchiveRecord(1700000000000, temperatures);
-            Assert.True(Call<bool>("ReadLogInfo", (byte)3));
+            Assert.True(Call<bool>("ReadLogInfo", MelissaDevice.MelissaDevice.ARCHIVE_LOG));
             Assert.Equal((84u, 25u), (ConfigContainer.logInfo.recordSize, ConfigContainer.logInfo.eventsCount));
-            object[] args = { (byte)3, 0u, 1u, null };
+            object[] args = { MelissaDevice.MelissaDevice.ARCHIVE_LOG, 0u, 1u, null };
             Assert.True(Call<bool>("ReadLogEntries", args));
 
             var record = Call<ArchiveMeasureSensors>("ParseArchiveMeasure", args[3], 8);
@@ -180,7 +180,7 @@ namespace Melissa.Tests
             Assert.Equal(MB_ErrorCodes.NO_ERROR, melissa.GetActualFirmWareVersions(out VersionPo main, out VersionPo subG, out VersionPo esp, out VersionPo loader));
             Assert.Equal(new[] { "2.1.5(#0)", "2.0.1(#5E6F)", "1.0.2(#7081)", "1.0.0(#1A2B)" }, new[] { main, subG, esp, loader }.Select(v => v.VersionStr));
 
-            server.Device.Versions.Remove(24);
+            server.Device.Versions.Remove((byte)DeviceIdentificationVersionPo.VersionPO_AUX);
             Assert.Equal(MB_ErrorCodes.NOT_ENOUGH_DATA, melissa.GetActualFirmWareVersions(out _, out _, out _, out _));
         }
 

@@ -32,7 +32,7 @@ namespace Melissa.Tests
         [Fact]
         public void RegistersWrittenAreReadBack()
         {
-            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ReadHoldingRegisters(0x100, 1, out byte[] id));
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, client.ReadHoldingRegisters(MelissaDevice.MelissaDevice.ID_REGISTER, 1, out byte[] id));
             Assert.Equal(155, ModbusConvert.ToUInt16(id, 0));
 
             Assert.Equal(MB_ErrorCodes.NO_ERROR, client.WriteSingleRegisters(297, 0x1234));

@@ -196,8 +196,7 @@ namespace MelissaDevice
             int offset = ModbusConvert.ToInt32(data, 1), length = data.Length - 5;
             if (offset > file.Data.Length)
                 throw new ModbusException(2);
-            byte[] written = file.Data.Take(offset).Concat(data.Skip(5)).Concat(file.Data.Skip(offset + length)).ToArray();
-            file.Data = written;
+            file.Data = file.Data.Take(offset).Concat(data.Skip(5)).Concat(file.Data.Skip(offset + length)).ToArray();
             file.Modified = DateTimeOffset.UtcNow;
             lastWrittenFile = name;
             return Answer(data.Take(5).Append((byte)length).ToArray());
