@@ -747,7 +747,7 @@ namespace Melissa.ViewModel
 
             // An all-ones B40m word means "enabled for all" in common mode. A value that is
             // neither 0 nor all ones leaves IsB40mEnabled unchanged.
-            uint xx = 0b_1111_1111_1111_1111_1111_1111_1111_1111;
+            uint allGroupsMask = 0b_1111_1111_1111_1111_1111_1111_1111_1111;
 
             SensorsCommonSettings.TimeReportingInterval = SetCorrectValue(SensorsCommonSettings.MinReportingInteval_Seconds, SensorsCommonSettings.MaxReportingInteval_Seconds, configRaw.systemConfig.tempConfigSettings.reportingInterval, SensorsCommonSettings.DefaultReportingInteval_Seconds);
             if (IsIndividSettingsGroup == false)
@@ -756,7 +756,7 @@ namespace Melissa.ViewModel
                 {
                     SensorsCommonSettings.IsB40mEnabled = false;
                 }
-                else if (configRaw.systemConfig.B40m[0] == xx)
+                else if (configRaw.systemConfig.B40m[0] == allGroupsMask)
                 {
                     SensorsCommonSettings.IsB40mEnabled = true;
                 }
@@ -920,12 +920,12 @@ namespace Melissa.ViewModel
                 int groupSensorsCount = tempGroup.SensorsCount;
                 configRaw.listOfTempSensorGroups.offsetSensorGroup[i] = (ushort)currArrayOffset;
                 ByteConvert.CopyStringToByteBuff(ref configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList[i].groupName, tempGroup.GroupName);
-                byte groupUufu = 0;
+                byte groupType = 0;
                 if (tempGroup.IsUserGroup)
                 {
-                    groupUufu = 1;
+                    groupType = 1;
                 }
-                configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList[i].groupType = groupUufu;
+                configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList[i].groupType = groupType;
                 configRaw.listOfTempSensorGroups.listOfTempSensorGroups[currArrayOffset] = (byte)groupSensorsCount;
                 // Bit i of the mask is set when group i has B40m enabled. It is written only in
                 // individual-settings mode, further down.
@@ -1002,8 +1002,8 @@ namespace Melissa.ViewModel
             // Individual mode writes the per-group bitmask.
             if (IsIndividSettingsGroup == false)
             {
-                uint xx = 0b_1111_1111_1111_1111_1111_1111_1111_1111;
-                configRaw.systemConfig.B40m[0] = SensorsCommonSettings.IsB40mEnabled ? xx : (uint)0;
+                uint allGroupsMask = 0b_1111_1111_1111_1111_1111_1111_1111_1111;
+                configRaw.systemConfig.B40m[0] = SensorsCommonSettings.IsB40mEnabled ? allGroupsMask : (uint)0;
             }
             else
             {
@@ -1031,12 +1031,12 @@ namespace Melissa.ViewModel
                 int groupSensorsCount = tempGroup.SensorsCount;
                 configRaw.listOfTempSensorGroups.offsetSensorGroup[i] = (ushort)currArrayOffset;
                 ByteConvert.CopyStringToByteBuff(ref configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList[i].groupName, tempGroup.GroupName);
-                byte groupUufu = 0;
+                byte groupType = 0;
                 if (tempGroup.IsUserGroup)
                 {
-                    groupUufu = 1;
+                    groupType = 1;
                 }
-                configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList[i].groupType = groupUufu;
+                configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList[i].groupType = groupType;
                 configRaw.listOfTempSensorGroups.listOfTempSensorGroups[currArrayOffset] = (byte)groupSensorsCount;
                 for (int j = 0; j < groupSensorsCount; j++)
                 {
@@ -1704,11 +1704,11 @@ namespace Melissa.ViewModel
                         {
                             return;
                         }
-                        int shiftValue = sensConnFlags[bitFrameIndex] & (1 << shiftVal);
+                        int lostConnBit = sensConnFlags[bitFrameIndex] & (1 << shiftVal);
 
-                        tempSens.IsConnected = (shiftValue == 0);
-                        tempSens.TempVisible = (shiftValue == 0) ? Visibility.Visible : Visibility.Hidden;
-                        tempSens.MacAddressVisible = (shiftValue != 0) ?  Visibility.Visible : Visibility.Hidden;
+                        tempSens.IsConnected = (lostConnBit == 0);
+                        tempSens.TempVisible = (lostConnBit == 0) ? Visibility.Visible : Visibility.Hidden;
+                        tempSens.MacAddressVisible = (lostConnBit != 0) ?  Visibility.Visible : Visibility.Hidden;
                     }
                }
             }
@@ -1766,25 +1766,25 @@ namespace Melissa.ViewModel
                         {
                             return;
                         }
-                        int shiftValue = data[bitFrameIndex] & ((1) << (shiftVal));//overheat sign
+                        int overheatBit = data[bitFrameIndex] & ((1) << (shiftVal));//overheat sign
                         
 
                         bitFrameIndex = 4 + (tempSens.id + 2) / 16;
                         shiftVal = (tempSens.id + 2) % 16;
-                        int shiftValue2 = data[bitFrameIndex] & ((1) << (shiftVal));//failure sign
+                        int failureBit = data[bitFrameIndex] & ((1) << (shiftVal));//failure sign
                         
                         // The failure bit takes precedence: any failure gives EMERGENCY, whether
                         // or not the overheat bit is set. Overheat alone gives WARNING, and
                         // neither gives NONE.
-                        if ((shiftValue) > 0 && (shiftValue2) == 0)
+                        if ((overheatBit) > 0 && (failureBit) == 0)
                         {
                             tempSens.SignType = SignalizationType.WARNING;
                         }
-                        if ((shiftValue2) > 0)
+                        if ((failureBit) > 0)
                         {
                             tempSens.SignType = SignalizationType.EMERGENCY;
                         }
-                        if ((shiftValue) == 0 && (shiftValue2) == 0)
+                        if ((overheatBit) == 0 && (failureBit) == 0)
                         {
                             tempSens.SignType = SignalizationType.NONE;
                         }
@@ -1921,19 +1921,19 @@ namespace Melissa.ViewModel
             {
                 return;
             }
-            ushort freshWord = wordArray[12];
-            ushort status_byte = wordArray[28];
-            int shiftValue = freshWord & (1 << 0);
-            int shiftValue2 = freshWord & (1 << 1);
-            if ((status_byte & (1 << 2)) > 0) //Анализ слова признака несправности датчиков
+            ushort signWord = wordArray[12];
+            ushort statusWord = wordArray[28];
+            int overheatBit = signWord & (1 << 0);
+            int warningBit = signWord & (1 << 1);
+            if ((statusWord & (1 << 2)) > 0) //Анализ слова признака несправности датчиков
             {
                 Global.deviceView.SetFailureSign();
             }
-            else if (shiftValue > 0)
+            else if (overheatBit > 0)
             {
                 Global.deviceView.SetOverheatSign();
             }
-            else if (shiftValue2 > 0)
+            else if (warningBit > 0)
             {
                 Global.deviceView.SetWarningSign();
             }

@@ -694,8 +694,8 @@ namespace Melissa.ViewModel
             VersionHistory = GetVersionHistory();
             // Serializes the default config and parses it back straight away, so DeviceConfig
             // starts out round-tripped through the byte format.
-            var test = DeviceConfig.ToByteArray(1);
-            DeviceConfig.FromByteArray(test, 0, test.Length);
+            var defaultConfigBytes = DeviceConfig.ToByteArray(1);
+            DeviceConfig.FromByteArray(defaultConfigBytes, 0, defaultConfigBytes.Length);
 
             StartUploadFirmWare = new LambdaCommand(OnStartUploadFirmWare, CanStartUploadFirmWare);
             ClearSelfDiagnostic = new LambdaCommand(OnClearSelfDiagnosicCommandExecuted, CanClearSelfDiagnosticCommand);
@@ -974,9 +974,9 @@ namespace Melissa.ViewModel
                 // last byte.
                 for (int i = 4; i <= size - 12; i++) // skip 4 bytes
                 {
-                    int serNum = ByteConvert.ReadInt32FromBuff(buff, i); i = i + 4;
-                    int GroupX = ByteConvert.ReadInt32FromBuff(buff, i); i = i + 4;
-                    int GroupY = ByteConvert.ReadInt32FromBuff(buff, i); i = i + 3;
+                    int groupIndex = ByteConvert.ReadInt32FromBuff(buff, i); i = i + 4;
+                    int left = ByteConvert.ReadInt32FromBuff(buff, i); i = i + 4;
+                    int top = ByteConvert.ReadInt32FromBuff(buff, i); i = i + 3;
 
                     for (int j = 0; j < Global.deviceView2_0.GroupsGrid.Children.Count; j++)
                     {
@@ -984,9 +984,9 @@ namespace Melissa.ViewModel
 
                         // The saved group index is matched against each control's GroupIndex.
                         // Groups that are not in the file keep their current position.
-                        if (((SensorsGroup)group.DataContext).GroupIndex == serNum)
+                        if (((SensorsGroup)group.DataContext).GroupIndex == groupIndex)
                         {
-                            group.Margin = new Thickness(GroupX, GroupY, 0, 0);
+                            group.Margin = new Thickness(left, top, 0, 0);
                         }
                     }
                 }
@@ -1707,16 +1707,16 @@ namespace Melissa.ViewModel
             SettingsProtocols.BtSettings.DisconnectTimeout = DeviceConfig.DeviceSettings.BluetoothInactivityTimeout;
             SettingsProtocols.BtSettings.BtEnabled = DeviceConfig.DeviceSettings.BluetoothDisabled == 0;
 
-            int first = 0;
-            int second = 0;
+            int firmwareMajor = 0;
+            int firmwareMinor = 0;
             // A firmware string without a dot throws here on Split('.')[1].
-            int.TryParse(InfoModel.FirmwareString.Split('.')[0], out first);
-            int.TryParse(InfoModel.FirmwareString.Split('.')[1], out second);
+            int.TryParse(InfoModel.FirmwareString.Split('.')[0], out firmwareMajor);
+            int.TryParse(InfoModel.FirmwareString.Split('.')[1], out firmwareMinor);
 
 
             SensorsCommonSettings.SetMaxSettingsForUpperVersion();
 
-            bool individualEnabled = false;
+            bool isCommonSettingInited = false;
             bool relativeOverheatInited = false;
             IsIndividSettingsGroup = DeviceConfig.SensorsSettings.IndividualSettingsEnabled == 0x01;
 
@@ -1766,23 +1766,23 @@ namespace Melissa.ViewModel
                             relativeOverheatInited = true;
                         }
 
-                        int curOffset = DeviceConfig.GroupSensors.GroupDescriptions[off + j + 1];
+                        int sensorIndex = DeviceConfig.GroupSensors.GroupDescriptions[off + j + 1];
 
                         //load configuration to sensors
-                        SensorParameters sensorParams = DeviceConfig.SensorsSettings.SensorParametersArray[curOffset];
+                        SensorParameters sensorParams = DeviceConfig.SensorsSettings.SensorParametersArray[sensorIndex];
                         GroupParameters groupParams = DeviceConfig.GroupSensorsSettings.GroupParametersArray[i];
 
 
                         // The MAC is stored as 8 bytes and read back as a machine-order UInt64,
                         // matching BitConverter.GetBytes in InitConfigFromModel.
                         UInt64 macAddress = BitConverter.ToUInt64(sensorParams.MacAddress, 0);
-                        Sensor sensor = new Sensor(curOffset, 0, sensorParams.SerialNumber, macAddress);
+                        Sensor sensor = new Sensor(sensorIndex, 0, sensorParams.SerialNumber, macAddress);
                         sensor.isFromConfig = true;
                         group.AddSensor(sensor);
 
-                        if (individualEnabled == false)
+                        if (isCommonSettingInited == false)
                         {
-                            individualEnabled = true;
+                            isCommonSettingInited = true;
                             SensorsCommonSettings.OverheatWarning = DeviceConfig.SensorsSettings.OverheatTemperatureStage1;
                             SensorsCommonSettings.OverheatEmergency = DeviceConfig.SensorsSettings.OverheatTemperatureStage2;
 
@@ -1890,7 +1890,7 @@ namespace Melissa.ViewModel
             
             SensorsCommonSettings.IsCelsiumScale = GetDebugKey("IsCelsiumScale");
 
-            UInt32 b40mavary = 0xffffffff;
+            UInt32 allGroupsMask = 0xffffffff;
             
 
             SensorsCommonSettings.IsB301Enabled = DeviceConfig.DeviceSettings.B301 == 0x01;
@@ -1906,10 +1906,10 @@ namespace Melissa.ViewModel
                 // iteration overwrites the last, so only word 1 ends up mattering.
                 for (int j = 0; j < 2; j++)
                 {
-                    SensorsCommonSettings.IsB40mEnabled = DeviceConfig.DeviceSettings.B40m[j] == b40mavary;
-                    SensorsCommonSettings.IsWarningOn = DeviceConfig.SensorsSettings.OverheatStage1Mask[j] == b40mavary;
-                    SensorsCommonSettings.IsTemperatureExcessOn = DeviceConfig.SensorsSettings.TemperatureExcessMask[j] == b40mavary;
-                    SensorsCommonSettings.IsRelativeTempOn = DeviceConfig.GroupSensorsSettings.DifferentialThermalProtectionMask[j] == b40mavary;
+                    SensorsCommonSettings.IsB40mEnabled = DeviceConfig.DeviceSettings.B40m[j] == allGroupsMask;
+                    SensorsCommonSettings.IsWarningOn = DeviceConfig.SensorsSettings.OverheatStage1Mask[j] == allGroupsMask;
+                    SensorsCommonSettings.IsTemperatureExcessOn = DeviceConfig.SensorsSettings.TemperatureExcessMask[j] == allGroupsMask;
+                    SensorsCommonSettings.IsRelativeTempOn = DeviceConfig.GroupSensorsSettings.DifferentialThermalProtectionMask[j] == allGroupsMask;
 
                 }
             }
@@ -2079,7 +2079,7 @@ namespace Melissa.ViewModel
             DeviceConfig.DeviceSettings.SensorLossDetectionDelay = FkikSettings.TLinkTimeout;
             DeviceConfig.DeviceSettings.SensorLossAlarmDelay = FkikSettings.TLinkTimeoutSign;
 
-            UInt32 tempAvary = 0xffffffff;
+            UInt32 allGroupsMask = 0xffffffff;
 
             // Shared mode writes each mask word as all ones or zero. Individual mode writes the
             // per-group bits collected above.
@@ -2087,10 +2087,10 @@ namespace Melissa.ViewModel
             {
                 if (!IsIndividSettingsGroup)
                 {
-                    DeviceConfig.DeviceSettings.B40m[i] = SensorsCommonSettings.IsB40mEnabled ? tempAvary : 0;
-                    DeviceConfig.SensorsSettings.OverheatStage1Mask[i] = SensorsCommonSettings.IsWarningOn ? tempAvary : 0;
-                    DeviceConfig.SensorsSettings.TemperatureExcessMask[i] = SensorsCommonSettings.IsTemperatureExcessOn ? tempAvary : 0;
-                    DeviceConfig.GroupSensorsSettings.DifferentialThermalProtectionMask[i] = SensorsCommonSettings.IsRelativeTempOn ? tempAvary : 0;
+                    DeviceConfig.DeviceSettings.B40m[i] = SensorsCommonSettings.IsB40mEnabled ? allGroupsMask : 0;
+                    DeviceConfig.SensorsSettings.OverheatStage1Mask[i] = SensorsCommonSettings.IsWarningOn ? allGroupsMask : 0;
+                    DeviceConfig.SensorsSettings.TemperatureExcessMask[i] = SensorsCommonSettings.IsTemperatureExcessOn ? allGroupsMask : 0;
+                    DeviceConfig.GroupSensorsSettings.DifferentialThermalProtectionMask[i] = SensorsCommonSettings.IsRelativeTempOn ? allGroupsMask : 0;
                 }
                 else
                 {
@@ -2597,16 +2597,16 @@ namespace Melissa.ViewModel
                     if (sensor.IsValidSensor())
                     {
 
-                        int id = (sensor.id + 2) / 16;
-                        int shift = (sensor.id + 2) % 16;
-                        if (id > 4)
+                        int wordIndex = (sensor.id + 2) / 16;
+                        int bitIndex = (sensor.id + 2) % 16;
+                        if (wordIndex > 4)
                             return;
-                        int flag = sensConnFlags[id] & (1 << shift);
+                        int flag = sensConnFlags[wordIndex] & (1 << bitIndex);
 
                         sensor.IsConnected = flag == 0;
                         sensor.TempVisible = flag == 0 ? Visibility.Visible : Visibility.Hidden;
-                        // flag holds the masked bit value (1 << shift), so it equals 1 only when
-                        // shift is 0.
+                        // flag holds the masked bit value (1 << bitIndex), so it equals 1 only when
+                        // bitIndex is 0.
                         sensor.MacAddressVisible = flag == 1 ? Visibility.Visible : Visibility.Hidden;
                     }
                 }
@@ -2656,16 +2656,16 @@ namespace Melissa.ViewModel
 
                     if (sensor.IsValidSensor())
                     {
-                        int id = (sensor.id + 2) / 16;
-                        int shift = (sensor.id + 2) % 16;
+                        int wordIndex = (sensor.id + 2) / 16;
+                        int bitIndex = (sensor.id + 2) % 16;
                         // Only the warning-word index is bounds-checked; the emergency index, 4
                         // words higher, is not.
-                        if (id > data.Length - 1)
+                        if (wordIndex > data.Length - 1)
                             return;
-                        int warningFlag = data[id] & (1 << shift);
-                        id = 4 + (sensor.id + 2) / 16;
-                        shift = (sensor.id + 2) % 16;
-                        int emergencyFlag = data[id] & (1 << shift);
+                        int warningFlag = data[wordIndex] & (1 << bitIndex);
+                        wordIndex = 4 + (sensor.id + 2) / 16;
+                        bitIndex = (sensor.id + 2) % 16;
+                        int emergencyFlag = data[wordIndex] & (1 << bitIndex);
                         if (warningFlag != 0 && emergencyFlag == 0)
                         {
                             sensor.SignType = SignalizationType.WARNING;
@@ -2812,13 +2812,13 @@ namespace Melissa.ViewModel
 
             UInt16 jornalStateReg = wordArray[12];
 
-            int isNoneDevice = wordArray[28];
+            int statusWord = wordArray[28];
 
             int isEmergency = jornalStateReg & (1 << 0);
             int isWarning = jornalStateReg & (1 << 1);
 
             //Работа с проблемным установленным или установившимся FK
-            int fkIsBad = isNoneDevice & (1 << 2);
+            int fkIsBad = statusWord & (1 << 2);
             if (fkIsBad > 0)
             {
                 Global.deviceView2_0.SetFailureSign();
@@ -2929,20 +2929,20 @@ namespace Melissa.ViewModel
 
             int size = Marshal.SizeOf(typeof(ConfigRaw));
 
-            var configPtr = Marshal.AllocHGlobal(size);
-            var tempPtr = Marshal.AllocHGlobal(size);
             var originalPtr = Marshal.AllocHGlobal(size);
+            var workCopyPtr = Marshal.AllocHGlobal(size);
+            var tempCopyPtr = Marshal.AllocHGlobal(size);
 
-            Marshal.Copy(configBuff, 0, configPtr, size);
-            ConfigContainer.original = (ConfigRaw)Marshal.PtrToStructure(configPtr, typeof(ConfigRaw));
-            Marshal.Copy(configBuff, 0, tempPtr, size);
-            ConfigContainer.workCopy = (ConfigRaw)Marshal.PtrToStructure(tempPtr, typeof(ConfigRaw));
             Marshal.Copy(configBuff, 0, originalPtr, size);
-            ConfigContainer.tempCopy = (ConfigRaw)Marshal.PtrToStructure(originalPtr, typeof(ConfigRaw));
+            ConfigContainer.original = (ConfigRaw)Marshal.PtrToStructure(originalPtr, typeof(ConfigRaw));
+            Marshal.Copy(configBuff, 0, workCopyPtr, size);
+            ConfigContainer.workCopy = (ConfigRaw)Marshal.PtrToStructure(workCopyPtr, typeof(ConfigRaw));
+            Marshal.Copy(configBuff, 0, tempCopyPtr, size);
+            ConfigContainer.tempCopy = (ConfigRaw)Marshal.PtrToStructure(tempCopyPtr, typeof(ConfigRaw));
 
-            Marshal.FreeHGlobal(configPtr);
-            Marshal.FreeHGlobal(tempPtr);
             Marshal.FreeHGlobal(originalPtr);
+            Marshal.FreeHGlobal(workCopyPtr);
+            Marshal.FreeHGlobal(tempCopyPtr);
 
             ListOfGroups.Clear();
 
@@ -3428,11 +3428,11 @@ namespace Melissa.ViewModel
             for (int i = 0; i < lines.Count; i++)
             {
                 int temp = ListArchiveMeasureSensors[ListArchiveMeasureSensors.Count - 1].temperatureArray[i];
-                long lastT = ArchiveTimeMs(ListArchiveMeasureSensors[ListArchiveMeasureSensors.Count - 1]);
+                long firstTime = ArchiveTimeMs(ListArchiveMeasureSensors[ListArchiveMeasureSensors.Count - 1]);
                 // Each series starts with the oldest point added twice, with -128 (no reading)
                 // drawn as 0. ExportPlotToCsv skips these two points by starting at index 2.
-                lines[i].dataPoints.Add(new CustomDataPoint(lastT, temp == -128 ? 0 : temp));
-                lines[i].dataPoints.Add(new CustomDataPoint(lastT, temp == -128 ? 0 : temp));
+                lines[i].dataPoints.Add(new CustomDataPoint(firstTime, temp == -128 ? 0 : temp));
+                lines[i].dataPoints.Add(new CustomDataPoint(firstTime, temp == -128 ? 0 : temp));
                 lines[i].ItemsSource = lines[i].dataPoints;
                 lines[i].Title = (i + 1).ToString();
             }
@@ -4227,10 +4227,10 @@ namespace Melissa.ViewModel
         }
         public void OnClearSelfDiagnosicCommandExecuted(object p)
         {
-            var data = modbusMelissa.ClearSelfDiagnostic();
-            if (data != MB_ErrorCodes.NO_ERROR)
+            var status = modbusMelissa.ClearSelfDiagnostic();
+            if (status != MB_ErrorCodes.NO_ERROR)
             {
-                Global.mainWindow_VM.ShowModalDialogWithText("Произошла ошибка - " + MB_ErrorCodesExtensions.ToString(data));
+                Global.mainWindow_VM.ShowModalDialogWithText("Произошла ошибка - " + MB_ErrorCodesExtensions.ToString(status));
             }
         }
 
