@@ -241,7 +241,7 @@ namespace Melissa.ViewModel
                 // IpAddress_0 is the low byte and IpAddress_3 the high byte, so the defaults 192,
                 // 168, 1, 0 give 0x0001A8C0 (110784). The getter rebuilds the value from the four
                 // bytes on every read, so edits to single bytes are always reflected.
-                ipAdress = ((uint)((uint)IpAddress_3 << 24) + (uint)(IpAddress_2 << 16) + (uint)(IpAddress_1 << 8) + (uint)IpAddress_0);
+                ipAdress = (((uint)IpAddress_3 << 24) + (uint)(IpAddress_2 << 16) + (uint)(IpAddress_1 << 8) + (uint)IpAddress_0);
                 return ipAdress;
             }
             set

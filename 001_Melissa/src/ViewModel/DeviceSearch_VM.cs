@@ -253,9 +253,6 @@ namespace Melissa.ViewModel
                 var warantyMonths = month + Global.WARANTY_DATE - 1;
                 melissaBaseData.DateTimeWarantyStr = string.Format("{0:d2}.{1}", year + warantyMonths / 12, warantyMonths % 12 + 1);
                 var /*name*/  StartOffsetName = 2;
-                // This reads the word just before the data block, so offsetData must be at least 2
-                // or the index goes negative.
-                var headerWord = ByteConvert.ReadUInt16FromBuff(buff, offsetData - 2);
                 melissaBaseData.SensorsCount = buff[offsetData];
                 melissaBaseData.GroupCount = buff[offsetData + 1];
 
@@ -277,8 +274,7 @@ namespace Melissa.ViewModel
                     var year2 = ByteConvert.ReadUInt32FromBuff(buff, startOffsetFirmwhare); startOffsetFirmwhare += 4;
 
                    var reserved =  ByteConvert.ReadUInt32FromBuff(buff, startOffsetFirmwhare); startOffsetFirmwhare += 4;
-                    var version = $"{versionMajor}.{versionMinor}.{year2}";
-                    melissaBaseData.FirmwareVersionStr = version;
+                    melissaBaseData.FirmwareVersionStr = $"{versionMajor}.{versionMinor}.{year2}";
                 }
                 else
                 {
@@ -287,8 +283,7 @@ namespace Melissa.ViewModel
                     var versionMinor = ByteConvert.ReadUInt32FromBuff(buff, startOffsetFirmwhare); startOffsetFirmwhare += 4;
                     var year2 = ByteConvert.ReadUInt32FromBuff(buff, startOffsetFirmwhare); startOffsetFirmwhare += 4;
                     var year3 = ByteConvert.ReadUInt32FromBuff(buff, startOffsetFirmwhare); startOffsetFirmwhare += 4;
-                    var version = $"{versionMajor}.{versionMinor}.{year2}.{year3}";
-                    melissaBaseData.FirmwareVersionStr = version;
+                    melissaBaseData.FirmwareVersionStr = $"{versionMajor}.{versionMinor}.{year2}.{year3}";
                     startOffsetFirmwhare += 1;
                 }
 
@@ -359,7 +354,6 @@ namespace Melissa.ViewModel
                 var warantyMonths = month + Global.WARANTY_DATE - 1;
                 melissaBaseData.DateTimeWarantyStr = string.Format("{0:d2}.{1}", year + warantyMonths / 12, warantyMonths % 12 + 1);
                 var /*name*/  StartOffsetName = 2;
-                var headerWord = ByteConvert.ReadUInt16FromBuff(buff, offsetData - 2);
                 melissaBaseData.SensorsCount = buff[offsetData];
                 melissaBaseData.GroupCount = buff[offsetData + 1];
 
@@ -380,8 +374,7 @@ namespace Melissa.ViewModel
                     var year2 = ByteConvert.ReadUInt32FromBuff(buff, startOffsetFirmwhare); startOffsetFirmwhare += 4;
 
                     var reserved = ByteConvert.ReadUInt32FromBuff(buff, startOffsetFirmwhare); startOffsetFirmwhare += 4;
-                    var version = $"{versionMajor}.{versionMinor}.{year2}";
-                    melissaBaseData.FirmwareVersionStr = version;
+                    melissaBaseData.FirmwareVersionStr = $"{versionMajor}.{versionMinor}.{year2}";
                 }
                 else
                 {
@@ -390,8 +383,7 @@ namespace Melissa.ViewModel
                     var versionMinor = ByteConvert.ReadUInt32FromBuff(buff, startOffsetFirmwhare); startOffsetFirmwhare += 4;
                     var year2 = ByteConvert.ReadUInt32FromBuff(buff, startOffsetFirmwhare); startOffsetFirmwhare += 4;
                     var year3 = ByteConvert.ReadUInt32FromBuff(buff, startOffsetFirmwhare); startOffsetFirmwhare += 4;
-                    var version = $"{versionMajor}.{versionMinor}.{year2}.{year3}";
-                    melissaBaseData.FirmwareVersionStr = version;
+                    melissaBaseData.FirmwareVersionStr = $"{versionMajor}.{versionMinor}.{year2}.{year3}";
                     startOffsetFirmwhare += 1;
                 }
 

@@ -1103,14 +1103,14 @@ namespace Melissa.ViewModel
 
                 // Both structs are marshalled to raw bytes. This compares the exact layout sent to
                 // the device, arrays included.
-                Marshal.StructureToPtr((ConfigRaw)ConfigContainer.tempCopy, ptr1, false);
+                Marshal.StructureToPtr(ConfigContainer.tempCopy, ptr1, false);
                 Marshal.Copy(ptr1, arr1, 0, size);
                 Marshal.FreeHGlobal(ptr1);
 
                 byte[] arr2 = new byte[size];
                 IntPtr ptr2 = Marshal.AllocHGlobal(size);
 
-                Marshal.StructureToPtr((ConfigRaw)ConfigContainer.original, ptr2, false);
+                Marshal.StructureToPtr(ConfigContainer.original, ptr2, false);
                 Marshal.Copy(ptr2, arr2, 0, size);
                 Marshal.FreeHGlobal(ptr2);
 
@@ -1149,14 +1149,14 @@ namespace Melissa.ViewModel
                 byte[] arr1 = new byte[size];
                 IntPtr ptr1 = Marshal.AllocHGlobal(size);
 
-                Marshal.StructureToPtr((ConfigRawVer1)ConfigContainerVer1.tempCopy, ptr1, false);
+                Marshal.StructureToPtr(ConfigContainerVer1.tempCopy, ptr1, false);
                 Marshal.Copy(ptr1, arr1, 0, size);
                 Marshal.FreeHGlobal(ptr1);
 
                 byte[] arr2 = new byte[size];
                 IntPtr ptr2 = Marshal.AllocHGlobal(size);
 
-                Marshal.StructureToPtr((ConfigRawVer1)ConfigContainerVer1.original, ptr2, false);
+                Marshal.StructureToPtr(ConfigContainerVer1.original, ptr2, false);
                 Marshal.Copy(ptr2, arr2, 0, size);
                 Marshal.FreeHGlobal(ptr2);
 
@@ -1541,7 +1541,7 @@ namespace Melissa.ViewModel
                     return;
                 }
                 IntPtr bufPtr = Marshal.AllocHGlobal(confSize);
-                Marshal.StructureToPtr((ConfigRaw)ConfigContainer.workCopy, bufPtr, false);
+                Marshal.StructureToPtr(ConfigContainer.workCopy, bufPtr, false);
                 // The bytes are copied over the marshalled workCopy, and then read back as a new
                 // struct. uploadCopy therefore gets its own arrays.
                 Marshal.Copy(sourceArr, 0, bufPtr, confSize);
@@ -1554,7 +1554,7 @@ namespace Melissa.ViewModel
                 int confSize = Marshal.SizeOf(ConfigContainer.workCopy);
                 byte[] sourceArr2 = new byte[confSize];
                 IntPtr bufPtr = Marshal.AllocHGlobal(confSize);
-                Marshal.StructureToPtr((ConfigRaw)ConfigContainer.workCopy, bufPtr, false);
+                Marshal.StructureToPtr(ConfigContainer.workCopy, bufPtr, false);
                 Marshal.Copy(bufPtr, sourceArr2, 0, confSize);
                 ConfigContainer.uploadCopy = (ConfigRaw)Marshal.PtrToStructure(bufPtr, typeof(ConfigRaw));
                 Marshal.FreeHGlobal(bufPtr);
@@ -1565,7 +1565,7 @@ namespace Melissa.ViewModel
                 int confSize = Marshal.SizeOf(ConfigContainerVer1.workCopy);
                 byte[] sourceArr2 = new byte[confSize];
                 IntPtr bufPtr = Marshal.AllocHGlobal(confSize);
-                Marshal.StructureToPtr((ConfigRawVer1)ConfigContainerVer1.workCopy, bufPtr, false);
+                Marshal.StructureToPtr(ConfigContainerVer1.workCopy, bufPtr, false);
                 Marshal.Copy(bufPtr, sourceArr2, 0, confSize);
                 ConfigContainerVer1.uploadCopy = (ConfigRawVer1)Marshal.PtrToStructure(bufPtr, typeof(ConfigRawVer1));
                 Marshal.FreeHGlobal(bufPtr);
@@ -1583,7 +1583,7 @@ namespace Melissa.ViewModel
                     int confSize = Marshal.SizeOf(ConfigContainer.workCopy);
                     byte[] sourceArr2 = new byte[confSize];
                     IntPtr bufPtr = Marshal.AllocHGlobal(confSize);
-                    Marshal.StructureToPtr((ConfigRaw)ConfigContainer.workCopy, bufPtr, false);
+                    Marshal.StructureToPtr(ConfigContainer.workCopy, bufPtr, false);
                     Marshal.Copy(bufPtr, sourceArr2, 0, confSize);
                     Marshal.FreeHGlobal(bufPtr);
                 }
@@ -1592,7 +1592,7 @@ namespace Melissa.ViewModel
                     int confSize = Marshal.SizeOf(ConfigContainerVer1.workCopy);
                     byte[] sourceArr2 = new byte[confSize];
                     IntPtr bufPtr = Marshal.AllocHGlobal(confSize);
-                    Marshal.StructureToPtr((ConfigRawVer1)ConfigContainerVer1.workCopy, bufPtr, false);
+                    Marshal.StructureToPtr(ConfigContainerVer1.workCopy, bufPtr, false);
                     Marshal.Copy(bufPtr, sourceArr2, 0, confSize);
                     Marshal.FreeHGlobal(bufPtr);
                 }
@@ -1993,7 +1993,7 @@ namespace Melissa.ViewModel
                     int size = Marshal.SizeOf(typeof(ConfigRaw));
                     byte[] buff = new byte[size];
                     IntPtr bufPtr = Marshal.AllocHGlobal(size);
-                    Marshal.StructureToPtr((ConfigRaw)ConfigContainer.workCopy, bufPtr, false);
+                    Marshal.StructureToPtr(ConfigContainer.workCopy, bufPtr, false);
                     Marshal.Copy(bufPtr, buff, 0, size);
                     Marshal.FreeHGlobal(bufPtr);
                     fs2.Write(buff, 0, size);
@@ -2015,7 +2015,7 @@ namespace Melissa.ViewModel
             int size = Marshal.SizeOf(typeof(ConfigRaw));
             byte[] buff = new byte[size];
             IntPtr bufPtr = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr((ConfigRaw)(ConfigContainer.workCopy), bufPtr, false);
+            Marshal.StructureToPtr(ConfigContainer.workCopy, bufPtr, false);
             Marshal.Copy(bufPtr, buff, 0, size);
             Marshal.FreeHGlobal(bufPtr);
             return buff;
@@ -2027,7 +2027,7 @@ namespace Melissa.ViewModel
             int size = Marshal.SizeOf(typeof(ConfigRawVer1));
             byte[] buff = new byte[size];
             IntPtr bufPtr = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr((ConfigRawVer1)(ConfigContainerVer1.workCopy), bufPtr, false);
+            Marshal.StructureToPtr(ConfigContainerVer1.workCopy, bufPtr, false);
             Marshal.Copy(bufPtr, buff, 0, size);
             Marshal.FreeHGlobal(bufPtr);
             return buff;
@@ -2823,7 +2823,7 @@ namespace Melissa.ViewModel
             public CustomLineSeries() : base()
             {
                 dataPoints = new List<CustomDataPoint>();
-                LineSeries series = new OxyPlot.Series.LineSeries
+                lineConnGray = new OxyPlot.Series.LineSeries
                 {
                     Color = OxyColors.Gray,
                     StrokeThickness = 2,
@@ -2831,7 +2831,6 @@ namespace Melissa.ViewModel
                     TrackerFormatString = "Мелисса недоступна",
                     IsVisible = false
                 };
-                lineConnGray = series;
             }
         }
 

@@ -748,7 +748,6 @@ namespace Melissa.ViewModel
 
             // Имя ресурса, включая путь
             string resourceName = "Melissa.Resources.VersionsHistoryDevice.txt";
-            var l = currentAssembly.GetManifestResourceNames();
             using (Stream stream = currentAssembly.GetManifestResourceStream(resourceName))
             using (StreamReader reader = new StreamReader(stream))
             {
@@ -1139,9 +1138,7 @@ namespace Melissa.ViewModel
             }
             else
             {
-                var a = err.Error;
-                string ss = string.Format("Произошла ошибка. \nКод ошибки: " + MB_ErrorCodesExtensions.ToString(a));
-                Global.mainWindow_VM.ShowModalDialogWithText(ss ?? "");
+                Global.mainWindow_VM.ShowModalDialogWithText(string.Format("Произошла ошибка. \nКод ошибки: " + MB_ErrorCodesExtensions.ToString(err.Error)) ?? "");
                 result = false;
             }
             return result;
@@ -2062,12 +2059,9 @@ namespace Melissa.ViewModel
                 DeviceConfig.DeviceSettings.NonStandardSensorResistances[i] = TempSensorModel.TempResistsList[i].Resist;
             }
 
-            byte temp1 = (byte)(SensorsCommonSettings.IsB301Enabled ? 1 : 0);
-            byte temp2 = (byte)(IsIndividSettingsGroup ? 1 : 0);
-
-            DeviceConfig.DeviceSettings.B301 = temp1;
+            DeviceConfig.DeviceSettings.B301 = (byte)(SensorsCommonSettings.IsB301Enabled ? 1 : 0);
             DeviceConfig.DeviceSettings.TempModbusHighAccuracy = (byte)(IsTempModbusHighAccuracy ? 1 : 0);
-            DeviceConfig.SensorsSettings.IndividualSettingsEnabled = temp2;
+            DeviceConfig.SensorsSettings.IndividualSettingsEnabled = (byte)(IsIndividSettingsGroup ? 1 : 0);
             //config fkik settigns
             DeviceConfig.DeviceSettings.Notv = FkikSettings.CountCycles;
             DeviceConfig.DeviceSettings.CapArrayDelta = FkikSettings.CapArrayDelta;
@@ -2627,10 +2621,8 @@ namespace Melissa.ViewModel
                 for (int j = 0; j < group.SensorsCount; j++)
                 {
                     Sensor sensor = group.GetSensor(j);
-                    int index = sensor.id;
                     if (sensor.IsValidSensor())
                     {
-                        index = sensor.id;
                         sensor.Temperature = tempList[sensor.id];
                     }
                 }
@@ -2884,10 +2876,6 @@ namespace Melissa.ViewModel
                 }
                 File.Delete(files[indxFile]);
             }
-
-            string time = DateTime.Now.ToLongTimeString().Replace(":", "_");
-
-            string data = DateTime.Now.ToShortDateString().Replace("/", ".");
 
             string path = configDir + "Melisa" + ".cfg";
 
@@ -3465,9 +3453,9 @@ namespace Melissa.ViewModel
                             lConnGray.TrackerFormatString ="Мелисса недоступна";
 
                             lines[k].lineConnGray.Points.Add(new
-                                DataPoint(prevTime, (double)(ListArchiveMeasureSensors[i + 1].temperatureArray[k] == -128 ? double.NaN : ListArchiveMeasureSensors[i + 1].temperatureArray[k])));
+                                DataPoint(prevTime, (ListArchiveMeasureSensors[i + 1].temperatureArray[k] == -128 ? double.NaN : ListArchiveMeasureSensors[i + 1].temperatureArray[k])));
                             lines[k].lineConnGray.Points.Add(new
-                                DataPoint(curTime, (double)(ListArchiveMeasureSensors[i].temperatureArray[k] == -128 ? double.NaN : ListArchiveMeasureSensors[i].temperatureArray[k])));
+                                DataPoint(curTime, (ListArchiveMeasureSensors[i].temperatureArray[k] == -128 ? double.NaN : ListArchiveMeasureSensors[i].temperatureArray[k])));
                             lines[k].lineConnGray.Points.Add(new DataPoint(curTime, double.NaN));
                             ArchiveMeasureModel.Series.Add(lConnGray);
                         }
@@ -3476,7 +3464,7 @@ namespace Melissa.ViewModel
                             lines[k].dataPoints.Add(new CustomDataPoint(prevTime, double.NaN));
                         }
                     }
-                    lines[k].dataPoints.Add(new CustomDataPoint(ArchiveTimeMs(ListArchiveMeasureSensors[i]), (double)(ListArchiveMeasureSensors[i].temperatureArray[k] == -128 ? double.NaN : temp)));
+                    lines[k].dataPoints.Add(new CustomDataPoint(ArchiveTimeMs(ListArchiveMeasureSensors[i]), (ListArchiveMeasureSensors[i].temperatureArray[k] == -128 ? double.NaN : temp)));
                     lines[k].ItemsSource = lines[k].dataPoints;
                 }
                 j += 2;
@@ -3542,7 +3530,7 @@ namespace Melissa.ViewModel
                 for (int k = 0; k < lines.Count; k++)
                 {
                     int temp = archiveMeasureSensors[i].temperatureArray[k];
-                    lines[k].dataPoints.Add(new CustomDataPoint(ArchiveTimeMs(archiveMeasureSensors[i]), (double)(archiveMeasureSensors[i].temperatureArray[k] == -128 ? double.NaN : temp)));
+                    lines[k].dataPoints.Add(new CustomDataPoint(ArchiveTimeMs(archiveMeasureSensors[i]), (archiveMeasureSensors[i].temperatureArray[k] == -128 ? double.NaN : temp)));
                 }
             }
 
