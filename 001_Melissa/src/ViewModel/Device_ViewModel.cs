@@ -509,7 +509,7 @@ namespace Melissa.ViewModel
                 MelissaBaseDataBt btData = Global.MelissaData as MelissaBaseDataBt;
                 if (btData != null && btData.Mac != 0)
                 {
-                    melissaSerialClient = new ModbusClient(248, btData.Mac);
+                    melissaSerialClient = new ModbusClient((byte)DeviceSearch_VM.BleModbusAddress, btData.Mac);
                 }
                 else
                 {
@@ -970,7 +970,7 @@ namespace Melissa.ViewModel
 
             // The slot after the last group holds the end offset of the flat list, when a slot is
             // free.
-            if (sensGroupCount < 32)
+            if (sensGroupCount < Global.MAX_GROUPS_COUNT)
             {
                 configRaw.listOfTempSensorGroups.offsetSensorGroup[sensGroupCount] = (ushort)currArrayOffset;
             }
@@ -1064,7 +1064,7 @@ namespace Melissa.ViewModel
             configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList[0].dTmax = (byte)sensorsCommonSettings.RelativeOverheat;
             configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList[0].tdTmax = (byte)sensorsCommonSettings.RelativeTimeDelay;
 
-            if (sensGroupCount < 32)
+            if (sensGroupCount < Global.MAX_GROUPS_COUNT)
             {
                 configRaw.listOfTempSensorGroups.offsetSensorGroup[sensGroupCount] = (ushort)currArrayOffset;
             }
@@ -2523,7 +2523,7 @@ namespace Melissa.ViewModel
         private static long ArchiveTimeMs(ArchiveMeasureSensors record)
         {
             ulong ms = record.timeStemp + record.timeOffset * 1000UL;
-            if (ms > 253402300799999UL) return 0;   // > 9999-12-31Z → clamp to epoch
+            if (ms > (ulong)ArchiveUnixMsMax) return 0;   // > 9999-12-31Z → clamp to epoch
             return (long)ms;
         }
 
@@ -2536,7 +2536,7 @@ namespace Melissa.ViewModel
             // from the axis would also fail in Convert.ToInt64. Such values give an empty label
             // instead.
             if (double.IsNaN(ms) || double.IsInfinity(ms)
-                || ms < -62135596800000L || ms > 253402300799999L)
+                || ms < ArchiveUnixMsMin || ms > ArchiveUnixMsMax)
                 return string.Empty;
             var dt = DateTimeOffset.FromUnixTimeMilliseconds(Convert.ToInt64(ms)).UtcDateTime;
             return format != null ? dt.ToString(format) : dt.ToString();

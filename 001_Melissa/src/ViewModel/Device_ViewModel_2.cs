@@ -678,8 +678,8 @@ namespace Melissa.ViewModel
             AllSensorsList = new List<Sensor>();
             DeletetFromConfigSensors = new List<Sensor>();
             FirstReqSensorsList = new List<Sensor>();
-            // 64 matches the group capacity that InitConfigFromModel writes into GroupOffsets.
-            ListOfGroups = new ListOfSensorsGroups(64);
+            // One free-index slot per sensor, up to the Melissa 2.0 sensor maximum.
+            ListOfGroups = new ListOfSensorsGroups(Global.MAX_SENSORS_COUNT_2_0);
             SensorsCommonSettings = new SensorsCommonSettings();
             IsConfigLoaded = false;
             InfoModel = new InfoModel();
@@ -1336,11 +1336,11 @@ namespace Melissa.ViewModel
                 // BLE needs a non-zero MAC address. With MAC 0 it falls through to the serial
                 // branches. Address 248 is used for BT/BLE instead of the configured Modbus
                 // address.
-                modbusClient = new ModbusClient(248, masterData1.Mac);
+                modbusClient = new ModbusClient((byte)DeviceSearch_VM.BleModbusAddress, masterData1.Mac);
             }
             else if (Global.MelissaData.TypeConnection == TypeConnection.BT)
             {
-                modbusClient = new ModbusClient(248, Global.MelissaData.portName,
+                modbusClient = new ModbusClient((byte)DeviceSearch_VM.BleModbusAddress, Global.MelissaData.portName,
                     Global.MelissaData.baudRate,
                     (System.IO.Ports.Parity)Global.MelissaData.parity,
                     (System.IO.Ports.StopBits)Global.MelissaData.stopBit);
@@ -1977,8 +1977,8 @@ namespace Melissa.ViewModel
             UInt32[] excessMask = new UInt32[2];
 
             // Fresh arrays, so entries from an earlier and larger layout do not remain.
-            DeviceConfig.GroupSensors.GroupOffsets = new UInt16[64];
-            DeviceConfig.GroupSensors.GroupDescriptions = new byte[128];
+            DeviceConfig.GroupSensors.GroupOffsets = new UInt16[GroupSensors.MAX_GROUPS];
+            DeviceConfig.GroupSensors.GroupDescriptions = new byte[GroupSensors.MAX_GROUPS * 2];
 
             for (int i = 0; i < groupCount; i++)
             {
@@ -2194,7 +2194,7 @@ namespace Melissa.ViewModel
                 return false;
             }
 
-            if (ListOfGroups.GetSensorsCount() + startSensorsCount > 64)
+            if (ListOfGroups.GetSensorsCount() + startSensorsCount > Global.MAX_SENSORS_COUNT_2_0)
             {
                 Global.mainWindow_VM.ShowModalDialog("m_AddGroupError_64");
                 return false;
