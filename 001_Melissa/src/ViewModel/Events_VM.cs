@@ -349,10 +349,10 @@ namespace Melissa.ViewModel
 
         private void AddMelissaFailure450_Events(EventLogRecord eventLogRecord, bool insertToBegin)
         {
-            string msg_1 = "";
-            string msg_2 = "";
-            string msg22_1 = "";
-            string msg22_2 = "";
+            string msg1Ru = "";
+            string msg2Ru = "";
+            string msg2En = "";
+            string msg1En = "";
 
             for (int i = 0; i < 12; i++)
             {
@@ -364,23 +364,23 @@ namespace Melissa.ViewModel
 
                     if (findex < melissaFailuresStrings.Count)
                     {
-                        msg_1 = "Мелисса неисправность: " + melissaFailuresStrings[findex][0];
-                        msg22_2 = "Melissa failure: " + melissaFailuresStrings[findex][1];
+                        msg1Ru = "Мелисса неисправность: " + melissaFailuresStrings[findex][0];
+                        msg1En = "Melissa failure: " + melissaFailuresStrings[findex][1];
                     }
                     else
                     {
-                        msg_1 = "Мелисса неисправность: " + findex.ToString() + " unknown";
-                        msg22_2 = "Melissa failure: " + findex.ToString() + " unknown";
+                        msg1Ru = "Мелисса неисправность: " + findex.ToString() + " unknown";
+                        msg1En = "Melissa failure: " + findex.ToString() + " unknown";
                     }
 
-                    msg_2 = "t=" + eventLogRecord.activeTime.ToString() + " мин";
-                    msg22_1 = "t=" + eventLogRecord.activeTime.ToString() + " min";
+                    msg2Ru = "t=" + eventLogRecord.activeTime.ToString() + " мин";
+                    msg2En = "t=" + eventLogRecord.activeTime.ToString() + " min";
 
-                    evLogRecord.MainMsgStrList1.Add(msg_1);
-                    evLogRecord.MainMsgStrList1.Add(msg22_2);
+                    evLogRecord.MainMsgStrList1.Add(msg1Ru);
+                    evLogRecord.MainMsgStrList1.Add(msg1En);
 
-                    evLogRecord.MainMsgStrList2.Add(msg_2);
-                    evLogRecord.MainMsgStrList2.Add(msg22_1);
+                    evLogRecord.MainMsgStrList2.Add(msg2Ru);
+                    evLogRecord.MainMsgStrList2.Add(msg2En);
 
                     if (App.Language == "RU")
                     {
@@ -410,41 +410,41 @@ namespace Melissa.ViewModel
 
         private void AddMelissaFailure450_Events_InsertIndex(EventLogRecord eventLogRecord, int insertIndex)
         {
-            int index = 0;
-            string msg_1 = "";
-            string msg_2 = "";
-            string msg22_1 = "";
-            string msg22_2 = "";
+            int failBit = 0;
+            string msg1Ru = "";
+            string msg2Ru = "";
+            string msg2En = "";
+            string msg1En = "";
 
             for (int i = 0; i < 12; i++)
             {
-                index = (int)eventLogRecord.paramList[4] & (1 << i);
+                failBit = (int)eventLogRecord.paramList[4] & (1 << i);
 
-                if (index != 0)
+                if (failBit != 0)
                 {
                     //Получили сигнал, он есть в списке, копируем
                     EventLogRecord evLogRecord = new EventLogRecord(eventLogRecord);
-                    evLogRecord.failCode = (ushort)index;
+                    evLogRecord.failCode = (ushort)failBit;
 
                     if (i < melissaFailuresStrings.Count)
                     {
-                        msg_1 = "Мелисса неисправность: " + melissaFailuresStrings[i][0];
-                        msg22_2 = "Melissa failure: " + melissaFailuresStrings[i][1];
+                        msg1Ru = "Мелисса неисправность: " + melissaFailuresStrings[i][0];
+                        msg1En = "Melissa failure: " + melissaFailuresStrings[i][1];
                     }
                     else
                     {
-                        msg_1 = "Мелисса неисправность: " + i.ToString() + " unknown";
-                        msg22_2 = "Melissa failure: " + i.ToString() + " unknown";
+                        msg1Ru = "Мелисса неисправность: " + i.ToString() + " unknown";
+                        msg1En = "Melissa failure: " + i.ToString() + " unknown";
                     }
 
-                    msg_2 = "t=" + eventLogRecord.activeTime.ToString() + " мин";
-                    msg22_1 = "t=" + eventLogRecord.activeTime.ToString() + " min";
+                    msg2Ru = "t=" + eventLogRecord.activeTime.ToString() + " мин";
+                    msg2En = "t=" + eventLogRecord.activeTime.ToString() + " min";
 
-                    evLogRecord.MainMsgStrList1.Add(msg_1);
-                    evLogRecord.MainMsgStrList1.Add(msg22_2);
+                    evLogRecord.MainMsgStrList1.Add(msg1Ru);
+                    evLogRecord.MainMsgStrList1.Add(msg1En);
 
-                    evLogRecord.MainMsgStrList2.Add(msg_2);
-                    evLogRecord.MainMsgStrList2.Add(msg22_1);
+                    evLogRecord.MainMsgStrList2.Add(msg2Ru);
+                    evLogRecord.MainMsgStrList2.Add(msg2En);
 
                     if (App.Language == "RU")
                     {
@@ -831,46 +831,46 @@ namespace Melissa.ViewModel
             stream = assembly.GetManifestResourceStream(resString);
             xmlDoc_ru.Load(stream);
 
-            XmlNode nodeList = xmlDoc_ru.ChildNodes[1];
-            XmlNode nodeList_ru = xmlDoc.ChildNodes[1];
+            XmlNode nodeListRu = xmlDoc_ru.ChildNodes[1];
+            XmlNode nodeListEn = xmlDoc.ChildNodes[1];
 
-            for (int i = 0; i < nodeList.ChildNodes.Count; i++)
+            for (int i = 0; i < nodeListRu.ChildNodes.Count; i++)
             {
                 MessagesLog_Strings m_l_str = new MessagesLog_Strings();
                 messagesLog_Strings.Add(m_l_str);
-                XmlNode child = nodeList.ChildNodes[i];
-                XmlNode child_ru = nodeList_ru.ChildNodes[i];
+                XmlNode childRu = nodeListRu.ChildNodes[i];
+                XmlNode childEn = nodeListEn.ChildNodes[i];
                 XmlAttribute attr;
 
-                attr = child.Attributes["val"];
+                attr = childRu.Attributes["val"];
                 m_l_str.mainMessage.Add(attr.Value);
 
-                attr = child_ru.Attributes["val"];
+                attr = childEn.Attributes["val"];
                 m_l_str.mainMessage.Add(attr.Value);
 
-                attr = child.Attributes["paramsCount"];
+                attr = childRu.Attributes["paramsCount"];
 
                 if (attr != null)
                 {
                     int pCount = Convert.ToInt32(attr.Value);
-                    attr = child.Attributes["incrementParamIndex"];
+                    attr = childRu.Attributes["incrementParamIndex"];
                     if (attr != null)
                     {
                         m_l_str.paramsType = ParamsType.INCREMENT_RAW_PARAM;
                     }
                     else
                     {
-                        attr = child.Attributes["macAdressParam"];
+                        attr = childRu.Attributes["macAdressParam"];
                         if (attr != null)
                         {
                             m_l_str.paramsType = ParamsType.MAC_PARAM;
                         }
                     }
 
-                    for (int j = 0; j < child.ChildNodes.Count; j++)
+                    for (int j = 0; j < childRu.ChildNodes.Count; j++)
                     {
-                        m_l_str.codeMessages[0].Add(child.ChildNodes[j].Attributes["val"].Value);
-                        m_l_str.codeMessages[1].Add(child_ru.ChildNodes[j].Attributes["val"].Value);
+                        m_l_str.codeMessages[0].Add(childRu.ChildNodes[j].Attributes["val"].Value);
+                        m_l_str.codeMessages[1].Add(childEn.ChildNodes[j].Attributes["val"].Value);
                     }
                 }
             }
@@ -890,11 +890,11 @@ namespace Melissa.ViewModel
             {
                 EventsLog_Strings e_l_str = new EventsLog_Strings();
                 XmlNode child = nodeList.ChildNodes[i];
-                string enVal = child.Attributes["valRu"].Value;
-                string ruVal = child.Attributes["valEn"].Value;
+                string ruVal = child.Attributes["valRu"].Value;
+                string enVal = child.Attributes["valEn"].Value;
 
-                e_l_str.message.Add(enVal);
                 e_l_str.message.Add(ruVal);
+                e_l_str.message.Add(enVal);
 
                 eventsLog_Strings.Add(e_l_str);
             }
@@ -1024,8 +1024,8 @@ namespace Melissa.ViewModel
         private void LastMonth_Filter(ObservableCollection<EventLogRecord> originalLogRecordsList,
     ObservableCollection<EventLogRecord> filteredLogRecordsList)
         {
-            DateTime now = DateTime.Now;
-            now = now.AddMonths(-1);
+            DateTime since = DateTime.Now;
+            since = since.AddMonths(-1);
 
             for (int i = 0; i < originalLogRecordsList.Count; i++)
             {
@@ -1034,7 +1034,7 @@ namespace Melissa.ViewModel
 
                 try
                 {
-                    if (DateTime.Compare(recordTime, now) >= 0)
+                    if (DateTime.Compare(recordTime, since) >= 0)
                     {
                         filteredLogRecordsList.Add(record);
                     }
@@ -1048,8 +1048,8 @@ namespace Melissa.ViewModel
         private void Last_6_Months_Filter(ObservableCollection<EventLogRecord> originalLogRecordsList,
     ObservableCollection<EventLogRecord> filteredLogRecordsList)
         {
-            DateTime now = DateTime.Now;
-            now = now.AddMonths(-6);
+            DateTime since = DateTime.Now;
+            since = since.AddMonths(-6);
 
             for (int i = 0; i < originalLogRecordsList.Count; i++)
             {
@@ -1058,7 +1058,7 @@ namespace Melissa.ViewModel
 
                 try
                 {
-                    if (DateTime.Compare(recordTime, now) >= 0)
+                    if (DateTime.Compare(recordTime, since) >= 0)
                     {
                         filteredLogRecordsList.Add(record);
                     }
@@ -1072,8 +1072,8 @@ namespace Melissa.ViewModel
         private void Last_Year_Filter(ObservableCollection<EventLogRecord> originalLogRecordsList,
     ObservableCollection<EventLogRecord> filteredLogRecordsList)
         {
-            DateTime now = DateTime.Now;
-            now = now.AddYears(-1);
+            DateTime since = DateTime.Now;
+            since = since.AddYears(-1);
 
             for (int i = 0; i < originalLogRecordsList.Count; i++)
             {
@@ -1082,7 +1082,7 @@ namespace Melissa.ViewModel
 
                 try
                 {
-                    if (DateTime.Compare(recordTime, now) >= 0)
+                    if (DateTime.Compare(recordTime, since) >= 0)
                     {
                         filteredLogRecordsList.Add(record);
                     }
@@ -1483,10 +1483,10 @@ namespace Melissa.ViewModel
         private void SetEventRecordBlinkState(EventLogRecord record, ref bool hasProblem, ref bool hasActiveProblem)
         {
             //Проверка флага сообщения из списка сообщений активных
-            ushort stateByte = (ushort)(record.signalID / 16);
-            ushort stateBitShift = (ushort)(record.signalID % 16);
+            ushort wordIndex = (ushort)(record.signalID / 16);
+            ushort bitIndex = (ushort)(record.signalID % 16);
 
-            ushort active_stateByte_IsActive = (ushort)(messagesActiveData[stateByte] & (1 << stateBitShift));
+            ushort active_stateByte_IsActive = (ushort)(messagesActiveData[wordIndex] & (1 << bitIndex));
 
             //Проверка флагов в журнале событий квитанция и блинкер
             UInt64 recordOffset = 0;
@@ -1508,10 +1508,10 @@ namespace Melissa.ViewModel
                 return;
             }
 
-            int quitInteger = (int)(recordOffset / 16);
-            int quitIntegerModulo = (int)(recordOffset % 16);
+            int quitWordIndex = (int)(recordOffset / 16);
+            int quitBitIndex = (int)(recordOffset % 16);
 
-            ushort quitByteIsActive = (ushort)(quitEventsData[quitInteger] & (1 << quitIntegerModulo));
+            ushort quitByteIsActive = (ushort)(quitEventsData[quitWordIndex] & (1 << quitBitIndex));
 
             if (active_stateByte_IsActive != 0)
             {
@@ -1519,10 +1519,10 @@ namespace Melissa.ViewModel
                 if (record.signalID_AfterTrigger != 0)
                 {
                     //Если ответ активен после срабатывания сигнала
-                    stateByte = (ushort)(record.signalID_AfterTrigger / 16);
-                    stateBitShift = (ushort)(record.signalID_AfterTrigger % 16);
+                    wordIndex = (ushort)(record.signalID_AfterTrigger / 16);
+                    bitIndex = (ushort)(record.signalID_AfterTrigger % 16);
 
-                    ushort active_stateByte_IsActive_afterTriggerSignal = (ushort)(messagesActiveData[stateByte] & (1 << stateBitShift));
+                    ushort active_stateByte_IsActive_afterTriggerSignal = (ushort)(messagesActiveData[wordIndex] & (1 << bitIndex));
 
                     if (active_stateByte_IsActive_afterTriggerSignal != 0)
                     {
@@ -1631,10 +1631,10 @@ namespace Melissa.ViewModel
 
                 if (record.signalID_AfterTrigger != 0)
                 {
-                    stateByte = (ushort)(record.signalID_AfterTrigger / 16);
-                    stateBitShift = (ushort)(record.signalID_AfterTrigger % 16);
+                    wordIndex = (ushort)(record.signalID_AfterTrigger / 16);
+                    bitIndex = (ushort)(record.signalID_AfterTrigger % 16);
 
-                    ushort active_stateByte_IsActive_afterTriggerSignal = (ushort)(messagesActiveData[stateByte] & (1 << stateBitShift));
+                    ushort active_stateByte_IsActive_afterTriggerSignal = (ushort)(messagesActiveData[wordIndex] & (1 << bitIndex));
 
                     if (active_stateByte_IsActive_afterTriggerSignal != 0)
                     {

@@ -1005,7 +1005,7 @@ namespace Melissa.ViewModel
         }
 
         /// <summary>
-        /// Pairs nodes by position: doc holds messagesLogString_ru.xml and doc_ru the English file, so
+        /// Pairs nodes by position: docRu holds messagesLogString_ru.xml and docEn the English file, so
         /// mainMessage[0] is Russian and [1] English (as in Events_VM); both files need the same node order and count.
         /// </summary>
         public void FormMessagesLog_Strings()
@@ -1014,49 +1014,49 @@ namespace Melissa.ViewModel
             const string xmlStringsPath_ru = "Melissa.messagesLogString_ru.xml";
             var thisExe = System.Reflection.Assembly.GetExecutingAssembly();
             var stream = thisExe.GetManifestResourceStream(xmlStringsPath);
-            XmlDocument doc = new XmlDocument();
-            XmlDocument doc_ru = new XmlDocument();
-            doc_ru.Load(stream);
+            XmlDocument docRu = new XmlDocument();
+            XmlDocument docEn = new XmlDocument();
+            docEn.Load(stream);
 
             stream = thisExe.GetManifestResourceStream(xmlStringsPath_ru);
-            doc.Load(stream);
+            docRu.Load(stream);
             // ChildNodes[1] skips the XML declaration and takes the root element.
-            XmlNode messagesLogStrings = doc.ChildNodes[1];
-            XmlNode messagesLogStringsRu = doc_ru.ChildNodes[1];
-            for (int i = 0; i < messagesLogStrings.ChildNodes.Count; i++)
+            XmlNode messagesLogStringsRu = docRu.ChildNodes[1];
+            XmlNode messagesLogStringsEn = docEn.ChildNodes[1];
+            for (int i = 0; i < messagesLogStringsRu.ChildNodes.Count; i++)
             {
                 MessagesLog_Strings messagesLog_Strings = new MessagesLog_Strings();
                 this.messagesLog_Strings.Add(messagesLog_Strings);
-                XmlNode node = messagesLogStrings.ChildNodes[i];
+                XmlNode nodeRu = messagesLogStringsRu.ChildNodes[i];
 
-                XmlNode node_ru = messagesLogStringsRu.ChildNodes[i];
-                XmlAttribute attr1 = node.Attributes["val"];
+                XmlNode nodeEn = messagesLogStringsEn.ChildNodes[i];
+                XmlAttribute attr1 = nodeRu.Attributes["val"];
                 messagesLog_Strings.mainMessage.Add(attr1.Value);
 
-                attr1 = node_ru.Attributes["val"];
+                attr1 = nodeEn.Attributes["val"];
                 messagesLog_Strings.mainMessage.Add(attr1.Value);
-                XmlAttribute paramsCountAttribute = node.Attributes["paramsCount"];
+                XmlAttribute paramsCountAttribute = nodeRu.Attributes["paramsCount"];
                 if (paramsCountAttribute != null)
                 {
                     int paramsCount = Convert.ToInt32(paramsCountAttribute.Value);
-                    XmlAttribute incrementParamIndexAttribute = node.Attributes["incrementParamIndex"];
+                    XmlAttribute incrementParamIndexAttribute = nodeRu.Attributes["incrementParamIndex"];
                     if (incrementParamIndexAttribute != null)
                     {
                         messagesLog_Strings.paramsType = ParamsType.INCREMENT_RAW_PARAM;
                     }
                     else
                     {
-                        XmlAttribute macAdressParamAttribute = node.Attributes["macAdressParam"];
+                        XmlAttribute macAdressParamAttribute = nodeRu.Attributes["macAdressParam"];
                         if (macAdressParamAttribute != null)
                         {
                             messagesLog_Strings.paramsType = ParamsType.MAC_PARAM;
                         }
                     }
-                    for (int j = 0; j < node.ChildNodes.Count; j++)
+                    for (int j = 0; j < nodeRu.ChildNodes.Count; j++)
                     {
-                        messagesLog_Strings.codeMessages[0].Add(node.ChildNodes[j].Attributes["val"].Value);
+                        messagesLog_Strings.codeMessages[0].Add(nodeRu.ChildNodes[j].Attributes["val"].Value);
 
-                        messagesLog_Strings.codeMessages[1].Add(node_ru.ChildNodes[j].Attributes["val"].Value);
+                        messagesLog_Strings.codeMessages[1].Add(nodeEn.ChildNodes[j].Attributes["val"].Value);
                     }
                 }
             }
