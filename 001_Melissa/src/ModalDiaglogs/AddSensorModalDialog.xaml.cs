@@ -26,9 +26,9 @@ namespace Melissa.ModalDiaglogs
             Sensor sensor = DataContext as Sensor;
             foreach (var group in Controls.SensorControl.ListOfGroups.GroupList)
             {
-                foreach (var stemp in group.SensorsList)
+                foreach (var existing in group.SensorsList)
                 {
-                    if (stemp.MacAddress == sensor.MacAddress)
+                    if (existing.MacAddress == sensor.MacAddress)
                     {
                         Global.mainWindow_VM.ShowModalDialog("m_ErrorSensorIsAlreadyExist");
                         return;

@@ -1149,12 +1149,12 @@ namespace Melissa.View
                 for (int i = 0; i < combo.Items.Count; i++)
                 {
                     // Containers that are not generated yet come back null and are skipped.
-                    System.Windows.Controls.ComboBoxItem temp1 = (System.Windows.Controls.ComboBoxItem)combo.ItemContainerGenerator.ContainerFromIndex(i);
+                    System.Windows.Controls.ComboBoxItem comboBoxItem = (System.Windows.Controls.ComboBoxItem)combo.ItemContainerGenerator.ContainerFromIndex(i);
 
-                    if (temp1 != null)
+                    if (comboBoxItem != null)
                     {
-                        temp1.PreviewMouseLeftButtonDown -= ComboboxItemFiltersClick;
-                        temp1.PreviewMouseLeftButtonDown += ComboboxItemFiltersClick;
+                        comboBoxItem.PreviewMouseLeftButtonDown -= ComboboxItemFiltersClick;
+                        comboBoxItem.PreviewMouseLeftButtonDown += ComboboxItemFiltersClick;
                     }
                 }
 
@@ -1357,31 +1357,31 @@ namespace Melissa.View
         /// </summary>
         private void CheckTextRangeInput_LostFocus(object textBox, int min, int max)
         {
-            TextBox temp1 = (TextBox)textBox;
-            if (temp1.Text.Length == 0)
+            TextBox box = (TextBox)textBox;
+            if (box.Text.Length == 0)
             {
 
-                temp1.Text = min.ToString();
+                box.Text = min.ToString();
                 return;
             }
             int res = 0;
 
-            if (int.TryParse((temp1.Text.Split(' '))[0], out res))
+            if (int.TryParse((box.Text.Split(' '))[0], out res))
             {
                 if (res < min)
                 {
-                    temp1.Text = min.ToString();
+                    box.Text = min.ToString();
                     Global.mainWindow_VM.ShowModalDialog("m_RangeError");
                 }
                 if (res > max)
                 {
-                    temp1.Text = max.ToString();
+                    box.Text = max.ToString();
                     Global.mainWindow_VM.ShowModalDialog("m_RangeError");
                 }
             }
             else
             {
-                temp1.Text = min.ToString();
+                box.Text = min.ToString();
                 Global.mainWindow_VM.ShowModalDialog("m_RangeError");
             }
         }
@@ -1389,11 +1389,11 @@ namespace Melissa.View
 
         private void SetZeroIfLostFocusWhileEmpty(object sender, RoutedEventArgs e)
         {
-            TextBox temp1 = (TextBox)sender;
-            if (temp1.Text.Length == 0)
+            TextBox box = (TextBox)sender;
+            if (box.Text.Length == 0)
             {
 
-                temp1.Text = "0";
+                box.Text = "0";
 
             }
         }
@@ -1581,15 +1581,15 @@ namespace Melissa.View
 
 
         private int moveGroupsCalls = 0;
-        public void MoveGroups(SensorsGroupControl targetSensor)
+        public void MoveGroups(SensorsGroupControl targetGroup)
         {
             // The counter limits the total number of calls, including the recursive ones. After 64
             // calls every call returns at once until the counter is set back to zero.
             moveGroupsCalls++;
             if (moveGroupsCalls >= 64)
                 return;
-            Rect rectTarget = new Rect(targetSensor.Margin.Left, targetSensor.Margin.Top, targetSensor.MainBorder.Width,
-                targetSensor.MainBorder.Height);
+            Rect rectTarget = new Rect(targetGroup.Margin.Left, targetGroup.Margin.Top, targetGroup.MainBorder.Width,
+                targetGroup.MainBorder.Height);
 
             for (int i = 0; i < GroupsGrid.Children.Count; i++)
             {
@@ -1600,7 +1600,7 @@ namespace Melissa.View
 
                     // The moved group and the group just dropped are never pushed aside
                     // themselves.
-                    if (current != targetSensor && current != droppedSensGroupControl)
+                    if (current != targetGroup && current != droppedSensGroupControl)
                     {
                         Rect rectCurrent = new Rect(current.Margin.Left, current.Margin.Top, current.MainBorder.Width
                             , current.MainBorder.Height);
@@ -1609,12 +1609,12 @@ namespace Melissa.View
                         if (Rect.Intersect(rectTarget, rectCurrent).IsEmpty == false)
                         {
                             int curTop = (int)rectCurrent.Y;
-                            int tagTop = (int)rectTarget.Y;
+                            int targetTop = (int)rectTarget.Y;
                             int curRight = (int)(rectCurrent.X + rectCurrent.Width);
-                            int tagRight = (int)(rectTarget.X + rectTarget.Width);
+                            int targetRight = (int)(rectTarget.X + rectTarget.Width);
 
-                            int topDistance = curTop - tagTop;
-                            int rightDistance = curRight - tagRight;
+                            int topDistance = curTop - targetTop;
+                            int rightDistance = curRight - targetRight;
 
                             // The overlapping group moves whichever way is shorter. It goes below
                             // the target if its right edge sticks out less than its top edge does,
@@ -1650,7 +1650,7 @@ namespace Melissa.View
 
             Grid temp = (Grid)sender;
             Point p = e.GetPosition(temp);
-            DraggedContext draggedSensorIndex = (DraggedContext)e.Data.GetData(typeof(DraggedContext));
+            DraggedContext draggedContext = (DraggedContext)e.Data.GetData(typeof(DraggedContext));
             // Drop points are clamped to the 30 px outer margin that ViewGroups also uses, and
             // rounded to whole pixels.
             if (p.X < 30) p.X = 30;
@@ -1660,7 +1660,7 @@ namespace Melissa.View
 
             if (Global.draggedItem == DRAGGED_ITEM.DRAG_ADD_GROUP)
             {
-                int code = draggedSensorIndex.tag;
+                int code = draggedContext.tag;
 
                 SensorsGroupControl newControl = AddNewGroup(code);
 

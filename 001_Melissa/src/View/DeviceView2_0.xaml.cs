@@ -520,8 +520,8 @@ namespace Melissa.View
             {
                 // Only the border at the clicked index is made visible; every other border is
                 // hidden.
-                bool value = i == clickedBtnIndex ? false : true;
-                if (value == false)
+                bool isHidden = i == clickedBtnIndex ? false : true;
+                if (isHidden == false)
                 {
                     navBordersList[i].Visibility = Visibility.Visible;
                 }
@@ -588,13 +588,13 @@ namespace Melissa.View
             // The button's Tag is the index into navPanelBtnList, navPanelBtnPressed_List,
             // navBordersList, navPanelWidthList and imagesSources. All five lists must stay in the
             // same order, and the XAML tags must match it.
-            int i = Convert.ToInt32(senderBtn.Tag);
+            int clickedBtnIndex = Convert.ToInt32(senderBtn.Tag);
             SetIsInfoEdited(false);
 
             // Pressing the open panel's button closes it. Leaving index 2 exits edit mode, leaving
             // index 0 marks the journals hidden, and leaving index 5 goes through the FKIK exit
             // flow.
-            if (pressedBtnIndex == i) //Если эта кнопка нажата - отжать ее и убрать все панели
+            if (pressedBtnIndex == clickedBtnIndex) //Если эта кнопка нажата - отжать ее и убрать все панели
             {
 
                 if (pressedBtnIndex == 2) //Если мы уходим из вкладки редактирования - сохраняем новые координаты, и выходим из режима редактирования
@@ -666,7 +666,7 @@ namespace Melissa.View
                     ClickPanelBtn(FkikBtn, null);
                     if (pressedBtnIndex == 5) return;
                 }
-                pressedBtnIndex = i;
+                pressedBtnIndex = clickedBtnIndex;
                 TestConfigBlock.Visibility = Visibility.Collapsed;
                 //настройки фкик. Получаем FkikSettings кнопки, сэйвим. 
                 //Новые настройки заливаются только при нажатии кнопки записи новых настроек
@@ -1673,7 +1673,7 @@ namespace Melissa.View
 
         int moveGroupsCalls = 0;
 
-        public void MoveGroups(SensorsGroupControl targetSensor)
+        public void MoveGroups(SensorsGroupControl targetGroup)
         {
             moveGroupsCalls++;
 
@@ -1687,25 +1687,25 @@ namespace Melissa.View
 
 
             var targetRect = new Rect(
-                targetSensor.Margin.Left,
-                targetSensor.Margin.Top,
-                targetSensor.MainBorder.Width,
-                targetSensor.MainBorder.Height);
+                targetGroup.Margin.Left,
+                targetGroup.Margin.Top,
+                targetGroup.MainBorder.Width,
+                targetGroup.MainBorder.Height);
 
             for (int i = 0; i < GroupsGrid.Children.Count; i++)
             {
                 if (GroupsGrid.Children[i].GetType() != typeof(SensorsGroupControl)) continue;
 
-                var currentSensor = (SensorsGroupControl)GroupsGrid.Children[i];
+                var currentGroup = (SensorsGroupControl)GroupsGrid.Children[i];
 
                 // The dragged group itself and the group that was just dropped are never pushed,
                 // so the drop position the user chose stays put.
-                if (currentSensor == targetSensor || currentSensor == droppedSensGroupControl) continue;
+                if (currentGroup == targetGroup || currentGroup == droppedSensGroupControl) continue;
                 var currentRect = new Rect(
-                currentSensor.Margin.Left,
-                currentSensor.Margin.Top,
-                currentSensor.MainBorder.Width,
-                currentSensor.MainBorder.Height);
+                currentGroup.Margin.Left,
+                currentGroup.Margin.Top,
+                currentGroup.MainBorder.Width,
+                currentGroup.MainBorder.Height);
 
                 var intersection = Rect.Intersect(targetRect, currentRect);
 
@@ -1720,8 +1720,8 @@ namespace Melissa.View
 
 
 
-                    var touchOffsetXDown = (int)currentRect.Y - (int)targetRect.Y;
-                    var touchOffsetXUp = (int)(currentRect.X + currentRect.Width) - (int)(targetRect.X + targetRect.Width);
+                    var topDistance = (int)currentRect.Y - (int)targetRect.Y;
+                    var rightDistance = (int)(currentRect.X + currentRect.Width) - (int)(targetRect.X + targetRect.Width);
 
                     var touchOffsetYLeft = currentRect.Y;
                     var touchOffsetYRight = currentRect.Y + currentRect.Height;
@@ -1733,16 +1733,16 @@ namespace Melissa.View
                     // The overlapped group moves to whichever side needs the smaller shift. It
                     // goes below the dragged group, or to its right, with a 30 px gap, and then is
                     // checked for overlaps of its own.
-                    if (touchOffsetXUp < touchOffsetXDown) //вниз
+                    if (rightDistance < topDistance) //вниз
                     {
-                        currentSensor.Margin = new Thickness(currentRect.X, targetRect.Y + targetRect.Height + 30, 0, 0);
+                        currentGroup.Margin = new Thickness(currentRect.X, targetRect.Y + targetRect.Height + 30, 0, 0);
                     }
                     else //вправо
                     {
-                        currentSensor.Margin = new Thickness(targetRect.X + (int)targetRect.Width + 30, currentRect.Y, 0, 0);
+                        currentGroup.Margin = new Thickness(targetRect.X + (int)targetRect.Width + 30, currentRect.Y, 0, 0);
                     }
 
-                    MoveGroups(currentSensor);
+                    MoveGroups(currentGroup);
                 }
 
             }
@@ -1908,84 +1908,84 @@ namespace Melissa.View
 
         private void CopyButton_Click(object sender, RoutedEventArgs e)
         {
-            string temp = (sender as Button).Tag as string;
+            string tag = (sender as Button).Tag as string;
             // Each tag copies one common setting into every group: 0 emergency overheat, 1 its
             // delay, 2 warning overheat, 3 its delay, 4 relative overheat, 5 its delay, 6 B40m, 7
             // excess, 8 excess delay, 9 warning on, 10 relative on, 11 excess on.
-            if (temp != null)
+            if (tag != null)
             {
-                switch (temp)
+                switch (tag)
                 {
                     case "0":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.OverheatEmergency = Global.deviceVM_2.SensorsCommonSettings.OverheatEmergency;
+                            group.SensorIndividSettings.OverheatEmergency = Global.deviceVM_2.SensorsCommonSettings.OverheatEmergency;
                         }
                         break;
                     case "1":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.EmergencyTimeDelay = Global.deviceVM_2.SensorsCommonSettings.EmergencyTimeDelay;
+                            group.SensorIndividSettings.EmergencyTimeDelay = Global.deviceVM_2.SensorsCommonSettings.EmergencyTimeDelay;
                         }
                         break;
                     case "2":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.OverheatWarning = Global.deviceVM_2.SensorsCommonSettings.OverheatWarning;
+                            group.SensorIndividSettings.OverheatWarning = Global.deviceVM_2.SensorsCommonSettings.OverheatWarning;
                         }
                         break;
                     case "3":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.WarningTimeDelay = Global.deviceVM_2.SensorsCommonSettings.WarningTimeDelay;
+                            group.SensorIndividSettings.WarningTimeDelay = Global.deviceVM_2.SensorsCommonSettings.WarningTimeDelay;
                         }
                         break;
                     case "4":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.RelativeOverheat = Global.deviceVM_2.SensorsCommonSettings.RelativeOverheat;
+                            group.SensorIndividSettings.RelativeOverheat = Global.deviceVM_2.SensorsCommonSettings.RelativeOverheat;
                         }
                         break;
                     case "5":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.RelativeTimeDelay = Global.deviceVM_2.SensorsCommonSettings.RelativeTimeDelay;
+                            group.SensorIndividSettings.RelativeTimeDelay = Global.deviceVM_2.SensorsCommonSettings.RelativeTimeDelay;
                         }
                         break;
                     case "6":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.IsB40mEnabled = Global.deviceVM_2.SensorsCommonSettings.IsB40mEnabled;
+                            group.SensorIndividSettings.IsB40mEnabled = Global.deviceVM_2.SensorsCommonSettings.IsB40mEnabled;
                         }
                         break;
                     case "7":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.TemperatureExcess = Global.deviceVM_2.SensorsCommonSettings.TemperatureExcess;
+                            group.SensorIndividSettings.TemperatureExcess = Global.deviceVM_2.SensorsCommonSettings.TemperatureExcess;
                         }
                         break;
                     case "8":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.TemperatureExcessAlarmDelay = Global.deviceVM_2.SensorsCommonSettings.TemperatureExcessAlarmDelay;
+                            group.SensorIndividSettings.TemperatureExcessAlarmDelay = Global.deviceVM_2.SensorsCommonSettings.TemperatureExcessAlarmDelay;
                         }
                         break;
                     case "9":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.IsWarningOn = Global.deviceVM_2.SensorsCommonSettings.IsWarningOn;
+                            group.SensorIndividSettings.IsWarningOn = Global.deviceVM_2.SensorsCommonSettings.IsWarningOn;
                         }
                         break;
                     case "10":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.IsRelativeTempOn = Global.deviceVM_2.SensorsCommonSettings.IsRelativeTempOn;
+                            group.SensorIndividSettings.IsRelativeTempOn = Global.deviceVM_2.SensorsCommonSettings.IsRelativeTempOn;
                         }
                         break;
                     case "11":
-                        foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+                        foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
                         {
-                            i.SensorIndividSettings.IsTemperatureExcessOn = Global.deviceVM_2.SensorsCommonSettings.IsTemperatureExcessOn;
+                            group.SensorIndividSettings.IsTemperatureExcessOn = Global.deviceVM_2.SensorsCommonSettings.IsTemperatureExcessOn;
                         }
                         break;
 
@@ -2015,9 +2015,9 @@ namespace Melissa.View
 
         private void PasteStandartBtn_Click(object sender, RoutedEventArgs e)
         {
-            foreach (var i in Global.deviceVM_2.ListOfGroups.GroupList)
+            foreach (var group in Global.deviceVM_2.ListOfGroups.GroupList)
             {
-                i.SensorIndividSettings.SetSettings(Global.deviceVM_2.SensorsCommonSettings);
+                group.SensorIndividSettings.SetSettings(Global.deviceVM_2.SensorsCommonSettings);
             }
         }
 
@@ -2026,26 +2026,26 @@ namespace Melissa.View
             // An empty line list means the archive has not been received, so there is nothing to
             // toggle.
             if (Global.deviceVM_2.lines.Count == 0) return;//архив измерений не получен
-            CheckBox button = (sender as CheckBox);
+            CheckBox checkBox = (sender as CheckBox);
             int index;
-            int.TryParse(button.Tag.ToString(), out index);
-            ((LineSeries)Global.deviceVM_2.lines[index - 1]).IsVisible = button.IsChecked.Value;
-            ((LineSeries)Global.deviceVM_2.lines[index - 1].lineConnGray).IsVisible = button.IsChecked.Value;
+            int.TryParse(checkBox.Tag.ToString(), out index);
+            ((LineSeries)Global.deviceVM_2.lines[index - 1]).IsVisible = checkBox.IsChecked.Value;
+            ((LineSeries)Global.deviceVM_2.lines[index - 1].lineConnGray).IsVisible = checkBox.IsChecked.Value;
             Global.deviceVM_2.ArchiveMeasureModel.InvalidatePlot(true);
         }
 
         private void CheckGroup_Click(object sender, RoutedEventArgs e)
         {
             if (Global.deviceVM_2.lines.Count == 0) return;//архив измерений не получен
-            CheckBox button = (sender as CheckBox);
+            CheckBox checkBox = (sender as CheckBox);
             int index;
-            int.TryParse(button.Tag.ToString(), out index);
+            int.TryParse(checkBox.Tag.ToString(), out index);
             // The group checkbox toggles every sensor of the group the same way, using each
             // sensor's IndexInc.
-            foreach (Sensor i in Global.deviceVM_2.ListOfGroups.GroupList[index].SensorsList)
+            foreach (Sensor sensor in Global.deviceVM_2.ListOfGroups.GroupList[index].SensorsList)
             {
-                ((LineSeries)Global.deviceVM_2.lines[i.IndexInc - 1]).IsVisible = button.IsChecked.Value;
-                ((LineSeries)Global.deviceVM_2.lines[i.IndexInc - 1].lineConnGray).IsVisible = button.IsChecked.Value;
+                ((LineSeries)Global.deviceVM_2.lines[sensor.IndexInc - 1]).IsVisible = checkBox.IsChecked.Value;
+                ((LineSeries)Global.deviceVM_2.lines[sensor.IndexInc - 1].lineConnGray).IsVisible = checkBox.IsChecked.Value;
             }
             Global.deviceVM_2.ArchiveMeasureModel.InvalidatePlot(true);
 

@@ -251,11 +251,11 @@ namespace Melissa.View
                 // share one length.
                 for (int currentColIndex = startColIndex; currentColIndex < cellsList[startRowIndex].Count; currentColIndex++)
                 {
-                    SensorsGroupControl nextCell = cellsList[currentRowIndex][currentColIndex].sensGroupControl;
+                    SensorsGroupControl nextControl = cellsList[currentRowIndex][currentColIndex].sensGroupControl;
 
                     if (sensControl != null)
                         SetPositionByIndex(currentRowIndex, currentColIndex, sensControl);
-                    sensControl = nextCell;
+                    sensControl = nextControl;
                    
                     if (sensControl == null)
                         break;
@@ -280,10 +280,10 @@ namespace Melissa.View
                 for (int currentRowIndex = startRowIndex; currentRowIndex < cellsList.Count; currentRowIndex++)
                 {
 
-                    SensorsGroupControl nextCell = cellsList[currentRowIndex][currentColIndex].sensGroupControl;
+                    SensorsGroupControl nextControl = cellsList[currentRowIndex][currentColIndex].sensGroupControl;
                     if (sensControl != null)
                         SetPositionByIndex(currentRowIndex, currentColIndex, sensControl);
-                    sensControl = nextCell;
+                    sensControl = nextControl;
 
                     if (sensControl == null)
                         break;
