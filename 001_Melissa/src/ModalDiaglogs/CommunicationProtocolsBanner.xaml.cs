@@ -23,7 +23,7 @@ namespace Melissa.ModalDiaglogs
         public static bool ShowCommunicationProtocolBanner(bool needCheckBox = true)
         {
             CommunicationProtocolsBanner modal = new CommunicationProtocolsBanner();
-            modal.Owner = (Window)Application.Current.MainWindow;
+            modal.Owner = Application.Current.MainWindow;
             modal.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             if (needCheckBox == false)
                 modal.CheckDontShow.Visibility = Visibility.Collapsed;

@@ -26,7 +26,7 @@ namespace Melissa.ModalDiaglogs
         public static bool ShowDiffSafeBanner(bool isAfterDownloadConfig = false)
         {
             DiffSafeBanner modal = new DiffSafeBanner();
-            modal.Owner = (Window)Application.Current.MainWindow;
+            modal.Owner = Application.Current.MainWindow;
             modal.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             modal.IsAfterDownloadConfig = isAfterDownloadConfig;
             return modal.ShowDialog().GetValueOrDefault();

@@ -39,7 +39,7 @@ namespace Melissa.ModalDiaglogs
         public static ProgressWindowError ShowProgressDialog(string header, string message, Func<Action<uint, uint>, Func<bool>, int> func)
         {
             DownloadingModalDialog downloadingModalDialog = new DownloadingModalDialog(header, message, func);
-            downloadingModalDialog.Owner = (Window)Application.Current.MainWindow;
+            downloadingModalDialog.Owner = Application.Current.MainWindow;
             downloadingModalDialog.ShowDialog();
             return new ProgressWindowError(downloadingModalDialog.Result, downloadingModalDialog.ErrorStr);
         }
@@ -47,7 +47,7 @@ namespace Melissa.ModalDiaglogs
         public static ProgressWindowError ShowIndeterminateProgressDialog(string header, string message, Func<Func<bool>, int> func)
         {
             DownloadingModalDialog downloadingModalDialog = new DownloadingModalDialog(header, message, func);
-            downloadingModalDialog.Owner = (Window)Application.Current.MainWindow;
+            downloadingModalDialog.Owner = Application.Current.MainWindow;
             downloadingModalDialog.ShowDialog();
             return new ProgressWindowError(downloadingModalDialog.Result, downloadingModalDialog.ErrorStr);
         }
@@ -118,7 +118,7 @@ namespace Melissa.ModalDiaglogs
         /// </summary>
         public void UpdateProgress(uint current, uint total)
         {
-            this.Dispatcher.Invoke<double>(() => ProgressDownload.Value = (double)((((double)current) * 100.0) / ((double)total)));
+            this.Dispatcher.Invoke<double>(() => ProgressDownload.Value = ((((double)current) * 100.0) / ((double)total)));
         }
         public void SetIndeterminateProgress(bool indeterminate)
         {

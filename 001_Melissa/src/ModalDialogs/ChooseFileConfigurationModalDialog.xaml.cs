@@ -34,11 +34,8 @@ namespace Melissa.ModalDialogs
         /// <returns>Возвращает FileConfiguration который содержит DialogResultCode</returns>
         public static FileConfiguration ShowChooseConfigModal()
         {
-            // This local is never returned; the result comes from the instance field set by the
-            // handlers.
-            FileConfiguration fileConfiguration = new FileConfiguration();
             ChooseFileConfigurationModalDialog modal = new ChooseFileConfigurationModalDialog();
-            modal.Owner = (Window)Application.Current.MainWindow;
+            modal.Owner = Application.Current.MainWindow;
             modal.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             return modal.ShowDialogModal();
         }
@@ -49,7 +46,6 @@ namespace Melissa.ModalDialogs
         /// </summary>
         public static FileConfiguration ShowChooseConfigModalAfterException()
         {
-            FileConfiguration fileConfiguration = new FileConfiguration();
             ChooseFileConfigurationModalDialog modal = new ChooseFileConfigurationModalDialog();
             // Any other connection type leaves both tabs visible, as in ShowChooseConfigModal.
             if (Global.MelissaConnection == MelissaType.Melissa2_0)
@@ -62,7 +58,7 @@ namespace Melissa.ModalDialogs
                 modal.MelissaBase2_0.Visibility = Visibility.Collapsed;
                 modal.MelissaBase.IsSelected = true;
             }
-            modal.Owner = (Window)Application.Current.MainWindow;
+            modal.Owner = Application.Current.MainWindow;
             modal.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             return modal.ShowDialogModal();
         }

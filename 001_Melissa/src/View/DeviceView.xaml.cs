@@ -196,8 +196,7 @@ namespace Melissa.View
 
             Global.mainWindowView.ShowDeviceView();
             // Footer text has the form "№ <serial> | <name>".
-            string str1 = "№ " + Global.MelissaData.SerialNumber.ToString() + " | " + Global.MelissaData.NameStr;
-            Global.mainWindowView.SetDeviceFotterText(str1);
+            Global.mainWindowView.SetDeviceFotterText("№ " + Global.MelissaData.SerialNumber.ToString() + " | " + Global.MelissaData.NameStr);
             Global.mainWindowView.ShowDeviceFooterText();
 
             // Every start begins outside sensor-edit mode with no panel selected.
@@ -923,8 +922,7 @@ namespace Melissa.View
                 sensorControl.DataContext = Global.deviceVM.DeletetFromConfigSensors[i];
                 sensorControl.Index = Global.deviceVM.DeletetFromConfigSensors[i].Index.ToString();
                 sensorControl.SetDeletedFromConfigStyle();
-                Thickness tempThik = new Thickness(10, 0, 0, 8);
-                sensorControl.Margin = tempThik;
+                sensorControl.Margin = new Thickness(10, 0, 0, 8);
                 NotBindedSensorsView.Children.Add(sensorControl);
                 Global.deviceVM.DeletetFromConfigSensors.RemoveAt(i);
             }
@@ -952,8 +950,7 @@ namespace Melissa.View
                         sensorControl.DataContext = associateList[i];
                         sensorControl.Index = associateList[i].Index.ToString();
                         sensorControl.SetNotBindedStyle();
-                        Thickness tempThik = new Thickness(10, 0, 0, 10);
-                        sensorControl.Margin = tempThik;
+                        sensorControl.Margin = new Thickness(10, 0, 0, 10);
 
                         // A new control is placed at the position its MAC address has in
                         // FirstReqSensorsList, keeping first-request order. A sensor not in that
@@ -1467,8 +1464,6 @@ namespace Melissa.View
 
         private void ComboBox_PreviewMouseBtn(object sender, MouseButtonEventArgs e)
         {
-            var combobox = (ComboBox)sender;
-
         }
 
 
@@ -1478,7 +1473,6 @@ namespace Melissa.View
 
         public void ChangeDeegreesScale()
         {
-            bool type = Global.deviceVM.SensorsCommonSettings.IsCelsiumScale;
         }
 
 
@@ -1841,18 +1835,12 @@ namespace Melissa.View
 
         private void CheckBoxChanged(object sender, RoutedEventArgs e)
         {
-
-            bool? temp = ((CheckBox)sender).IsChecked;
         }
 
 
 
         private void NotBindedSensorsPanel_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
-
-            var scrollViewer = sender as ScrollViewer;
-            var temp = scrollViewer.ComputedHorizontalScrollBarVisibility;
-            var temp2 = scrollViewer.ComputedVerticalScrollBarVisibility;
 
             AdjustNotBindedPanel();
         }

@@ -765,14 +765,14 @@ namespace Melissa.View
                     // The new group is the last one in the list, so its control is built from the
                     // index Count - 1. Null is returned when the view model refuses to add the
                     // group.
-                    return addGroupControlToView((int)Global.deviceVM_2.ListOfGroups.Count - 1);
+                    return addGroupControlToView(Global.deviceVM_2.ListOfGroups.Count - 1);
                 }
             }
             else
             {
                 if (Global.deviceVM_2.addSensorEditGroup(true, 1))
                 {
-                    return addGroupControlToView((int)Global.deviceVM_2.ListOfGroups.Count - 1);
+                    return addGroupControlToView(Global.deviceVM_2.ListOfGroups.Count - 1);
                 }
             }
 
@@ -1098,7 +1098,7 @@ namespace Melissa.View
             {
                 // The add-groups strip needs 45 px in edit mode; outside edit mode, the row
                 // shrinks to 20 px.
-                DeviceGroupsGrid.RowDefinitions[0].Height = new GridLength((int)ADD_GROUPS_PANEL_HEIGHT);
+                DeviceGroupsGrid.RowDefinitions[0].Height = new GridLength(ADD_GROUPS_PANEL_HEIGHT);
                 AddGroupsPanel.Visibility = Visibility.Visible;
                 NotBindedSensorsPanel.Visibility = Visibility.Visible;
                 Loupe.Visibility = Visibility.Visible;
@@ -1580,7 +1580,6 @@ namespace Melissa.View
         }
         private void ComboBox_PreviewMouseBtn(object sender, MouseButtonEventArgs e)
         {
-            ComboBox box = (ComboBox)sender;
         }
         public void ChangeDeegreesScale()
         {
@@ -1711,24 +1710,8 @@ namespace Melissa.View
 
                 if (intersection.IsEmpty == false)
                 {
-                    var dragLeft = targetRect.X;
-                    var dragTop = targetRect.Y;
-
-                    var sensLeft = currentRect.X;
-
-                    var sensTop = currentRect.Y;
-
-
-
                     var topDistance = (int)currentRect.Y - (int)targetRect.Y;
                     var rightDistance = (int)(currentRect.X + currentRect.Width) - (int)(targetRect.X + targetRect.Width);
-
-                    var touchOffsetYLeft = currentRect.Y;
-                    var touchOffsetYRight = currentRect.Y + currentRect.Height;
-
-
-                    var touchOffsetYLeft_dragged = targetRect.Y;
-                    var touchOffsetYRight_dragged = targetRect.Y + targetRect.Height;
 
                     // The overlapped group moves to whichever side needs the smaller shift. It
                     // goes below the dragged group, or to its right, with a 30 px gap, and then is
@@ -1889,7 +1872,6 @@ namespace Melissa.View
         }
         private void CheckBoxChanged(object sender, RoutedEventArgs e)
         {
-            CheckBox box = (CheckBox)sender;
         }
 
         private void NotBindedSensorsPanel_ScrollChanged(object sender, ScrollChangedEventArgs e)
@@ -2029,8 +2011,8 @@ namespace Melissa.View
             CheckBox checkBox = (sender as CheckBox);
             int index;
             int.TryParse(checkBox.Tag.ToString(), out index);
-            ((LineSeries)Global.deviceVM_2.lines[index - 1]).IsVisible = checkBox.IsChecked.Value;
-            ((LineSeries)Global.deviceVM_2.lines[index - 1].lineConnGray).IsVisible = checkBox.IsChecked.Value;
+            Global.deviceVM_2.lines[index - 1].IsVisible = checkBox.IsChecked.Value;
+            Global.deviceVM_2.lines[index - 1].lineConnGray.IsVisible = checkBox.IsChecked.Value;
             Global.deviceVM_2.ArchiveMeasureModel.InvalidatePlot(true);
         }
 
@@ -2044,8 +2026,8 @@ namespace Melissa.View
             // sensor's IndexInc.
             foreach (Sensor sensor in Global.deviceVM_2.ListOfGroups.GroupList[index].SensorsList)
             {
-                ((LineSeries)Global.deviceVM_2.lines[sensor.IndexInc - 1]).IsVisible = checkBox.IsChecked.Value;
-                ((LineSeries)Global.deviceVM_2.lines[sensor.IndexInc - 1].lineConnGray).IsVisible = checkBox.IsChecked.Value;
+                Global.deviceVM_2.lines[sensor.IndexInc - 1].IsVisible = checkBox.IsChecked.Value;
+                Global.deviceVM_2.lines[sensor.IndexInc - 1].lineConnGray.IsVisible = checkBox.IsChecked.Value;
             }
             Global.deviceVM_2.ArchiveMeasureModel.InvalidatePlot(true);
 

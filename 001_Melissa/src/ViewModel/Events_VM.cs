@@ -642,7 +642,6 @@ namespace Melissa.ViewModel
                 evLogRecord.recordNumber = ByteConvert.ReadUInt64FromBuff_Reverse(data, buffOffset);
                 buffOffset += 8;
                 evLogRecord.timeStamp = ByteConvert.ReadUInt64FromBuff_Reverse(data, buffOffset);
-                UInt64 testTime = evLogRecord.timeStamp;
                 buffOffset += 8;
                 evLogRecord.timeOffset = ByteConvert.ReadUInt16FromBuff_Reverse(data, buffOffset);
                 buffOffset += 2;
@@ -879,7 +878,6 @@ namespace Melissa.ViewModel
         public void FormEventsLog_Strings()
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
-            string[] resList = assembly.GetManifestResourceNames();
             string resString = "Melissa.eventsLogStrings.xml";
             Stream stream = assembly.GetManifestResourceStream(resString);
             XmlDocument xmlDoc = new XmlDocument();

@@ -639,7 +639,7 @@ namespace Melissa.ViewModel
                 initMessageEn = " dT=" + eventLogRecord.paramList[3].ToString() + " °" + txtScale +
                                 ", T=" + eventLogRecord.paramList[2].ToString() + " °" + txtScale;
 
-                eventLogRecord.puskOrganSignal = (UInt16)(eventLogRecord.signalID);
+                eventLogRecord.puskOrganSignal = eventLogRecord.signalID;
                 eventLogRecord.signalID_AfterTrigger = (UInt16)(eventLogRecord.signalID - 128 + 322);
             }
             if (eventLogRecord.signalID >= 194 && eventLogRecord.signalID <= 257) // Тсенс предупредительная сигнализация датчика
@@ -836,10 +836,10 @@ namespace Melissa.ViewModel
                 // excludes the 2-byte CRC field. It lines up with the record start only when
                 // sizeOfEvent equals the 51 bytes just read.
                 Melissa.Helpers.Crc crc = new Melissa.Helpers.Crc();
-                crc.crc16(data, index - (int)sizeOfEvent, (uint)sizeOfEvent - sizeof(UInt16));
+                crc.crc16(data, index - (int)sizeOfEvent, sizeOfEvent - sizeof(UInt16));
 
                 // Entry i of the temperature array belongs to event i, at offset i*4.
-                event1.maxSensorTemp = (byte)(tempArray[i * 4 + 0]);
+                event1.maxSensorTemp = tempArray[i * 4 + 0];
                 event1.deltaTemparatureInGroup = tempArray[i * 4 + 1];
                 event1.activeTime = tempArray.ToUInt16(i * 4 + 2);
                 // Sets evType and the message strings. For signal 450 only the type is set,
@@ -965,9 +965,9 @@ namespace Melissa.ViewModel
                 event1.crc16 = data.ToUInt16(index);
                 index += 2;
                 Melissa.Helpers.Crc crc = new Melissa.Helpers.Crc();
-                crc.crc16(data, index - (int)sizeOfEvent, (uint)sizeOfEvent - sizeof(UInt16));
+                crc.crc16(data, index - (int)sizeOfEvent, sizeOfEvent - sizeof(UInt16));
 
-                event1.maxSensorTemp = (byte)(tempArray[i * 4 + 0]);
+                event1.maxSensorTemp = tempArray[i * 4 + 0];
                 event1.deltaTemparatureInGroup = tempArray[i * 4 + 1];
                 event1.activeTime = tempArray.ToUInt16(i * 4 + 2);
                 AddEventStringRes2_AndEventType(event1);
@@ -1069,7 +1069,6 @@ namespace Melissa.ViewModel
         public void FormEventsLog_Strings()
         {
             var thisExe = System.Reflection.Assembly.GetExecutingAssembly();
-            var xmlNames = thisExe.GetManifestResourceNames();
 
             const string xmlStringsPath = "Melissa.eventsLogStrings.xml";
             var stream = thisExe.GetManifestResourceStream(xmlStringsPath);
@@ -1203,7 +1202,7 @@ namespace Melissa.ViewModel
                 EventLogRecord originaleEventLogRecord = originalLogRecordsList[i];
                 // Timestamp in ms is turned into ticks (ms * 10000) from 1970. Records from the
                 // last month, counted from now, pass.
-                DateTime forCompareDateTime = new DateTime((long)((UInt64)(originaleEventLogRecord.Timestamp)) / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
+                DateTime forCompareDateTime = new DateTime((long)originaleEventLogRecord.Timestamp / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
                 try
                 {
                     if (DateTime.Compare(forCompareDateTime, compareDateTime) >= 0)
@@ -1225,7 +1224,7 @@ namespace Melissa.ViewModel
             for (int i = 0; i < originalLogRecordsList.Count; i++)
             {
                 EventLogRecord originaleEventLogRecord = originalLogRecordsList[i];
-                DateTime forCompareDateTime = new DateTime((long)((UInt64)(originaleEventLogRecord.Timestamp)) / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
+                DateTime forCompareDateTime = new DateTime((long)originaleEventLogRecord.Timestamp / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
                 try
                 {
                     if (DateTime.Compare(forCompareDateTime, compareDateTime) >= 0)
@@ -1247,7 +1246,7 @@ namespace Melissa.ViewModel
             for (int i = 0; i < originalLogRecordsList.Count; i++)
             {
                 EventLogRecord originaleEventLogRecord = originalLogRecordsList[i];
-                DateTime forCompareDateTime = new DateTime((long)((UInt64)(originaleEventLogRecord.Timestamp)) / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
+                DateTime forCompareDateTime = new DateTime((long)originaleEventLogRecord.Timestamp / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
                 try
                 {
                     if (DateTime.Compare(forCompareDateTime, compareDateTime) >= 0)
@@ -1319,7 +1318,7 @@ namespace Melissa.ViewModel
                 for (int i = 0; i < originalLogRecordsList.Count; i++)
                 {
                     EventLogRecord originaleEventLogRecord = originalLogRecordsList[i];
-                    DateTime forCompareDateTime = new DateTime((long)((UInt64)(originaleEventLogRecord.Timestamp)) / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
+                    DateTime forCompareDateTime = new DateTime((long)originaleEventLogRecord.Timestamp / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
                     try
                     {
                         if ((DateTime.Compare(forCompareDateTime, dateFrom) >= 0) && (DateTime.Compare(forCompareDateTime, dateTo) <= 0))
