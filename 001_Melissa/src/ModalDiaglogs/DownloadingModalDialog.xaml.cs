@@ -80,7 +80,7 @@ namespace Melissa.ModalDiaglogs
                         ErrorStr = $"Произошла ошибка: {ex.Message}";
                         // -2 is the code used for any exception escaping the work function;
                         // ErrorStr carries the message.
-                        return -2;
+                        return (int)ProgressWindowErrorCode.Failure;
                     }
                 });
                 Result = (ProgressWindowErrorCode)result;
@@ -104,7 +104,7 @@ namespace Melissa.ModalDiaglogs
                     catch (Exception ex)
                     {
                         ErrorStr = $"Произошла ошибка: {ex.Message}";
-                        return -2;
+                        return (int)ProgressWindowErrorCode.Failure;
                     }
                 });
                 Result = (ProgressWindowErrorCode)result;

@@ -142,7 +142,7 @@ namespace Melissa.ModalDiaglogs
             for (int s = 1; s <= 64; s++)
             {
                 // Words 352..355, the first words of the second block.
-                var (addr, bit) = MapBy16(s, 352);
+                var (addr, bit) = MapBy16(s, SECOND_BLOCK_BASE);
                 g_off_b40.Items.Add(new SignalItem(addr, bit, $"Датчик {s} — нет связи (B40m)"));
             }
             WarningGroups.Add(g_off_b40);

@@ -894,14 +894,14 @@ namespace Melissa.View
                         widthCounter = 0;
                         // The next row's top is the previous top plus the tallest group in that
                         // row plus the 30 px gap.
-                        heightCounter = heightCounter + heightHelper + 30;
+                        heightCounter = heightCounter + heightHelper + MARGIN_TOP_SENS_GROUP;
 
                         rowCounter++;
                     }
 
-                    temp.Margin = new Thickness(widthCounter + 30, heightCounter + 30, 0, 0);
+                    temp.Margin = new Thickness(widthCounter + MARGIN_LEFT_SENS_GROUP, heightCounter + MARGIN_TOP_SENS_GROUP, 0, 0);
 
-                    widthCounter = widthCounter + (int)temp.Width + 30;
+                    widthCounter = widthCounter + (int)temp.Width + MARGIN_LEFT_SENS_GROUP;
 
                     if ((int)temp.Height > heightHelper)
                         heightHelper = (int)temp.Height;

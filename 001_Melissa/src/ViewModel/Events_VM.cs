@@ -1992,7 +1992,7 @@ namespace Melissa.ViewModel
 
                 Thread.Sleep(blinkerPeriod_MS);
 
-                Global.deviceVM.PassInputTimeOut += 500f;
+                Global.deviceVM.PassInputTimeOut += blinkerPeriod_MS;
 
                 if (Global.IsEmulation == false)
                 {

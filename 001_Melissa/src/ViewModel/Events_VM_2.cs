@@ -802,7 +802,7 @@ namespace Melissa.ViewModel
             newestEventIndex = data.ToUInt32(0);
             countOfEvents = data.ToUInt32(4);
             // Records start right after the 8-byte header.
-            int index = 8;
+            int index = eventsBuffHeaderSize;
             for (int i = 0; i < eventsCount; i++)
             {
                 if (!HasEventRecord(data, index, tempArray, i))
@@ -839,9 +839,9 @@ namespace Melissa.ViewModel
                 crc.crc16(data, index - (int)sizeOfEvent, sizeOfEvent - sizeof(UInt16));
 
                 // Entry i of the temperature array belongs to event i, at offset i*4.
-                event1.maxSensorTemp = tempArray[i * 4 + 0];
-                event1.deltaTemparatureInGroup = tempArray[i * 4 + 1];
-                event1.activeTime = tempArray.ToUInt16(i * 4 + 2);
+                event1.maxSensorTemp = tempArray[i * tempRecordSize + 0];
+                event1.deltaTemparatureInGroup = tempArray[i * tempRecordSize + 1];
+                event1.activeTime = tempArray.ToUInt16(i * tempRecordSize + 2);
                 // Sets evType and the message strings. For signal 450 only the type is set,
                 // because its messages are built per failure bit below.
                 AddEventStringRes2_AndEventType(event1);
@@ -918,7 +918,7 @@ namespace Melissa.ViewModel
             }
             newestEventIndex = data.ToUInt32(0);
             countOfEvents = data.ToUInt32(4);
-            int index = 8;
+            int index = eventsBuffHeaderSize;
             // Each event type advances its own insert counter. Records of one type keep their
             // order relative to each other, starting from insertIndex.
             int insertCounterAllLogJournal = insertIndex;
@@ -967,9 +967,9 @@ namespace Melissa.ViewModel
                 Melissa.Helpers.Crc crc = new Melissa.Helpers.Crc();
                 crc.crc16(data, index - (int)sizeOfEvent, sizeOfEvent - sizeof(UInt16));
 
-                event1.maxSensorTemp = tempArray[i * 4 + 0];
-                event1.deltaTemparatureInGroup = tempArray[i * 4 + 1];
-                event1.activeTime = tempArray.ToUInt16(i * 4 + 2);
+                event1.maxSensorTemp = tempArray[i * tempRecordSize + 0];
+                event1.deltaTemparatureInGroup = tempArray[i * tempRecordSize + 1];
+                event1.activeTime = tempArray.ToUInt16(i * tempRecordSize + 2);
                 AddEventStringRes2_AndEventType(event1);
                 DateTime dateTime1 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 DateTime dateTime2 = dateTime1.AddMilliseconds(event1.timeStamp / 1000);
