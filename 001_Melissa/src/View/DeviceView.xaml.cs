@@ -196,8 +196,7 @@ namespace Melissa.View
 
             Global.mainWindowView.ShowDeviceView();
             // Footer text has the form "№ <serial> | <name>".
-            string str1 = "№ " + Global.MelissaData.SerialNumber.ToString() + " | " + Global.MelissaData.NameStr;
-            Global.mainWindowView.SetDeviceFotterText(str1);
+            Global.mainWindowView.SetDeviceFotterText("№ " + Global.MelissaData.SerialNumber.ToString() + " | " + Global.MelissaData.NameStr);
             Global.mainWindowView.ShowDeviceFooterText();
 
             // Every start begins outside sensor-edit mode with no panel selected.
@@ -895,14 +894,14 @@ namespace Melissa.View
                         widthCounter = 0;
                         // The next row's top is the previous top plus the tallest group in that
                         // row plus the 30 px gap.
-                        heightCounter = heightCounter + heightHelper + 30;
+                        heightCounter = heightCounter + heightHelper + MARGIN_TOP_SENS_GROUP;
 
                         rowCounter++;
                     }
 
-                    temp.Margin = new Thickness(widthCounter + 30, heightCounter + 30, 0, 0);
+                    temp.Margin = new Thickness(widthCounter + MARGIN_LEFT_SENS_GROUP, heightCounter + MARGIN_TOP_SENS_GROUP, 0, 0);
 
-                    widthCounter = widthCounter + (int)temp.Width + 30;
+                    widthCounter = widthCounter + (int)temp.Width + MARGIN_LEFT_SENS_GROUP;
 
                     if ((int)temp.Height > heightHelper)
                         heightHelper = (int)temp.Height;
@@ -923,8 +922,7 @@ namespace Melissa.View
                 sensorControl.DataContext = Global.deviceVM.DeletetFromConfigSensors[i];
                 sensorControl.Index = Global.deviceVM.DeletetFromConfigSensors[i].Index.ToString();
                 sensorControl.SetDeletedFromConfigStyle();
-                Thickness tempThik = new Thickness(10, 0, 0, 8);
-                sensorControl.Margin = tempThik;
+                sensorControl.Margin = new Thickness(10, 0, 0, 8);
                 NotBindedSensorsView.Children.Add(sensorControl);
                 Global.deviceVM.DeletetFromConfigSensors.RemoveAt(i);
             }
@@ -952,8 +950,7 @@ namespace Melissa.View
                         sensorControl.DataContext = associateList[i];
                         sensorControl.Index = associateList[i].Index.ToString();
                         sensorControl.SetNotBindedStyle();
-                        Thickness tempThik = new Thickness(10, 0, 0, 10);
-                        sensorControl.Margin = tempThik;
+                        sensorControl.Margin = new Thickness(10, 0, 0, 10);
 
                         // A new control is placed at the position its MAC address has in
                         // FirstReqSensorsList, keeping first-request order. A sensor not in that
@@ -1149,12 +1146,12 @@ namespace Melissa.View
                 for (int i = 0; i < combo.Items.Count; i++)
                 {
                     // Containers that are not generated yet come back null and are skipped.
-                    System.Windows.Controls.ComboBoxItem temp1 = (System.Windows.Controls.ComboBoxItem)combo.ItemContainerGenerator.ContainerFromIndex(i);
+                    System.Windows.Controls.ComboBoxItem comboBoxItem = (System.Windows.Controls.ComboBoxItem)combo.ItemContainerGenerator.ContainerFromIndex(i);
 
-                    if (temp1 != null)
+                    if (comboBoxItem != null)
                     {
-                        temp1.PreviewMouseLeftButtonDown -= ComboboxItemFiltersClick;
-                        temp1.PreviewMouseLeftButtonDown += ComboboxItemFiltersClick;
+                        comboBoxItem.PreviewMouseLeftButtonDown -= ComboboxItemFiltersClick;
+                        comboBoxItem.PreviewMouseLeftButtonDown += ComboboxItemFiltersClick;
                     }
                 }
 
@@ -1357,31 +1354,31 @@ namespace Melissa.View
         /// </summary>
         private void CheckTextRangeInput_LostFocus(object textBox, int min, int max)
         {
-            TextBox temp1 = (TextBox)textBox;
-            if (temp1.Text.Length == 0)
+            TextBox box = (TextBox)textBox;
+            if (box.Text.Length == 0)
             {
 
-                temp1.Text = min.ToString();
+                box.Text = min.ToString();
                 return;
             }
             int res = 0;
 
-            if (int.TryParse((temp1.Text.Split(' '))[0], out res))
+            if (int.TryParse((box.Text.Split(' '))[0], out res))
             {
                 if (res < min)
                 {
-                    temp1.Text = min.ToString();
+                    box.Text = min.ToString();
                     Global.mainWindow_VM.ShowModalDialog("m_RangeError");
                 }
                 if (res > max)
                 {
-                    temp1.Text = max.ToString();
+                    box.Text = max.ToString();
                     Global.mainWindow_VM.ShowModalDialog("m_RangeError");
                 }
             }
             else
             {
-                temp1.Text = min.ToString();
+                box.Text = min.ToString();
                 Global.mainWindow_VM.ShowModalDialog("m_RangeError");
             }
         }
@@ -1389,11 +1386,11 @@ namespace Melissa.View
 
         private void SetZeroIfLostFocusWhileEmpty(object sender, RoutedEventArgs e)
         {
-            TextBox temp1 = (TextBox)sender;
-            if (temp1.Text.Length == 0)
+            TextBox box = (TextBox)sender;
+            if (box.Text.Length == 0)
             {
 
-                temp1.Text = "0";
+                box.Text = "0";
 
             }
         }
@@ -1467,8 +1464,6 @@ namespace Melissa.View
 
         private void ComboBox_PreviewMouseBtn(object sender, MouseButtonEventArgs e)
         {
-            var combobox = (ComboBox)sender;
-
         }
 
 
@@ -1478,7 +1473,6 @@ namespace Melissa.View
 
         public void ChangeDeegreesScale()
         {
-            bool type = Global.deviceVM.SensorsCommonSettings.IsCelsiumScale;
         }
 
 
@@ -1581,15 +1575,15 @@ namespace Melissa.View
 
 
         private int moveGroupsCalls = 0;
-        public void MoveGroups(SensorsGroupControl targetSensor)
+        public void MoveGroups(SensorsGroupControl targetGroup)
         {
             // The counter limits the total number of calls, including the recursive ones. After 64
             // calls every call returns at once until the counter is set back to zero.
             moveGroupsCalls++;
             if (moveGroupsCalls >= 64)
                 return;
-            Rect rectTarget = new Rect(targetSensor.Margin.Left, targetSensor.Margin.Top, targetSensor.MainBorder.Width,
-                targetSensor.MainBorder.Height);
+            Rect rectTarget = new Rect(targetGroup.Margin.Left, targetGroup.Margin.Top, targetGroup.MainBorder.Width,
+                targetGroup.MainBorder.Height);
 
             for (int i = 0; i < GroupsGrid.Children.Count; i++)
             {
@@ -1600,7 +1594,7 @@ namespace Melissa.View
 
                     // The moved group and the group just dropped are never pushed aside
                     // themselves.
-                    if (current != targetSensor && current != droppedSensGroupControl)
+                    if (current != targetGroup && current != droppedSensGroupControl)
                     {
                         Rect rectCurrent = new Rect(current.Margin.Left, current.Margin.Top, current.MainBorder.Width
                             , current.MainBorder.Height);
@@ -1609,12 +1603,12 @@ namespace Melissa.View
                         if (Rect.Intersect(rectTarget, rectCurrent).IsEmpty == false)
                         {
                             int curTop = (int)rectCurrent.Y;
-                            int tagTop = (int)rectTarget.Y;
+                            int targetTop = (int)rectTarget.Y;
                             int curRight = (int)(rectCurrent.X + rectCurrent.Width);
-                            int tagRight = (int)(rectTarget.X + rectTarget.Width);
+                            int targetRight = (int)(rectTarget.X + rectTarget.Width);
 
-                            int topDistance = curTop - tagTop;
-                            int rightDistance = curRight - tagRight;
+                            int topDistance = curTop - targetTop;
+                            int rightDistance = curRight - targetRight;
 
                             // The overlapping group moves whichever way is shorter. It goes below
                             // the target if its right edge sticks out less than its top edge does,
@@ -1650,7 +1644,7 @@ namespace Melissa.View
 
             Grid temp = (Grid)sender;
             Point p = e.GetPosition(temp);
-            DraggedContext draggedSensorIndex = (DraggedContext)e.Data.GetData(typeof(DraggedContext));
+            DraggedContext draggedContext = (DraggedContext)e.Data.GetData(typeof(DraggedContext));
             // Drop points are clamped to the 30 px outer margin that ViewGroups also uses, and
             // rounded to whole pixels.
             if (p.X < 30) p.X = 30;
@@ -1660,7 +1654,7 @@ namespace Melissa.View
 
             if (Global.draggedItem == DRAGGED_ITEM.DRAG_ADD_GROUP)
             {
-                int code = draggedSensorIndex.tag;
+                int code = draggedContext.tag;
 
                 SensorsGroupControl newControl = AddNewGroup(code);
 
@@ -1841,18 +1835,12 @@ namespace Melissa.View
 
         private void CheckBoxChanged(object sender, RoutedEventArgs e)
         {
-
-            bool? temp = ((CheckBox)sender).IsChecked;
         }
 
 
 
         private void NotBindedSensorsPanel_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
-
-            var scrollViewer = sender as ScrollViewer;
-            var temp = scrollViewer.ComputedHorizontalScrollBarVisibility;
-            var temp2 = scrollViewer.ComputedVerticalScrollBarVisibility;
 
             AdjustNotBindedPanel();
         }

@@ -639,7 +639,7 @@ namespace Melissa.ViewModel
                 initMessageEn = " dT=" + eventLogRecord.paramList[3].ToString() + " °" + txtScale +
                                 ", T=" + eventLogRecord.paramList[2].ToString() + " °" + txtScale;
 
-                eventLogRecord.puskOrganSignal = (UInt16)(eventLogRecord.signalID);
+                eventLogRecord.puskOrganSignal = eventLogRecord.signalID;
                 eventLogRecord.signalID_AfterTrigger = (UInt16)(eventLogRecord.signalID - 128 + 322);
             }
             if (eventLogRecord.signalID >= 194 && eventLogRecord.signalID <= 257) // Тсенс предупредительная сигнализация датчика
@@ -802,7 +802,7 @@ namespace Melissa.ViewModel
             newestEventIndex = data.ToUInt32(0);
             countOfEvents = data.ToUInt32(4);
             // Records start right after the 8-byte header.
-            int index = 8;
+            int index = eventsBuffHeaderSize;
             for (int i = 0; i < eventsCount; i++)
             {
                 if (!HasEventRecord(data, index, tempArray, i))
@@ -836,12 +836,12 @@ namespace Melissa.ViewModel
                 // excludes the 2-byte CRC field. It lines up with the record start only when
                 // sizeOfEvent equals the 51 bytes just read.
                 Melissa.Helpers.Crc crc = new Melissa.Helpers.Crc();
-                crc.crc16(data, index - (int)sizeOfEvent, (uint)sizeOfEvent - sizeof(UInt16));
+                crc.crc16(data, index - (int)sizeOfEvent, sizeOfEvent - sizeof(UInt16));
 
                 // Entry i of the temperature array belongs to event i, at offset i*4.
-                event1.maxSensorTemp = (byte)(tempArray[i * 4 + 0]);
-                event1.deltaTemparatureInGroup = tempArray[i * 4 + 1];
-                event1.activeTime = tempArray.ToUInt16(i * 4 + 2);
+                event1.maxSensorTemp = tempArray[i * tempRecordSize + 0];
+                event1.deltaTemparatureInGroup = tempArray[i * tempRecordSize + 1];
+                event1.activeTime = tempArray.ToUInt16(i * tempRecordSize + 2);
                 // Sets evType and the message strings. For signal 450 only the type is set,
                 // because its messages are built per failure bit below.
                 AddEventStringRes2_AndEventType(event1);
@@ -918,7 +918,7 @@ namespace Melissa.ViewModel
             }
             newestEventIndex = data.ToUInt32(0);
             countOfEvents = data.ToUInt32(4);
-            int index = 8;
+            int index = eventsBuffHeaderSize;
             // Each event type advances its own insert counter. Records of one type keep their
             // order relative to each other, starting from insertIndex.
             int insertCounterAllLogJournal = insertIndex;
@@ -965,11 +965,11 @@ namespace Melissa.ViewModel
                 event1.crc16 = data.ToUInt16(index);
                 index += 2;
                 Melissa.Helpers.Crc crc = new Melissa.Helpers.Crc();
-                crc.crc16(data, index - (int)sizeOfEvent, (uint)sizeOfEvent - sizeof(UInt16));
+                crc.crc16(data, index - (int)sizeOfEvent, sizeOfEvent - sizeof(UInt16));
 
-                event1.maxSensorTemp = (byte)(tempArray[i * 4 + 0]);
-                event1.deltaTemparatureInGroup = tempArray[i * 4 + 1];
-                event1.activeTime = tempArray.ToUInt16(i * 4 + 2);
+                event1.maxSensorTemp = tempArray[i * tempRecordSize + 0];
+                event1.deltaTemparatureInGroup = tempArray[i * tempRecordSize + 1];
+                event1.activeTime = tempArray.ToUInt16(i * tempRecordSize + 2);
                 AddEventStringRes2_AndEventType(event1);
                 DateTime dateTime1 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 DateTime dateTime2 = dateTime1.AddMilliseconds(event1.timeStamp / 1000);
@@ -1005,7 +1005,7 @@ namespace Melissa.ViewModel
         }
 
         /// <summary>
-        /// Pairs nodes by position: doc holds messagesLogString_ru.xml and doc_ru the English file, so
+        /// Pairs nodes by position: docRu holds messagesLogString_ru.xml and docEn the English file, so
         /// mainMessage[0] is Russian and [1] English (as in Events_VM); both files need the same node order and count.
         /// </summary>
         public void FormMessagesLog_Strings()
@@ -1014,49 +1014,49 @@ namespace Melissa.ViewModel
             const string xmlStringsPath_ru = "Melissa.messagesLogString_ru.xml";
             var thisExe = System.Reflection.Assembly.GetExecutingAssembly();
             var stream = thisExe.GetManifestResourceStream(xmlStringsPath);
-            XmlDocument doc = new XmlDocument();
-            XmlDocument doc_ru = new XmlDocument();
-            doc_ru.Load(stream);
+            XmlDocument docRu = new XmlDocument();
+            XmlDocument docEn = new XmlDocument();
+            docEn.Load(stream);
 
             stream = thisExe.GetManifestResourceStream(xmlStringsPath_ru);
-            doc.Load(stream);
+            docRu.Load(stream);
             // ChildNodes[1] skips the XML declaration and takes the root element.
-            XmlNode messagesLogStrings = doc.ChildNodes[1];
-            XmlNode messagesLogStringsRu = doc_ru.ChildNodes[1];
-            for (int i = 0; i < messagesLogStrings.ChildNodes.Count; i++)
+            XmlNode messagesLogStringsRu = docRu.ChildNodes[1];
+            XmlNode messagesLogStringsEn = docEn.ChildNodes[1];
+            for (int i = 0; i < messagesLogStringsRu.ChildNodes.Count; i++)
             {
                 MessagesLog_Strings messagesLog_Strings = new MessagesLog_Strings();
                 this.messagesLog_Strings.Add(messagesLog_Strings);
-                XmlNode node = messagesLogStrings.ChildNodes[i];
+                XmlNode nodeRu = messagesLogStringsRu.ChildNodes[i];
 
-                XmlNode node_ru = messagesLogStringsRu.ChildNodes[i];
-                XmlAttribute attr1 = node.Attributes["val"];
+                XmlNode nodeEn = messagesLogStringsEn.ChildNodes[i];
+                XmlAttribute attr1 = nodeRu.Attributes["val"];
                 messagesLog_Strings.mainMessage.Add(attr1.Value);
 
-                attr1 = node_ru.Attributes["val"];
+                attr1 = nodeEn.Attributes["val"];
                 messagesLog_Strings.mainMessage.Add(attr1.Value);
-                XmlAttribute paramsCountAttribute = node.Attributes["paramsCount"];
+                XmlAttribute paramsCountAttribute = nodeRu.Attributes["paramsCount"];
                 if (paramsCountAttribute != null)
                 {
                     int paramsCount = Convert.ToInt32(paramsCountAttribute.Value);
-                    XmlAttribute incrementParamIndexAttribute = node.Attributes["incrementParamIndex"];
+                    XmlAttribute incrementParamIndexAttribute = nodeRu.Attributes["incrementParamIndex"];
                     if (incrementParamIndexAttribute != null)
                     {
                         messagesLog_Strings.paramsType = ParamsType.INCREMENT_RAW_PARAM;
                     }
                     else
                     {
-                        XmlAttribute macAdressParamAttribute = node.Attributes["macAdressParam"];
+                        XmlAttribute macAdressParamAttribute = nodeRu.Attributes["macAdressParam"];
                         if (macAdressParamAttribute != null)
                         {
                             messagesLog_Strings.paramsType = ParamsType.MAC_PARAM;
                         }
                     }
-                    for (int j = 0; j < node.ChildNodes.Count; j++)
+                    for (int j = 0; j < nodeRu.ChildNodes.Count; j++)
                     {
-                        messagesLog_Strings.codeMessages[0].Add(node.ChildNodes[j].Attributes["val"].Value);
+                        messagesLog_Strings.codeMessages[0].Add(nodeRu.ChildNodes[j].Attributes["val"].Value);
 
-                        messagesLog_Strings.codeMessages[1].Add(node_ru.ChildNodes[j].Attributes["val"].Value);
+                        messagesLog_Strings.codeMessages[1].Add(nodeEn.ChildNodes[j].Attributes["val"].Value);
                     }
                 }
             }
@@ -1069,7 +1069,6 @@ namespace Melissa.ViewModel
         public void FormEventsLog_Strings()
         {
             var thisExe = System.Reflection.Assembly.GetExecutingAssembly();
-            var xmlNames = thisExe.GetManifestResourceNames();
 
             const string xmlStringsPath = "Melissa.eventsLogStrings.xml";
             var stream = thisExe.GetManifestResourceStream(xmlStringsPath);
@@ -1203,7 +1202,7 @@ namespace Melissa.ViewModel
                 EventLogRecord originaleEventLogRecord = originalLogRecordsList[i];
                 // Timestamp in ms is turned into ticks (ms * 10000) from 1970. Records from the
                 // last month, counted from now, pass.
-                DateTime forCompareDateTime = new DateTime((long)((UInt64)(originaleEventLogRecord.Timestamp)) / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
+                DateTime forCompareDateTime = new DateTime((long)originaleEventLogRecord.Timestamp / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
                 try
                 {
                     if (DateTime.Compare(forCompareDateTime, compareDateTime) >= 0)
@@ -1225,7 +1224,7 @@ namespace Melissa.ViewModel
             for (int i = 0; i < originalLogRecordsList.Count; i++)
             {
                 EventLogRecord originaleEventLogRecord = originalLogRecordsList[i];
-                DateTime forCompareDateTime = new DateTime((long)((UInt64)(originaleEventLogRecord.Timestamp)) / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
+                DateTime forCompareDateTime = new DateTime((long)originaleEventLogRecord.Timestamp / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
                 try
                 {
                     if (DateTime.Compare(forCompareDateTime, compareDateTime) >= 0)
@@ -1247,7 +1246,7 @@ namespace Melissa.ViewModel
             for (int i = 0; i < originalLogRecordsList.Count; i++)
             {
                 EventLogRecord originaleEventLogRecord = originalLogRecordsList[i];
-                DateTime forCompareDateTime = new DateTime((long)((UInt64)(originaleEventLogRecord.Timestamp)) / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
+                DateTime forCompareDateTime = new DateTime((long)originaleEventLogRecord.Timestamp / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
                 try
                 {
                     if (DateTime.Compare(forCompareDateTime, compareDateTime) >= 0)
@@ -1319,7 +1318,7 @@ namespace Melissa.ViewModel
                 for (int i = 0; i < originalLogRecordsList.Count; i++)
                 {
                     EventLogRecord originaleEventLogRecord = originalLogRecordsList[i];
-                    DateTime forCompareDateTime = new DateTime((long)((UInt64)(originaleEventLogRecord.Timestamp)) / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
+                    DateTime forCompareDateTime = new DateTime((long)originaleEventLogRecord.Timestamp / 1000 * 10000 + Global.TICKS_FROM_01_01_1970);
                     try
                     {
                         if ((DateTime.Compare(forCompareDateTime, dateFrom) >= 0) && (DateTime.Compare(forCompareDateTime, dateTo) <= 0))
