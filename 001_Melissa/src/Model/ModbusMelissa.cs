@@ -259,7 +259,7 @@ namespace Melissa.Model
                                         var timeCode = ByteConvert.ReadUInt64FromBuff_Reverse(bufferReceived, 8);
 
                                         ulong indexForSearching = ConfigContainer.logInfo.lastRecordIndex - timeCode;
-                                        ushort readIndexstartAddress = (ushort)(8320 + indexForSearching * 2);
+                                        ushort readIndexstartAddress = (ushort)((ushort)Modbus_Addresses.TEMP_TIME_SENSORS + indexForSearching * 2);
                                         modbus.ReadHoldingRegisters((ushort)readIndexstartAddress, (ushort)(countEventsFromResponse * 2), 
                                                                out tempArray);
                                     }
@@ -340,7 +340,7 @@ namespace Melissa.Model
                     catch { }
 
 
-                    modbus.ReadHoldingRegisters((ushort)(308), 12, out bufferReceived);
+                    modbus.ReadHoldingRegisters((ushort)Modbus_Addresses.PUSK_ORGANS, 12, out bufferReceived);
 
                     if (bufferReceived != null && bufferReceived.Length == 24)
                     {
@@ -402,7 +402,7 @@ namespace Melissa.Model
 
                             ulong indexForSearching = ConfigContainer.logInfo.lastRecordIndex - timeCode;
 
-                            ushort readIndexstartAddress = (ushort)(8320 + indexForSearching * 2);
+                            ushort readIndexstartAddress = (ushort)((ushort)Modbus_Addresses.TEMP_TIME_SENSORS + indexForSearching * 2);
                             modbus.ReadHoldingRegisters(readIndexstartAddress, (ushort)(countEventsFromResponse * 2),
                                                    out tempArr);
                         }
@@ -1049,7 +1049,7 @@ namespace Melissa.Model
                 {
                     Global.deviceVM.IsFKIKEnabled = registers[1] == 1;
                 }
-                if (modbus.ReadHoldingRegisters(startingAddress: 297, quantityRegisters: 1, out registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
+                if (modbus.ReadHoldingRegisters(startingAddress: (ushort)Modbus_Addresses.PERMISSION_LEVEL, quantityRegisters: 1, out registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
                 {
                     Global.deviceVM.AccessLevel = registers[1];
                 }
@@ -1127,7 +1127,7 @@ namespace Melissa.Model
         private void StateSignals()
         {
             if (this.modbus.ReadHoldingRegisters(
-                startingAddress    : 304,
+                startingAddress    : (ushort)Modbus_Addresses.DISCRETE_SIGNALS,
                 quantityRegisters   : 2,
                 bufferReceived     : out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
@@ -1152,7 +1152,7 @@ namespace Melissa.Model
         private void LogicOutSignals(ref ushort[] wordArray, ref ushort[] sensConnFlagsList, ref ushort[] sensorsOverheatData)
         {
             if (this.modbus.ReadHoldingRegisters(
-                startingAddress: 320,
+                startingAddress: (ushort)Modbus_Addresses.LOGIC_OUT_SIGNALS,
                 quantityRegisters: 29,
                 bufferReceived: out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
@@ -1196,7 +1196,7 @@ namespace Melissa.Model
         private void CheckLogicB40M()
         {
             if (this.modbus.ReadHoldingRegisters(
-                        startingAddress:352,
+                        startingAddress:(ushort)Modbus_Addresses.LOGIC_B40M_OUT_SIGNALS,
                         quantityRegisters: 2,
                         bufferReceived:out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR) 
             {
@@ -1223,7 +1223,7 @@ namespace Melissa.Model
         private void SensorsConn()
         {
             if (this.modbus.ReadHoldingRegisters(
-                        startingAddress: 344,
+                        startingAddress: (ushort)Modbus_Addresses.SENSORS_CONN,
                         quantityRegisters: 3,
                         bufferReceived: out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
@@ -1251,7 +1251,7 @@ namespace Melissa.Model
         public void PuskOrgans(ref ushort[] puskOrgans)
         {
             if (this.modbus.ReadHoldingRegisters(
-                        startingAddress: 308,
+                        startingAddress: (ushort)Modbus_Addresses.PUSK_ORGANS,
                         quantityRegisters: 12,
                         bufferReceived: out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
@@ -1267,7 +1267,7 @@ namespace Melissa.Model
 
         public void QuitEvents(ref ushort[] quitEventsArray)
         {
-            if (this.modbus.ReadHoldingRegisters(8193, 63, out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
+            if (this.modbus.ReadHoldingRegisters((ushort)Modbus_Addresses.QUIT_EVENTS, 63, out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
                 this.hasConnection = true;
                 quitEventsArray = new ushort[63];
@@ -1296,7 +1296,7 @@ namespace Melissa.Model
                 if (indexAddr < 700)
                 {
                     modbus.ReadHoldingRegisters(
-                        startingAddress: (ushort)(8320 + indexAddr * 2),
+                        startingAddress: (ushort)((ushort)Modbus_Addresses.TEMP_TIME_SENSORS + indexAddr * 2),
                         quantityRegisters: 2,
                         bufferReceived: out byte[] response);
 
@@ -1325,7 +1325,7 @@ namespace Melissa.Model
         {
             for (int i = 0; i < 32; i++)
             {
-                ushort address = (ushort)(4126 + (32 * i));
+                ushort address = (ushort)((ushort)Modbus_Addresses.VALUE_DB_SENS + (32 * i));
                 byte[] response;
                 modbus.ReadHoldingRegisters(startingAddress: address, quantityRegisters: 1,
                                         bufferReceived: out response);
@@ -1545,7 +1545,7 @@ namespace Melissa.Model
                 dataSensor.CountTryToSendMessage = ByteConvert.ReadUInt16FromBuff(registers, 0);
                 dataSensor.CountSendMessage = ByteConvert.ReadUInt16FromBuff(registers, 2);
             }
-            startAddr = 4126;
+            startAddr = (ushort)Modbus_Addresses.VALUE_DB_SENS;
             startAddr += devNum;
             if (
                         modbus.ReadHoldingRegisters(
@@ -1806,7 +1806,7 @@ namespace Melissa.Model
                                 Global.mainWindow_VM.CloseModalDialog();
                             }));
 
-                            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: 1043, values: tempValue);
+                            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.USER_PASSWORD, values: tempValue);
                             Thread.Sleep(100);
 
                             if (writeChange == MB_ErrorCodes.NO_ERROR)
@@ -1943,7 +1943,7 @@ namespace Melissa.Model
                 iterations++;
             }
 
-            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: 298, values: tempValue);
+            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.PASSWORD_INPUT, values: tempValue);
 
             if (writeChange != MB_ErrorCodes.NO_ERROR)
             {
@@ -1957,7 +1957,7 @@ namespace Melissa.Model
             }
 
             if (modbus.ReadHoldingRegisters(
-                    startingAddress: 297,
+                    startingAddress: (ushort)Modbus_Addresses.PERMISSION_LEVEL,
                 quantityRegisters: 1,
                    bufferReceived: out byte[] registers) == MB_ErrorCodes.NO_ERROR)
             {
@@ -1992,7 +1992,7 @@ namespace Melissa.Model
             {
                 ushort tempValue = (ushort)10;
 
-                if (modbus.WriteSingleRegisters(registerAddress: 1, values: tempValue)
+                if (modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.RESET_SIGNALIZATION, values: tempValue)
                     == ModbusLib.MB_ErrorCodes.NO_ERROR)
                 {
                     try
@@ -2159,7 +2159,7 @@ namespace Melissa.Model
                     ushort countOfRegisters = 17;
 
                     if (modbus.ReadHoldingRegisters(
-                    startingAddress: 332,//0x014C,
+                    startingAddress: (ushort)Modbus_Addresses.WARNING_AND_OVERHEAT_SENSORS,//0x014C,
                     quantityRegisters: countOfRegisters,
                     bufferReceived: out buff) == MB_ErrorCodes.NO_ERROR)
                     {

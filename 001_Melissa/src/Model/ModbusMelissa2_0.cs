@@ -394,15 +394,15 @@ namespace Melissa.Model
                 AccociateReadInfo();
                 if (ReadWords(284, 1, out ushort[] fkik) == MB_ErrorCodes.NO_ERROR)
                     Global.deviceVM_2.IsFKIKEnabled = fkik[0] == 1;
-                if (ReadWords(297, 1, out ushort[] access) == MB_ErrorCodes.NO_ERROR)
+                if (ReadWords((ushort)Modbus_Addresses.PERMISSION_LEVEL, 1, out ushort[] access) == MB_ErrorCodes.NO_ERROR)
                     Global.deviceVM_2.AccessLevel = (byte)access[0];
 
-                ReadWords(304, 2, out ushort[] discrete);                                       //дискретный вход и выходы
-                ReadWords(320, SIGNAL_WORDS, out ushort[] words);                               //слова сигналов
+                ReadWords((ushort)Modbus_Addresses.DISCRETE_SIGNALS, 2, out ushort[] discrete);                                       //дискретный вход и выходы
+                ReadWords((ushort)Modbus_Addresses.LOGIC_OUT_SIGNALS, SIGNAL_WORDS, out ushort[] words);                               //слова сигналов
                 ReadWords(512, (ushort)Global.MAX_SENSORS_COUNT_2_0, out ushort[] temperatures); //температуры, сотые доли
-                if (ReadWords(308, 12, out ushort[] puskOrgans) == MB_ErrorCodes.NO_ERROR)
+                if (ReadWords((ushort)Modbus_Addresses.PUSK_ORGANS, 12, out ushort[] puskOrgans) == MB_ErrorCodes.NO_ERROR)
                     Global.eventsVM_2.Update_PuskOrgans_AndEventsState(puskOrgans, 12);
-                ReadWords(8193, 63, out ushort[] quitEvents);                                   //квитированные события
+                ReadWords((ushort)Modbus_Addresses.QUIT_EVENTS, 63, out ushort[] quitEvents);                                   //квитированные события
 
                 GetTempTimeSens();
                 GetDBMSens();
@@ -475,7 +475,7 @@ namespace Melissa.Model
                 ulong indexAddr = Global.eventsVM_2.GetIndexInTemperatureJournal_Final(0);
                 var evLogRecord = Global.eventsVM_2.GetEventByRecordNumber(queue[0]);
                 if (indexAddr < 700 && evLogRecord != null
-                    && modbus.ReadHoldingRegisters((ushort)(8320 + indexAddr * 2), 2, out byte[] response) == MB_ErrorCodes.NO_ERROR)
+                    && modbus.ReadHoldingRegisters((ushort)((ushort)Modbus_Addresses.TEMP_TIME_SENSORS + indexAddr * 2), 2, out byte[] response) == MB_ErrorCodes.NO_ERROR)
                 {
                     evLogRecord.isFinalValuesWrited = true;
                     UI(() =>
@@ -495,7 +495,7 @@ namespace Melissa.Model
             for (int i = 0; i < Global.deviceVM_2.GetSensorsCount(); i++)
             {
                 Sensor sensor = Global.deviceVM_2.GetSensorById(i);
-                if (sensor != null && ReadWords((ushort)(4126 + 32 * i), 1, out ushort[] dBm) == MB_ErrorCodes.NO_ERROR)
+                if (sensor != null && ReadWords((ushort)((ushort)Modbus_Addresses.VALUE_DB_SENS + 32 * i), 1, out ushort[] dBm) == MB_ErrorCodes.NO_ERROR)
                     sensor.DBm = (short)dBm[0];
             }
         }
@@ -552,7 +552,7 @@ namespace Melissa.Model
         private byte[] ReadEventsTemperatures(byte[] events, uint count)
         {
             ulong index = ConfigContainer.logInfo.lastRecordIndex - ModbusConvert.ToUInt64(events, 8);
-            modbus.ReadHoldingRegisters((ushort)(8320 + index * 2), (ushort)(count * 2), out byte[] temperatures);
+            modbus.ReadHoldingRegisters((ushort)((ushort)Modbus_Addresses.TEMP_TIME_SENSORS + index * 2), (ushort)(count * 2), out byte[] temperatures);
             return temperatures;
         }
 
@@ -567,7 +567,7 @@ namespace Melissa.Model
             uint maxPerRequest = MODBUS65_MAX_REQUEST_DATA_SIZE / recordSize;
             UI(() => Global.mainWindow_VM.SetModalProgressBarMax(eventsCount));
 
-            if (ReadWords(308, 12, out ushort[] puskOrgans) == MB_ErrorCodes.NO_ERROR)
+            if (ReadWords((ushort)Modbus_Addresses.PUSK_ORGANS, 12, out ushort[] puskOrgans) == MB_ErrorCodes.NO_ERROR)
                 Global.eventsVM_2.Update_PuskOrgans(puskOrgans, 12);
 
             for (uint readCount = 0; readCount < eventsCount; )
@@ -793,13 +793,13 @@ namespace Melissa.Model
                 return false;
             }
 
-            if (modbus.WriteSingleRegisters(298, pass) != MB_ErrorCodes.NO_ERROR)
+            if (modbus.WriteSingleRegisters((ushort)Modbus_Addresses.PASSWORD_INPUT, pass) != MB_ErrorCodes.NO_ERROR)
             {
                 ShowMessage("m_IncorrectPassword");
                 return false;
             }
 
-            if (ReadWords(297, 1, out ushort[] access) == MB_ErrorCodes.NO_ERROR)
+            if (ReadWords((ushort)Modbus_Addresses.PERMISSION_LEVEL, 1, out ushort[] access) == MB_ErrorCodes.NO_ERROR)
                 Global.deviceVM_2.AccessLevel = (byte)access[0];
             if (Global.deviceVM_2.AccessLevel == 0)
             {
@@ -816,7 +816,7 @@ namespace Melissa.Model
 
             ushort newPassword = (ushort)Global.mainWindow_VM.NewPasswordConfirm.GetPassword();
             ShowMessage(null);
-            bool isWritten = modbus.WriteSingleRegisters(1043, newPassword) == MB_ErrorCodes.NO_ERROR;
+            bool isWritten = modbus.WriteSingleRegisters((ushort)Modbus_Addresses.USER_PASSWORD, newPassword) == MB_ErrorCodes.NO_ERROR;
             Thread.Sleep(100);
             ShowMessage(isWritten && CheckPassword(newPassword, "m_PassCheckNew") ? "m_PassСhangeSuccess" : "m_PassСhangeFail");
         }
@@ -825,7 +825,7 @@ namespace Melissa.Model
         private void ResetSignalization()
         {
             // страница 2.0 сбрасывает сигнализацию без ввода пароля
-            ShowMessage(modbus.WriteSingleRegisters(1, 10) == MB_ErrorCodes.NO_ERROR ? "m_ResetSignOk" : "m_ResetSignErr");
+            ShowMessage(modbus.WriteSingleRegisters((ushort)Modbus_Addresses.RESET_SIGNALIZATION, 10) == MB_ErrorCodes.NO_ERROR ? "m_ResetSignOk" : "m_ResetSignErr");
         }
 
         public bool RebootWithFkik() => modbus.WriteSingleRegisters(1, 12) == MB_ErrorCodes.NO_ERROR && CheckIsFKIKEnabled();
@@ -863,7 +863,7 @@ namespace Melissa.Model
                 && (configBuff = ReadConfig(false)) != null
                 && config.FromByteArray(configBuff, 0, configBuff.Length) == CfgResultCode.SUCCESS
                 && Func_0xFE.GetVersionPo(modbus, BASE_VERSION, out VersionPo version) == MB_ErrorCodes.NO_ERROR
-                && ReadWords(332, 17, out additionalData) == MB_ErrorCodes.NO_ERROR)
+                && ReadWords((ushort)Modbus_Addresses.WARNING_AND_OVERHEAT_SENSORS, 17, out additionalData) == MB_ErrorCodes.NO_ERROR)
             {
                 //месяц в битах 0..11, год в битах 12..15
                 int month = ByteConvert.GetValFromBits(info[2], 0, 12);
@@ -1024,9 +1024,9 @@ namespace Melissa.Model
         public MB_ErrorCodes GetAnalogOutSignalsArray(out ushort[] data)
         {
             ushort[] second = null;
-            MB_ErrorCodes err = ReadWords(320, 29, out ushort[] first);
+            MB_ErrorCodes err = ReadWords((ushort)Modbus_Addresses.LOGIC_OUT_SIGNALS, 29, out ushort[] first);
             if (err == MB_ErrorCodes.NO_ERROR)
-                err = ReadWords(352, 12, out second);
+                err = ReadWords((ushort)Modbus_Addresses.LOGIC_B40M_OUT_SIGNALS, 12, out second);
             data = err == MB_ErrorCodes.NO_ERROR ? first.Concat(second).ToArray() : null;
             return err;
         }
