@@ -184,11 +184,11 @@ namespace Melissa.Model
             buff[3] = Global.deviceVM.rs485Model.StopBitCode;
 
             if (Global.deviceVM.rs485Model.ParityCode == 0)
-                buff[4] = 1;
+                buff[4] = (byte)Func0x41.UserTypes.Parity.None;
             if (Global.deviceVM.rs485Model.ParityCode == 1)
-                buff[4] = 3;
+                buff[4] = (byte)Func0x41.UserTypes.Parity.Odd;
             if (Global.deviceVM.rs485Model.ParityCode == 2)
-                buff[4] = 2;
+                buff[4] = (byte)Func0x41.UserTypes.Parity.Even;
 
             buff[5] = Global.deviceVM.rs485Model.ModbusAddress;
 

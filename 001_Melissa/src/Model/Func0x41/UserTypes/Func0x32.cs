@@ -81,7 +81,7 @@ namespace Melissa.Model.Func0x41.UserTypes
 			var err = modbus.ExecuteUserFunction(subFunc, data, out byte[] answer);
 			if (err == MB_ErrorCodes.NO_ERROR)
 			{
-				countBackUps = ModbusConvert.ToUInt16(answer, 0, (SwapFormat)4);
+				countBackUps = ModbusConvert.ToUInt16(answer, 0, SwapFormat.LittleEndianByteSwap);
 			}
 			return err;
 		}

@@ -100,7 +100,7 @@ namespace Melissa.Model.Func0x41.UserTypes
         {
             // A fresh config is always returned, and it keeps default values when the call fails.
             config = new RsConfig();
-            MB_ErrorCodes errorCode = modbus.ExecuteUserFunction((MB_SubFunctions)0xFA, new byte[] { n }, out byte[] data);
+            MB_ErrorCodes errorCode = modbus.ExecuteUserFunction(MB_SubFunctions.MB_READ_RS_485_INTERFACE_CONFIGURATION, new byte[] { n }, out byte[] data);
             if (errorCode == MB_ErrorCodes.NO_ERROR)
                 config.Init(data);
             return errorCode;
@@ -119,7 +119,7 @@ namespace Melissa.Model.Func0x41.UserTypes
         {
             byte[] data;
             // The reply payload is discarded; only the error code matters.
-            MB_ErrorCodes errorCode = modbus.ExecuteUserFunction((MB_SubFunctions)0xFB, config.GetBytes(), out data);
+            MB_ErrorCodes errorCode = modbus.ExecuteUserFunction(MB_SubFunctions.MB_WRITING_RS_485_INTERFACE_CONFIGURATION, config.GetBytes(), out data);
             return errorCode;
         }
     }

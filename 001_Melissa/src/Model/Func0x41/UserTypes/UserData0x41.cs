@@ -17,13 +17,13 @@ namespace Melissa.Model.Func0x41.UserTypes
 		{
 			Code = bytes[0];
 			int offset = 1;
-			ushort lenthFirst = ModbusConvert.ToUInt16(bytes, offset, (SwapFormat)4);
+			ushort lenthFirst = ModbusConvert.ToUInt16(bytes, offset, SwapFormat.LittleEndianByteSwap);
 			offset += 2;
 			// Lengths include the trailing zero, so one byte less is decoded while the offset
 			// still advances by the full length.
 			Name = Encoding.UTF8.GetString(bytes, offset, lenthFirst - 1);
 			offset += lenthFirst;
-			ushort lenthSecond = ModbusConvert.ToUInt16(bytes, offset, (SwapFormat)4);
+			ushort lenthSecond = ModbusConvert.ToUInt16(bytes, offset, SwapFormat.LittleEndianByteSwap);
 			offset += 2;
 			NameGroup = Encoding.UTF8.GetString(bytes, offset, lenthSecond - 1);
 			offset += lenthSecond;
@@ -35,11 +35,11 @@ namespace Melissa.Model.Func0x41.UserTypes
 		public void FromByteArray(byte[] bytes, ref int offset)
 		{
 			Code = bytes[offset++];
-			ushort lenthFirst = ModbusConvert.ToUInt16(bytes, offset, (SwapFormat)4);
+			ushort lenthFirst = ModbusConvert.ToUInt16(bytes, offset, SwapFormat.LittleEndianByteSwap);
 			offset += 2;
 			Name = Encoding.UTF8.GetString(bytes, offset, lenthFirst - 1);
 			offset += lenthFirst;
-			ushort lenthSecond = ModbusConvert.ToUInt16(bytes, offset, (SwapFormat)4);
+			ushort lenthSecond = ModbusConvert.ToUInt16(bytes, offset, SwapFormat.LittleEndianByteSwap);
 			offset += 2;
 			NameGroup = Encoding.UTF8.GetString(bytes, offset, lenthSecond - 1);
 			offset += lenthSecond;

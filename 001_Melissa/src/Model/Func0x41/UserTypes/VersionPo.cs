@@ -62,7 +62,7 @@ namespace Melissa.Model.Func0x41.UserTypes
 
         private static MB_ErrorCodes GetDevInfo(ModbusClient modbus, byte param, out byte[] data)
         {
-            return modbus.ExecuteUserFunction((MB_SubFunctions)0xFE, new byte[] { param }, out data);
+            return modbus.ExecuteUserFunction(MB_SubFunctions.MB_READING_DEVICE_INFORMATION, new byte[] { param }, out data);
         }
 
     }
