@@ -16,10 +16,10 @@ namespace Melissa
         {
             if (value is bool)
             {
-                bool param1 = (bool)value;
-                var param2 = parameter as string;
+                bool isShown = (bool)value;
+                var minVersion = parameter as string;
 
-                if (param2 != null)
+                if (minVersion != null)
                 {
 
                     // Reads firmware from the global device model, not from the binding, so the
@@ -35,18 +35,18 @@ namespace Melissa
                     int.TryParse(fVersion.Split(new char[] { '.' })[1], out fMinor);
 
                     int pMajor, pMinor;
-                    int.TryParse(param2.Split(new char[] { '.' })[0], out pMajor);
-                    int.TryParse(param2.Split(new char[] { '.' })[1], out pMinor);
+                    int.TryParse(minVersion.Split(new char[] { '.' })[0], out pMajor);
+                    int.TryParse(minVersion.Split(new char[] { '.' })[1], out pMinor);
 
                     // Non-short-circuit '&' evaluates every operand, but the outcome is the same
                     // as with '&&' here because all operands are plain bools.
-                    if (fMajor > pMajor & param1 == true)
+                    if (fMajor > pMajor & isShown == true)
                     {
                         return Visibility.Visible;
                     }
                     // Equal majors compare minors inclusively: firmware 2.3 with parameter "2.3"
                     // is visible, 2.2 is not.
-                    if (fMajor == pMajor & fMinor >= pMinor & param1 == true)
+                    if (fMajor == pMajor & fMinor >= pMinor & isShown == true)
                     {
                         return Visibility.Visible;
                     }
@@ -77,19 +77,19 @@ namespace Melissa
         {
             if (value is string)
             {
-                var param1 = value as string;
-                var param2 = parameter as string;
+                var firmwareVersion = value as string;
+                var minVersion = parameter as string;
 
-                if (param2 != null)
+                if (minVersion != null)
                 {
 
                     int fMajor, fMinor;
-                    int.TryParse(param1.Split(new char[] { '.' })[0], out fMajor);
-                    int.TryParse(param1.Split(new char[] { '.' })[1], out fMinor);
+                    int.TryParse(firmwareVersion.Split(new char[] { '.' })[0], out fMajor);
+                    int.TryParse(firmwareVersion.Split(new char[] { '.' })[1], out fMinor);
 
                     int pMajor, pMinor;
-                    int.TryParse(param2.Split(new char[] { '.' })[0], out pMajor);
-                    int.TryParse(param2.Split(new char[] { '.' })[1], out pMinor);
+                    int.TryParse(minVersion.Split(new char[] { '.' })[0], out pMajor);
+                    int.TryParse(minVersion.Split(new char[] { '.' })[1], out pMinor);
 
                     if (fMajor > pMajor)
                     {

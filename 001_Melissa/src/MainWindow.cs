@@ -739,7 +739,7 @@ namespace Melissa
 
         private void ShowStartupBanner()
         {
-            bool adNeverShow = !Global.deviceVM.GetDebugKey("AdBannerNeverShow");
+            bool adShouldShow = !Global.deviceVM.GetDebugKey("AdBannerNeverShow");
 
             bool mobileShouldShow = MobileAppBanner.ShouldShow();
             string bannerLastShown = Global.deviceVM.GetDebugKeyString("BannerLastShown");
@@ -747,7 +747,7 @@ namespace Melissa
             bool actualShouldShow;
 
             // Both banners are active
-            if (mobileShouldShow && adNeverShow)
+            if (mobileShouldShow && adShouldShow)
             {
                 actualShouldShow = bannerLastShown != "mobile";
             }
@@ -757,7 +757,7 @@ namespace Melissa
                 actualShouldShow = true;
             }
             // Only ad banner is active
-            else if (adNeverShow)
+            else if (adShouldShow)
             {
                 actualShouldShow = false;
             }

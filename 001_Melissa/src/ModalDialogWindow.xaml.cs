@@ -215,14 +215,14 @@ namespace Melissa
         public void SetSensorStats(ushort[] data, int sensIndex)
         {
             TextBlock tb;
-            // 26 is the row count, so the loop runs from 26 to 51 and g is the data index 0 to 25.
+            // 26 is the row count, so the loop runs from 26 to 51 and dataIndex is the data index 0 to 25.
             int baseIndex = 1 * 26;
-            int g;
+            int dataIndex;
             for (int i = baseIndex; i < baseIndex * 2; i++)
             {
                 tb = (TextBlock)SensorsStatsGreed.Children[i];
-                g = i - baseIndex;
-                switch (g)
+                dataIndex = i - baseIndex;
+                switch (dataIndex)
                 {
                     case 6:
                     case 8:
@@ -238,11 +238,11 @@ namespace Melissa
                             {
                                 // On firmware 2.0.0 or later, fields 6 and 8 are scaled by 1/1000
                                 // with one decimal; for example 2500 is shown as "2.5".
-                                tb.Text = (data[g] / 1000.0).ToString("F1");
+                                tb.Text = (data[dataIndex] / 1000.0).ToString("F1");
                                 break;
                             }
                         }
-                        tb.Text = data[g].ToString();
+                        tb.Text = data[dataIndex].ToString();
                         break;
                     case 24:
                         // Field 24 is read as a signed 16-bit value; for example 65535 is shown as
@@ -279,11 +279,11 @@ namespace Melissa
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            Window MainWindow = Application.Current.MainWindow;
+            Window mainWindow = Application.Current.MainWindow;
             // Centres the window over the main window. ActualWidth is valid here because layout
             // has already run by Loaded.
-            this.Left = MainWindow.Left + (MainWindow.Width - this.ActualWidth) / 2;
-            this.Top = MainWindow.Top + (MainWindow.Height - this.ActualHeight) / 2;
+            this.Left = mainWindow.Left + (mainWindow.Width - this.ActualWidth) / 2;
+            this.Top = mainWindow.Top + (mainWindow.Height - this.ActualHeight) / 2;
         }
 
         public void SetProgressBarMax(float val)

@@ -42,9 +42,9 @@ namespace Melissa
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            Window MainWindow = Application.Current.MainWindow;
-            this.Left = MainWindow.Left + (MainWindow.Width - this.ActualWidth) / 2;
-            this.Top = MainWindow.Top + (MainWindow.Height - this.ActualHeight) / 2;
+            Window mainWindow = Application.Current.MainWindow;
+            this.Left = mainWindow.Left + (mainWindow.Width - this.ActualWidth) / 2;
+            this.Top = mainWindow.Top + (mainWindow.Height - this.ActualHeight) / 2;
         }
 
         public void OpenPassDialog()
@@ -119,16 +119,16 @@ namespace Melissa
                 }
                 else if (((e.Key >= Key.D0) && (e.Key <= Key.D9)) || ((e.Key >= Key.NumPad0) && (e.Key <= Key.NumPad9)))
                 {
-                    int numb = 0;
+                    int digitKeyBase = 0;
                     // Top-row keys and numpad keys are contiguous ranges, so subtracting the range
                     // start gives the digit. For example, NumPad7 minus NumPad0 gives 7.
-                    if ((e.Key >= Key.D0) && (e.Key <= Key.D9)) { numb = (int)Key.D0; }
-                    else { numb = (int)Key.NumPad0; }
+                    if ((e.Key >= Key.D0) && (e.Key <= Key.D9)) { digitKeyBase = (int)Key.D0; }
+                    else { digitKeyBase = (int)Key.NumPad0; }
 
                     if (Global.mainWindow_VM.CurrentInputedPassword.CanAddSymbol())
                     {
                         ((Ellipse)PassInputCircleGrid.Children[Global.mainWindow_VM.CurrentInputedPassword.currentLength]).Opacity = 1;
-                        Global.mainWindow_VM.CurrentInputedPassword.AddPassNum((int)e.Key - numb);
+                        Global.mainWindow_VM.CurrentInputedPassword.AddPassNum((int)e.Key - digitKeyBase);
                         if (Global.mainWindow_VM.CurrentInputedPassword.CanAddSymbol())
                         {
                         }
@@ -167,26 +167,26 @@ namespace Melissa
 
                 if ((e.Key >= Key.D0 && e.Key <= Key.D9) || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9))
                 {
-                    int numb = 0;
-                    if ((e.Key >= Key.D0) && (e.Key <= Key.D9)) { numb = (int)Key.D0; }
-                    else { numb = (int)Key.NumPad0; }
+                    int digitKeyBase = 0;
+                    if ((e.Key >= Key.D0) && (e.Key <= Key.D9)) { digitKeyBase = (int)Key.D0; }
+                    else { digitKeyBase = (int)Key.NumPad0; }
 
                     if (Global.mainWindow_VM.CurrentInputedPassword.CanAddSymbol())
                     {
                         ((Ellipse)OldPassCircleGrid.Children[Global.mainWindow_VM.CurrentInputedPassword.currentLength]).Opacity = 1;
-                        Global.mainWindow_VM.CurrentInputedPassword.AddPassNum((int)e.Key - numb);
+                        Global.mainWindow_VM.CurrentInputedPassword.AddPassNum((int)e.Key - digitKeyBase);
                     }
                     else if (Global.mainWindow_VM.NewPassowrd.CanAddSymbol())
                     {
                         ((Ellipse)NewPassCircleGrid.Children[Global.mainWindow_VM.NewPassowrd.currentLength]).Opacity = 1;
-                        Global.mainWindow_VM.NewPassowrd.AddPassNum((int)e.Key - numb);
+                        Global.mainWindow_VM.NewPassowrd.AddPassNum((int)e.Key - digitKeyBase);
                     }
                     else if (Global.mainWindow_VM.NewPasswordConfirm.CanAddSymbol())
                     {
                         Ellipse els = (Ellipse)NewPassAgainCircleGrid.Children[Global.mainWindow_VM.NewPasswordConfirm.currentLength];
                         els.Fill = new SolidColorBrush { Color = Color.FromRgb(235, 235, 235) };
                         els.Opacity = 1;
-                        Global.mainWindow_VM.NewPasswordConfirm.AddPassNum((int)e.Key - numb);
+                        Global.mainWindow_VM.NewPasswordConfirm.AddPassNum((int)e.Key - digitKeyBase);
 
                         if (Global.mainWindow_VM.NewPasswordConfirm.CanAddSymbol())
                         {

@@ -24,11 +24,11 @@ namespace Melissa
         private void ApplyDataFilter_Click(object sender, RoutedEventArgs e)
         {
 
-            var ifrom = this.CalendarFrom.SelectedDate;
-            var ito = this.CalendarTo.SelectedDate;
+            var from = this.CalendarFrom.SelectedDate;
+            var to = this.CalendarTo.SelectedDate;
             // Both calendars must have a selection; otherwise Apply behaves like cancel and
             // reports no confirmed range.
-            if (ifrom != null && ito != null)
+            if (from != null && to != null)
             {
                 isDataConfirmed = true;
             }

@@ -31,7 +31,7 @@ namespace Melissa.Model
         public TempSensorSettingsListVer1 sensorsSettingsList;
         public ListOfTempSensorGroupsVer1 listOfTempSensorGroups;
         public TempSensorGroupSettingsListVer1 tempSensorsGroupSettingsList;
-        public ushort crciButton;
+        public ushort crc;
     }
 
     /// <summary>

@@ -144,8 +144,8 @@ namespace Melissa.Model
         public bool RebootWithFkik()
         {
             bool res = false;
-            ushort buff = (ushort)12;
-            if (modbus.WriteSingleRegisters(registerAddress: 1, values: buff) == ModbusLib.MB_ErrorCodes.NO_ERROR)
+            ushort rebootWithFkikCommand = 12;
+            if (modbus.WriteSingleRegisters(registerAddress: 1, values: rebootWithFkikCommand) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
                 modbus.ReadHoldingRegisters(
                         startingAddress: 284,
@@ -160,9 +160,9 @@ namespace Melissa.Model
 
         public void RebootWithoutFkik()
         {
-            ushort buff = (ushort)13;
+            ushort rebootWithoutFkikCommand = 13;
 
-            modbus.WriteSingleRegisters(registerAddress: 1, values: buff);
+            modbus.WriteSingleRegisters(registerAddress: 1, values: rebootWithoutFkikCommand);
 
             if (modbus.ReadHoldingRegisters(
                     startingAddress: 284,
@@ -197,9 +197,9 @@ namespace Melissa.Model
         private void DownloadNewEvents_2()
         {
             byte[] bufferReceived;
-            byte tmp = 1;
+            byte eventLogTag = 1;
 
-            byte[] buffForRequest = new byte[1] { tmp };
+            byte[] buffForRequest = new byte[1] { eventLogTag };
 
             ModbusLib.MB_ErrorCodes response = this.modbus.ExecuteUserFunction(
                 subFuncCode: ModbusLib.MB_SubFunctions.USER_GET_EVENT_LOG_INFO,
@@ -235,7 +235,7 @@ namespace Melissa.Model
                             countEventsToRead = (int)((MAX_EVENTS_PER_REQUEST < ConfigContainer.desktopLogInfo.newestEventCountToRead - ConfigContainer.desktopLogInfo.newestReadedEventsCount) ? 
                                     MAX_EVENTS_PER_REQUEST : ConfigContainer.desktopLogInfo.newestEventCountToRead - ConfigContainer.desktopLogInfo.newestReadedEventsCount);
 
-                            buffForRequest = new byte[1 + 4 + 4] { tmp, 0, 0, 0, 0, 0, 0, 0, 0 };
+                            buffForRequest = new byte[1 + 4 + 4] { eventLogTag, 0, 0, 0, 0, 0, 0, 0, 0 };
                             uint eventIndexToStarRead = ConfigContainer.desktopLogInfo.newestReadedEventsCount;
                             ByteConvert.WriteUint32ToBuff(ref buffForRequest, 1, eventIndexToStarRead);
                             ByteConvert.WriteUint32ToBuff(ref buffForRequest, 1 + 4, (uint)countEventsToRead);
@@ -642,9 +642,9 @@ namespace Melissa.Model
 
 
             Crc crc16Class = new Crc();
-            var buffCSR = BitConverter.GetBytes(crc16Class.crc16(arrForPreload, (uint)configSize - 2));
-            arrForPreload[(int)configSize - 2] = buffCSR[0];
-            arrForPreload[(int)configSize - 1] = buffCSR[1];
+            var crcBytes = BitConverter.GetBytes(crc16Class.crc16(arrForPreload, (uint)configSize - 2));
+            arrForPreload[(int)configSize - 2] = crcBytes[0];
+            arrForPreload[(int)configSize - 1] = crcBytes[1];
 
             //Запись конфигурации
             do
@@ -1030,7 +1030,7 @@ namespace Melissa.Model
 
         private void SensorsRequest()
         {
-            ushort[] sensHasOverheat = new ushort[1];
+            ushort[] logicOutWords = new ushort[1];
             ushort[] sensConnFlagsList = new ushort[1];
             ushort[] sensorsOverheatData = new ushort[1];
             ushort[] quitEventsArray = new ushort[1];
@@ -1055,7 +1055,7 @@ namespace Melissa.Model
                 }
 
                 StateSignals();
-                LogicOutSignals(ref sensHasOverheat, ref sensConnFlagsList, ref sensorsOverheatData);
+                LogicOutSignals(ref logicOutWords, ref sensConnFlagsList, ref sensorsOverheatData);
                 CheckTempSens();
                 CheckLogicB40M();
                 SensorsConn();
@@ -1077,8 +1077,8 @@ namespace Melissa.Model
                     {
                         Global.deviceVM.SetConnectionsFlags(sensConnFlagsList, 5);
                         Global.deviceVM.SetOverheatSignOfSensors(sensorsOverheatData, 14);
-                        Global.deviceVM.SetJournalSignalizationState(sensHasOverheat, 29);
-                        Global.eventsVM.Update_EventsActiveState(sensHasOverheat, 29); 
+                        Global.deviceVM.SetJournalSignalizationState(logicOutWords, 29);
+                        Global.eventsVM.Update_EventsActiveState(logicOutWords, 29); 
                         Global.eventsVM.Update_QuitState_Events(quitEventsArray, 63);
                     }));
                 }catch(Exception exc)
@@ -1092,19 +1092,19 @@ namespace Melissa.Model
 
         private void AccociateReadInfo()
         {
-            ushort taskForAssociate = 0;
+            ushort assocSensorsCount = 0;
             byte[] resp;
 
             if (modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_RSP_ASSOC_READ, new byte[0] { }, out resp) ==
                 ModbusLib.MB_ErrorCodes.NO_ERROR && resp != null && resp.Length >= 2)
             {
                 hasConnection = true;
-                taskForAssociate = BitConverter.ToUInt16(resp, 0);
-                taskForAssociate = (ushort)Math.Min((int)taskForAssociate, (resp.Length - 2) / 10);
+                assocSensorsCount = BitConverter.ToUInt16(resp, 0);
+                assocSensorsCount = (ushort)Math.Min((int)assocSensorsCount, (resp.Length - 2) / 10);
 
-                ulong[] sensorsMacList = new ulong[taskForAssociate];
-                ushort[] assocReqCount = new ushort[taskForAssociate];
-                for (int i = 0; i < taskForAssociate; i++)
+                ulong[] sensorsMacList = new ulong[assocSensorsCount];
+                ushort[] assocReqCount = new ushort[assocSensorsCount];
+                for (int i = 0; i < assocSensorsCount; i++)
                 {
                     int firstMacIndex = 2 + (i * 10);
                     sensorsMacList[i] = BitConverter.ToUInt64(resp, firstMacIndex);
@@ -1799,14 +1799,14 @@ namespace Melissa.Model
 
                         if (CheckPassword((ushort)Global.mainWindow_VM.CurrentInputedPassword.GetPassword()))
                         {
-                            ushort tempValue = (ushort)Global.mainWindow_VM.NewPasswordConfirm.GetPassword();
+                            ushort newPassword = (ushort)Global.mainWindow_VM.NewPasswordConfirm.GetPassword();
 
                             Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 Global.mainWindow_VM.CloseModalDialog();
                             }));
 
-                            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.USER_PASSWORD, values: tempValue);
+                            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.USER_PASSWORD, values: newPassword);
                             Thread.Sleep(100);
 
                             if (writeChange == MB_ErrorCodes.NO_ERROR)
@@ -1990,9 +1990,9 @@ namespace Melissa.Model
             if (CheckPassword((ushort)Global.mainWindow_VM.CurrentInputedPassword.GetPassword())
                 == true)
             {
-                ushort tempValue = (ushort)10;
+                ushort resetSignalizationCommand = 10;
 
-                if (modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.RESET_SIGNALIZATION, values: tempValue)
+                if (modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.RESET_SIGNALIZATION, values: resetSignalizationCommand)
                     == ModbusLib.MB_ErrorCodes.NO_ERROR)
                 {
                     try
@@ -2112,27 +2112,27 @@ namespace Melissa.Model
                     }
 
                     MB_ErrorCodes resp;
-                    byte[] arrFor_USER_RST_INFO;
+                    byte[] configReadRequest;
                     //EV_CODE:1133
-                    arrFor_USER_RST_INFO = new byte[0];
-                    arrFor_USER_RST_INFO = arrFor_USER_RST_INFO.Concat(BitConverter.GetBytes(1133).Reverse()).ToArray();
+                    configReadRequest = new byte[0];
+                    configReadRequest = configReadRequest.Concat(BitConverter.GetBytes(1133).Reverse()).ToArray();
                     //MP_CODE:2
-                    arrFor_USER_RST_INFO = arrFor_USER_RST_INFO.Concat(new byte[1] { 0x02 }).ToArray();
+                    configReadRequest = configReadRequest.Concat(new byte[1] { 0x02 }).ToArray();
 
-                    resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_DL_CFG_READ, arrFor_USER_RST_INFO, out buff);
+                    resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_DL_CFG_READ, configReadRequest, out buff);
                     if (resp == MB_ErrorCodes.NO_ERROR)
                     {
 
                         int offset = readedSize * 2;
                         resultMelissa[offset++] = buff[4];
                         resultMelissa[offset++] = buff[5];
-                        arrFor_USER_RST_INFO = new byte[0];
+                        configReadRequest = new byte[0];
                         //EV_NUMBER:171, 16 Event
-                        arrFor_USER_RST_INFO = arrFor_USER_RST_INFO.Concat(BitConverter.GetBytes(171).Reverse()).ToArray();
+                        configReadRequest = configReadRequest.Concat(BitConverter.GetBytes(171).Reverse()).ToArray();
                         //ACT_LVL: 60, 16 Event
-                        arrFor_USER_RST_INFO = arrFor_USER_RST_INFO.Concat(new byte[1] { 0x3c }).ToArray();
+                        configReadRequest = configReadRequest.Concat(new byte[1] { 0x3c }).ToArray();
 
-                        resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_DL_CFG_READ, arrFor_USER_RST_INFO, out buff);
+                        resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_DL_CFG_READ, configReadRequest, out buff);
                         if (resp == MB_ErrorCodes.NO_ERROR)
                         {
 
@@ -2141,8 +2141,8 @@ namespace Melissa.Model
                                 resultMelissa[offset++] = buff[k];
                             }
 
-                            arrFor_USER_RST_INFO = new byte[2] { 5, 20 };
-                            resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_SYS_SGN_STATUS, arrFor_USER_RST_INFO, out buff);
+                            configReadRequest = new byte[2] { 5, 20 };
+                            resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_SYS_SGN_STATUS, configReadRequest, out buff);
                             if (resp == MB_ErrorCodes.NO_ERROR)
                             {
 

@@ -95,27 +95,27 @@ namespace Melissa.Model.ConfigMelissa2_0
             // offset.
             LastModified = DateTime.Now;
             // The first section starts right after the header, at 164 bytes.
-            uint devParamsOffset = (uint)ToByteArray(version).Length;
+            uint sectionOffset = (uint)ToByteArray(version).Length;
 
             data = data.Concat(BitConverter.GetBytes(timestamp))
-            .Concat(BitConverter.GetBytes(devParamsOffset))
+            .Concat(BitConverter.GetBytes(sectionOffset))
             .Concat(BitConverter.GetBytes((uint)deviceConfig.DeviceSettings.ToByteArray(version).Length)).ToArray();
             // Each offset is the previous offset plus that section's size, so every section is
             // serialized twice.
-            devParamsOffset += (uint)deviceConfig.DeviceSettings.ToByteArray(version).Length;
+            sectionOffset += (uint)deviceConfig.DeviceSettings.ToByteArray(version).Length;
 
             data = data
-                .Concat(BitConverter.GetBytes(devParamsOffset))
+                .Concat(BitConverter.GetBytes(sectionOffset))
                 .Concat(BitConverter.GetBytes((uint)deviceConfig.SensorsSettings.ToByteArray(version).Length)).ToArray();
-            devParamsOffset += (uint)deviceConfig.SensorsSettings.ToByteArray(version).Length;
+            sectionOffset += (uint)deviceConfig.SensorsSettings.ToByteArray(version).Length;
 
             data = data
-                .Concat(BitConverter.GetBytes(devParamsOffset))
+                .Concat(BitConverter.GetBytes(sectionOffset))
                 .Concat(BitConverter.GetBytes((uint)deviceConfig.GroupSensors.ToByteArray(version).Length)).ToArray();
-            devParamsOffset += (uint)deviceConfig.GroupSensors.ToByteArray(version).Length;
+            sectionOffset += (uint)deviceConfig.GroupSensors.ToByteArray(version).Length;
 
             data = data
-                .Concat(BitConverter.GetBytes(devParamsOffset))
+                .Concat(BitConverter.GetBytes(sectionOffset))
                 .Concat(BitConverter.GetBytes((uint)deviceConfig.GroupSensorsSettings.ToByteArray(version).Length)).ToArray();
 
             data = data.Concat(GetFixedLengthBytes(ProgramName, 50)).ToArray();

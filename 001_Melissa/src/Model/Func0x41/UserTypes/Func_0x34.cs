@@ -13,17 +13,17 @@ namespace Melissa.Model.Func0x41.UserTypes
 		{
 			byte[] bCode = new byte[1];
 			bCode[0] = code;
-			byte[] namER = Func_0x35_0x3B.StringToBytes119(nameUser);
-			byte[] name_gr = Func_0x35_0x3B.StringToBytes119("");
-			byte[] pass = Func_0x35_0x3B.StringToBytes119(passUser);
-			byte[] request = new byte[bCode.Length + namER.Length + name_gr.Length + pass.Length];
+			byte[] userNameBytes = Func_0x35_0x3B.StringToBytes119(nameUser);
+			byte[] groupNameBytes = Func_0x35_0x3B.StringToBytes119("");
+			byte[] passBytes = Func_0x35_0x3B.StringToBytes119(passUser);
+			byte[] request = new byte[bCode.Length + userNameBytes.Length + groupNameBytes.Length + passBytes.Length];
 			Array.Copy(bCode, 0, request, 0, bCode.Length);
 			int offset = bCode.Length;
-			Array.Copy(namER, 0, request, offset, namER.Length);
-			offset += namER.Length;
-			Array.Copy(name_gr, 0, request, offset, name_gr.Length);
-			offset += name_gr.Length;
-			Array.Copy(pass, 0, request, offset, pass.Length);
+			Array.Copy(userNameBytes, 0, request, offset, userNameBytes.Length);
+			offset += userNameBytes.Length;
+			Array.Copy(groupNameBytes, 0, request, offset, groupNameBytes.Length);
+			offset += groupNameBytes.Length;
+			Array.Copy(passBytes, 0, request, offset, passBytes.Length);
 			return modbus.ExecuteUserFunction(MB_SubFunctions.MBUF65_SC_CREATE_USER_ACCOUNT, request, out data);
 		}
 	}
