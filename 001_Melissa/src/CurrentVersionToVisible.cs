@@ -185,7 +185,7 @@ namespace Melissa
                 double paramDouble = (double)value;
                 if (Global.MelissaConnection == MelissaType.Melissa)
                 {
-                    paramDouble = (double)Math.Floor(paramDouble);
+                    paramDouble = Math.Floor(paramDouble);
                 }
                 if (!Global.deviceVM.SensorsCommonSettings.IsCelsiumScale)
                 {

@@ -508,13 +508,11 @@ namespace Melissa
 
         private void Expander_Expanded(object sender, RoutedEventArgs e)
         {
-            Expander exp = (Expander)sender;
             // Expanded height of the settings row is 250. Collapsed, it returns to 56.
             DeviceSearch_tag.RowDefinitions[1].Height = new GridLength(250);
         }
         private void Expander_Collapsed(object sender, RoutedEventArgs e)
         {
-            Expander exp = (Expander)sender;
             DeviceSearch_tag.RowDefinitions[1].Height = new GridLength(56);
         }
 

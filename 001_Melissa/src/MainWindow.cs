@@ -484,7 +484,6 @@ namespace Melissa
         #region работа с меня файлов
         private void cm_Opened(object sender, RoutedEventArgs e)
         {
-            ContextMenu cm = (ContextMenu)sender;
             if (Global.IsDeviceWindow)
             {
                 UploadConfigOption.IsEnabled = true;

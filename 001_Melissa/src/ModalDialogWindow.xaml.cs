@@ -247,8 +247,7 @@ namespace Melissa
                     case 24:
                         // Field 24 is read as a signed 16-bit value; for example 65535 is shown as
                         // -1.
-                        short temp = (short)data[i- baseIndex];
-                        tb.Text = temp.ToString();
+                        tb.Text = ((short)data[dataIndex]).ToString();
                         break;
                     default:
                         tb.Text = data[i- baseIndex].ToString();

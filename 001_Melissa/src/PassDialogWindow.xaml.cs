@@ -79,14 +79,11 @@ namespace Melissa
             InputPassMainGrid.Visibility = Visibility.Collapsed;
             ChangePassMainGrid.Visibility = Visibility.Visible;
 
-            var oldPassCircleGrid = OldPassCircleGrid;
-            var newPassCircleGrid = NewPassCircleGrid;
-            var newPassConfirmCircleGrid = NewPassAgainCircleGrid;
-            for (int i = 0; i < oldPassCircleGrid.Children.Count; i++)
+            for (int i = 0; i < OldPassCircleGrid.Children.Count; i++)
             {
-                ((Ellipse)oldPassCircleGrid.Children[i]).Opacity = 0.2;
-                ((Ellipse)newPassCircleGrid.Children[i]).Opacity = 0.2;
-                Ellipse els = (Ellipse)newPassConfirmCircleGrid.Children[i];
+                ((Ellipse)OldPassCircleGrid.Children[i]).Opacity = 0.2;
+                ((Ellipse)NewPassCircleGrid.Children[i]).Opacity = 0.2;
+                Ellipse els = (Ellipse)NewPassAgainCircleGrid.Children[i];
                 // The repeat row uses a darker grey when empty and turns light only when a digit
                 // is entered.
                 els.Fill = new SolidColorBrush { Color = Color.FromRgb(171, 171, 171) };

@@ -112,9 +112,7 @@ namespace Melissa.Model
 
             IntPtr pData = Marshal.AllocHGlobal(size);
             Marshal.Copy(data, 0, pData, size);
-            var temp = (ListOfTempSensorGroups)Marshal.PtrToStructure(pData, typeof(ListOfTempSensorGroups));
-
-            configRaw.listOfTempSensorGroups = temp;
+            configRaw.listOfTempSensorGroups = (ListOfTempSensorGroups)Marshal.PtrToStructure(pData, typeof(ListOfTempSensorGroups));
             Marshal.FreeHGlobal(pData);
 
             size = Marshal.SizeOf(typeof(TempSensorGroupSettingsList));
@@ -122,10 +120,8 @@ namespace Melissa.Model
             pData = Marshal.AllocHGlobal(size);
 
             Marshal.Copy(data, 0, pData, size);
-            var test2 = (TempSensorGroupSettingsList)Marshal.PtrToStructure(pData, typeof(TempSensorGroupSettingsList));
+            configRaw.tempSensorsGroupSettingsList = (TempSensorGroupSettingsList)Marshal.PtrToStructure(pData, typeof(TempSensorGroupSettingsList));
             Marshal.FreeHGlobal(pData);
-
-            configRaw.tempSensorsGroupSettingsList = test2;
 
             // ioFunctions values are kept from original; if original is not loaded the exception
             // is swallowed and zeros remain.
@@ -338,15 +334,13 @@ namespace Melissa.Model
                 ByteConvert.CopyStringToByteBuff(ref configRaw.systemConfig.cabinetName, "");
                 ByteConvert.CopyStringToByteBuff(ref configRaw.systemConfig.commentName, "");
                 ByteConvert.CopyStringToByteBuff(ref configRaw.systemConfig.attDeviceName, "");
-                string projName = "ПО Мелисса 1.0";
-                ByteConvert.CopyStringToByteBuff(ref configRaw.header.pProjectName, projName);
+                ByteConvert.CopyStringToByteBuff(ref configRaw.header.pProjectName, "ПО Мелисса 1.0");
 
                 // Creating a default configuration also resets the view model's scale to Celsius.
                 Global.deviceVM.IsCelsiumScale = true;
-                byte g = (byte)1;
-                byte gg = (byte)0;
-                configRaw.systemConfig.B301 = (byte)g;
-                configRaw.sensorsSettingsList.B001 = (byte)gg;
+                byte busSensorsInstalled = 1;
+                configRaw.systemConfig.B301 = busSensorsInstalled;
+                configRaw.sensorsSettingsList.B001 = 0;
                 configRaw.systemConfig.B40m = new uint[2];
                 configRaw.systemConfig.B40m[0] = 0;
                 

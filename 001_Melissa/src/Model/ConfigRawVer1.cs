@@ -219,8 +219,7 @@ namespace Melissa.Model
                 ByteConvert.CopyStringToByteBuff(ref configRaw.systemConfig.cabinetName, "");
                 ByteConvert.CopyStringToByteBuff(ref configRaw.systemConfig.commentName, "");
                 ByteConvert.CopyStringToByteBuff(ref configRaw.systemConfig.attDeviceName, "");
-                string projName = "ПО Мелисса 1.0";
-                ByteConvert.CopyStringToByteBuff(ref configRaw.header.pProjectName, projName);
+                ByteConvert.CopyStringToByteBuff(ref configRaw.header.pProjectName, "ПО Мелисса 1.0");
 
                 // Creating a default configuration also resets the view model's scale to Celsius.
                 Global.deviceVM.IsCelsiumScale = true;
@@ -264,7 +263,7 @@ namespace Melissa.Model
 
                 configRaw.tempSensorsGroupSettingsList.ioFunctions = new uint[2];
                 // Only group 0 gets non-zero dTmax and tdTmax; the other 31 groups stay zero.
-                configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList = new TempSensorGroupSettingsVer1[32];
+                configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList = new TempSensorGroupSettingsVer1[Global.MAX_GROUPS_COUNT];
                 configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList[0].dTmax = 10;
                 configRaw.tempSensorsGroupSettingsList.tempSensorGroupSettingsList[0].tdTmax = 5;
             }

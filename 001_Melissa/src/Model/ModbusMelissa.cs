@@ -260,7 +260,7 @@ namespace Melissa.Model
 
                                         ulong indexForSearching = ConfigContainer.logInfo.lastRecordIndex - timeCode;
                                         ushort readIndexstartAddress = (ushort)((ushort)Modbus_Addresses.TEMP_TIME_SENSORS + indexForSearching * 2);
-                                        modbus.ReadHoldingRegisters((ushort)readIndexstartAddress, (ushort)(countEventsFromResponse * 2), 
+                                        modbus.ReadHoldingRegisters(readIndexstartAddress, (ushort)(countEventsFromResponse * 2), 
                                                                out tempArray);
                                     }
 
@@ -642,8 +642,8 @@ namespace Melissa.Model
 
 
             Crc crc16Class = new Crc();
-            var crcBytes = BitConverter.GetBytes(crc16Class.crc16(arrForPreload, (uint)configSize - 2));
-            arrForPreload[(int)configSize - 2] = crcBytes[0];
+            var crcBytes = BitConverter.GetBytes(crc16Class.crc16(arrForPreload, configSize - MODBUS65_CRC16_SIZE));
+            arrForPreload[(int)configSize - MODBUS65_CRC16_SIZE] = crcBytes[0];
             arrForPreload[(int)configSize - 1] = crcBytes[1];
 
             //Запись конфигурации
@@ -828,15 +828,15 @@ namespace Melissa.Model
                 ByteConvert.WriteUint32ToBuff(ref requestArr, 0, countOfReadBytes);
                 requestArr[4] = (byte)MAX_BYTES_PER_REQUEST;
                 this.modbus.ExecuteUserFunction(MB_SubFunctions.USER_DL_CFG_READ, requestArr, out resp);
-                if (resp == null || resp.Length < 4 || (uint)(resp.Length - 4) > configSize - countOfReadBytes)
+                if (resp == null || resp.Length < 4 || (uint)(resp.Length - MODBUS65_READ_CFG_RESPONSE_OFFSET) > configSize - countOfReadBytes)
                 {
                     CompletedTaskCode = TaskCompleteCode.DOWNLOAD_CONFIG_ERROR;
                     isSuccessLoad = false;
                     break;
                 }
 
-                receivedConfig.Write(resp, 4, resp.Length - 4);
-                countOfReadBytes += (uint)(resp.Length-4);
+                receivedConfig.Write(resp, MODBUS65_READ_CFG_RESPONSE_OFFSET, resp.Length - MODBUS65_READ_CFG_RESPONSE_OFFSET);
+                countOfReadBytes += (uint)(resp.Length-MODBUS65_READ_CFG_RESPONSE_OFFSET);
 
                 try
                 {
@@ -853,8 +853,8 @@ namespace Melissa.Model
             if(CompletedTaskCode == TaskCompleteCode.SUCCESS && arrForPostload.Length == configSize)
             {
                 Crc crc16Class = new Crc();
-                UInt16 calculatedCrc = crc16Class.crc16(arrForPostload, (uint)(configSize - 2));
-                UInt16 readedCrc = ByteConvert.ReadСrc16FromBuff(arrForPostload, (short)(configSize - 2));
+                UInt16 calculatedCrc = crc16Class.crc16(arrForPostload, configSize - MODBUS65_CRC16_SIZE);
+                UInt16 readedCrc = ByteConvert.ReadСrc16FromBuff(arrForPostload, (short)(configSize - MODBUS65_CRC16_SIZE));
                 crcIsValid = calculatedCrc == readedCrc;
             }
 
@@ -1086,7 +1086,7 @@ namespace Melissa.Model
                 }
 
                 
-                Thread.Sleep(1000);
+                Thread.Sleep(sensorsRequestPeriod_Ms);
             } while (task == ModbusTask.SENSORS_REQUEST && !ShouldStopMainModbusThread);
         }
 
@@ -1919,11 +1919,10 @@ namespace Melissa.Model
 
         public bool CheckPassword(ushort pass, string checkMessageRes = "m_PasswordCheck")
         {
-            ushort tempValue = pass;
             Global.deviceVM.PassInputTimeOut = 0;
             bool isPasswordChecked = false;
 
-            if (tempValue == 0)
+            if (pass == 0)
             {
                 Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -1943,7 +1942,7 @@ namespace Melissa.Model
                 iterations++;
             }
 
-            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.PASSWORD_INPUT, values: tempValue);
+            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.PASSWORD_INPUT, values: pass);
 
             if (writeChange != MB_ErrorCodes.NO_ERROR)
             {
@@ -2039,17 +2038,14 @@ namespace Melissa.Model
 
         public void ApplyFkikSettingsInDevice()
         {
-            ushort temp = (ushort)Global.deviceVM.FkikSettings.CapArrayDelta;
-            modbus.WriteSingleRegisters(registerAddress: 3, values: temp);
+            modbus.WriteSingleRegisters(registerAddress: 3, values: (ushort)Global.deviceVM.FkikSettings.CapArrayDelta);
         }
 
         public void SendRequestForConfigSensor(int SensIndex)
         {
-            ushort buffSens = (ushort)SensIndex;
-
             modbus.WriteSingleRegisters(
                     registerAddress: 302,
-                    values: buffSens);
+                    values: (ushort)SensIndex);
         }
 
         public byte[] GetVersionSensor()
@@ -2098,7 +2094,7 @@ namespace Melissa.Model
                 if (modbus.ReadHoldingRegisters(
                     startingAddress: 256,
                     quantityRegisters: readedSize,
-                    bufferReceived: out buff) != 0)
+                    bufferReceived: out buff) != MB_ErrorCodes.NO_ERROR)
                 {
                     isSuccess = false;
                 }
@@ -2164,7 +2160,7 @@ namespace Melissa.Model
                     bufferReceived: out buff) == MB_ErrorCodes.NO_ERROR)
                     {
                         for (int i = 0; i < countOfRegisters; i++)
-                            additionalData[i] = ModbusConvert.ToUInt16(buff, (int)(i * 2), SwapFormat.BigEndian);
+                            additionalData[i] = ModbusConvert.ToUInt16(buff, i * 2, SwapFormat.BigEndian);
                     }
                     else isSuccess = false;
                 }

@@ -304,7 +304,7 @@ namespace Melissa.Model
 					else 
 					{
 						// Fahrenheit is C*9/5+32, e.g. 25 gives 77.
-						return (float)((temperature * 9f) / 5f) + 32;
+						return ((temperature * 9f) / 5f) + 32;
 					}
 				}
 			}

@@ -25,8 +25,7 @@ namespace Melissa.Model.ConfigMelissa2_0
             get => DateTimeOffset.FromUnixTimeSeconds((long)timestamp).UtcDateTime;
             set
             {
-                var totalSeconds = (ulong)(value - new DateTime(1970, 1, 1)).TotalSeconds;
-                timestamp = totalSeconds;
+                timestamp = (ulong)(value - new DateTime(1970, 1, 1)).TotalSeconds;
             }
         }
         /// <summary>
