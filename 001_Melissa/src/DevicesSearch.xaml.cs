@@ -323,7 +323,7 @@ namespace Melissa
             {
                 Global.MelissaData = dataBt;
                 // A Bluetooth entry with Mac 0 is treated as plain BT. Any other Mac value is
-                // treated as BT_Melissa.
+                // treated as BLE.
                 Global.MelissaData.TypeConnection = (dataBt.Mac == 0) ? TypeConnection.BT : TypeConnection.BLE;
 
                 if (dataBt.ID == (uint)Global.deviceSearchVM.DeviceIdMelissa)

@@ -100,9 +100,9 @@ namespace Melissa.Model
         }
 
         /// <summary>
-        /// Очистить сырую Ведь
+        /// Очистить сырую конфигурацию
         /// </summary>
-        /// <param name="configRaw">Ведь</param>
+        /// <param name="configRaw">конфигурация</param>
         public static void ClearRaw(ref ConfigRaw configRaw)
         {
             // Blocks are rebuilt from an all-zero native buffer so their arrays are allocated at
