@@ -323,7 +323,7 @@ namespace Melissa
             {
                 Global.MelissaData = dataBt;
                 // A Bluetooth entry with Mac 0 is treated as plain BT. Any other Mac value is
-                // treated as BT_Melissa.
+                // treated as BLE.
                 Global.MelissaData.TypeConnection = (dataBt.Mac == 0) ? TypeConnection.BT : TypeConnection.BLE;
 
                 if (dataBt.ID == (uint)Global.deviceSearchVM.DeviceIdMelissa)
@@ -508,13 +508,11 @@ namespace Melissa
 
         private void Expander_Expanded(object sender, RoutedEventArgs e)
         {
-            Expander exp = (Expander)sender;
             // Expanded height of the settings row is 250. Collapsed, it returns to 56.
             DeviceSearch_tag.RowDefinitions[1].Height = new GridLength(250);
         }
         private void Expander_Collapsed(object sender, RoutedEventArgs e)
         {
-            Expander exp = (Expander)sender;
             DeviceSearch_tag.RowDefinitions[1].Height = new GridLength(56);
         }
 

@@ -484,7 +484,6 @@ namespace Melissa
         #region работа с меня файлов
         private void cm_Opened(object sender, RoutedEventArgs e)
         {
-            ContextMenu cm = (ContextMenu)sender;
             if (Global.IsDeviceWindow)
             {
                 UploadConfigOption.IsEnabled = true;
@@ -739,7 +738,7 @@ namespace Melissa
 
         private void ShowStartupBanner()
         {
-            bool adNeverShow = !Global.deviceVM.GetDebugKey("AdBannerNeverShow");
+            bool adShouldShow = !Global.deviceVM.GetDebugKey("AdBannerNeverShow");
 
             bool mobileShouldShow = MobileAppBanner.ShouldShow();
             string bannerLastShown = Global.deviceVM.GetDebugKeyString("BannerLastShown");
@@ -747,7 +746,7 @@ namespace Melissa
             bool actualShouldShow;
 
             // Both banners are active
-            if (mobileShouldShow && adNeverShow)
+            if (mobileShouldShow && adShouldShow)
             {
                 actualShouldShow = bannerLastShown != "mobile";
             }
@@ -757,7 +756,7 @@ namespace Melissa
                 actualShouldShow = true;
             }
             // Only ad banner is active
-            else if (adNeverShow)
+            else if (adShouldShow)
             {
                 actualShouldShow = false;
             }

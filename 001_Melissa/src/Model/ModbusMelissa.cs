@@ -144,8 +144,8 @@ namespace Melissa.Model
         public bool RebootWithFkik()
         {
             bool res = false;
-            ushort buff = (ushort)12;
-            if (modbus.WriteSingleRegisters(registerAddress: 1, values: buff) == ModbusLib.MB_ErrorCodes.NO_ERROR)
+            ushort rebootWithFkikCommand = 12;
+            if (modbus.WriteSingleRegisters(registerAddress: 1, values: rebootWithFkikCommand) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
                 modbus.ReadHoldingRegisters(
                         startingAddress: 284,
@@ -160,9 +160,9 @@ namespace Melissa.Model
 
         public void RebootWithoutFkik()
         {
-            ushort buff = (ushort)13;
+            ushort rebootWithoutFkikCommand = 13;
 
-            modbus.WriteSingleRegisters(registerAddress: 1, values: buff);
+            modbus.WriteSingleRegisters(registerAddress: 1, values: rebootWithoutFkikCommand);
 
             if (modbus.ReadHoldingRegisters(
                     startingAddress: 284,
@@ -184,11 +184,11 @@ namespace Melissa.Model
             buff[3] = Global.deviceVM.rs485Model.StopBitCode;
 
             if (Global.deviceVM.rs485Model.ParityCode == 0)
-                buff[4] = 1;
+                buff[4] = (byte)Func0x41.UserTypes.Parity.None;
             if (Global.deviceVM.rs485Model.ParityCode == 1)
-                buff[4] = 3;
+                buff[4] = (byte)Func0x41.UserTypes.Parity.Odd;
             if (Global.deviceVM.rs485Model.ParityCode == 2)
-                buff[4] = 2;
+                buff[4] = (byte)Func0x41.UserTypes.Parity.Even;
 
             buff[5] = Global.deviceVM.rs485Model.ModbusAddress;
 
@@ -197,9 +197,9 @@ namespace Melissa.Model
         private void DownloadNewEvents_2()
         {
             byte[] bufferReceived;
-            byte tmp = 1;
+            byte eventLogTag = 1;
 
-            byte[] buffForRequest = new byte[1] { tmp };
+            byte[] buffForRequest = new byte[1] { eventLogTag };
 
             ModbusLib.MB_ErrorCodes response = this.modbus.ExecuteUserFunction(
                 subFuncCode: ModbusLib.MB_SubFunctions.USER_GET_EVENT_LOG_INFO,
@@ -235,7 +235,7 @@ namespace Melissa.Model
                             countEventsToRead = (int)((MAX_EVENTS_PER_REQUEST < ConfigContainer.desktopLogInfo.newestEventCountToRead - ConfigContainer.desktopLogInfo.newestReadedEventsCount) ? 
                                     MAX_EVENTS_PER_REQUEST : ConfigContainer.desktopLogInfo.newestEventCountToRead - ConfigContainer.desktopLogInfo.newestReadedEventsCount);
 
-                            buffForRequest = new byte[1 + 4 + 4] { tmp, 0, 0, 0, 0, 0, 0, 0, 0 };
+                            buffForRequest = new byte[1 + 4 + 4] { eventLogTag, 0, 0, 0, 0, 0, 0, 0, 0 };
                             uint eventIndexToStarRead = ConfigContainer.desktopLogInfo.newestReadedEventsCount;
                             ByteConvert.WriteUint32ToBuff(ref buffForRequest, 1, eventIndexToStarRead);
                             ByteConvert.WriteUint32ToBuff(ref buffForRequest, 1 + 4, (uint)countEventsToRead);
@@ -259,8 +259,8 @@ namespace Melissa.Model
                                         var timeCode = ByteConvert.ReadUInt64FromBuff_Reverse(bufferReceived, 8);
 
                                         ulong indexForSearching = ConfigContainer.logInfo.lastRecordIndex - timeCode;
-                                        ushort readIndexstartAddress = (ushort)(8320 + indexForSearching * 2);
-                                        modbus.ReadHoldingRegisters((ushort)readIndexstartAddress, (ushort)(countEventsFromResponse * 2), 
+                                        ushort readIndexstartAddress = (ushort)((ushort)Modbus_Addresses.TEMP_TIME_SENSORS + indexForSearching * 2);
+                                        modbus.ReadHoldingRegisters(readIndexstartAddress, (ushort)(countEventsFromResponse * 2), 
                                                                out tempArray);
                                     }
 
@@ -340,7 +340,7 @@ namespace Melissa.Model
                     catch { }
 
 
-                    modbus.ReadHoldingRegisters((ushort)(308), 12, out bufferReceived);
+                    modbus.ReadHoldingRegisters((ushort)Modbus_Addresses.PUSK_ORGANS, 12, out bufferReceived);
 
                     if (bufferReceived != null && bufferReceived.Length == 24)
                     {
@@ -402,7 +402,7 @@ namespace Melissa.Model
 
                             ulong indexForSearching = ConfigContainer.logInfo.lastRecordIndex - timeCode;
 
-                            ushort readIndexstartAddress = (ushort)(8320 + indexForSearching * 2);
+                            ushort readIndexstartAddress = (ushort)((ushort)Modbus_Addresses.TEMP_TIME_SENSORS + indexForSearching * 2);
                             modbus.ReadHoldingRegisters(readIndexstartAddress, (ushort)(countEventsFromResponse * 2),
                                                    out tempArr);
                         }
@@ -642,9 +642,9 @@ namespace Melissa.Model
 
 
             Crc crc16Class = new Crc();
-            var buffCSR = BitConverter.GetBytes(crc16Class.crc16(arrForPreload, (uint)configSize - 2));
-            arrForPreload[(int)configSize - 2] = buffCSR[0];
-            arrForPreload[(int)configSize - 1] = buffCSR[1];
+            var crcBytes = BitConverter.GetBytes(crc16Class.crc16(arrForPreload, configSize - MODBUS65_CRC16_SIZE));
+            arrForPreload[(int)configSize - MODBUS65_CRC16_SIZE] = crcBytes[0];
+            arrForPreload[(int)configSize - 1] = crcBytes[1];
 
             //Запись конфигурации
             do
@@ -828,15 +828,15 @@ namespace Melissa.Model
                 ByteConvert.WriteUint32ToBuff(ref requestArr, 0, countOfReadBytes);
                 requestArr[4] = (byte)MAX_BYTES_PER_REQUEST;
                 this.modbus.ExecuteUserFunction(MB_SubFunctions.USER_DL_CFG_READ, requestArr, out resp);
-                if (resp == null || resp.Length < 4 || (uint)(resp.Length - 4) > configSize - countOfReadBytes)
+                if (resp == null || resp.Length < 4 || (uint)(resp.Length - MODBUS65_READ_CFG_RESPONSE_OFFSET) > configSize - countOfReadBytes)
                 {
                     CompletedTaskCode = TaskCompleteCode.DOWNLOAD_CONFIG_ERROR;
                     isSuccessLoad = false;
                     break;
                 }
 
-                receivedConfig.Write(resp, 4, resp.Length - 4);
-                countOfReadBytes += (uint)(resp.Length-4);
+                receivedConfig.Write(resp, MODBUS65_READ_CFG_RESPONSE_OFFSET, resp.Length - MODBUS65_READ_CFG_RESPONSE_OFFSET);
+                countOfReadBytes += (uint)(resp.Length-MODBUS65_READ_CFG_RESPONSE_OFFSET);
 
                 try
                 {
@@ -853,8 +853,8 @@ namespace Melissa.Model
             if(CompletedTaskCode == TaskCompleteCode.SUCCESS && arrForPostload.Length == configSize)
             {
                 Crc crc16Class = new Crc();
-                UInt16 calculatedCrc = crc16Class.crc16(arrForPostload, (uint)(configSize - 2));
-                UInt16 readedCrc = ByteConvert.ReadСrc16FromBuff(arrForPostload, (short)(configSize - 2));
+                UInt16 calculatedCrc = crc16Class.crc16(arrForPostload, configSize - MODBUS65_CRC16_SIZE);
+                UInt16 readedCrc = ByteConvert.ReadСrc16FromBuff(arrForPostload, (short)(configSize - MODBUS65_CRC16_SIZE));
                 crcIsValid = calculatedCrc == readedCrc;
             }
 
@@ -1030,7 +1030,7 @@ namespace Melissa.Model
 
         private void SensorsRequest()
         {
-            ushort[] sensHasOverheat = new ushort[1];
+            ushort[] logicOutWords = new ushort[1];
             ushort[] sensConnFlagsList = new ushort[1];
             ushort[] sensorsOverheatData = new ushort[1];
             ushort[] quitEventsArray = new ushort[1];
@@ -1049,13 +1049,13 @@ namespace Melissa.Model
                 {
                     Global.deviceVM.IsFKIKEnabled = registers[1] == 1;
                 }
-                if (modbus.ReadHoldingRegisters(startingAddress: 297, quantityRegisters: 1, out registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
+                if (modbus.ReadHoldingRegisters(startingAddress: (ushort)Modbus_Addresses.PERMISSION_LEVEL, quantityRegisters: 1, out registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
                 {
                     Global.deviceVM.AccessLevel = registers[1];
                 }
 
                 StateSignals();
-                LogicOutSignals(ref sensHasOverheat, ref sensConnFlagsList, ref sensorsOverheatData);
+                LogicOutSignals(ref logicOutWords, ref sensConnFlagsList, ref sensorsOverheatData);
                 CheckTempSens();
                 CheckLogicB40M();
                 SensorsConn();
@@ -1077,8 +1077,8 @@ namespace Melissa.Model
                     {
                         Global.deviceVM.SetConnectionsFlags(sensConnFlagsList, 5);
                         Global.deviceVM.SetOverheatSignOfSensors(sensorsOverheatData, 14);
-                        Global.deviceVM.SetJournalSignalizationState(sensHasOverheat, 29);
-                        Global.eventsVM.Update_EventsActiveState(sensHasOverheat, 29); 
+                        Global.deviceVM.SetJournalSignalizationState(logicOutWords, 29);
+                        Global.eventsVM.Update_EventsActiveState(logicOutWords, 29); 
                         Global.eventsVM.Update_QuitState_Events(quitEventsArray, 63);
                     }));
                 }catch(Exception exc)
@@ -1086,25 +1086,25 @@ namespace Melissa.Model
                 }
 
                 
-                Thread.Sleep(1000);
+                Thread.Sleep(sensorsRequestPeriod_Ms);
             } while (task == ModbusTask.SENSORS_REQUEST && !ShouldStopMainModbusThread);
         }
 
         private void AccociateReadInfo()
         {
-            ushort taskForAssociate = 0;
+            ushort assocSensorsCount = 0;
             byte[] resp;
 
             if (modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_RSP_ASSOC_READ, new byte[0] { }, out resp) ==
                 ModbusLib.MB_ErrorCodes.NO_ERROR && resp != null && resp.Length >= 2)
             {
                 hasConnection = true;
-                taskForAssociate = BitConverter.ToUInt16(resp, 0);
-                taskForAssociate = (ushort)Math.Min((int)taskForAssociate, (resp.Length - 2) / 10);
+                assocSensorsCount = BitConverter.ToUInt16(resp, 0);
+                assocSensorsCount = (ushort)Math.Min((int)assocSensorsCount, (resp.Length - 2) / 10);
 
-                ulong[] sensorsMacList = new ulong[taskForAssociate];
-                ushort[] assocReqCount = new ushort[taskForAssociate];
-                for (int i = 0; i < taskForAssociate; i++)
+                ulong[] sensorsMacList = new ulong[assocSensorsCount];
+                ushort[] assocReqCount = new ushort[assocSensorsCount];
+                for (int i = 0; i < assocSensorsCount; i++)
                 {
                     int firstMacIndex = 2 + (i * 10);
                     sensorsMacList[i] = BitConverter.ToUInt64(resp, firstMacIndex);
@@ -1127,7 +1127,7 @@ namespace Melissa.Model
         private void StateSignals()
         {
             if (this.modbus.ReadHoldingRegisters(
-                startingAddress    : 304,
+                startingAddress    : (ushort)Modbus_Addresses.DISCRETE_SIGNALS,
                 quantityRegisters   : 2,
                 bufferReceived     : out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
@@ -1152,7 +1152,7 @@ namespace Melissa.Model
         private void LogicOutSignals(ref ushort[] wordArray, ref ushort[] sensConnFlagsList, ref ushort[] sensorsOverheatData)
         {
             if (this.modbus.ReadHoldingRegisters(
-                startingAddress: 320,
+                startingAddress: (ushort)Modbus_Addresses.LOGIC_OUT_SIGNALS,
                 quantityRegisters: 29,
                 bufferReceived: out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
@@ -1196,7 +1196,7 @@ namespace Melissa.Model
         private void CheckLogicB40M()
         {
             if (this.modbus.ReadHoldingRegisters(
-                        startingAddress:352,
+                        startingAddress:(ushort)Modbus_Addresses.LOGIC_B40M_OUT_SIGNALS,
                         quantityRegisters: 2,
                         bufferReceived:out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR) 
             {
@@ -1223,7 +1223,7 @@ namespace Melissa.Model
         private void SensorsConn()
         {
             if (this.modbus.ReadHoldingRegisters(
-                        startingAddress: 344,
+                        startingAddress: (ushort)Modbus_Addresses.SENSORS_CONN,
                         quantityRegisters: 3,
                         bufferReceived: out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
@@ -1251,7 +1251,7 @@ namespace Melissa.Model
         public void PuskOrgans(ref ushort[] puskOrgans)
         {
             if (this.modbus.ReadHoldingRegisters(
-                        startingAddress: 308,
+                        startingAddress: (ushort)Modbus_Addresses.PUSK_ORGANS,
                         quantityRegisters: 12,
                         bufferReceived: out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
@@ -1267,7 +1267,7 @@ namespace Melissa.Model
 
         public void QuitEvents(ref ushort[] quitEventsArray)
         {
-            if (this.modbus.ReadHoldingRegisters(8193, 63, out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
+            if (this.modbus.ReadHoldingRegisters((ushort)Modbus_Addresses.QUIT_EVENTS, 63, out byte[] registers) == ModbusLib.MB_ErrorCodes.NO_ERROR)
             {
                 this.hasConnection = true;
                 quitEventsArray = new ushort[63];
@@ -1296,7 +1296,7 @@ namespace Melissa.Model
                 if (indexAddr < 700)
                 {
                     modbus.ReadHoldingRegisters(
-                        startingAddress: (ushort)(8320 + indexAddr * 2),
+                        startingAddress: (ushort)((ushort)Modbus_Addresses.TEMP_TIME_SENSORS + indexAddr * 2),
                         quantityRegisters: 2,
                         bufferReceived: out byte[] response);
 
@@ -1325,7 +1325,7 @@ namespace Melissa.Model
         {
             for (int i = 0; i < 32; i++)
             {
-                ushort address = (ushort)(4126 + (32 * i));
+                ushort address = (ushort)((ushort)Modbus_Addresses.VALUE_DB_SENS + (32 * i));
                 byte[] response;
                 modbus.ReadHoldingRegisters(startingAddress: address, quantityRegisters: 1,
                                         bufferReceived: out response);
@@ -1545,7 +1545,7 @@ namespace Melissa.Model
                 dataSensor.CountTryToSendMessage = ByteConvert.ReadUInt16FromBuff(registers, 0);
                 dataSensor.CountSendMessage = ByteConvert.ReadUInt16FromBuff(registers, 2);
             }
-            startAddr = 4126;
+            startAddr = (ushort)Modbus_Addresses.VALUE_DB_SENS;
             startAddr += devNum;
             if (
                         modbus.ReadHoldingRegisters(
@@ -1799,14 +1799,14 @@ namespace Melissa.Model
 
                         if (CheckPassword((ushort)Global.mainWindow_VM.CurrentInputedPassword.GetPassword()))
                         {
-                            ushort tempValue = (ushort)Global.mainWindow_VM.NewPasswordConfirm.GetPassword();
+                            ushort newPassword = (ushort)Global.mainWindow_VM.NewPasswordConfirm.GetPassword();
 
                             Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 Global.mainWindow_VM.CloseModalDialog();
                             }));
 
-                            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: 1043, values: tempValue);
+                            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.USER_PASSWORD, values: newPassword);
                             Thread.Sleep(100);
 
                             if (writeChange == MB_ErrorCodes.NO_ERROR)
@@ -1919,11 +1919,10 @@ namespace Melissa.Model
 
         public bool CheckPassword(ushort pass, string checkMessageRes = "m_PasswordCheck")
         {
-            ushort tempValue = pass;
             Global.deviceVM.PassInputTimeOut = 0;
             bool isPasswordChecked = false;
 
-            if (tempValue == 0)
+            if (pass == 0)
             {
                 Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -1943,7 +1942,7 @@ namespace Melissa.Model
                 iterations++;
             }
 
-            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: 298, values: tempValue);
+            MB_ErrorCodes writeChange = modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.PASSWORD_INPUT, values: pass);
 
             if (writeChange != MB_ErrorCodes.NO_ERROR)
             {
@@ -1957,7 +1956,7 @@ namespace Melissa.Model
             }
 
             if (modbus.ReadHoldingRegisters(
-                    startingAddress: 297,
+                    startingAddress: (ushort)Modbus_Addresses.PERMISSION_LEVEL,
                 quantityRegisters: 1,
                    bufferReceived: out byte[] registers) == MB_ErrorCodes.NO_ERROR)
             {
@@ -1990,9 +1989,9 @@ namespace Melissa.Model
             if (CheckPassword((ushort)Global.mainWindow_VM.CurrentInputedPassword.GetPassword())
                 == true)
             {
-                ushort tempValue = (ushort)10;
+                ushort resetSignalizationCommand = 10;
 
-                if (modbus.WriteSingleRegisters(registerAddress: 1, values: tempValue)
+                if (modbus.WriteSingleRegisters(registerAddress: (ushort)Modbus_Addresses.RESET_SIGNALIZATION, values: resetSignalizationCommand)
                     == ModbusLib.MB_ErrorCodes.NO_ERROR)
                 {
                     try
@@ -2039,17 +2038,14 @@ namespace Melissa.Model
 
         public void ApplyFkikSettingsInDevice()
         {
-            ushort temp = (ushort)Global.deviceVM.FkikSettings.CapArrayDelta;
-            modbus.WriteSingleRegisters(registerAddress: 3, values: temp);
+            modbus.WriteSingleRegisters(registerAddress: 3, values: (ushort)Global.deviceVM.FkikSettings.CapArrayDelta);
         }
 
         public void SendRequestForConfigSensor(int SensIndex)
         {
-            ushort buffSens = (ushort)SensIndex;
-
             modbus.WriteSingleRegisters(
                     registerAddress: 302,
-                    values: buffSens);
+                    values: (ushort)SensIndex);
         }
 
         public byte[] GetVersionSensor()
@@ -2098,7 +2094,7 @@ namespace Melissa.Model
                 if (modbus.ReadHoldingRegisters(
                     startingAddress: 256,
                     quantityRegisters: readedSize,
-                    bufferReceived: out buff) != 0)
+                    bufferReceived: out buff) != MB_ErrorCodes.NO_ERROR)
                 {
                     isSuccess = false;
                 }
@@ -2112,27 +2108,27 @@ namespace Melissa.Model
                     }
 
                     MB_ErrorCodes resp;
-                    byte[] arrFor_USER_RST_INFO;
+                    byte[] configReadRequest;
                     //EV_CODE:1133
-                    arrFor_USER_RST_INFO = new byte[0];
-                    arrFor_USER_RST_INFO = arrFor_USER_RST_INFO.Concat(BitConverter.GetBytes(1133).Reverse()).ToArray();
+                    configReadRequest = new byte[0];
+                    configReadRequest = configReadRequest.Concat(BitConverter.GetBytes(1133).Reverse()).ToArray();
                     //MP_CODE:2
-                    arrFor_USER_RST_INFO = arrFor_USER_RST_INFO.Concat(new byte[1] { 0x02 }).ToArray();
+                    configReadRequest = configReadRequest.Concat(new byte[1] { 0x02 }).ToArray();
 
-                    resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_DL_CFG_READ, arrFor_USER_RST_INFO, out buff);
+                    resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_DL_CFG_READ, configReadRequest, out buff);
                     if (resp == MB_ErrorCodes.NO_ERROR)
                     {
 
                         int offset = readedSize * 2;
                         resultMelissa[offset++] = buff[4];
                         resultMelissa[offset++] = buff[5];
-                        arrFor_USER_RST_INFO = new byte[0];
+                        configReadRequest = new byte[0];
                         //EV_NUMBER:171, 16 Event
-                        arrFor_USER_RST_INFO = arrFor_USER_RST_INFO.Concat(BitConverter.GetBytes(171).Reverse()).ToArray();
+                        configReadRequest = configReadRequest.Concat(BitConverter.GetBytes(171).Reverse()).ToArray();
                         //ACT_LVL: 60, 16 Event
-                        arrFor_USER_RST_INFO = arrFor_USER_RST_INFO.Concat(new byte[1] { 0x3c }).ToArray();
+                        configReadRequest = configReadRequest.Concat(new byte[1] { 0x3c }).ToArray();
 
-                        resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_DL_CFG_READ, arrFor_USER_RST_INFO, out buff);
+                        resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_DL_CFG_READ, configReadRequest, out buff);
                         if (resp == MB_ErrorCodes.NO_ERROR)
                         {
 
@@ -2141,8 +2137,8 @@ namespace Melissa.Model
                                 resultMelissa[offset++] = buff[k];
                             }
 
-                            arrFor_USER_RST_INFO = new byte[2] { 5, 20 };
-                            resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_SYS_SGN_STATUS, arrFor_USER_RST_INFO, out buff);
+                            configReadRequest = new byte[2] { 5, 20 };
+                            resp = this.modbus.ExecuteUserFunction(ModbusLib.MB_SubFunctions.USER_SYS_SGN_STATUS, configReadRequest, out buff);
                             if (resp == MB_ErrorCodes.NO_ERROR)
                             {
 
@@ -2159,12 +2155,12 @@ namespace Melissa.Model
                     ushort countOfRegisters = 17;
 
                     if (modbus.ReadHoldingRegisters(
-                    startingAddress: 332,//0x014C,
+                    startingAddress: (ushort)Modbus_Addresses.WARNING_AND_OVERHEAT_SENSORS,//0x014C,
                     quantityRegisters: countOfRegisters,
                     bufferReceived: out buff) == MB_ErrorCodes.NO_ERROR)
                     {
                         for (int i = 0; i < countOfRegisters; i++)
-                            additionalData[i] = ModbusConvert.ToUInt16(buff, (int)(i * 2), SwapFormat.BigEndian);
+                            additionalData[i] = ModbusConvert.ToUInt16(buff, i * 2, SwapFormat.BigEndian);
                     }
                     else isSuccess = false;
                 }
