@@ -102,7 +102,7 @@ namespace Melissa.Tests
             Device.AddEvent(0, 0, 0, 0);
             Events_VM events = NewEventsVM();
 
-            // как DownloadNewEvents_2: новые записи, вставляемые в начало списков
+            // как DownloadNewEvents: новые записи, вставляемые в начало списков
             events.AddEventsFromBuff_InsertToIndex(ReadLog(MelissaDevice.MelissaDevice.EVENT_LOG, 0, 2), 2, 47, 0, new byte[8]);
 
             Assert.Equal(193, Assert.Single(events.emergency).signalID);

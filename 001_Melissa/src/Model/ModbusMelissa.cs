@@ -194,7 +194,7 @@ namespace Melissa.Model
 
             return buff;
         }
-        private void DownloadNewEvents_2()
+        private void DownloadNewEvents()
         {
             byte[] bufferReceived;
             byte eventLogTag = 1;
@@ -1068,7 +1068,7 @@ namespace Melissa.Model
 
                 if(Global.eventsVM.isEventsDownloaded == true)
                 {
-                    DownloadNewEvents_2();
+                    DownloadNewEvents();
                 }
 
                 try
