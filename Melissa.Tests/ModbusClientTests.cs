@@ -44,6 +44,17 @@ namespace Melissa.Tests
         }
 
         [Fact]
+        public void SameAddressOnAnotherPortIsAnotherDevice()
+        {
+            using var other = new DeviceServer(new MelissaDevice.MelissaDevice(154), "127.0.0.1", 0);
+            var otherClient = new ModbusClient("127.0.0.1", other.Port);
+            Assert.True(otherClient.Connect());
+            Assert.Equal(MB_ErrorCodes.NO_ERROR, otherClient.ReadHoldingRegisters(MelissaDevice.MelissaDevice.ID_REGISTER, 1, out byte[] id));
+            Assert.Equal(154, ModbusConvert.ToUInt16(id, 0));
+            otherClient.Disconnect();
+        }
+
+        [Fact]
         public void ExceptionReplyMapsToErrorCode()
         {
             server.Device.Journals[1] = new Journal(276);

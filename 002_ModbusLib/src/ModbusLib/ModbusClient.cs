@@ -41,7 +41,7 @@ namespace ModbusLib
 
         public ModbusClient(string ip, int port)
         {
-            transportKey = ip;
+            transportKey = ip + ":" + port;
             getTransport = () => TransportFactory.GetTcpTransport(ip, port);
         }
 

@@ -6,21 +6,22 @@ namespace ModbusLib.Transport
     internal class TransportFactory
     {
         /// <summary>
-        /// One transport per port name across the process, so all callers on a port share its lock
-        /// and connection.
+        /// One transport per port name (for TCP, per address and port number) across the process,
+        /// so all callers on a port share its lock and connection.
         /// </summary>
         private static readonly ConcurrentDictionary<string, ITransport> instances = new ConcurrentDictionary<string, ITransport>();
 
         public static ITransport GetTcpTransport(string portName, int port)
         {
-            // добавлять в список, если его нет, для TCP портов
-            if (!instances.TryGetValue(portName, out ITransport transport))
+            // добавлять в список, если его нет, для TCP портов (ключ - адрес и номер порта)
+            string key = portName + ":" + port;
+            if (!instances.TryGetValue(key, out ITransport transport))
             {
                 // фильтруем имя порта, для TCP - в нем точка есть, COM - не содержит
                 if (portName.Contains("."))
                 {
                     transport = new TcpTransport(portName, port);
-                    instances.TryAdd(portName, transport);
+                    instances.TryAdd(key, transport);
                 }
                 else
                 {
