@@ -1450,11 +1450,12 @@ namespace Melissa.ViewModel
 
         /// <summary>
         /// Re-checks the password after the expiry prompt. On failure, permissions are cleared and
-        /// edit mode is left. In both cases the warning flag and the timer are reset.
+        /// edit mode is left. In both cases the warning flag and the timer are reset. Unsubscribes
+        /// first so that the handler runs once per prompt.
         /// </summary>
         void RefreshAuth()
         {
-
+            Global.mainWindow_VM.PasswordIsInputed -= RefreshAuth;
             Global.mainWindow_VM.ClosePassInput();
             if (Global.mainWindow_VM.CheckPassword())
             {

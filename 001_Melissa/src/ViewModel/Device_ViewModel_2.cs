@@ -2416,10 +2416,11 @@ namespace Melissa.ViewModel
 
         /// <summary>
         /// Re-checks the password after a timeout prompt. On failure, permissions are cleared and
-        /// edit mode is turned off.
+        /// edit mode is turned off. Unsubscribes first so that the handler runs once per prompt.
         /// </summary>
         private void RefreshAuth()
         {
+            Global.mainWindow_VM.PasswordIsInputed -= RefreshAuth;
             Global.mainWindow_VM.ClosePassInput();
             if (Global.mainWindow_VM.CheckPassword())
             {
@@ -3362,7 +3363,7 @@ namespace Melissa.ViewModel
 
         /// <summary>
         /// Builds the chart from the archive. The list is ordered newest first (the last item is
-        /// the oldest), and this method assumes the list is not empty.
+        /// the oldest); an empty list only shows the error message.
         /// </summary>
         public void InitArchiveMeasure()
         {
@@ -3372,6 +3373,7 @@ namespace Melissa.ViewModel
                 {
                     Global.mainWindow_VM.ShowModalDialog("m_ArchiveMeasureError");
                 });
+                return;
             }
             InitLines();
             ChangeDeegreesArchive();
