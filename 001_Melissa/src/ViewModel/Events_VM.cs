@@ -1956,20 +1956,24 @@ namespace Melissa.ViewModel
 
                 ClearIsSensLostConnAdded();
 
-                for (int i = 0; i < emergency.Count; i++)
+                // The lists are cleared and filled on the UI thread, so they are walked there too.
+                Application.Current?.Dispatcher.Invoke(new Action(() =>
                 {
-                    SetEventRecordBlinkState(emergency[i], ref hasProblemEmergency, ref hasActiveUnquitProblemEmergency);
-                }
+                    for (int i = 0; i < emergency.Count; i++)
+                    {
+                        SetEventRecordBlinkState(emergency[i], ref hasProblemEmergency, ref hasActiveUnquitProblemEmergency);
+                    }
 
-                for (int i = 0; i < warnings.Count; i++)
-                {
-                    SetEventRecordBlinkState(warnings[i], ref hasWarningProblem, ref hasActiveWarningProblem);
-                }
+                    for (int i = 0; i < warnings.Count; i++)
+                    {
+                        SetEventRecordBlinkState(warnings[i], ref hasWarningProblem, ref hasActiveWarningProblem);
+                    }
 
-                for (int i = 0; i < failure.Count; i++)
-                {
-                    SetEventRecordBlinkState(failure[i], ref hasProblemFailure, ref hasActiveUnquitProblemFailure);
-                }
+                    for (int i = 0; i < failure.Count; i++)
+                    {
+                        SetEventRecordBlinkState(failure[i], ref hasProblemFailure, ref hasActiveUnquitProblemFailure);
+                    }
+                }));
 
                 SetSignState(Global.deviceView.WarningSign, hasWarningProblem, hasActiveWarningProblem);
                 SetSignState(Global.deviceView.EmergencySign, hasProblemEmergency, hasActiveUnquitProblemEmergency);

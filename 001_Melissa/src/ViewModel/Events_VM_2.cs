@@ -919,11 +919,9 @@ namespace Melissa.ViewModel
             newestEventIndex = data.ToUInt32(0);
             countOfEvents = data.ToUInt32(4);
             int index = eventsBuffHeaderSize;
-            // Each event type advances its own insert counter. Records of one type keep their
-            // order relative to each other, starting from insertIndex.
+            // All types go into the one journal, so one insert counter keeps the buffer order,
+            // starting from insertIndex.
             int insertCounterAllLogJournal = insertIndex;
-            int insertCounterWarnings = insertIndex;
-            int insertCounterEmergency = insertIndex;
 
             // После записи (и после пропущенной) - начало следующей
             for (int i = 0; i < countOfEvents; i++, index = eventsBuffHeaderSize + i * eventRecordSize)
@@ -991,15 +989,15 @@ namespace Melissa.ViewModel
                 }
                 if (event1.evType == EventType.WARNING)
                 {
-                    AllLogsJournal.Insert(insertCounterWarnings, event1);
-                    AllLogsFiltered.Insert(insertCounterWarnings, event1);
-                    insertCounterWarnings++;
+                    AllLogsJournal.Insert(insertCounterAllLogJournal, event1);
+                    AllLogsFiltered.Insert(insertCounterAllLogJournal, event1);
+                    insertCounterAllLogJournal++;
                 }
                 if (event1.evType == EventType.EMERGENCY)
                 {
-                    AllLogsJournal.Insert(insertCounterEmergency, event1);
-                    AllLogsFiltered.Insert(insertCounterEmergency, event1);
-                    insertCounterEmergency++;
+                    AllLogsJournal.Insert(insertCounterAllLogJournal, event1);
+                    AllLogsFiltered.Insert(insertCounterAllLogJournal, event1);
+                    insertCounterAllLogJournal++;
                 }
             }
         }
@@ -2080,8 +2078,9 @@ namespace Melissa.ViewModel
                 
                 ClearIsSensLostConnAdded();
                 // Iterates a snapshot, so inserts into the journal during the cycle cannot break
-                // the loops.
-                List<EventLogRecord> forCycleAllLogList = this.AllLogsJournal.ToList();
+                // the loops. The snapshot is taken on the UI thread, which clears and fills the journal.
+                List<EventLogRecord> forCycleAllLogList = new List<EventLogRecord>();
+                App.Current?.Dispatcher.Invoke(new Action(() => forCycleAllLogList = this.AllLogsJournal.ToList()));
                 List<EventLogRecord> allWarningsRecords = forCycleAllLogList.Where(r => r.evType == EventType.WARNING).ToList();
                 List<EventLogRecord> allEmergenciesRecords = forCycleAllLogList.Where(r => r.evType == EventType.EMERGENCY).ToList();
                 for (int i = 0; i < allWarningsRecords.Count; i++)
