@@ -300,16 +300,16 @@ namespace Melissa.Model
             string str4 = "";
 
             string temperSymbol = Global.deviceVM.IsCelsiumScale ? "C" : "F";
-            // For Celsius, subtracting 32 from a uint smaller than 32 wraps around before the
-            // division: 20 gives (4294967284 / 1.8) rather than a negative number. For Fahrenheit,
-            // 25 becomes 25*9/5+32 = 77.
-            paramList[2] = Global.deviceVM.IsCelsiumScale ? (uint)((paramList[2] - 32) / 1.8f) : (uint)(paramList[2] * 9 / 5 + 32);
-            paramList[3] = Global.deviceVM.IsCelsiumScale ? (uint)((paramList[3] - 32) / 1.8f) : (uint)(paramList[3] * 9 / 5 + 32);
+            // The arithmetic is signed, so a value below 32 gives a negative Celsius number, kept
+            // in the uint as its two's complement and shown through an int cast: 20 gives -6. For
+            // Fahrenheit, 25 becomes 25*9/5+32 = 77.
+            paramList[2] = Global.deviceVM.IsCelsiumScale ? (uint)(int)(((int)paramList[2] - 32) / 1.8f) : (uint)((int)paramList[2] * 9 / 5 + 32);
+            paramList[3] = Global.deviceVM.IsCelsiumScale ? (uint)(int)(((int)paramList[3] - 32) / 1.8f) : (uint)((int)paramList[3] * 9 / 5 + 32);
 
-            paramList[8] = Global.deviceVM.IsCelsiumScale ? (uint)((paramList[8] - 32) / 1.8f) : (uint)(paramList[8] * 9 / 5 + 32);
-            paramList[9] = Global.deviceVM.IsCelsiumScale ? (uint)((paramList[9] - 32) / 1.8f) : (uint)(paramList[9] * 9 / 5 + 32);
+            paramList[8] = Global.deviceVM.IsCelsiumScale ? (uint)(int)(((int)paramList[8] - 32) / 1.8f) : (uint)((int)paramList[8] * 9 / 5 + 32);
+            paramList[9] = Global.deviceVM.IsCelsiumScale ? (uint)(int)(((int)paramList[9] - 32) / 1.8f) : (uint)((int)paramList[9] * 9 / 5 + 32);
 
-            paramList[10] = Global.deviceVM.IsCelsiumScale ? (uint)((paramList[10] - 32) / 1.8f) : (uint)(paramList[10] * 9 / 5 + 32);
+            paramList[10] = Global.deviceVM.IsCelsiumScale ? (uint)(int)(((int)paramList[10] - 32) / 1.8f) : (uint)((int)paramList[10] * 9 / 5 + 32);
             // The byte cast truncates: a Fahrenheit result above 255 (from an input above 123)
             // wraps.
             int shownMaxTemp = Global.deviceVM.IsCelsiumScale ? (int)((maxSensorTemp - 32) / 1.8f) : maxSensorTemp * 9 / 5 + 32;
@@ -340,14 +340,14 @@ namespace Melissa.Model
                 string sensorStrEng;
                 if(this.signalID % 2 == 0)
                 {
-                    sensorStr = " - Тмакс 1 ст=" + paramList[8].ToString() + "°"+ temperSymbol;
-                    sensorStrEng = " - TMax 1 st=" + paramList[8].ToString() + "°" + temperSymbol;
+                    sensorStr = " - Тмакс 1 ст=" + ((int)paramList[8]).ToString() + "°"+ temperSymbol;
+                    sensorStrEng = " - TMax 1 st=" + ((int)paramList[8]).ToString() + "°" + temperSymbol;
                     this.evType = EventType.WARNING;
                 }
                 else
                 {
-                    sensorStr = " - Тмакс 2 ст=" + paramList[9].ToString() + "°" + temperSymbol;
-                    sensorStrEng = " - TMax 2 st=" + paramList[9].ToString() + "°" + temperSymbol;
+                    sensorStr = " - Тмакс 2 ст=" + ((int)paramList[9]).ToString() + "°" + temperSymbol;
+                    sensorStrEng = " - TMax 2 st=" + ((int)paramList[9]).ToString() + "°" + temperSymbol;
                     this.evType = EventType.EMERGENCY;
                 }
                 
@@ -364,11 +364,11 @@ namespace Melissa.Model
             else if (this.signalID >= 128 && this.signalID <= 191)
             {
                 this.evType = EventType.WARNING;
-                str1 = groupNameRU + ": Датчик " + (paramList[1] + 1).ToString() + " - Диф. тепловая защита - dTmax=" + paramList[10].ToString() + " °" + temperSymbol;
-                str3 = " dT=" + paramList[3].ToString() + " °" + temperSymbol + ", T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " мин";
+                str1 = groupNameRU + ": Датчик " + (paramList[1] + 1).ToString() + " - Диф. тепловая защита - dTmax=" + ((int)paramList[10]).ToString() + " °" + temperSymbol;
+                str3 = " dT=" + ((int)paramList[3]).ToString() + " °" + temperSymbol + ", T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " мин";
 
-                str2 = groupNameEN + ": Sensor " + (paramList[1] + 1).ToString() + " - Relative overheat - dTmax=" + paramList[10].ToString() + " °" + temperSymbol;
-                str4 = " dT=" + paramList[3].ToString() + " °" + temperSymbol + ", T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " min";
+                str2 = groupNameEN + ": Sensor " + (paramList[1] + 1).ToString() + " - Relative overheat - dTmax=" + ((int)paramList[10]).ToString() + " °" + temperSymbol;
+                str4 = " dT=" + ((int)paramList[3]).ToString() + " °" + temperSymbol + ", T=" + shownMaxTemp.ToString() + "°" + temperSymbol + ", t = " + activeTime.ToString() + " min";
             }
 
             //ВНИМАНИЕ ГРУППА: ДАТЧИК - потеря связи t=... мин
