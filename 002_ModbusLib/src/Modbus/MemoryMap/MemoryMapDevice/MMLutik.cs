@@ -177,9 +177,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             if (buf == null) return null;
             for (int i = 0; i < COUNT_DO; i++)
             {
+                // Register bytes arrive high byte first, so the byte pair is swapped as in
+                // GetSignalssSelfDiagnostic: bits 0-7 are in buf[1], as SetDo writes them.
                 int numByte = i / 8;
-                // Bits are taken from buf[0] onward without swapping the byte pair, unlike GetDI,
-                // so bit 0 here is read from the high byte of the register.
+                numByte = (numByte % 2 == 1) ? numByte - 1 : numByte + 1;
                 state[i] = ((buf[numByte] & (0x01 << i % 8)) > 0) ? true : false;
             }
             return state;
