@@ -163,11 +163,11 @@ namespace Melissa
             string downloadLink = "";
             if (Global.testVerString == "")
             {
-                downloadLink = "http://vendor.example/resourses/soft/melissa/MelissaSetup.exe";
+                downloadLink = "https://vendor.example/resourses/soft/melissa/MelissaSetup.exe";
             }
             else
             {
-                downloadLink = "http://vendor.example/resourses/soft/KIWISetup.exe";
+                downloadLink = "https://vendor.example/resourses/soft/KIWISetup.exe";
             }
 
             client.DownloadFileCompleted += new AsyncCompletedEventHandler(CompletedDownloadNewVersion);
